@@ -1,0 +1,40 @@
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using Assets.Code;
+
+public class ResourceStacks : MonoBehaviour
+{
+    public StackTypeBinding[] Stacks;
+
+    ResourceAmount lastAmount;
+
+    public void UpdateAmounts(ResourceAmount amount)
+    {
+        if (amount == lastAmount) return; //don't waste effort on updates, buildings change a lot
+
+        lastAmount = amount;
+
+        for (int i = 0; i < Stacks.Length; i++)
+        {
+
+            FreeResourceType type = Stacks[i].Type;
+
+            int num = amount.Get(type);
+
+            if (num <= 0)
+            {
+                Stacks[i].Stack.Set(0);
+            }
+            else
+            {
+                Stacks[i].Stack.Set(num);
+
+                amount.Set(type, num - Stacks[i].Stack.Count());
+            }
+
+        }
+
+    }
+
+}
