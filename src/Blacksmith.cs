@@ -5,11 +5,8 @@ using System;
 using System.Runtime.Serialization;
 using Assets.Code.Jobs;
 using UnityEngine;
-using Assets.API;
 using Assets.Code.Interface;
 using Assets.Interface;
-using UnityEngine.Assertions;
-using UnityEngine.Serialization;
 
 public class Blacksmith : ProducerBasePlural, IOutputInfo, IResourceStorage
 {

@@ -3,11 +3,8 @@ using UnityEngine;
 using Assets.Code;
 using System;
 using Assets;
-using Assets.API;
 using Assets.Code.Interface;
-using UnityEngine.Assertions;
 using UnityEngine.Events;
-using UnityEngine.Serialization;
 
 
 public abstract class ProducerBasePlural : Tickable, IResourceProvider

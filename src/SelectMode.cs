@@ -2,7 +2,6 @@ using Assets.Code;
 using System.Linq;
 using DG.Tweening;
 using UnityEngine;
-using UnityEngine.Assertions;
 
 public class SelectMode
 {

@@ -1,6 +1,7 @@
 using UnityEngine;
 using System;
 using UnityEngine.UI;
+using Assets.Code;
 
 using Random = UnityEngine.Random;
 

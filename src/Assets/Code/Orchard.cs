@@ -286,7 +286,7 @@ public class Orchard : Tickable, IOutputInfo, Assets.Code.Interface.IResourcePro
 
 	private Weather.Season seasonLastUpdate;
 
-	private int skillBonus;
+	private float skillBonus;
 
 	// This class contains data used for persistent savegames.
 	[System.Serializable]

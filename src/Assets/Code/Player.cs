@@ -10,7 +10,6 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 public class Player : MonoBehaviour
 {
@@ -1186,7 +1185,7 @@ public class Player : MonoBehaviour
 		{
 			if (HasHappinessMod("vikingattack"))
 			{
-				KingdomLog.TryLog("personadd", despairString);
+				KingdomLog.TryLog("personadd", despairString, KingdomLog.LogStatus.Warning);
 				return;
 			}
 

@@ -83,7 +83,7 @@ public class ProducerBase : Tickable, IResourceProvider {
 
     void OnDemolished() {
         if (resourceStack.Count() > 0) {
-            FreeResource res = FreeResourceManager.inst.GetAutoStackFor(resourceStack.StackType, resourceStack.Count());
+            GameObject res = FreeResourceManager.inst.GetAutoStackFor(resourceStack.StackType, resourceStack.Count());
             res.transform.position = resourceStack.transform.position;
         }
     }

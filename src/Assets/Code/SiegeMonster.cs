@@ -399,7 +399,7 @@ public class SiegeMonster : MonoBehaviour, IProjectileHitable
             Cell cellcur = World.inst.GetCellData(transform.position);
             if (cellcur != lastCell && cellcur != null)
             {
-                Assets.Code.TreeSystem.inst.FellAllTrees(cellcur);
+                TreeSystem.inst.FellAllTrees(cellcur);
             }
             lastCell = cellcur;
         }

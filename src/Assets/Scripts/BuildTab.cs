@@ -1,5 +1,4 @@
 using UnityEngine;
-using GalaxyCore;
 using UnityEngine.UI;
 
 public class BuildTab : MonoBehaviour
@@ -93,7 +92,7 @@ public class BuildTab : MonoBehaviour
 		model.transform.localScale = scaleMod*1.25f; 
 
 		int num = LayerMask.NameToLayer("UI");
-		foreach(Transform child in model.gameObject.ComponentsInNodeAndAllDescendants<Transform>())
+		foreach(Transform child in Util.ComponentsInNodeAndAllDescendants<Transform>(model.gameObject))
 		{
 			child.gameObject.layer = num;
 		}

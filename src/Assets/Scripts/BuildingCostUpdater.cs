@@ -1,4 +1,3 @@
-using GalaxyCore;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using TMPro;

@@ -9,7 +9,7 @@ public class Projectile : PooledObject {
     public float attackDamage = 1;
     public float hitRadius = 1;
 
-    Vector3 gravity = new Vector3(0, -2.5f, 0);
+    internal Vector3 gravity = new Vector3(0, -2.5f, 0);
     public Vector3 initVel;
     public Vector3 initPos;
     float time;

@@ -378,7 +378,7 @@ public class UnitSystem : MonoBehaviour {
         }
         newArmy.general = (Transform)GameObject.Instantiate(unitCategories[newArmy.teamId].generalPrefab);
         if (newArmy.teamId == 0) {
-            foreach (var cloth in newArmy.general.gameObject.ComponentsInNodeAndAllDescendants<Cloth>()) {
+            foreach (var cloth in Util.ComponentsInNodeAndAllDescendants<Cloth>(newArmy.general.gameObject)) {
                 cloth.GetComponent<SkinnedMeshRenderer>().material = Player.inst.GetBannerMaterial();
             }
         }

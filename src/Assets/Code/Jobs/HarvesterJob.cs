@@ -125,7 +125,7 @@ namespace Assets.Code.Jobs {
                         status = Status.BringToStorage;
                     }
                     else {
-                        if (Weather.inst.season == Season.Spring) {
+                        if (Weather.inst.season == Weather.Season.Summer) {
                             employee.DestroyResources();
                             status = Status.Planting;
                         }
@@ -154,7 +154,7 @@ namespace Assets.Code.Jobs {
                     }
                     break;
                 case Status.WaitForSummer:
-                    if (Weather.inst.season == Season.Spring) {
+                    if (Weather.inst.season == Weather.Season.Summer) {
                         status = Status.Planting;
                     }
                     break;

@@ -103,7 +103,7 @@ namespace Assets
 		}
 
 		private string GetText(FreeResourceType type, int amount) {
-			return (amount > 0 ? "+" : string.Empty) + amount + " " + ResourceAmount.FriendlyName(type);
+			return (amount > 0 ? "+" : string.Empty) + amount + " " + Assets.Code.ResourceAmount.FriendlyName(type);
 		}
 	}
 }

@@ -1,5 +1,5 @@
 using UnityEngine;
-using UnitSystem;
+using static UnitSystem;
 using Assets.Code;
 using System;
 
@@ -86,7 +86,7 @@ public class ChamberOfWar : MonoBehaviour, IWorkerUIDisplay, IOutputInfo {
     private void HookupArmies() {
         for (int i = 0; i < heroLoadGuids.Length; i++) {
             if (heroLoadGuids[i] != Guid.Empty) 
-                heros[i] = UnitSystem.UnitSystem.inst.FindArmyByGuid(heroLoadGuids[i]);
+                heros[i] = UnitSystem.inst.FindArmyByGuid(heroLoadGuids[i]);
         }
     }
 
@@ -104,7 +104,7 @@ public class ChamberOfWar : MonoBehaviour, IWorkerUIDisplay, IOutputInfo {
             //Check if training is complete
             if (trainPercent >= 1f) {
                 training = false;
-                heros[trainingHeroIdx] = UnitSystem.UnitSystem.inst.MakeArmy(spawnPoints[trainingHeroIdx].position);
+                heros[trainingHeroIdx] = UnitSystem.inst.MakeArmy(spawnPoints[trainingHeroIdx].position, 0);
                 SfxSystem.inst.PlayFromBank("GeneralTrainingComplete", Camera.main.transform.position);
             }
         }

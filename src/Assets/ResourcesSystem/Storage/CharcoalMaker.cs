@@ -116,7 +116,7 @@ public class CharcoalMaker : Tickable, IResourceProvider, IOutputInfo, IResource
 
 			if (a == FreeResourceType.Charcoal)
 			{
-				if (charcoalStack.AvailableAmount() < amount.Get(a))
+				if (charcoalStack.AvailableAmount().Get(a) < amount.Get(a))
 				{
 					return false;
 				}

@@ -15,7 +15,7 @@ public class Library : Tickable, IOverlayUser, IOutputInfo
 	internal int maxKnowledge = 20;
 
 	internal int knowledge = 1;
-	Assets.Code.Timer knowledgeGain = new Assets.Code.Timer(200);
+	Timer knowledgeGain = new Timer(200);
 
 	public int radius = 5;
 

@@ -69,7 +69,7 @@ public class Moat : MonoBehaviour
 		
 		ResetPreviewCell();
 
-		if (!b.IsPlaced() && World.inst.CanPlace(b) == CanPlaceResult.Success)
+		if (!b.IsPlaced() && World.inst.CanPlace(b) == PlacementValidationResult.Valid)
 		{
 			// fill the cell we preview!
 			preview_LastCellAffected = b.GetCell();

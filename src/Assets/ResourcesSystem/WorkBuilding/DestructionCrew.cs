@@ -64,16 +64,16 @@ public class DestructionCrew : MonoBehaviour, IOutputInfo
 		switch (cell.Type)
 		{
 			case ResourceType.UnusableStone:
-				KingdomLog.TryLog("userdemoed", "Sire, we've just reclaimed some space by destroying some unusable stone.", KingdomLog.LogStatus.Neutral, cellToMoveTo: cell.Center);
+				KingdomLog.TryLog("userdemoed", "Sire, we've just reclaimed some space by destroying some unusable stone.", KingdomLog.LogStatus.Neutral, target: cell.Center);
 				break;
 			case ResourceType.Stone:
-				KingdomLog.TryLog("userdemoed", "Sire, we've forever removed a source of stone but managed to extract 100 <sprite name=icon_stone>.", KingdomLog.LogStatus.Neutral, cellToMoveTo: cell.Center);
-				GameObject stoneStack = Assets.FreeResourceManager.inst.GetAutoStackFor(FreeResourceType.Stone, 100);
+				KingdomLog.TryLog("userdemoed", "Sire, we've forever removed a source of stone but managed to extract 100 <sprite name=icon_stone>.", KingdomLog.LogStatus.Neutral, target: cell.Center);
+				GameObject stoneStack = FreeResourceManager.inst.GetAutoStackFor(FreeResourceType.Stone, 100);
 				stoneStack.transform.position = cell.Center;
 				break;
 			case ResourceType.IronDeposit:
-				KingdomLog.TryLog("userdemoed", "Sire, we've forever removed a source of iron but managed to extract 25 <sprite name=icon_iron>.", KingdomLog.LogStatus.Neutral, cellToMoveTo: cell.Center);
-				GameObject ironStack = Assets.FreeResourceManager.inst.GetAutoStackFor(FreeResourceType.IronOre, 25);
+				KingdomLog.TryLog("userdemoed", "Sire, we've forever removed a source of iron but managed to extract 25 <sprite name=icon_iron>.", KingdomLog.LogStatus.Neutral, target: cell.Center);
+				GameObject ironStack = FreeResourceManager.inst.GetAutoStackFor(FreeResourceType.IronOre, 25);
 				ironStack.transform.position = cell.Center;
 				break;
 		}

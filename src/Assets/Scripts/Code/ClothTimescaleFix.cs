@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Assets.Code;
-using Pathfinding;
 
 public class ClothTimescaleFix : MonoBehaviour {
     SkinnedMeshRenderer renderer;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using Assets.Code;
 using System.Linq;
-using Pathfinding;
 using System.Threading;
 using Assets;
 

@@ -134,7 +134,7 @@ public class FreeResourceManager : MonoBehaviour
 		}
 	}
 
-	public Assets.Code.Interface.IResourceProvider FindClosestResourceProviderFor(FreeResourceType type, Villager villager, providerFilter filter)
+	public Assets.Code.Interface.IResourceProvider FindClosestResourceProviderFor(FreeResourceType type, Villager villager, providerFilter filter = null)
 	{
 		Assets.Code.Interface.IResourceProvider ret = null;
 		float distance = float.MaxValue;

@@ -4,7 +4,6 @@ using UnityEngine.UI;
 using TMPro;
 using Assets.Code;
 using System.Linq;
-using Pathfinding;
 
 public class ResourceUI : MonoBehaviour
 {

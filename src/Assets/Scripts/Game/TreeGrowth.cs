@@ -1,6 +1,4 @@
-using GalaxyCSharp;
 using UnityEngine;
-using UW;
 
 public class TreeGrowth : MonoBehaviour {
     public static TreeGrowth inst;
@@ -94,7 +92,7 @@ public class TreeGrowth : MonoBehaviour {
 
         tickX = Mathf.Clamp( tickX, 0, World.inst.GridWidth - 1 );
         tickZ = Mathf.Clamp( tickZ, 0, World.inst.GridHeight - 1 );
-        if ( Weather.inst.currentWeather != WeatherSystem.Weather.Winter )
+        if ( Weather.inst.season != Weather.Season.Winter )
         {
             while ( cellsPerTick > 0 )
             {

@@ -1,6 +1,4 @@
-using Amib.Threading;
 using Assets.Code;
-using Assets.Map.WorldEditor;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;

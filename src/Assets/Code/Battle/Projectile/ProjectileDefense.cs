@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using Assets.Code;
 
 public class ProjectileDefense : MonoBehaviour
 {

@@ -6,7 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using UnitSystem;
+using static UnitSystem;
 using UnityEngine;
 using DG.Tweening;
 

@@ -1,0 +1,7 @@
+using System;
+
+// A difficulty's settings; the player keeps one per difficulty.
+[Serializable]
+public class DifficultySettings
+{
+}

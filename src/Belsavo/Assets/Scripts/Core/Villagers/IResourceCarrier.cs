@@ -1,0 +1,4 @@
+// Marks what carries resources (villagers).
+public interface IResourceCarrier
+{
+}

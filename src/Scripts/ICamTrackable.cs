@@ -1,0 +1,5 @@
+using UnityEngine;
+
+public interface ICamTrackable {
+	Vector3 GetDesiredTrackingPos();
+}
