@@ -64,11 +64,10 @@ namespace DG.Tweening
     {
         readonly List<Tween> children = new List<Tween>();
         float lastStart;
-        internal Sequence() { ease = Ease.Linear; }
 
         internal override void Goto(float t)
         {
-            foreach (Tween c in children.ToArray())
+            foreach (Tween c in children)
             {
                 if (killed) return;
                 if (!c.done && t >= c.start) c.Render(t - c.start);

@@ -183,7 +183,7 @@ namespace UnityEngine
             if (methods.TryGetValue((t, name), out m)) return m;
             for (Type k = t; k != null && m == null; k = k.BaseType)
                 foreach (MethodInfo mi in k.GetMethods(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                    if (mi.Name == name && mi.GetParameters().Length <= 1) { m = mi; break; }
+                    if (mi.Name == name && mi.GetParameters().Length <= 1 && (m == null || mi.GetParameters().Length == 0)) m = mi;
             return methods[(t, name)] = m;
         }
 
