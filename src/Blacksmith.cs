@@ -317,11 +317,6 @@ public class Blacksmith : ProducerBasePlural, IOutputInfo, IResourceStorage
 
     protected override void StartYield()
     {
-        if (!ConsumePrereqs())
-        {
-            return;
-        }
-
         NextMakeThing make = nextMakeThing;
         if (nextMakeThing == NextMakeThing.Tools && (!makeTools || Resources.Amount.Get(FreeResourceType.Tools) >= Capacity.Get(FreeResourceType.Tools)))
         {
@@ -334,7 +329,7 @@ public class Blacksmith : ProducerBasePlural, IOutputInfo, IResourceStorage
 
         if (make == NextMakeThing.Tools)
         {
-            if (makeTools && Resources.Amount.Get(FreeResourceType.Tools) < Capacity.Get(FreeResourceType.Tools))
+            if (makeTools && Resources.Amount.Get(FreeResourceType.Tools) < Capacity.Get(FreeResourceType.Tools) && ConsumePrereqs())
             {
                 DoYield(ResourceAmount.Make(FreeResourceType.Tools, 1));
                 nextMakeThing = NextMakeThing.Armaments;
@@ -342,7 +337,7 @@ public class Blacksmith : ProducerBasePlural, IOutputInfo, IResourceStorage
         }
         else if (make == NextMakeThing.Armaments)
         {
-            if (makeWeapons && Resources.Amount.Get(FreeResourceType.Armament) < Capacity.Get(FreeResourceType.Armament))
+            if (makeWeapons && Resources.Amount.Get(FreeResourceType.Armament) < Capacity.Get(FreeResourceType.Armament) && ConsumePrereqs())
             {
                 DoYield(ResourceAmount.Make(FreeResourceType.Armament, 1));
                 nextMakeThing = NextMakeThing.Tools;

@@ -62,7 +62,7 @@ public class BuildingIssueButton : MonoBehaviour {
 				GameUI.inst.SelectCell(building.GetCell(), false, false);
 				building.OnClickedIssue();
 				Cam.inst.SetDesiredTrackingPos(building.transform.position + building.size.xz()*0.5f);
-                building = null;
+                target = null;
 				gameObject.SetActive(false);
 			}
 		}

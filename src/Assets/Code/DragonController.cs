@@ -178,9 +178,9 @@ public class DragonController : MonoBehaviour {
         if (state != DragonState.Dead) {
             if (timelyExitInsuranceTimer.Update(Time.deltaTime)) {
                 timelyExitInsuranceTimer.Enabled = false;
-                state = DragonState.Leaving;
+                ChangeToState(DragonState.Leaving);
             }
-            if (dragon.HP() / dragon.MaxHP() < retreatPercent) {
+            if (dragon.HP() / dragon.MaxHP() < retreatPercent && state != DragonState.Retreating) {
                 ChangeToState(DragonState.Retreating);
             }
         }

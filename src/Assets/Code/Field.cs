@@ -314,6 +314,7 @@ public class Field : Tickable, IOutputInfo, IResourceProvider
 		while (b.WorkersForFullYield > b.jobs.Count)
 		{
 			HarvesterJob harvesterJob = new HarvesterJob(b);
+			harvesterJob.freeResourceType = FreeResourceType.Wheat;
 			JobSystem.inst.AddNewJob(harvesterJob);
 			b.jobs.Add(harvesterJob);
 		}

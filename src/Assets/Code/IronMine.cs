@@ -238,12 +238,12 @@ public class IronMine : ProducerBase, IOutputInfo, IResourceStorage
 			if(lastT > t)
 			{
 				dir *= -1;
-				if(b.jobs.Count > 0 && b.jobs[1].employee != null)
+				if(b.jobs.Count > 1 && b.jobs[1].employee != null)
 				{
 					ironBasket.gameObject.SetActive(true);
 				}
 			}
-			else if(b.jobs.Count > 0 && b.jobs[1].employee != null)
+			else if(b.jobs.Count > 1 && b.jobs[1].employee != null)
 			{
 				ironBasket.gameObject.SetActive(false);
 			}
@@ -251,7 +251,7 @@ public class IronMine : ProducerBase, IOutputInfo, IResourceStorage
 			dir.Normalize();
 			lastT = t;
 
-			if(b.jobs.Count > 0 && b.jobs[1].employee != null && !b.jobs[1].employee.IsTraveling())
+			if(b.jobs.Count > 1 && b.jobs[1].employee != null && !b.jobs[1].employee.IsTraveling())
 			{
 				var emplo = b.jobs[1].employee;
 				emplo.pos = Vector3.Lerp(walkStart.position,walkEnd.position, t);

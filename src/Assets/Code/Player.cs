@@ -1166,7 +1166,7 @@ public class Player : MonoBehaviour
 		for (int i = 0; i < Homeless.Count; ++i)
 		{
 			if (Homeless.data[i].Residence != null)
-				Homeless.RemoveAt(i);
+				Homeless.RemoveAt(i--);
 		}
 
 		if (Homeless.Count > 0)

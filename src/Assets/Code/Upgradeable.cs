@@ -12,6 +12,7 @@ public class Upgradeable : MonoBehaviour
 
     internal bool TryUpgrade()
     {
+        if (IsFullyUpgraded()) return false;
         base.SendMessage("UpgradeTo", level + 1, SendMessageOptions.DontRequireReceiver);
         base.StartCoroutine(base.GetComponent<Building>().AnimateUpgrade(
             6f, upgrades[level].model));

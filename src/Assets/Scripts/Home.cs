@@ -599,7 +599,7 @@ public class Home : Tickable, IResidence, IOutputInfo, IWorkerUIDisplay, IEmploy
                     }
                 }
 
-                if (Residents.Count > 0)
+                if (Residents.Count > 0 && b.jobs.Count > 0)
                 {
                     int maxAssign = this.MaxResidents / b.jobs.Count;
 

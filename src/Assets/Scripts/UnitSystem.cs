@@ -1411,8 +1411,8 @@ public class UnitSystem : MonoBehaviour {
         var gPos = group.generalPos;
         int xL = (int)Mathff.Clamp(gPos.x - 1, 0, World.inst.GridWidth);
         int xH = (int)Mathff.Clamp(gPos.x + 1, 0, World.inst.GridWidth);
-        int zL = (int)Mathff.Clamp(gPos.z - 1, 0, World.inst.GridWidth);
-        int zH = (int)Mathff.Clamp(gPos.z + 1, 0, World.inst.GridWidth);
+        int zL = (int)Mathff.Clamp(gPos.z - 1, 0, World.inst.GridHeight);
+        int zH = (int)Mathff.Clamp(gPos.z + 1, 0, World.inst.GridHeight);
         for (int i = 0; i < armies.Count; i++) {
             for (int j = 0; j < armies[i].groups.Count; j++) {
                 var grp = armies[i].groups.data[j];
@@ -1446,7 +1446,7 @@ public class UnitSystem : MonoBehaviour {
 
     int castleblockHash = "castleblock".GetHashCode();
     int gateHash = "gate".GetHashCode();
-    int rubbleHash = "rubbleHash".GetHashCode();
+    int rubbleHash = "rubble".GetHashCode();
 
 
     void PopulateNearbyBuildings(UnitGroup group) {

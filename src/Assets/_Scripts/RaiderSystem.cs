@@ -429,6 +429,7 @@ public class RaiderSystem : MonoBehaviour, ICamTrackable
                     else if (spawn.boat.MoveFailed() || World.BlocksFootPathForVikings(World.inst.GetCellData(spawn.boat.landing.BoatLanding)) || World.BlocksFootPathForVikings(World.inst.GetCellData(spawn.boat.landing.CrewLanding)))
                     {
                         spawn.state = SpawnInfo.RaidState.SailingToExit;
+                        spawn.boat.MoveCommand(spawn.startCell.Center + ((spawn.startCell.Center - World.inst.GridCenter()).normalized * (10)));
                     }
                     break;
                 case SpawnInfo.RaidState.ArmyWait:

@@ -259,14 +259,17 @@ public class StreamerUI : MonoBehaviour
 				break;
 			case TwitchBonuses.Wood:
 				ResourceAmount woodAmount = ResourceAmount.Make(FreeResourceType.Tree, 20);
+				if (Player.inst.keep) Player.inst.keep.Deposit(ref woodAmount);
                 ShowBanner("木头加成", "这里是额外20木头！");
                 break;
             case TwitchBonuses.Stone:
                     ResourceAmount stoneAmount = ResourceAmount.Make(FreeResourceType.Stone, 20);
+                    if (Player.inst.keep) Player.inst.keep.Deposit(ref stoneAmount);
                     ShowBanner("石头加成", "这里是额外20石头！");
                     break;
             case TwitchBonuses.Gold:
                     ResourceAmount goldAmount = ResourceAmount.Make(FreeResourceType.Gold, 20);
+                    Player.inst.Resources.Add(goldAmount);
                     ShowBanner("金币加成", "这里是额外20金币！");
                     break;
             }

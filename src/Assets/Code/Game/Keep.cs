@@ -449,7 +449,7 @@ public class Keep : MonoBehaviour, IOutputInfo, IResourceStorage, IResourceProvi
         for (int i = 0; i < 8; i++)
         {
             FreeResourceType type = (FreeResourceType)i;
-            if (type == FreeResourceType.Tree || type == FreeResourceType.Stone || type == FreeResourceType.None)
+            if (type == FreeResourceType.Tree || type == FreeResourceType.Stone || type == FreeResourceType.Wheat || type == FreeResourceType.None)
                 continue;
 
             if (amount.Get(type) > 0)

@@ -36,10 +36,10 @@ public class Fire : PooledObject, IEmployer
 	public float forestChance = 0.5f;
 	public float meadowChance = 0.2f;
 
-	internal float overrideForestChance;
-	internal float overrideCastleChance;
-	internal float overrideMeadowChance;
-	internal float overrideBuildingChance;
+	internal float overrideForestChance = -1;
+	internal float overrideCastleChance = -1;
+	internal float overrideMeadowChance = -1;
+	internal float overrideBuildingChance = -1;
 
 	private Cell[] scratchNeighbors = new Cell[4];
 
@@ -250,18 +250,18 @@ public class Fire : PooledObject, IEmployer
 					float thisChance = 0f;
 					if (scratchNeighbors[i].TreeAmount > 0)
 					{
-						thisChance = overrideForestChance > 0 ? overrideForestChance : this.forestChance;
+						thisChance = overrideForestChance >= 0 ? overrideForestChance : this.forestChance;
 					}
 					else if (scratchNeighbors[i].Type == ResourceType.None)
 					{
-						thisChance = overrideMeadowChance > 0 ? overrideMeadowChance : this.meadowChance;
+						thisChance = overrideMeadowChance >= 0 ? overrideMeadowChance : this.meadowChance;
 					}
 					if (scratchNeighbors[i].OccupyingStructure.Count > 0)
 					{
 						if (scratchNeighbors[i].TopStructure.GetComponent<CastleBlock>())
-							thisChance = overrideCastleChance > 0 ? overrideCastleChance : this.castleChance;
+							thisChance = overrideCastleChance >= 0 ? overrideCastleChance : this.castleChance;
 						else
-							thisChance = overrideBuildingChance > 0 ? overrideBuildingChance : scratchNeighbors[i].TopStructure.fireChance;
+							thisChance = overrideBuildingChance >= 0 ? overrideBuildingChance : scratchNeighbors[i].TopStructure.fireChance;
 					}
 					thisChance *= (1.0f - pt);
 					if (Weather.inst.currentWeather != Weather.WeatherType.None)

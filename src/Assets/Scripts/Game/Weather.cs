@@ -51,8 +51,8 @@ public class Weather : MonoBehaviour
         {
             if (this.season == (int)Season.Winter && snowOn == false)
             {
-                TerrainGen.inst.snowOn = true;
-                TerrainGen.inst.SetSnowFade(1f);
+                snowOn = true;
+                snowFade = 1f;
             }
         }
     }
@@ -358,7 +358,7 @@ public class Weather : MonoBehaviour
                 seasonTime = GetWinterTime();
                 CurrentWeather = WeatherType.Snow;
             }
-            OnSeasonChange.Invoke(this, new SeasonChangeArgs() { season = this.season, year = Player.inst.CurrYear }
+            if (OnSeasonChange != null) OnSeasonChange.Invoke(this, new SeasonChangeArgs() { season = this.season, year = Player.inst.CurrYear }
             );
         }
 

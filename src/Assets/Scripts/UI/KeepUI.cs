@@ -26,7 +26,7 @@ public class KeepUI : MonoBehaviour {
 
         Upgradeable u = s.GetComponent<Upgradeable>(); 
 
-        if(u != null){
+        if(u != null && !u.IsFullyUpgraded()){
             upgradeDesc.text = u.upgrades[u.level+1].description;
 
         } else {

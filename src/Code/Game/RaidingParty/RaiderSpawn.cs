@@ -321,7 +321,7 @@ public class RaiderSpawn : MonoBehaviour, ICamTrackable {
 				Target = ogre.gameObject;
 			}
 		}
-		return activeShip;
+		return Target != null ? Target : activeShip;
 	}
 
 	public void SetupBoat(GameObject shipPrefab) {
