@@ -305,12 +305,13 @@ namespace UnityEngine
             List<GameObject> gos = new List<GameObject>();
             if (go != null) { Walk(go.transform, true, gos.Add); foreach (GameObject g in gos) cs.AddRange(g.components); }
             else if (comp != null) cs.Add(comp);
+            cs.RemoveAll(c => c.destroyed);
+            // as Unity: OnDisable to all, then OnDestroy to all, and only then are they gone
+            foreach (Component c in cs) { MonoBehaviour b = c as MonoBehaviour; if (b != null && b.live) { b.live = false; Message(b, "OnDisable"); } }
+            foreach (Component c in cs) { MonoBehaviour b = c as MonoBehaviour; if (b != null && b.awoken) Message(b, "OnDestroy"); }
             foreach (Component c in cs)
             {
-                if (c.destroyed) continue;
                 MonoBehaviour b = c as MonoBehaviour;
-                if (b != null && b.live) { b.live = false; Message(b, "OnDisable"); }
-                if (b != null && b.awoken) Message(b, "OnDestroy");
                 c.destroyed = true;
                 if (b != null) { behaviours.Remove(b); b.routines.ForEach(r => r.done = true); }
                 if (comp != null) comp.go.components.Remove(comp);

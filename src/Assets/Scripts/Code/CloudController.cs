@@ -80,7 +80,7 @@ public class CloudSystem : MonoBehaviour
     }
 
     void TickClouds(){
-        while (true){
+        while (UpdateThread != null){
             if (Settings.inst.ShowClouds){
                 frameCheck += 1;
 
@@ -328,6 +328,6 @@ public class CloudSystem : MonoBehaviour
     public float stormAlpha;
 
     void OnDestroy(){
-        UpdateThread.Abort();
+        UpdateThread = null;
     }
 }
