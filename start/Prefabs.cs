@@ -104,7 +104,7 @@ public static class Prefabs
     static OneOffEffect Effect(string name)
     {
         GameObject go = Root(name);
-        Add(Node(go, "particles"), typeof(ParticleSystem));
+        ((ParticleSystem)Add(Node(go, "particles"), typeof(ParticleSystem))).loop = false;
         return go.AddComponent<OneOffEffect>();
     }
 

@@ -105,7 +105,7 @@ public static class Program
     {
         if (t == typeof(string)) return arg;
         if (t.IsEnum) return Enum.Parse(t, arg);
-        if (typeof(Component).IsAssignableFrom(t)) return Named(arg).GetComponent(t);
+        if (typeof(Component).IsAssignableFrom(t)) return Named(arg, t).GetComponent(t); // the object so named that has one
         if (t == typeof(GameObject)) return Named(arg);
         return System.Convert.ChangeType(arg, t, CultureInfo.InvariantCulture);
     }
@@ -120,9 +120,9 @@ public static class Program
         throw new ArgumentException("no " + member + " on " + name);
     }
 
-    static GameObject Named(string name)
+    static GameObject Named(string name, Type t = null)
     {
-        foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<GameObject>()) if (go.name == name) return go;
+        foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<GameObject>()) if (go.name == name && (t == null || go.GetComponent(t) != null)) return go;
         throw new ArgumentException("no object " + name);
     }
 

@@ -19,9 +19,8 @@ public static class Scene
     /// <summary>A blank world: the scene's objects, awake, with the prefabs attached. The first frame generates the map.</summary>
     public static void Build()
     {
-        foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<GameObject>()) // unload the last scene, with its messages
-            if (go && go.transform.parent == null) UnityEngine.Object.DestroyImmediate(go);
-        Engine.Reset();
+        Engine.Reset(); // unloads the last scene, with its messages
+        Input.mousePosition = new Vector3(Screen.width / 2, Screen.height / 2, 0); // the mouse rests mid-screen (a corner pans the camera)
         made.Clear();
         Engine.Build(() =>
         {
@@ -45,17 +44,23 @@ public static class Scene
             weather.Water = water.transform;
             weather.SFX_thunder = new[] { Clip("Thunder") };
             weather.fogToDistCurve = Line(0, 0, 1, 1);
+            weather.SummerTime = 60; // the rain window (after the first 20 s, before the last 20 s) needs a summer over 40 s
             foreach (Type t in new[] { typeof(TreeSystem), typeof(BirdSystem), typeof(JobSystem), G("Assets.TimeManager"),
                 typeof(FreeResourceManager), typeof(Assets.Code.FireManager), typeof(RaiderSystem), typeof(Assets.Code.DragonSpawn),
                 typeof(ProjectileSystem), typeof(WavePlacer), typeof(Assets.ResourceTextStackManager), typeof(EffectsMan),
                 typeof(Assets.Settings), typeof(AutoSave), typeof(PointingSystem), typeof(Assets.MarkerDrawer) })
                 Obj(t.Name, null, t);
+            Transform birdBox = Obj("BirdBounds", null).transform; // the box the birds fly in: over the largest map, 0.5 to 3.5 high
+            birdBox.position = new Vector3(32, 2, 32);
+            birdBox.localScale = new Vector3(64, 3, 64);
+            Get<BirdSystem>(made.Find(m => m.name == "BirdSystem")).Bounds = birdBox;
             Obj("IntegrationManager", null, typeof(IntegrationManager), typeof(Assets.GalaxyManager), G("Assets.Achievements"));
             UnitSystem units = Get<UnitSystem>(Obj("UnitSystem", null, typeof(UnitSystem)));
             units.attackCurve = units.generalAttackLungeHeight = Line(0, 0, 1, 1);
             MusicSystem music = Get<MusicSystem>(Obj("MusicSystem", null, typeof(MusicSystem)));
-            music.Layer = new[] { Audio("Layer1", music), Audio("Layer2", music), Audio("Layer3", music) };
-            music.tracks = new[] { new MusicSystem.LayeredTrack { layer = new[] { Clip("Track1"), Clip("Track2"), Clip("Track3") } } };
+            music.Layer = new[] { Audio("Layer1", music), Audio("Layer2", music), Audio("Layer3", music), Audio("Layer4", music) }; // the 4th: winter
+            music.tracks = new[] { new MusicSystem.LayeredTrack { layer = new[] { Clip("Track1"), Clip("Track2"), Clip("Track3"), Clip("Track4") },
+                baseMixVolumes = new[] { 1f, 0f, 0f }, medMixVolumes = new[] { 1f, 1f, 0f }, fullMixVolumes = new[] { 1f, 1f, 1f } } }; // more layers as the town grows denser
             music.mainMenuMusic = Audio("MainMenuMusic", music);
             music.mainMenuMusic.clip = Clip("MainMenu");
             SfxSystem sfx = Get<SfxSystem>(Obj("SfxSystem", null, typeof(SfxSystem)));
@@ -106,7 +111,9 @@ public static class Scene
             advisor.dialogArrows = Many(advisor.gameObject, "dialogArrows", 3);
             Get<BuildingIssueButton>(UI("BuildingIssueButton", ui.transform, typeof(BuildingIssueButton), typeof(Image))).bounceCurve = Line(0, 0, 1, 10, 2, 0);
             StreamerUI streamer = Get<StreamerUI>(Slide(UI("StreamerUI", ui.transform, typeof(StreamerUI), typeof(TwitchIRC), typeof(SlideAnim))));
-            streamer.banner = Slide(UI("banner", streamer.transform, typeof(SlideAnim)));
+            streamer.banner = Slide(UI("banner", ui.transform, typeof(SlideAnim))); // the bonus banner, shown apart from the vote panel
+            streamer.bannerTitle = Get<Text>(UI("bannerTitle", streamer.banner.transform, typeof(Text)));
+            streamer.bannerDescription = Get<Text>(UI("bannerDescription", streamer.banner.transform, typeof(Text)));
 
             Get<DangerViewer>(UI("DangerViewer", ui.transform, typeof(DangerViewer))).moveCurve = Line(0, 0, 1, 1); // the raid alert, started before any raid
             Get<DragonViewer>(UI("DragonViewer", ui.transform, typeof(DragonViewer))).moveCurve = Line(0, 0, 1, 1);

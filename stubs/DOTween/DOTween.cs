@@ -20,7 +20,12 @@ namespace DG.Tweening
 
         // Each playing tween listens to the frame loop itself, so a reset of the engine (which drops the listeners) ends them.
         protected Tween() { Engine.TweenUpdate += Step; }
-        void Step(float dt) { if (!killed && !nested && Render(elapsed + (independentUpdate ? Time.unscaledDeltaTime : dt))) Kill(); }
+        // Safe mode (DOTween's default): a tween that throws (its target destroyed) is killed with a warning; the frame goes on.
+        void Step(float dt)
+        {
+            try { if (!killed && !nested && Render(elapsed + (independentUpdate ? Time.unscaledDeltaTime : dt))) Kill(); }
+            catch (Exception e) { Debug.LogWarning("DOTween safe mode: " + e.Message); Kill(); }
+        }
         internal void Unhook() { Engine.TweenUpdate -= Step; }
         internal abstract void Goto(float t);
 

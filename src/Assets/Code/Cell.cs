@@ -28,7 +28,7 @@ public class Cell : IEmployer
     public Vector3 Position;
     public ResourceType Type;
     ResourceType postGenerationType;
-    public int fertile;
+    public int fertile = 1;
     public int TreeAmount;
     public int[] TreeIds = { -1, -1, -1, -1 };
     public List<GameObject> Models;

@@ -218,6 +218,7 @@ public class DragonController : MonoBehaviour {
                 dragon.MoveTo((targetOfInterest as Building).Center().xz() + new Vector3(0, 3, 0));
             } else {
                 ChangeToState(DragonState.Leaving);
+                return;
             }
             break;
         case DragonState.GrabPersonAction:

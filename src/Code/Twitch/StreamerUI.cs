@@ -83,6 +83,7 @@ public class StreamerUI : MonoBehaviour
 	}
 
 	WWW usernameLookup;
+	public string usernameLookupSite = "https://api.twitch.tv/kraken/channels/";
 	string pendingUsername;
 	public void TwitchUsername(string username)
 	{
@@ -179,7 +180,7 @@ public class StreamerUI : MonoBehaviour
 	void SetUsername(string username)
 	{
 		pendingUsername = username;
-		usernameLookup = new WWW("https://api.twitch.tv/kraken/channels/"+pendingUsername);
+		usernameLookup = new WWW(usernameLookupSite+pendingUsername);
 	}
 
 	private void ChatProcessor(TwitchChatMessage msg)

@@ -58,14 +58,14 @@ namespace UnityEngine
             Input.EndFrame();
         }
 
-        /// <summary>Destroys every object (no messages) and resets Time, Input and Resources: a blank world for a new scene.</summary>
+        /// <summary>Unloads the scene (every object gets OnDisable, then OnDestroy) and resets Time, Input, Resources, tweens and a quit request: a blank world for a new scene.</summary>
         public static void Reset()
         {
-            foreach (GameObject go in objects) { go.destroyed = true; foreach (Component c in go.components) c.destroyed = true; }
+            foreach (GameObject go in objects.ToArray()) if (!go.destroyed && go.transform.parentT == null) DestroyNow(go); // the scene unloads: OnDisable, OnDestroy
             objects.Clear(); behaviours.Clear(); pending.Clear(); routines.Clear(); invokes.Clear(); doomed.Clear(); doomedLater.Clear();
             Camera.all.Clear(); Collider.all.Clear();
             hold = 0; fixedAcc = 0f;
-            Time.Reset(); Input.Reset(); Resources.Reset();
+            Time.Reset(); Input.Reset(); Resources.Reset(); Application.quitRequested = false; TweenUpdate = null;
         }
 
         // ---- registry and activation
@@ -317,7 +317,7 @@ namespace UnityEngine
                 if (comp != null) comp.go.components.Remove(comp);
             }
             foreach (GameObject g in gos) { g.destroyed = true; objects.Remove(g); }
-            if (go != null && go.transform.parentT != null) go.transform.parentT.children.Remove(go.transform);
+            if ((object)go != null && go.transform.parentT != null) go.transform.parentT.children.Remove(go.transform); // go is marked destroyed: == null
             o.destroyed = true;
         }
 

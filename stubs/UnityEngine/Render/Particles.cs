@@ -8,22 +8,25 @@ namespace UnityEngine
     public class ParticleSystem : Component
     {
         [NonSerialized] bool emitting;
-        [NonSerialized] float stoppedAt = float.NegativeInfinity;
+        [NonSerialized] float stoppedAt = float.NegativeInfinity, playedAt;
         public Color startColor = Color.white;
-        public float startSize = 1f, startLifetime = 5f, emissionRate = 10f, gravityModifier;
+        public float startSize = 1f, startLifetime = 5f, emissionRate = 10f, gravityModifier, duration = 5f;
+        public bool loop = true;
         public int maxParticles = 1000;
         public bool enableEmission = true;
 
         // Like Unity: still playing after Stop until the last particles die (unless cleared).
-        public bool isPlaying { get { return emitting || Time.time < stoppedAt + startLifetime; } }
+        // A system that doesn't loop stops emitting by itself once its duration has passed.
+        public bool isPlaying { get { return emitting && (loop || Time.time < playedAt + duration) || Time.time < EmitEnd + startLifetime; } }
+        float EmitEnd { get { return emitting && !loop ? playedAt + duration : stoppedAt; } }
         public bool isStopped { get { return !isPlaying; } }
 
-        public void Play(bool withChildren = true) { Each(withChildren, p => p.emitting = true); }
+        public void Play(bool withChildren = true) { Each(withChildren, p => { if (!p.isPlaying) p.playedAt = Time.time; p.emitting = true; }); }
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         {
             Each(withChildren, p =>
             {
-                if (p.emitting) p.stoppedAt = Time.time;
+                if (p.emitting) p.stoppedAt = p.loop ? Time.time : Mathf.Min(Time.time, p.playedAt + p.duration);
                 p.emitting = false;
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) p.stoppedAt = float.NegativeInfinity;
             });

@@ -11,4 +11,10 @@ public class TileInfoUI : UIWindowBase
         title.text = cell.TreeAmount > 0 ? "Forest" : cell.Type == ResourceType.None ? "Grassland" : cell.Type.ToString();
         desc.text = "Trees: " + cell.TreeAmount + "\nFertility: " + cell.fertile;
     }
+
+    public override void UpdateInternal(float dt)
+    {
+        if (GameUI.inst.GetCellSelected() == null)
+            SetVisible(false);
+    }
 }

@@ -1,0 +1,68 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+// Jobs H1-H4: the selection panels, the kingdom log and advisors, the food report, floating texts.
+public class HudTests
+{
+    static string Run(params string[] lines) { return string.Concat(lines.Select(Program.Act)); }
+
+    static string NewTown(params string[] more)
+    {
+        Environment.SetEnvironmentVariable("GAME_DATA_PATH", Path.Combine(Path.GetTempPath(), "j15-" + Guid.NewGuid()));
+        return StartTests.Play(StartTests.NewTownOnEasy.Concat(more).ToArray());
+    }
+
+    [Fact]
+    public void H1_ClicksOpenTheKeepTileAndVillagerPanelsAndARightClickDeselects()
+    {
+        string keep = NewTown("key Alpha3", "frames 600", "key Alpha1", "show"); // the founding click left the keep selected: built now
+        Assert.Contains("WorkerUI/titleText: Keep", keep);
+        Assert.Contains("OutputUI/title: Prestige:", keep);
+        string tile = Run("mouse 36 30", "click", "frames 3", "show");
+        Assert.Contains("TileInfoUI/title: Grassland", tile);
+        Assert.DoesNotContain("WorkerUI/", tile);
+        string none = Run("rightclick", "frames 3", "show");
+        Assert.DoesNotContain("TileInfoUI/", none);
+        Assert.DoesNotContain("WorkerUI/", none);
+        Run("key Space"); // paused: the villager stays under the pointer
+        Villager v = Player.inst.Workers.data[0];
+        string person = Run(FormattableString.Invariant($"mouse {v.pos.x - 0.5f} {v.pos.z - 0.5f}"), "click", "frames 3", "show");
+        Assert.Contains("PersonUI/nameText: " + v.name, person);
+        Assert.Contains("PersonUI/desc: Age: " + (int)(v.timeAlive / Weather.inst.TimeInYear()), person);
+    }
+
+    [Fact]
+    public void H2_TheKeepsAdvisorIssueRaisesTheButtonThatOpensTheAdvisors()
+    {
+        NewTown("key Alpha3", "frames 800"); // no food for 45 s: the food advisor speaks up
+        Assert.True(BuildingIssueButton.inst.gameObject.activeSelf);
+        string shown = Run("press BuildingIssueButton.OnClick", "frames 2", "press AdvisorUI.OnAdvisorClicked 0", "frames 2", "show");
+        Assert.False(BuildingIssueButton.inst.gameObject.activeSelf);
+        Assert.Contains("AdvisorUI/messageTxt: 陛下，平民们正在挨饿！", shown);
+        Assert.Contains("KingdomLog/Content/LogEntry(Clone)/text: - Year 1 -", shown);
+        Assert.Contains("AdvisorUI/messageTxt: 日安，陛下，我们用修路", Run("press AdvisorUI.OnAdvisorClicked 1", "frames 2", "show"));
+    }
+
+    [Fact]
+    public void H3_HoveringTheFoodCountShowsLastYearsFoodReport()
+    {
+        NewTown();
+        Assert.DoesNotContain("Last Year's Report", Run("show"));
+        string shown = Run("press FoodInfo.OnPointerEnter", "frames 2", "show");
+        Assert.Contains("Last Year's Report:", shown);
+        Assert.Contains("+ 0 food from farms", shown);
+    }
+
+    [Fact]
+    public void H4_ClosingTheKeepFloatsAClosedTextOverIt()
+    {
+        NewTown("key Alpha3", "frames 600"); // the keep, selected by the founding click, is built
+        Run("press WorkerUI.openCheckbox", "frames 3");
+        Assert.False(Player.inst.keep.GetComponent<Building>().IsOpen());
+        TMPro.TMP_Text text = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Text>().Single(t => t.text == "Closed");
+        Assert.True(text.transform.position.y > 0f);
+    }
+}

@@ -1,0 +1,89 @@
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+
+// Group E, nature and hazards: seasons and weather, trees, birds and clouds, fires, music and sound.
+// StartTests.Play builds the scene and plays the first lines; Then plays on in the same game.
+public class NatureTests
+{
+    static string[] Town(params string[] more) { return StartTests.NewTownOnEasy.Concat(more).ToArray(); }
+
+    static string Then(params string[] lines) { return string.Concat(lines.Select(Program.Act)); }
+
+    static bool Playing(string clip) { return Object.FindObjectsOfType<AudioSource>().Any(a => a.isPlaying && a.clip && a.clip.name == clip); }
+
+    [Fact]
+    public void SummerRainsOnKey2ThenWinterSnowsThenANewYear()
+    {
+        // Speed 3; in summer the 2 key (then 3 again) orders heavy rain, which falls after the summer's first 20 s.
+        StartTests.Play(Town("key Alpha3", "key Alpha2", "key Alpha3", "frames 450"));
+        Assert.Equal(Weather.WeatherType.HeavyRain, Weather.CurrentWeather);
+        Assert.True(CloudSystem.inst.stormAlpha > 0.5f); // storm clouds came with it
+        Then("frames 600"); // winter: it snows and the trees rest
+        Assert.Equal(Weather.Season.Winter, Weather.inst.season);
+        Assert.Equal(Weather.WeatherType.Snow, Weather.CurrentWeather);
+        int trees = TreeSystem.inst.GetTreeCount();
+        Then("frames 220");
+        Assert.Equal(1f, TerrainGen.inst.snowFade); // the land lies under snow
+        Assert.Equal(trees, TreeSystem.inst.GetTreeCount());
+        string shown = Then("frames 200", "show"); // the next summer
+        Assert.Equal(2, Player.inst.CurrYear);
+        Assert.Contains("KingdomLog/Content/LogEntry(Clone)/text: - Year 2 -", shown);
+        Assert.True(TerrainGen.inst.snowFade < 1f); // the snow melts
+    }
+
+    [Fact]
+    public void TreesSpreadBirdsLandOnThemAndCloudsDrift()
+    {
+        StartTests.Play(Town("key Alpha3"));
+        int trees = TreeSystem.inst.GetTreeCount();
+        FieldInfo data = typeof(CloudSystem).GetField("data", BindingFlags.NonPublic | BindingFlags.Instance);
+        float clouds = ((Vector4[])data.GetValue(CloudSystem.inst)).Sum(v => v.x); // the sizes of the cloud puffs
+        Then("frames 450");
+        TreeSystem.TreeData[] all = TreeSystem.inst.treeData.Take(TreeSystem.inst.GetTreeCount()).ToArray();
+        Assert.True(all.Length > trees);
+        Assert.True(all.Length <= TreeGrowth.inst.MaxTreesOnMap);
+        Assert.Contains(Object.FindObjectsOfType<Bird>(), b => all.Any(t => Vector3.Distance(t.pos, b.transform.position) < 1f)); // perched
+        Assert.NotEqual(clouds, ((Vector4[])data.GetValue(CloudSystem.inst)).Sum(v => v.x));
+    }
+
+    [Fact]
+    public void AFireSpreadsBurnsTheWoodAndVillagersFetchWaterToFightIt()
+    {
+        // A fire starts in the wood nearest the keep (as lightning, a torch or a dragon start one: FireManager.StartFireAt).
+        StartTests.Play(Town("key Alpha3"));
+        Vector3 keep = new Vector3(31, 0, 31);
+        Cell wood = null;
+        for (int x = 0; x < World.inst.GridWidth; x++)
+            for (int z = 0; z < World.inst.GridHeight; z++)
+            {
+                Cell c = World.inst.GetCellData(x, z);
+                if (c.TreeAmount > 0 && (wood == null || Vector3.Distance(c.Center, keep) < Vector3.Distance(wood.Center, keep)))
+                    wood = c;
+            }
+        Assets.Code.FireManager.inst.StartFireAt(wood);
+        Fire fire = (Fire)wood.busyObj;
+        Then("frames 20");
+        Assert.True(fire.FullOfFighters()); // villagers dropped their work for its fire fighting jobs
+        Then("frames 260"); // past the longest burn (15 s)
+        Assert.True(fire.life < 1f); // water reached it
+        Assert.Equal(0, wood.TreeAmount); // burnt away
+        Assert.True(Assets.Code.FireManager.inst.fireContainer.GetComponentsInChildren<Fire>().Count(f => f.Cell != wood) > 0); // spread
+    }
+
+    [Fact]
+    public void MusicGoesFromTheMenuThroughTheIntroToLayersByTheTown()
+    {
+        StartTests.Play(StartTests.NewTownOnEasy.Take(7).ToArray()); // up to the name and banner
+        MusicSystem music = MusicSystem.inst;
+        Assert.True(music.mainMenuMusic.isPlaying);
+        Assert.Equal(0f, music.Layer[0].volume);
+        Then("press MainMenuMode.OnClickedAcceptNameBanner", "frames 1");
+        Assert.True(Playing("intro")); // from the sound bank, on a channel of its own
+        Then(StartTests.NewTownOnEasy.Skip(8).ToArray());
+        Assert.False(music.mainMenuMusic.isPlaying);
+        Assert.Equal(new[] { "Track1", "Track2", "Track3", "Track4" }, music.Layer.Select(l => l.clip.name));
+        Assert.Equal(new[] { 1f, 1f, 0f, 0f }, music.Layer.Select(l => l.volume)); // the keep in view: the base and middle layers, no winter layer
+    }
+}

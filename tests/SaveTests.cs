@@ -1,0 +1,146 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using Assets.Code.UI;
+using UnityEngine;
+using Xunit;
+
+// Jobs G1-G5: saving and loading through the pause and main menus, autosave, settings, sending a save.
+public class SaveTests
+{
+    // Saves go under a fresh folder for each test (Application.persistentDataPath).
+    static string NewDataFolder()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "j15-" + Guid.NewGuid());
+        Environment.SetEnvironmentVariable("GAME_DATA_PATH", dir);
+        return dir;
+    }
+
+    static string Run(params string[] lines) { return string.Concat(lines.Select(Program.Act)); }
+
+    static SaveLoadOption Slot(string title) { return UnityEngine.Object.FindObjectsOfType<SaveLoadOption>().First(o => o.title.text == title); }
+
+    static readonly string[] SaveNew = { "key Escape", "press MainMenuMode.OnClickedSave", "frames 2", "press SaveLoadOption.clickable", "frames 5" };
+
+    [Fact]
+    public void G1_SaveMakesASlotListedWithItsTownThenOverwritesAndDeletesItAfterConfirming()
+    {
+        string dir = NewDataFolder();
+        StartTests.Play(StartTests.NewTownOnEasy.Concat(SaveNew).ToArray());
+        string slot = Assert.Single(Directory.GetDirectories(dir + "/Saves"));
+        Assert.True(File.Exists(slot + "/world") && File.Exists(slot + "/summary") && File.Exists(slot + "/cover"));
+
+        string list = Run("frames 30", "key Escape", "press MainMenuMode.OnClickedSave", "frames 2", "show");
+        Assert.Contains("LoadSaveOption(Clone)/title: New Kingdom", list);
+        Assert.Contains("5 Citizens", list);
+        Assert.Contains("Year: 1", list);
+        Assert.Contains("resources: " + Player.inst.Resources.Get(FreeResourceType.Tree) + " Wood", list);
+
+        DateTime before = File.GetLastWriteTimeUtc(slot + "/summary");
+        Slot("New Kingdom").clickable.onClick.Invoke();
+        Assert.Equal(before, File.GetLastWriteTimeUtc(slot + "/summary")); // not before the confirmation
+        Run("press SaveLoadUI.saveConfirmation.yesButton", "frames 5");
+        Assert.Equal(slot, Assert.Single(Directory.GetDirectories(dir + "/Saves")));
+        Assert.True(File.GetLastWriteTimeUtc(slot + "/summary") > before);
+
+        Run("key Escape", "press MainMenuMode.OnClickedSave", "frames 2");
+        Slot("New Kingdom").deleteButton.onClick.Invoke();
+        Assert.True(Directory.Exists(slot));
+        string after = Run("press SaveLoadUI.deleteConfirmation.yesButton", "frames 2", "show");
+        Assert.Empty(Directory.GetDirectories(dir + "/Saves"));
+        Assert.DoesNotContain("title: New Kingdom", after);
+    }
+
+    [Fact]
+    public void G2_ASaveMadeInOneRunLoadsInTheNextFromTheMainMenuAndPlayGoesOn()
+    {
+        NewDataFolder();
+        StartTests.Play(StartTests.NewTownOnEasy.Concat(SaveNew).Concat(new[] { "frames 20" }).ToArray());
+        Vector3 keep = Player.inst.keep.transform.position;
+        int wood = Player.inst.Resources.Get(FreeResourceType.Tree), workers = Player.inst.Workers.Count;
+
+        string shown = StartTests.Play("seed 2", "frames 5", "press MainMenuMode.OnClickedLoad", "frames 2", "press SaveLoadOption.clickable", "frames 30", "show");
+        Assert.Equal(keep, Player.inst.keep.transform.position);
+        Assert.Equal(workers, Player.inst.Workers.Count);
+        Assert.Equal(1, Player.inst.CurrYear);
+        Assert.Contains("woodTextUI: " + wood, shown);
+        Assert.Same(GameState.inst.playingMode, GameState.inst.CurrMode);
+        Assert.Contains(Player.inst.Workers.data.Take(workers), v => v.job != null); // the builders are back at work
+
+        Run("frames 20", "key Escape", "press MainMenuMode.OnClickedLoad", "frames 2", "press SaveLoadOption.clickable"); // from the pause menu: asks first
+        Assert.Same(GameState.inst.mainMenuMode, GameState.inst.CurrMode);
+        Run("press SaveLoadUI.loadConfirmation.yesButton", "frames 5");
+        Assert.Same(GameState.inst.playingMode, GameState.inst.CurrMode);
+        Assert.Equal(keep, Player.inst.keep.transform.position);
+    }
+
+    [Fact]
+    public void G3_AutosaveWritesItsSlotWhenTheSeasonTurns()
+    {
+        string dir = NewDataFolder();
+        StartTests.Play(StartTests.NewTownOnEasy.Concat(new[] { "key Alpha3" }).ToArray());
+        Assert.False(Directory.Exists(dir + "/Saves/autosave"));
+        Run("frames 950");
+        Assert.Equal(Weather.Season.Winter, Weather.inst.season);
+        Assert.True(File.Exists(dir + "/Saves/autosave/world") && File.Exists(dir + "/Saves/autosave/summary"));
+    }
+
+    [Fact]
+    public void G4_TheSettingsFileTurnsOffCloudsBirdsAndSsaoAndTheResolutionChoicesChangeTheScreen()
+    {
+        string dir = NewDataFolder();
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(dir + "/settings", "{\"masterVolume\":1,\"masterSfx\":1,\"showClouds\":false,\"SSAO\":false,\"PostEffects\":true,"
+            + "\"Shadows\":true,\"Birds\":false,\"Waves\":true,\"EdgeScroll\":true,\"AdvisorNotifications\":true}");
+        StartTests.Play("frames 5", "press MainMenuMode.OnClickedShowSettings", "frames 2", "press ResolutionManager.ResolutionSelected 0",
+            "press ResolutionManager.FullscreenToggle true", "press ResolutionManager.FullscreenToggle false", "frames 2");
+        Assert.False(Camera.main.GetComponent<SSAOPro>().enabled);
+        Assert.True(Camera.main.GetComponent<UnityStandardAssets.ImageEffects.Bloom>().enabled);
+        Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<Bird>(), b => b.gameObject.activeInHierarchy);
+        Assert.Equal(new[] { 1280, 720 }, new[] { Screen.width, Screen.height });
+        Assert.False(Screen.fullScreen);
+        Screen.SetResolution(1920, 1080, true);
+        Environment.SetEnvironmentVariable("GAME_DATA_PATH", null); // the later scenes' settings are the defaults again
+    }
+
+    [Fact]
+    public void G5_ABrokenSaveOffersToSendItAndSendSaveUploadsItZipped()
+    {
+        string dir = NewDataFolder();
+        StartTests.Play(StartTests.NewTownOnEasy.Concat(SaveNew).Concat(new[] { "frames 20" }).ToArray());
+        string slot = Directory.GetDirectories(dir + "/Saves")[0];
+        File.WriteAllText(slot + "/world", "not a save");
+
+        HttpListener server = new HttpListener();
+        int port = new System.Random().Next(20000, 40000);
+        server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+        server.Start();
+        Task<byte[]> upload = Task.Run(() =>
+        {
+            HttpListenerContext c = server.GetContext();
+            MemoryStream body = new MemoryStream();
+            c.Request.InputStream.CopyTo(body);
+            c.Response.Close();
+            return body.ToArray();
+        });
+        try
+        {
+            StartTests.Play("frames 5", "press MainMenuMode.OnClickedLoad", "frames 2"); // a new run
+            Assert.ThrowsAny<Exception>(() => Program.Act("press SaveLoadOption.clickable")); // the engine logs it; the game goes on
+            Assert.Contains("The save could not be loaded", Run("frames 2", "show"));
+            GameState.inst.mainMenuMode.SendSaveUI.uploadSite = "127.0.0.1:" + port + "/upload";
+            Assert.Contains("SendSave/saveName: New Kingdom", Run("press MainMenuMode.LoadErrorSendSave.yesButton", "frames 2", "show"));
+            Run("press SendSave.OnClickedSend");
+            Assert.True(upload.Wait(10000));
+            for (int i = 0; i < 100 && GameState.inst.mainMenuMode.SendSaveUI.status.text == "Sending..."; i++) { System.Threading.Thread.Sleep(50); Run("frames 1"); }
+            string shown = Run("show");
+            Assert.Contains("SendSave/status: Sent. Thank you!", shown);
+            using (ZipArchive zip = new ZipArchive(new MemoryStream(upload.Result)))
+                Assert.Equal(new[] { "cover", "summary", "world" }, zip.Entries.Select(e => e.Name).OrderBy(n => n));
+        }
+        finally { server.Stop(); }
+    }
+}

@@ -1,0 +1,129 @@
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+
+// Group C: town life (jobs, homes, food, happiness, resources), played from the start as a player would.
+public class TownLifeTests
+{
+    // A new town on Easy with the keep at 22,22 (open, fertile land), at speed 3.
+    static readonly string[] Town = StartTests.NewTownOnEasy.Select(l => l == "mouse 30 30" ? "mouse 22 22" : l).Concat(new[] { "key Alpha3" }).ToArray();
+
+    // Roads from the keep's east side: up x=25 (z 24 down to 20), then east along z=24 and z=20 to x=28 (around a farm site).
+    static string[] Roads()
+    {
+        List<string> l = new List<string> { "press GameUI.OnShowBuildTabClicked Town", "frames 2", "press GameUI.OnBuild road", "mouse 25 24", "frames 20" };
+        foreach (int[] c in new[] { new[] { 25, 24 }, new[] { 25, 23 }, new[] { 25, 22 }, new[] { 25, 21 }, new[] { 25, 20 },
+            new[] { 26, 24 }, new[] { 27, 24 }, new[] { 28, 24 }, new[] { 26, 20 }, new[] { 27, 20 } })
+            l.AddRange(new[] { "mouse " + c[0] + " " + c[1], "frames 3", "click", "frames 3" });
+        l.AddRange(new[] { "rightclick", "frames 30" });
+        return l.ToArray();
+    }
+
+    // Picks a building from a tab and places it with its corner at x,z (pointing again just before the click: the camera drifts),
+    // then right-clicks twice: the next copy the game offers may be picked up on the first one.
+    static string[] Place(string tab, string name, int x, int z)
+    {
+        string at = "mouse " + x + " " + z;
+        return new[] { "press GameUI.OnShowBuildTabClicked " + tab, "frames 2", "press GameUI.OnBuild " + name, at, "frames 20", at, "frames 3", "click", "frames 3",
+            "rightclick", "frames 2", "rightclick", "frames 2" };
+    }
+
+    static string Play(params string[][] parts) { return StartTests.Play(parts.SelectMany(p => p).ToArray()); }
+    static string Act(params string[] lines) { return string.Concat(lines.Select(Program.Act)); }
+    static Building Built(string name) { return Player.inst.Buildings.First(b => b.UniqueName == name); }
+
+    [Fact]
+    public void C1_AFarmTakesIdleVillagersClosingItFreesThemAndOpeningItTakesTheSkilledBack()
+    {
+        Play(Town, Roads(), Place("Food", "farm", 26, 21), new[] { "frames 400", "mouse 26.2 21.2", "frames 2", "click", "frames 5" });
+        Building farm = Built("farm");
+        Assert.True(farm.IsBuilt());
+        Assert.Contains("WorkerUI/workerUI/PersonDesc: Workers: | 2/2", Act("show"));
+        List<Villager> farmers = farm.jobs.Select(j => j.employee).ToList();
+        int idle = Player.inst.AvailableWorkers();
+
+        string shown = Act("press WorkerUI.openCheckbox", "frames 20", "show");
+        Assert.False(farm.IsOpen());
+        Assert.Contains("Workers: | 0/2", shown);
+        Assert.Equal(idle + 2, Player.inst.AvailableWorkers());
+        Assert.All(farmers, v => Assert.Null(v.job));
+
+        shown = Act("press WorkerUI.openCheckbox", "frames 30", "show");
+        Assert.Contains("Workers: | 2/2", shown);
+        Assert.Equal(idle, Player.inst.AvailableWorkers());
+        int farming = "Farming".GetHashCode();
+        Assert.All(farm.jobs, j => Assert.True(j.employee.FindSkill(farming) > 0f)); // the skilled farmers are picked before the others
+    }
+
+    [Fact]
+    public void C2_TheHomelessMoveIntoBuiltHousesNewcomersSettleInTheFreeSlotsAndTheUnfedStarve()
+    {
+        Play(Town);
+        Assert.Equal(5, Player.inst.Homeless.Count);
+        Act(Roads().Concat(Place("Town", "smallhouse", 26, 25)).Concat(Place("Town", "smallhouse", 27, 25)).ToArray());
+        for (int i = 0; i < 15 && Player.inst.TotalResidentialSlots() < 10; i++) Act("frames 100"); // the builders finish both
+        Assert.Equal(0, Player.inst.Homeless.Count);
+        Assert.Equal(10, Player.inst.TotalResidentialSlots());
+        Assert.Equal(5, Player.inst.Workers.Count);
+
+        // Visitors come every minute; in a town this glum (food -25) they stay only by chance (70%), so give it a few minutes.
+        for (int i = 0; i < 30 && Player.inst.Workers.Count == 5; i++) Act("frames 100");
+        Assert.True(Player.inst.Workers.Count > 5);
+        Assert.Equal(Player.inst.Workers.Count, Player.inst.Residentials.Cast<Home>().Sum(h => h.Residents.Count));
+        string shown = Act("frames 300", "show");
+        Assert.Contains("found a satisfactory home and decided to stay to serve you", shown);
+        Assert.Contains("died of starvation", shown); // with more than five villagers, the unfed ones in homes may starve (Player.EatFood)
+    }
+
+    [Fact]
+    public void C3_TheHomemakerFetchesTheFarmsWheatFromTheKeepAndTheResidentsEatIt()
+    {
+        Play(Town, Roads(), Place("Town", "smallhouse", 26, 25), Place("Food", "farm", 26, 21), new[] { "frames 1000" });
+        Home home = Player.inst.Residentials.Cast<Home>().Single();
+        Assert.Equal(5, home.Residents.Count);
+        Assert.True(Player.inst.currConsumption.foodPeople > 3); // more than the 3 wheat a new house starts with
+        Assert.Contains("Residents: | 5/5", Act("mouse 26.2 25.2", "frames 2", "click", "frames 5", "show"));
+    }
+
+    [Fact]
+    public void C4_HappinessFallsTowardsWhatTheTownOffersAndTheKeepsAdvisorsSayWhy()
+    {
+        Play(Town, new[] { "frames 800" });
+        Player p = Player.inst;
+        Assert.Equal(50, p.houseHappiness); // no homes yet: counted as average
+        Assert.True(p.HappinessFromFood < 0 && p.HappinessFromHomeless < 0);
+        Assert.Equal(p.houseHappiness + p.HappinessFromFood + p.HappinessFromHope + p.HappinessFromHomeless + p.HappinessFromMods, p.CurrTargetHappiness);
+        Assert.True(p.TownHappiness < 100 && p.TownHappiness > p.CurrTargetHappiness);
+
+        Act("mouse 22.2 22.2", "frames 2", "click", "frames 5", "press WorkerUI.CustomButtonClicked", "frames 2");
+        string food = Act("press AdvisorUI.OnAdvisorClicked 0", "frames 2", "show");
+        Assert.Contains("平民们正在挨饿", food); // farmadvise3: no food at all
+        Assert.Contains("用修路，盖屋", Act("press AdvisorUI.OnAdvisorClicked 1", "frames 2", "show")); // houseneed0, said when the keep was built
+    }
+
+    [Fact]
+    public void C5_WithoutAThroneRoomNoTaxCanBeSetAndNoGoldKept()
+    {
+        string shown = Play(Town, new[] { "press Player.CycleTaxRate", "frames 2", "show" }); // the tax button
+        Assert.Equal(0, Player.inst.taxRate);
+        Assert.Equal(0, Player.inst.MaxGoldStorage);
+        Assert.Contains("goldTextUI: 0/0", shown);
+    }
+
+    [Fact]
+    public void C6_TheHudCountsTheKeepsWoodLessWhatIsHeldOrWaitsToBeBuilt()
+    {
+        string shown = Play(Town, Roads(), new[] { "show" });
+        Assert.Contains("woodTextUI: 12", shown);
+        Assert.Contains("foodTextUI: 0/50", shown);
+        Assert.Contains("woodTextUI: 9", Act("press GameUI.OnShowBuildTabClicked Town", "press GameUI.OnBuild smallhouse", "frames 2", "show")); // held: set aside
+        Assert.Contains("woodTextUI: 12", Act("rightclick", "frames 2", "show"));
+        shown = Act(Place("Town", "smallhouse", 26, 25).Concat(new[] { "show" }).ToArray());
+        Assert.False(Built("smallhouse").IsBuilt());
+        Assert.Contains("woodTextUI: 9", shown); // placed: its cost still waits in the keep, set aside
+        shown = Act("frames 300", "show");
+        Assert.True(Built("smallhouse").IsBuilt());
+        Assert.Equal(9, Player.inst.keep.woodStack.Count());
+        Assert.Contains("woodTextUI: 9", shown);
+    }
+}
