@@ -39,7 +39,7 @@ public class ProductionTests
         Assert.Equal(0, stockpile.StoredPublicResources().Get(FreeResourceType.Tree));
         Assert.True(Player.inst.Resources.Get(FreeResourceType.Tree) > 12 - 8 - 2);
         Program.Act("press ResourceFilterUI.WoodToggleButton");
-        Program.Act("frames 1200");
+        Program.Act("frames 600");
         Assert.True(stockpile.StoredPublicResources().Get(FreeResourceType.Tree) > 0);
     }
 
