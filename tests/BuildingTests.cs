@@ -196,7 +196,18 @@ public class BuildingTests
         Assert.Equal(9, Player.inst.keep.woodStack.Count());
     }
 
-    [Fact(Skip = "passes alone, fails after some other scenes in the same run: a state that outlives Scene.Build, still to find")]
+    // With all five villagers at work (the keep's two haulers, the forester's two woodcutters, the stockpile's hauler),
+    // a new road has no one to build it: the kingdom log warns.
+    [Fact]
+    public void PlacingWithEveryVillagerAtWorkWarnsThatNoOneCanBuild()
+    {
+        string shown = StartTests.Play(ProductionTests.Town.Concat(ProductionTests.Road(35, 27)).Concat(ProductionTests.Build("Industry", "forester", 34, 27))
+            .Concat(ProductionTests.Build("Industry", "smallstockpile", 34, 26)).Concat(new[] { "frames 600" }).Concat(ProductionTests.Road(39, 28)).Concat(new[] { "frames 3", "show" }).ToArray());
+        Assert.False(Player.inst.AnyPossibleBuilders());
+        Assert.Contains("KingdomLog/Content/LogEntry(Clone)/text: My lord, no one is available to work on our new construction.", shown);
+    }
+
+    [Fact]
     public void RoadsJoinSpeedWalkersAndBridgeTheWater()
     {
         Found();

@@ -65,4 +65,17 @@ public class HudTests
         TMPro.TMP_Text text = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Text>().Single(t => t.text == "Closed");
         Assert.True(text.transform.position.y > 0f);
     }
+
+    [Fact]
+    public void H4_AForestersYieldRisesOverItAsAPlusText()
+    {
+        StartTests.Play(ProductionTests.Town.Concat(ProductionTests.Road(35, 27)).Concat(ProductionTests.Build("Industry", "forester", 34, 27)).ToArray());
+        string shown = "";
+        for (int i = 0; i < 200 && !shown.Contains("Resource(Clone): +"); i++) shown = Run("frames 3", "show");
+        Assert.Matches(@"resourceText\(Clone\)/Resource\(Clone\): \+\d+ Wood", shown);
+        Transform text = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Text>().First(t => t.text.EndsWith(" Wood")).transform;
+        float y = text.position.y;
+        Run("frames 10");
+        Assert.True(text.position.y > y);
+    }
 }

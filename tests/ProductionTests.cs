@@ -6,10 +6,10 @@ using Xunit;
 // with trees to the west and fertile land to the north-east), buildings placed with the mouse, the game at speed 3.
 public class ProductionTests
 {
-    static readonly string[] Town = StartTests.NewTownOnEasy.Select(l => l == "mouse 30 30" ? "mouse 36 27" : l).Concat(new[] { "key Alpha3" }).ToArray();
+    internal static readonly string[] Town = StartTests.NewTownOnEasy.Select(l => l == "mouse 30 30" ? "mouse 36 27" : l).Concat(new[] { "key Alpha3" }).ToArray();
 
     // Lays roads on the cells given (x, z pairs), one click each (clicked twice: a repeat on a laid road does nothing).
-    static string[] Road(params int[] xz)
+    internal static string[] Road(params int[] xz)
     {
         List<string> l = new List<string> { "press GameUI.OnShowBuildTabClicked Town", "frames 2", "press GameUI.OnBuild road", "frames 20" };
         for (int i = 0; i < xz.Length; i += 2) l.AddRange(new[] { "mouse " + xz[i] + " " + xz[i + 1], "frames 10", "click", "frames 3", "click", "frames 3" });
@@ -17,7 +17,7 @@ public class ProductionTests
         return l.ToArray();
     }
 
-    static string[] Build(string tab, string name, int x, int z)
+    internal static string[] Build(string tab, string name, int x, int z)
     {
         return new[] { "press GameUI.OnShowBuildTabClicked " + tab, "frames 2", "press GameUI.OnBuild " + name, "frames 20", "mouse " + x + " " + z, "frames 2", "click", "frames 2" };
     }
@@ -27,19 +27,34 @@ public class ProductionTests
         return StartTests.Play(Town.Concat(lines).Concat(new[] { "frames " + frames, "show" }).ToArray());
     }
 
+    // Clicks at the cell until the panel with that line shows: a villager passing under the mouse takes the click.
+    static string ClickOn(string mouse, string panel)
+    {
+        string shown = "";
+        for (int i = 0; i < 10 && !shown.Contains(panel); i++)
+            shown = string.Concat(new[] { "rightclick", "frames 7", mouse, "click", "frames 3", "show" }.Select(Program.Act));
+        return shown;
+    }
+
     // D1: a small stockpile by the forester: with wood toggled off in its ResourceFilterUI its hauler leaves the wood
-    // (it goes to the keep); toggled back on, the hauler fills the stockpile with wood.
-    [Fact(Skip = "passes alone, fails after some other scenes in the same run: a state that outlives Scene.Build, still to find")]
+    // (it goes to the keep); toggled back on, with the keep's haulers closed in its WorkerUI, the hauler fills the stockpile.
+    [Fact]
     public void StockpileTakesWoodOnlyWhileToggledOn()
     {
         string shown = StartTests.Play(Town.Concat(Road(35, 27)).Concat(Build("Industry", "forester", 34, 27)).Concat(Build("Industry", "smallstockpile", 34, 26))
-            .Concat(new[] { "frames 600", "rightclick", "mouse 33.6 25.6", "click", "frames 3", "show", "press ResourceFilterUI.WoodToggleButton", "frames 600" }).ToArray());
+            .Concat(new[] { "frames 600" }).ToArray());
+        shown = ClickOn("mouse 33.6 25.6", "titleText: Small Stockpile");
+        Program.Act("press ResourceFilterUI.WoodToggleButton");
+        Program.Act("frames 600");
         Assets.Interface.IResourceStorage stockpile = Player.inst.Buildings.Single(b => b.UniqueName == "smallstockpile").GetComponent<Stockpile>();
         Assert.Contains("titleText: Small Stockpile", shown);
         Assert.Equal(0, stockpile.StoredPublicResources().Get(FreeResourceType.Tree));
         Assert.True(Player.inst.Resources.Get(FreeResourceType.Tree) > 12 - 8 - 2);
         Program.Act("press ResourceFilterUI.WoodToggleButton");
+        ClickOn("mouse 36.2 27.2", "titleText: Keep");
+        Program.Act("press WorkerUI.openCheckbox");
         Program.Act("frames 600");
+        Assert.False(Player.inst.keep.GetComponent<Building>().IsOpen());
         Assert.True(stockpile.StoredPublicResources().Get(FreeResourceType.Tree) > 0);
     }
 

@@ -1,12 +1,27 @@
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using Xunit;
 
 // The jobs, played through the start's own scene and actions, as a player would.
 public class StartTests
 {
-    // Builds the scene and plays the lines; returns what they printed.
+    // The game's static counters as a fresh process has them (the frame phases that jobs, homes and towers take in turn),
+    // taken when the tests load, before any test.
+    static (FieldInfo field, object value)[] FirstValues;
+
+    [ModuleInitializer]
+    internal static void TakeFirstValues()
+    {
+        FirstValues = typeof(Player).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters)
+            .SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+            .Where(f => !f.IsLiteral && !f.IsInitOnly && f.FieldType.IsPrimitive).Select(f => (f, f.GetValue(null))).ToArray();
+    }
+
+    // Builds the scene as a fresh run of the start would and plays the lines; returns what they printed.
     public static string Play(params string[] lines)
     {
+        foreach (var (field, value) in FirstValues) field.SetValue(null, value);
         Scene.Build();
         return string.Concat(lines.Select(Program.Act));
     }

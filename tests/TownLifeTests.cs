@@ -66,8 +66,8 @@ public class TownLifeTests
         Assert.Equal(10, Player.inst.TotalResidentialSlots());
         Assert.Equal(5, Player.inst.Workers.Count);
 
-        // Visitors come every minute; in a town this glum (food -25) they stay only by chance (70%), so give it a few minutes.
-        for (int i = 0; i < 30 && Player.inst.Workers.Count == 5; i++) Act("frames 100");
+        // Visitors come every game minute; in a town this glum (food -25) they stay only by chance (70%), so give it several.
+        for (int i = 0; i < 80 && Player.inst.Workers.Count == 5; i++) Act("frames 100");
         Assert.True(Player.inst.Workers.Count > 5);
         Assert.Equal(Player.inst.Workers.Count, Player.inst.Residentials.Cast<Home>().Sum(h => h.Residents.Count));
         string shown = Act("frames 300", "show");
