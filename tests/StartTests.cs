@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -24,6 +26,18 @@ public class StartTests
         foreach (var (field, value) in FirstValues) field.SetValue(null, value);
         Scene.Build();
         return string.Concat(lines.Select(Program.Act));
+    }
+
+    // Loads the town of tests/data/town (saved in play by tests/data/town.txt: year 34, the keep at 36,27, a throne room at 32,24,
+    // the top tax, 5 villagers all at work, 50 wood, 60 stone, 60 gold) through the main menu, from a fresh data folder; plays the lines.
+    public static string FromSave(params string[] lines)
+    {
+        string saves = Path.Combine(Path.GetTempPath(), "town-" + Guid.NewGuid(), "Saves");
+        Environment.SetEnvironmentVariable("GAME_DATA_PATH", Path.GetDirectoryName(saves));
+        Directory.CreateDirectory(Path.Combine(saves, "town"));
+        foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "data", "town")))
+            File.Copy(file, Path.Combine(saves, "town", Path.GetFileName(file)));
+        return Play(new[] { "seed 2", "frames 5", "press MainMenuMode.OnClickedLoad", "frames 2", "press SaveLoadOption.clickable", "frames 30" }.Concat(lines).ToArray());
     }
 
     // The example's way to a new game on Easy with the keep founded at cell 30,30.

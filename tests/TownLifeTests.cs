@@ -111,6 +111,18 @@ public class TownLifeTests
     }
 
     [Fact]
+    public void C5_WithAThroneRoomTheTopTaxBringsGoldUnderItsCap()
+    {
+        StartTests.FromSave();
+        Assert.Equal(3, Player.inst.taxRate);
+        int gold = Player.inst.Resources.Get(FreeResourceType.Gold);
+        for (int i = 0; i < 30 && Player.inst.Resources.Get(FreeResourceType.Gold) == gold; i++) Act("frames 100"); // the homes pay in turn
+        Assert.True(Player.inst.Resources.Get(FreeResourceType.Gold) > gold);
+        Assert.Equal(1000, Player.inst.MaxGoldStorage);
+        Assert.Contains("goldTextUI: " + Player.inst.Resources.Get(FreeResourceType.Gold) + "/1000", Act("show"));
+    }
+
+    [Fact]
     public void C6_TheHudCountsTheKeepsWoodLessWhatIsHeldOrWaitsToBeBuilt()
     {
         string shown = Play(Town, Roads(), new[] { "show" });
