@@ -33,6 +33,22 @@ public class NatureTests
         Assert.True(TerrainGen.inst.snowFade < 1f); // the snow melts
     }
 
+    // In the saved town's farms, each heavy rain that reaches them (5 s after it starts) floods each one on a 1 in 4 roll
+    // (Field.OnWeatherChanged): the player orders heavy rain (2) and then none (0) over and over until one floods.
+    [Fact]
+    public void HeavyRainFloodsAFarmAndStopsItsYield()
+    {
+        StartTests.FromSave("key Alpha3");
+        Field[] farms = Object.FindObjectsOfType<Field>();
+        for (int i = 0; i < 600 && farms.All(f => ((IOutputInfo)f).GetError() == null); i++)
+            Then(i % 10 == 0 ? "key Alpha2" : i % 10 == 9 ? "key Alpha0" : "key Alpha3", "frames 8");
+        Field flooded = farms.First(f => ((IOutputInfo)f).GetError() != null);
+        Assert.Equal(Weather.Season.Summer, Weather.inst.season);
+        Assert.Equal("由于暴雨造成水淹。丰收损失。", ((IOutputInfo)flooded).GetError());
+        Then("frames 2");
+        Assert.True(flooded.GetComponent<Building>().PauseYield);
+    }
+
     [Fact]
     public void TreesSpreadBirdsLandOnThemAndCloudsDrift()
     {
