@@ -258,6 +258,89 @@ public class BuildingTests
         Assert.Equal(7, Player.inst.Resources.Get(FreeResourceType.Tree));
     }
 
+    // In the town save, every building that takes workers closed but the two houses: three villagers idle, free to build.
+    static void FreeBuilders()
+    {
+        foreach (var (mouse, title) in new[] { ("41.2 29.2", "Quarry"), ("36.2 23.2", "Farm"), ("39.2 33.2", "Farm"), ("34.2 24.2", "Quarry"), ("36.2 27.2", "Keep"), ("34.2 27.2", "Forester") })
+            StartTests.Close("mouse " + mouse, title);
+        Then(new[] { "frames 10" });
+        Assert.True(Player.inst.AnyPossibleBuilders());
+    }
+
+    // Points at the cell, lets the held building follow the pointer there, and clicks.
+    static string[] Put(int x, int z) { return new[] { "mouse " + x + " " + z, "frames 5", "click", "frames 5" }; }
+
+    // Places the building from the tab on each cell in turn (a castle block on a block stacks); a click that did not take
+    // is tried again, picking the building anew if none is held.
+    static void Build(string tab, string name, params (int x, int z)[] cells)
+    {
+        foreach (var (x, z) in cells)
+        {
+            int before = C(x, z).OccupyingStructure.Count + C(x, z).SubStructure.Count;
+            for (int i = 0; i < 5 && C(x, z).OccupyingStructure.Count + C(x, z).SubStructure.Count == before; i++)
+                Then(GameUI.inst.CursorObj ? new string[0] : Pick(tab, name), Put(x, z));
+        }
+        Then(new[] { "rightclick", "frames 2", "rightclick", "frames 2" });
+    }
+
+    // At top speed until every building stands built (or 3000 frames).
+    static void BuildAll()
+    {
+        Then(new[] { "key Alpha3" });
+        for (int i = 0; i < 30 && Player.inst.Buildings.Any(b => !b.IsBuilt()); i++) Then(new[] { "frames 100" });
+    }
+
+    // B6, from the town save: a wall across the road by the quarry: a gate on the road at 40,30, castle blocks at 38,30 and 39,30
+    // (a second one stacked on 39,30) and at 41,30. Placed before the town eats its last wheat (see the report), then the
+    // buildings are closed so that builders are free. Each block takes the shape its neighbours of its height give it.
+    [Fact]
+    public void B6_CastleBlocksStackAndJoinAndAGateOpensTheWall()
+    {
+        StartTests.FromSave();
+        Build("Castle", "gate", (40, 30));
+        Build("Castle", "castleblock", (38, 30), (39, 30), (39, 30), (41, 30));
+        Assert.Contains("stoneTextUI: 42", Then(new[] { "show" })); // 4 blocks of 2 stone, a gate of 10
+        FreeBuilders();
+        BuildAll();
+        Building[] stack = C(39, 30).OccupyingStructure.ToArray();
+        Assert.Equal(new[] { "castleblock", "castleblock" }, stack.Select(b => b.UniqueName));
+        Assert.Equal(2, C(39, 30).CurrentStackHeight());
+        Assert.All(stack, b => Assert.True(b.IsBuilt()));
+        Assert.Equal("open", Shape(stack[0])); // inside the stack
+        Assert.Equal("closed", Shape(stack[1])); // on top: no neighbour as high
+        Assert.Equal("threeside", Shape(At("castleblock", C(38, 30)))); // joined to the stack beside it
+        Assert.Equal("closed", Shape(At("castleblock", C(41, 30)))); // a gate is no block to join
+        Building gate = C(40, 30).OccupyingStructure.Single(b => b.UniqueName == "gate");
+        Assert.True(gate.IsBuilt());
+        Assert.Contains(C(40, 30).OccupyingStructure, b => b.UniqueName == "road"); // on the road, which stays
+        Assert.True(World.BlocksFootPathForVikings(C(40, 30)) && !World.BlocksFootPathForPlayerArmies(C(40, 30))); // shut to raiders only
+        Assert.True(World.BlocksFootPathForVikings(C(41, 30)) && World.BlocksFootPathForPlayerArmies(C(41, 30)));
+    }
+
+    // B7, from the town save: a destruction crew (20 gold) set on the stone at 42,29 by the quarry; built, its panel's button blows
+    // the rock away: the crew goes, the cell is clear land and its 100 stone lie there.
+    [Fact]
+    public void B7_TheDestructionCrewRemovesARockForItsStone()
+    {
+        StartTests.FromSave();
+        Assert.Equal(ResourceType.Stone, C(42, 29).Type);
+        Build("Industry", "destructioncrew", (42, 29));
+        Building crew = At("destructioncrew", C(42, 29));
+        Assert.Contains("goldTextUI: 40/", Then(new[] { "show" }));
+        FreeBuilders();
+        BuildAll();
+        Assert.True(crew.IsBuilt());
+        string shown = "";
+        for (int i = 0; i < 10 && !shown.Contains("DestructionCrewUI/title: Rock Removal"); i++) // its panel (a villager in front takes a click)
+            shown = Then(new[] { "rightclick", "frames 7", "mouse 42.2 29.2", "frames 3", "click", "frames 5", "show" });
+        Assert.Contains("DestructionCrewUI/title: Rock Removal", shown);
+        shown = Then(new[] { "press DestructionCrewUI.OnClickedStartDemo", "frames 30", "show" });
+        Assert.Contains("KingdomLog/Content/LogEntry(Clone)/text: Sire, we've forever removed a source of stone but managed to extract 100", shown);
+        Assert.True(crew == null); // gone with the rock
+        Assert.Equal(ResourceType.None, C(42, 29).Type); // clear land now
+        Assert.Equal(160, Player.inst.Resources.Get(FreeResourceType.Stone)); // the 100 stone on the cell, counted
+    }
+
     static string Shape(Building road)
     {
         return road.GetComponentInChildren<MeshFilter>().sharedMesh.name;

@@ -74,4 +74,50 @@ public class MilitaryTests
         Assert.Equal("rubble", At(plot).UniqueName);
         Assert.Equal(-25, Mood("afraidofdragons"));
     }
+
+    // Picks a building from a tab and places it at x,z, then right-clicks twice (the next copy offered may be picked up on the first).
+    static void Place(string tab, string name, int x, int z)
+    {
+        Then("press GameUI.OnShowBuildTabClicked " + tab, "frames 2", "press GameUI.OnBuild " + name, "frames 20", "mouse " + x + " " + z, "frames 2",
+            "click", "frames 2", "rightclick", "frames 2", "rightclick", "frames 2");
+    }
+
+    // F3: in the town of the save (year 34), a castle block and an archer tower on it at 40,26, by the houses, are built by the
+    // villagers freed from the forester, farms and quarry, and one of them mans it; when a dragon comes to burn, the tower's
+    // archer shoots arrows at it (ProjectileDefense -> ProjectileSystem -> Projectile) and they hit it.
+    [Fact]
+    public void ArcherTowerOnACastleBlockShootsTheDragon()
+    {
+        StartTests.FromSave();
+        StartTests.Close("mouse 34.2 27.2", "Forester");
+        StartTests.Close("mouse 38.5 32.5", "Farm");
+        StartTests.Close("mouse 41.2 29.2", "Quarry");
+        StartTests.Close("mouse 37.5 23.5", "Farm");
+        Place("Castle", "castleblock", 40, 26);
+        Place("Castle", "archer", 40, 26);
+        Building tower = Player.inst.Buildings.Single(b => b.UniqueName == "archer");
+        Assert.Equal("castleblock", World.inst.GetCellData(40, 26).OccupyingStructure[0].UniqueName); // stacked on the block
+        PlayUntil(() => tower.IsBuilt() && tower.GetWorkerPercent() > 0, 100, 15);
+        Assert.True(tower.IsBuilt());
+        string shown = StartTests.ClickOn("mouse 40.2 26.2", "titleText: Archer Tower");
+        Assert.Contains("titleText: Archer Tower", shown);
+        Assert.Contains("PersonDesc: Workers: | 1/1", shown); // manned
+        Then("rightclick", "frames 2");
+
+        // A new year's dragon may already be about; the visit called here comes to burn. The tower shoots whichever comes in range.
+        Then("press DragonSpawn.DragonVisit 1");
+        ProjectileDefense defense = tower.GetComponent<ProjectileDefense>();
+        Func<Dragon> hit = () => DragonSpawn.inst.currentDragons.Select(d => d.dragon).FirstOrDefault(d => d.HP() < d.MaxHP());
+        bool shot = false;
+        for (int i = 0; i < 400 && !(shot && hit() != null) && DragonSpawn.inst.currentDragons.Count > 0; i++)
+        {
+            shot |= Object.FindObjectsOfType<Projectile>().Any(p => p.target is Dragon);
+            Then("key Alpha3", "frames 10");
+        }
+        Dragon dragon = hit();
+        Assert.NotNull(dragon);
+        Assert.True(shot); // an arrow was seen flying at a dragon
+        Assert.IsType<Dragon>(defense.attackTarget); // the tower's own aim
+        Assert.Equal(0f, (dragon.MaxHP() - dragon.HP()) % 1f); // arrows of 1 damage each
+    }
 }

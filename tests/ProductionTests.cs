@@ -27,15 +27,6 @@ public class ProductionTests
         return StartTests.Play(Town.Concat(lines).Concat(new[] { "frames " + frames, "show" }).ToArray());
     }
 
-    // Clicks at the cell until the panel with that line shows: a villager passing under the mouse takes the click.
-    static string ClickOn(string mouse, string panel)
-    {
-        string shown = "";
-        for (int i = 0; i < 10 && !shown.Contains(panel); i++)
-            shown = string.Concat(new[] { "rightclick", "frames 7", mouse, "click", "frames 3", "show" }.Select(Program.Act));
-        return shown;
-    }
-
     // D1: a small stockpile by the forester: with wood toggled off in its ResourceFilterUI its hauler leaves the wood
     // (it goes to the keep); toggled back on, with the keep's haulers closed in its WorkerUI, the hauler fills the stockpile.
     [Fact]
@@ -43,7 +34,7 @@ public class ProductionTests
     {
         string shown = StartTests.Play(Town.Concat(Road(35, 27)).Concat(Build("Industry", "forester", 34, 27)).Concat(Build("Industry", "smallstockpile", 34, 26))
             .Concat(new[] { "frames 600" }).ToArray());
-        shown = ClickOn("mouse 33.6 25.6", "titleText: Small Stockpile");
+        shown = StartTests.ClickOn("mouse 33.6 25.6", "titleText: Small Stockpile");
         Program.Act("press ResourceFilterUI.WoodToggleButton");
         Program.Act("frames 600");
         Assets.Interface.IResourceStorage stockpile = Player.inst.Buildings.Single(b => b.UniqueName == "smallstockpile").GetComponent<Stockpile>();
@@ -51,7 +42,7 @@ public class ProductionTests
         Assert.Equal(0, stockpile.StoredPublicResources().Get(FreeResourceType.Tree));
         Assert.True(Player.inst.Resources.Get(FreeResourceType.Tree) > 12 - 8 - 2);
         Program.Act("press ResourceFilterUI.WoodToggleButton");
-        ClickOn("mouse 36.2 27.2", "titleText: Keep");
+        StartTests.ClickOn("mouse 36.2 27.2", "titleText: Keep");
         Program.Act("press WorkerUI.openCheckbox");
         Program.Act("frames 600");
         Assert.False(Player.inst.keep.GetComponent<Building>().IsOpen());
@@ -140,5 +131,58 @@ public class ProductionTests
         int food = Player.inst.Resources.Get(FreeResourceType.Wheat);
         Assert.True(food > 0, string.Join(" ", Player.inst.Buildings.Select(b => b.UniqueName + b.transform.position + b.IsBuilt() + b.jobs.Count(j => j.employee != null))) + " season " + Weather.inst.season + " t " + UnityEngine.Time.time);
         Assert.Contains("foodTextUI: " + food + "/50", shown);
+    }
+
+    // From the town save (year 34, throne room built, 50 wood, 60 stone, 60 gold, every villager at work): the player closes
+    // both farms, the quarry at 41,29 and the forester (WorkerUI's open checkbox) so that three villagers are free to build,
+    // and places a chamber of war (20 wood, 40 stone, 50 gold) on the free land 41-42 x 31-32 by the road and the quarry.
+    static string[] ChamberOfWarFromSave()
+    {
+        StartTests.FromSave("key Alpha3");
+        foreach (string[] at in new[] { new[] { "mouse 37.5 24.5", "Farm" }, new[] { "mouse 38.5 32.5", "Farm" }, new[] { "mouse 41.2 29.2", "Quarry" },
+            new[] { "mouse 34.2 27.2", "Forester" } })
+            StartTests.Close(at[0], at[1]);
+        return Build("Castle", "chamberofwar", 41, 31).Concat(new[] { "rightclick", "frames 2", "rightclick", "frames 5", "show" }).ToArray();
+    }
+
+    // B8: the keep of the save is at its first level (the throne room, placed before, did not raise it). Placing the chamber
+    // of war raises it one level (Keep.TryLevelUp counts the chamber and the throne room; Upgradeable.TryUpgrade goes one step):
+    // the "Castle" model shows, and the next upgrade KeepUI would name is "Great Castle" (a great hall needs 100 gold: not here).
+    [Fact]
+    public void B8_PlacingAChamberOfWarRaisesTheKeepALevel()
+    {
+        string[] build = ChamberOfWarFromSave();
+        Upgradeable keep = Player.inst.keep.GetComponent<Upgradeable>();
+        Assert.Equal(0, keep.level);
+        string shown = string.Concat(build.Select(Program.Act));
+        Assert.Contains("goldTextUI: 10/1000", shown);
+        Assert.False(Player.inst.Buildings.Single(b => b.UniqueName == "chamberofwar").IsBuilt());
+        Assert.Equal(1, Player.inst.keep.level);
+        Assert.True(keep.upgrades[1].model.activeSelf);
+        Assert.Equal("Great Castle", keep.upgrades[keep.level + 1].description);
+    }
+
+    // D12: the freed villagers build the chamber of war; selected, its ChamberOfWarUI offers a sword hero for 50 gold and
+    // 5 armament and an archer hero for 50 gold and 5 tools. The save has neither armament nor tools (and 10 gold left), so
+    // both train buttons are refused: nothing is paid, no hero trains, no army appears.
+    [Fact]
+    public void D12_ChamberOfWarOffersHeroesTheSaveCannotPay()
+    {
+        foreach (string line in ChamberOfWarFromSave()) Program.Act(line);
+        Building chamber = Player.inst.Buildings.Single(b => b.UniqueName == "chamberofwar");
+        for (int i = 0; i < 40 && !chamber.IsBuilt(); i++) Program.Act("frames 100");
+        Assert.True(chamber.IsBuilt());
+        string shown = StartTests.ClickOn("mouse 41.6 31.6", "titleText: Chamber of War");
+        Assert.Contains("ChamberOfWarUI/status: Ready to train a hero", shown);
+        Assert.Contains("ChamberOfWarUI/swordCost: 5 Armament 50 Gold", shown);
+        Assert.Contains("ChamberOfWarUI/arrowCost: 5 Tools 50 Gold", shown);
+        int gold = Player.inst.Resources.Get(FreeResourceType.Gold);
+        Assert.True(gold < 50 && Player.inst.Resources.Get(FreeResourceType.Armament) == 0 && Player.inst.Resources.Get(FreeResourceType.Tools) == 0);
+        shown = string.Concat(new[] { "press ChamberOfWarUI.OnTrainSwordHero", "press ChamberOfWarUI.OnTrainArrowHero", "frames 100", "show" }.Select(Program.Act));
+        ChamberOfWar war = chamber.GetComponent<ChamberOfWar>();
+        Assert.False(war.training);
+        Assert.All(war.heros, h => Assert.Null(h));
+        Assert.Contains("ChamberOfWarUI/status: Ready to train a hero", shown);
+        Assert.True(Player.inst.Resources.Get(FreeResourceType.Gold) >= gold);
     }
 }

@@ -45,6 +45,8 @@ public class ResourceTests
         Assert.Equal(Wood(3) + Stone(1), store);
         Assert.True(store.TrySubtract(Wood(3)));
         Assert.Equal(Stone(1), store);
+        store -= ResourceAmount.Make(FreeResourceType.Wheat, 1); // wheat short (a homemaker's claim on a farm): stone can still be paid
+        Assert.True(store.TrySubtract(Stone(1)));
     }
 
     [Fact]

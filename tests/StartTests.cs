@@ -40,6 +40,22 @@ public class StartTests
         return Play(new[] { "seed 2", "frames 5", "press MainMenuMode.OnClickedLoad", "frames 2", "press SaveLoadOption.clickable", "frames 30" }.Concat(lines).ToArray());
     }
 
+    // Clicks at the cell until the panel with that line shows (a villager passing under the pointer takes the click); returns it.
+    public static string ClickOn(string mouse, string panel)
+    {
+        string shown = "";
+        for (int i = 0; i < 10 && !shown.Contains(panel); i++)
+            shown = string.Concat(new[] { "rightclick", "frames 7", mouse, "click", "frames 3", "show" }.Select(Program.Act));
+        return shown;
+    }
+
+    // Closes the building under the pointer in its WorkerUI: its workers go idle (builders are idle villagers only).
+    public static void Close(string mouse, string title)
+    {
+        Assert.Contains("titleText: " + title, ClickOn(mouse, "titleText: " + title));
+        foreach (string line in new[] { "press WorkerUI.openCheckbox false", "frames 3", "rightclick", "frames 2" }) Program.Act(line);
+    }
+
     // The example's way to a new game on Easy with the keep founded at cell 30,30.
     public static readonly string[] NewTownOnEasy = {
         "seed 1", "frames 5", "press MainMenuMode.OnClickedNew", "press MainMenuMode.OnClickedEasyMode", "frames 5",

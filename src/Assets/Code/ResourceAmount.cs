@@ -60,9 +60,10 @@ namespace Assets.Code
 		}
 
 		// Subtracts amount only if every count covers it.
+		// Takes the amount only if every type it asks for is there (a type it doesn't ask for may even be short).
 		public bool TrySubtract(ResourceAmount amount)
 		{
-			if (!(this >= amount))
+			if (!All(this, amount, (have, asked) => asked <= 0 || have >= asked))
 				return false;
 			this = this - amount;
 			return true;

@@ -245,10 +245,10 @@ public class World : MonoBehaviour
                     {
                         CombineInstance combine;
                         combine = new CombineInstance();
-                        var meshFilter1 = cell.Models[k].GetComponentInChildren<MeshFilter>();
+                        var meshFilter1 = cell.Models[k].GetComponentInChildren<MeshFilter>(true);
                         combine.mesh = meshFilter1.sharedMesh;
                         combine.transform = meshFilter1.gameObject.transform.localToWorldMatrix;
-                        var meshRenderer = cell.Models[k].GetComponentInChildren<MeshRenderer>();
+                        var meshRenderer = cell.Models[k].GetComponentInChildren<MeshRenderer>(true);
                         if (meshRenderer.material.name.StartsWith(materialStartsWith))
                         {
                             stones.Add(combine);
