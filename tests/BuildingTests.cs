@@ -341,6 +341,45 @@ public class BuildingTests
         Assert.Equal(160, Player.inst.Resources.Get(FreeResourceType.Stone)); // the 100 stone on the cell, counted
     }
 
+    // B6, from the town save: a moat (2 gold) at 41,31, its button opened by a chamber of war placed at 42,31 (50 gold). The moat
+    // needs no goods carried (its panel: "Finishing up..."), only builders standing on its cell (Building.BuildersRequiredOnLocation);
+    // the freed builders dig it while the chamber waits for its wood and stone. Built, the cell is water, the ground at -1, and
+    // the game takes a pier there (refused on land).
+    [Fact]
+    public void B6_AMoatDigsItsCellDownToWater()
+    {
+        StartTests.FromSave();
+        Cell cell = C(41, 31);
+        Assert.Equal(ResourceType.None, cell.Type);
+        Assert.True(TerrainGen.inst.GetTileHeight(cell) > -0.5f);
+        Build("Castle", "chamberofwar", (42, 31));
+        Build("Castle", "moat", (41, 31));
+        Building moat = At("moat", cell), chamber = At("chamberofwar", C(42, 31));
+        Assert.NotNull(chamber);
+        Assert.NotNull(moat);
+        Assert.Contains("goldTextUI: 8/1000", Then(new[] { "show" })); // 60 - 50 - 2
+        FreeBuilders();
+        string shown = StartTests.ClickOn("mouse 41.2 31.2", "buildingTitle: Moat"); // the chamber in front takes clicks nearer its side
+        Assert.Contains("ConstructUI/remainingTitle: Finishing up...", shown); // nothing to fetch: the gold is paid
+        Assert.DoesNotContain("ConstructUI/resourceRemainingText", shown);
+        Then(new[] { "rightclick", "frames 2", "key Alpha3" });
+        for (int i = 0; i < 30 && !moat.IsBuilt(); i++)
+        {
+            Then(new[] { "frames 50" });
+            if (!moat.IsBuilt() && moat.constructionProgress > 0) Assert.True(TerrainGen.inst.GetTileHeight(cell) < 0); // digging down
+        }
+        Assert.True(moat.IsBuilt());
+        Assert.False(chamber.IsBuilt()); // the builders went to the moat first
+        Assert.Equal(ResourceType.Water, cell.Type);
+        Assert.Equal(-1f, TerrainGen.inst.GetTileHeight(cell), 3);
+        shown = StartTests.ClickOn("mouse 41.2 31.2", "titleText: Moat");
+        Assert.Contains("WorkerUI/titleText: Moat", shown); // built: its panel, no longer the construction one
+        shown = Then(Pick("Town", "pier"), new[] { "mouse 40.5 33.5", "frames 5", "show" }, Put(41, 31), new[] { "rightclick", "frames 2" });
+        Assert.Contains("BuildInfoUI/ruleTextUI: 码头只能建造在水里，陛下。", shown); // on land: refused
+        Assert.NotNull(At("pier", cell)); // on the moat's water: taken
+        Assert.Equal(new[] { "moat", "pier" }, cell.SubStructure.Select(b => b.UniqueName));
+    }
+
     static string Shape(Building road)
     {
         return road.GetComponentInChildren<MeshFilter>().sharedMesh.name;

@@ -139,10 +139,16 @@ public class ProductionTests
     static string[] ChamberOfWarFromSave()
     {
         StartTests.FromSave("key Alpha3");
+        FreeThreeBuilders();
+        return Build("Castle", "chamberofwar", 41, 31).Concat(new[] { "rightclick", "frames 2", "rightclick", "frames 5", "show" }).ToArray();
+    }
+
+    // In the town save: both farms, the quarry at 41,29 and the forester closed, three villagers are idle, free to build.
+    static void FreeThreeBuilders()
+    {
         foreach (string[] at in new[] { new[] { "mouse 37.5 24.5", "Farm" }, new[] { "mouse 38.5 32.5", "Farm" }, new[] { "mouse 41.2 29.2", "Quarry" },
             new[] { "mouse 34.2 27.2", "Forester" } })
             StartTests.Close(at[0], at[1]);
-        return Build("Castle", "chamberofwar", 41, 31).Concat(new[] { "rightclick", "frames 2", "rightclick", "frames 5", "show" }).ToArray();
     }
 
     // B8: the keep of the save is at its first level (the throne room, placed before, did not raise it). Placing the chamber
@@ -184,5 +190,63 @@ public class ProductionTests
         Assert.All(war.heros, h => Assert.Null(h));
         Assert.Contains("ChamberOfWarUI/status: Ready to train a hero", shown);
         Assert.True(Player.inst.Resources.Get(FreeResourceType.Gold) >= gold);
+    }
+
+    // D11 (church, library): from the town save the player closes both farms, the quarry at 41,29 and the forester (as for
+    // the chamber of war) to free three builders, and places a 2x2 hope building on the free land 40-41 x 26-27, by the road
+    // 39,26-27, the keep's stock and the house at 40,25. Returns the house at 40,24's OutputUI happiness before it.
+    static int HopeBuildingFromSave(string name, int wait)
+    {
+        StartTests.FromSave("key Alpha3");
+        FreeThreeBuilders();
+        string shown = StartTests.ClickOn("mouse 40.5 24.5", "titleText: House");
+        Assert.Contains("titleText: House", shown);
+        Assert.All(Player.inst.Residentials, h => Assert.False(((IResidence)h).HasHopeAccess()));
+        // a dragon may come at the start of a summer (DragonSpawn: 30%) and burn the houses: the runs here had none
+        Program.Act("frames " + wait);
+        foreach (string line in Build("Town", name, 40, 26).Concat(new[] { "rightclick", "frames 2", "rightclick", "frames 5" })) Program.Act(line);
+        Building built = Player.inst.Buildings.Single(b => b.UniqueName == name);
+        for (int i = 0; i < 30 && !built.IsBuilt(); i++) Program.Act("frames 100");
+        Assert.Empty(Assets.Code.DragonSpawn.inst.currentDragons);
+        Assert.True(built.IsBuilt(), name + " not built");
+        Program.Act("frames 100");
+        return Happiness(shown);
+    }
+
+    // D11 (church, 20 wood 20 stone, no workers): once built, the house's happiness in its OutputUI rises by the church's
+    // 10 (Home.RefreshBonuses: churchHappiness), both houses have hope access, and Player.HappinessFromHope (moved only past
+    // 50 workers or below 0) stays 0 in this town of 5.
+    [Fact]
+    public void D11_ChurchByTheHousesMakesThemHappier()
+    {
+        int before = HopeBuildingFromSave("church", 40);
+        string shown = StartTests.ClickOn("mouse 40.5 24.5", "titleText: House");
+        Assert.Contains("titleText: House", shown);
+        Assert.Equal(before + 10, Happiness(shown));
+        Assert.Contains("woodTextUI: 30", shown);
+        Assert.All(Player.inst.Residentials, h => Assert.True(((IResidence)h).HasHopeAccess()));
+        Assert.Equal(0, Player.inst.HappinessFromHope);
+    }
+
+    // D11 (library, 20 wood 10 stone, 2 workers at 3 gold): built, two of the freed villagers staff it; its OutputUI shows
+    // the knowledge it holds (1 of 20 at first) and the wages; the house's happiness rises by that knowledge, and the
+    // librarians' wages are paid from the gold.
+    [Fact]
+    public void D11_LibraryGathersKnowledgeThatMakesHomesHappier()
+    {
+        int before = HopeBuildingFromSave("library", 40);
+        Building building = Player.inst.Buildings.Single(b => b.UniqueName == "library");
+        Library library = building.GetComponent<Library>();
+        string shown = StartTests.ClickOn("mouse 40.5 24.5", "titleText: House");
+        Assert.Equal(before + library.knowledge, Happiness(shown));
+        Assert.Equal(1, library.knowledge);
+        Assert.All(Player.inst.Residentials, h => Assert.True(((IResidence)h).HasHopeAccess()));
+        int gold = Player.inst.Resources.Get(FreeResourceType.Gold);
+        for (int i = 0; i < 20 && Player.inst.Resources.Get(FreeResourceType.Gold) >= gold; i++) Program.Act("frames 100");
+        Assert.Equal(2, building.jobs.Count(j => j.employee != null));
+        Assert.True(Player.inst.Resources.Get(FreeResourceType.Gold) < gold, "no wages paid");
+        shown = StartTests.ClickOn("mouse 40.5 26.5", "titleText: Library");
+        Assert.Contains("OutputUI/num: " + library.knowledge, shown);
+        Assert.Contains("OutputUI/explanation: Gaining knowledge over time, knowledge is happiness: | " + library.knowledge + "/20 knowledge stored. | Wages: 12 gold per year.", shown);
     }
 }
