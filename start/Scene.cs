@@ -152,6 +152,9 @@ public static class Scene
             worker.customButton = UI("customButton", worker.transform, typeof(Button));
             worker.findWorkersButton = UI("findWorkersButton", worker.transform, typeof(Button));
             worker.findResidentsButton = UI("findResidentsButton", worker.transform, typeof(Button));
+            OutputUI output = Get<OutputUI>(made.Find(m => m.name == "OutputUI"));
+            output.errorUI = (RectTransform)UI("errorUI", output.transform).transform; // the error box holds its text: hidden together
+            output.errorText = Get<TextMeshProUGUI>(UI("errorText", output.errorUI, typeof(TextMeshProUGUI)));
             ConstructUI construct = Get<ConstructUI>(made.Find(m => m.name == "ConstructUI"));
             construct.progressBar = UI("progressBar", construct.transform, typeof(Slider));
             construct.trashUI = UI("trashUI", construct.transform, typeof(Button));

@@ -258,11 +258,10 @@ public class BuildingTests
         Assert.Equal(7, Player.inst.Resources.Get(FreeResourceType.Tree));
     }
 
-    // In the town save, every building that takes workers closed but the two houses: three villagers idle, free to build.
+    // In the town save, builders freed (both farms, the quarry at 41,29 and the forester closed): some villager is idle.
     static void FreeBuilders()
     {
-        foreach (var (mouse, title) in new[] { ("41.2 29.2", "Quarry"), ("36.2 23.2", "Farm"), ("39.2 33.2", "Farm"), ("34.2 24.2", "Quarry"), ("36.2 27.2", "Keep"), ("34.2 27.2", "Forester") })
-            StartTests.Close("mouse " + mouse, title);
+        StartTests.FreeBuildersInTheSave();
         Then(new[] { "frames 10" });
         Assert.True(Player.inst.AnyPossibleBuilders());
     }

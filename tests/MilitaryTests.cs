@@ -89,10 +89,7 @@ public class MilitaryTests
     public void ArcherTowerOnACastleBlockShootsTheDragon()
     {
         StartTests.FromSave();
-        StartTests.Close("mouse 34.2 27.2", "Forester");
-        StartTests.Close("mouse 38.5 32.5", "Farm");
-        StartTests.Close("mouse 41.2 29.2", "Quarry");
-        StartTests.Close("mouse 37.5 23.5", "Farm");
+        StartTests.FreeBuildersInTheSave();
         Place("Castle", "castleblock", 40, 26);
         Place("Castle", "archer", 40, 26);
         Building tower = Player.inst.Buildings.Single(b => b.UniqueName == "archer");

@@ -139,16 +139,8 @@ public class ProductionTests
     static string[] ChamberOfWarFromSave()
     {
         StartTests.FromSave("key Alpha3");
-        FreeThreeBuilders();
+        StartTests.FreeBuildersInTheSave();
         return Build("Castle", "chamberofwar", 41, 31).Concat(new[] { "rightclick", "frames 2", "rightclick", "frames 5", "show" }).ToArray();
-    }
-
-    // In the town save: both farms, the quarry at 41,29 and the forester closed, three villagers are idle, free to build.
-    static void FreeThreeBuilders()
-    {
-        foreach (string[] at in new[] { new[] { "mouse 37.5 24.5", "Farm" }, new[] { "mouse 38.5 32.5", "Farm" }, new[] { "mouse 41.2 29.2", "Quarry" },
-            new[] { "mouse 34.2 27.2", "Forester" } })
-            StartTests.Close(at[0], at[1]);
     }
 
     // B8: the keep of the save is at its first level (the throne room, placed before, did not raise it). Placing the chamber
@@ -198,7 +190,7 @@ public class ProductionTests
     static int HopeBuildingFromSave(string name, int wait)
     {
         StartTests.FromSave("key Alpha3");
-        FreeThreeBuilders();
+        StartTests.FreeBuildersInTheSave();
         string shown = StartTests.ClickOn("mouse 40.5 24.5", "titleText: House");
         Assert.Contains("titleText: House", shown);
         Assert.All(Player.inst.Residentials, h => Assert.False(((IResidence)h).HasHopeAccess()));
@@ -248,5 +240,49 @@ public class ProductionTests
         shown = StartTests.ClickOn("mouse 40.5 26.5", "titleText: Library");
         Assert.Contains("OutputUI/num: " + library.knowledge, shown);
         Assert.Contains("OutputUI/explanation: Gaining knowledge over time, knowledge is happiness: | " + library.knowledge + "/20 knowledge stored. | Wages: 12 gold per year.", shown);
+    }
+
+    // D3: from the town save (the end of a summer; the town starves) the player frees three builders (both farms, the
+    // quarry at 41,29 and the forester closed) and places a market (20 wood 5 stone) on 40-41 x 26-27, by the road 39,26-27
+    // and the houses. Once built, two of the freed villagers staff it, and the player reopens the farm at 36,23 (WorkerUI's
+    // open checkbox) for the third. In the next summer the farm's hay stack fills; the market's merchants bring the wheat
+    // into it: its OutputUI lists the food held for pick up. Then the houses' homemakers (the only ones who take from a
+    // market: the merchants' own filter skips markets) carry wheat away from it: its stock falls.
+    [Fact]
+    public void D3_MarketGathersWheatThatHomesTake()
+    {
+        StartTests.FromSave("key Alpha3");
+        StartTests.FreeBuildersInTheSave();
+        Program.Act("frames 40");
+        foreach (string line in Build("Food", "market", 40, 26).Concat(new[] { "rightclick", "frames 2", "rightclick", "frames 5" })) Program.Act(line);
+        Building building = Player.inst.Buildings.Single(b => b.UniqueName == "market");
+        Market market = building.GetComponent<Market>();
+        for (int i = 0; i < 30 && !building.IsBuilt(); i++) Program.Act("frames 100");
+        Assert.True(building.IsBuilt(), "market not built");
+        Assert.Contains("titleText: Farm", StartTests.ClickOn("mouse 37.5 24.5", "titleText: Farm"));
+        foreach (string line in new[] { "press WorkerUI.openCheckbox true", "frames 3", "rightclick", "frames 2" }) Program.Act(line);
+        int wheat = 0;
+        for (int i = 0; i < 40 && wheat == 0; i++) { Program.Act("frames 50"); wheat = market.StoredPublicResources().Get(FreeResourceType.Wheat); }
+        Assert.True(wheat > 0, "no wheat in the market");
+        Assert.Equal(2, building.jobs.Count(j => j.employee != null));
+        string shown = StartTests.ClickOn("mouse 40.5 26.5", "titleText: Market");
+        Assert.Contains("titleText: Market", shown);
+        Assert.Contains("OutputUI/explanation: Resources available for pick up:Food: " + wheat + " / 50 | Charcoal: 0 / 25", shown);
+        Assert.DoesNotContain("errorText", shown); // no error of its own, none left from a panel shown before
+        int peak = wheat;
+        bool homemakerCarried = false;
+        for (int i = 0; i < 40 && wheat >= peak; i++)
+        {
+            Program.Act("frames 25");
+            wheat = market.StoredPublicResources().Get(FreeResourceType.Wheat);
+            peak = System.Math.Max(peak, wheat);
+        }
+        Assert.True(wheat < peak, "no homemaker took wheat from the market (" + wheat + ")");
+        for (int i = 0; i < 20 && !homemakerCarried; i++)
+        {
+            homemakerCarried = Player.inst.Residentials.Any(h => ((UnityEngine.Component)h).GetComponent<Building>().jobs.Any(j => j.employee != null && j.employee.GetCarriedResourceAmount().Get(FreeResourceType.Wheat) > 0));
+            if (!homemakerCarried) Program.Act("frames 5");
+        }
+        Assert.True(homemakerCarried, "no homemaker carries wheat");
     }
 }

@@ -56,6 +56,13 @@ public class StartTests
         foreach (string line in new[] { "press WorkerUI.openCheckbox false", "frames 3", "rightclick", "frames 2" }) Program.Act(line);
     }
 
+    // In the town save: both farms, the quarry at 41,29 and the forester closed in their WorkerUIs, three villagers are idle, free to build.
+    public static void FreeBuildersInTheSave()
+    {
+        foreach (var (mouse, title) in new[] { ("37.5 24.5", "Farm"), ("38.5 32.5", "Farm"), ("41.2 29.2", "Quarry"), ("34.2 27.2", "Forester") })
+            Close("mouse " + mouse, title);
+    }
+
     // The example's way to a new game on Easy with the keep founded at cell 30,30.
     public static readonly string[] NewTownOnEasy = {
         "seed 1", "frames 5", "press MainMenuMode.OnClickedNew", "press MainMenuMode.OnClickedEasyMode", "frames 5",
