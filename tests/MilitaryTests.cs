@@ -75,13 +75,6 @@ public class MilitaryTests
         Assert.Equal(-25, Mood("afraidofdragons"));
     }
 
-    // Picks a building from a tab and places it at x,z, then right-clicks twice (the next copy offered may be picked up on the first).
-    static void Place(string tab, string name, int x, int z)
-    {
-        Then("press GameUI.OnShowBuildTabClicked " + tab, "frames 2", "press GameUI.OnBuild " + name, "frames 20", "mouse " + x + " " + z, "frames 2",
-            "click", "frames 2", "rightclick", "frames 2", "rightclick", "frames 2");
-    }
-
     // F3: in the town of the save (year 34), a castle block and an archer tower on it at 40,26, by the houses, are built by the
     // villagers freed from the forester, farms and quarry, and one of them mans it; when a dragon comes to burn, the tower's
     // archer shoots arrows at it (ProjectileDefense -> ProjectileSystem -> Projectile) and they hit it.
@@ -90,8 +83,8 @@ public class MilitaryTests
     {
         StartTests.FromSave();
         StartTests.FreeBuildersInTheSave();
-        Place("Castle", "castleblock", 40, 26);
-        Place("Castle", "archer", 40, 26);
+        Then(TownLifeTests.Place("Castle", "castleblock", 40, 26));
+        Then(TownLifeTests.Place("Castle", "archer", 40, 26));
         Building tower = Player.inst.Buildings.Single(b => b.UniqueName == "archer");
         Assert.Equal("castleblock", World.inst.GetCellData(40, 26).OccupyingStructure[0].UniqueName); // stacked on the block
         PlayUntil(() => tower.IsBuilt() && tower.GetWorkerPercent() > 0, 100, 15);

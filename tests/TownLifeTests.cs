@@ -21,7 +21,7 @@ public class TownLifeTests
 
     // Picks a building from a tab and places it with its corner at x,z (pointing again just before the click: the camera drifts),
     // then right-clicks twice: the next copy the game offers may be picked up on the first one.
-    static string[] Place(string tab, string name, int x, int z)
+    internal static string[] Place(string tab, string name, int x, int z)
     {
         string at = "mouse " + x + " " + z;
         return new[] { "press GameUI.OnShowBuildTabClicked " + tab, "frames 2", "press GameUI.OnBuild " + name, at, "frames 20", at, "frames 3", "click", "frames 3",
