@@ -11,7 +11,7 @@ public class HudTests
 
     static string NewTown(params string[] more)
     {
-        Environment.SetEnvironmentVariable("GAME_DATA_PATH", Path.Combine(Path.GetTempPath(), "j15-" + Guid.NewGuid()));
+        SaveTests.NewDataFolder();
         return StartTests.Play(StartTests.NewTownOnEasy.Concat(more).ToArray());
     }
 

@@ -12,7 +12,7 @@ using Xunit;
 public class SaveTests
 {
     // Saves go under a fresh folder for each test (Application.persistentDataPath).
-    static string NewDataFolder()
+    internal static string NewDataFolder()
     {
         string dir = Path.Combine(Path.GetTempPath(), "j15-" + Guid.NewGuid());
         Environment.SetEnvironmentVariable("GAME_DATA_PATH", dir);

@@ -41,7 +41,7 @@ public class ServicesTests
     [Fact]
     public void I2_ChatVotesPickTheBonusAtTheNewYearAndItsWoodReachesTheKeep()
     {
-        Environment.SetEnvironmentVariable("GAME_DATA_PATH", Path.Combine(Path.GetTempPath(), "j15-" + Guid.NewGuid()));
+        SaveTests.NewDataFolder();
         HttpListener server;
         string site = Serve("{\"name\":\"kingdomstreamer\"}", out server);
         try
@@ -68,7 +68,7 @@ public class ServicesTests
     [Fact]
     public void I3_TheNewsPanelShowsTheTextFetchedFromItsSiteOrTheError()
     {
-        Environment.SetEnvironmentVariable("GAME_DATA_PATH", Path.Combine(Path.GetTempPath(), "j15-" + Guid.NewGuid()));
+        SaveTests.NewDataFolder();
         HttpListener server;
         string site = Serve("Patch 1.2: bridges over rivers.", out server);
         try

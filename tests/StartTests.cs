@@ -32,11 +32,10 @@ public class StartTests
     // the top tax, 5 villagers all at work, 50 wood, 60 stone, 60 gold) through the main menu, from a fresh data folder; plays the lines.
     public static string FromSave(params string[] lines)
     {
-        string saves = Path.Combine(Path.GetTempPath(), "town-" + Guid.NewGuid(), "Saves");
-        Environment.SetEnvironmentVariable("GAME_DATA_PATH", Path.GetDirectoryName(saves));
-        Directory.CreateDirectory(Path.Combine(saves, "town"));
+        string slot = Path.Combine(SaveTests.NewDataFolder(), "Saves", "town");
+        Directory.CreateDirectory(slot);
         foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "data", "town")))
-            File.Copy(file, Path.Combine(saves, "town", Path.GetFileName(file)));
+            File.Copy(file, Path.Combine(slot, Path.GetFileName(file)));
         return Play(new[] { "seed 2", "frames 5", "press MainMenuMode.OnClickedLoad", "frames 2", "press SaveLoadOption.clickable", "frames 30" }.Concat(lines).ToArray());
     }
 
