@@ -7,6 +7,7 @@ using System.Globalization;
 using System.Reflection;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 public static class Program
@@ -72,7 +73,7 @@ public static class Program
 
     /// <summary>press Object.Member[.Member...] [arg]: Object is a component's class name (or an object's name) in the scene;
     /// the last member is a method (called with arg converted to its parameter), or a Button (clicked), Toggle (flipped,
-    /// or set to arg) or Slider (set to arg), as a UI control wired to it would do.</summary>
+    /// or set to arg) or Slider (set to arg), as a UI control wired to it would do; a pointer handler gets the pointer's event.</summary>
     public static string Invoke(string spec)
     {
         string[] w = spec.Split(new[] { ' ' }, 2);
@@ -90,9 +91,9 @@ public static class Program
         foreach (MethodInfo m in target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
         {
             ParameterInfo[] ps = m.GetParameters();
-            if (m.Name != name || ps.Length < (arg == null ? 0 : 1) || (ps.Length > 0 && !ps[0].IsOptional && arg == null)) continue;
+            if (m.Name != name || ps.Length < (arg == null ? 0 : 1) || (ps.Length > 0 && !ps[0].IsOptional && arg == null && ps[0].ParameterType != typeof(PointerEventData))) continue;
             object[] args = new object[ps.Length];
-            for (int i = 0; i < ps.Length; i++) args[i] = ps[i].DefaultValue;
+            for (int i = 0; i < ps.Length; i++) args[i] = ps[i].ParameterType == typeof(PointerEventData) ? new PointerEventData(EventSystem.current) : ps[i].DefaultValue;
             try { if (arg != null) args[0] = Convert(arg, ps[0].ParameterType); }
             catch (Exception) { continue; } // another overload takes it
             object r = m.Invoke(target, args);

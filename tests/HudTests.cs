@@ -56,6 +56,17 @@ public class HudTests
         Assert.Contains("+ 0 food from farms", shown);
     }
 
+    // A house's panel shows what it has and wants as tiles; hovering the road tile shows its tooltip.
+    [Fact]
+    public void H3_HoveringAHousesRoadTileShowsItsTooltip()
+    {
+        Cell plot = BuildingTests.RoadAndHouse();
+        StartTests.ClickOn(FormattableString.Invariant($"mouse {plot.x - 0.4f} {plot.z - 0.4f}"), "titleText: House");
+        string shown = Run("press OutputUI.OutputTileUi.roadTt.OnPointerEnter", "frames 2", "show");
+        Assert.Contains("Tooltip/tipText: Has road access | +8 happiness!", shown);
+        Assert.DoesNotContain("Tooltip/", Run("press OutputUI.OutputTileUi.roadTt.OnPointerExit", "frames 2", "show"));
+    }
+
     [Fact]
     public void H4_ClosingTheKeepFloatsAClosedTextOverIt()
     {
