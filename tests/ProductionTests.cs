@@ -60,6 +60,25 @@ public class ProductionTests
         Assert.Contains("OutputUI/title: Stone Output:", shown);
     }
 
+    // D7 (iron): the deposit at 31,34 lies past trees by the lake: roads north to 37,34 and west to 35,34, bridges over 35-33,35,
+    // and an iron mine at 32,34 facing it. The quarry and the forester that paid for them close to free its builders and
+    // miners; the miners dig ore: the HUD and the mine's output panel show it.
+    [Fact]
+    public void IronMineFacingTheDepositDigsOre()
+    {
+        StartTests.Play(Town.Concat(Road(35, 27)).Concat(Build("Industry", "forester", 34, 27)).Concat(Road(39, 28, 40, 28)).Concat(new[] { "frames 800" })
+            .Concat(Build("Industry", "quarry", 41, 29)).Concat(new[] { "frames 1500" }).ToArray());
+        StartTests.Close("mouse 41.2 29.2", "Quarry");
+        StartTests.Close("mouse 34.2 27.2", "Forester");
+        string[] bridges = Road(35, 35, 34, 35, 33, 35).Select(l => l.Replace("OnBuild road", "OnBuild bridge")).ToArray();
+        foreach (string l in Road(37, 30, 37, 31, 37, 32, 37, 33, 37, 34, 36, 34, 35, 34).Concat(bridges).Concat(Build("Industry", "ironmine", 32, 34))) Program.Act(l);
+        for (int i = 0; i < 40 && Player.inst.Resources.Get(FreeResourceType.IronOre) == 0; i++) Program.Act("frames 100");
+        string shown = StartTests.ClickOn("mouse 32.2 34.2", "titleText: Iron Mine");
+        Assert.Matches(@"ironTextUI: [1-9]", shown);
+        Assert.Contains("OutputUI/title: Iron Output:", shown);
+        Assert.Contains("PersonDesc: Workers: | 2/2", shown);
+    }
+
     // D5: an orchard on the fertile land, paid with the forester's wood: it bears apples only after its 2 years, at the end
     // of a summer, and its harvester brings them to the keep as food.
     [Fact]
