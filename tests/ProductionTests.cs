@@ -60,23 +60,53 @@ public class ProductionTests
         Assert.Contains("OutputUI/title: Stone Output:", shown);
     }
 
-    // D7 (iron): the deposit at 31,34 lies past trees by the lake: roads north to 37,34 and west to 35,34, bridges over 35-33,35,
-    // and an iron mine at 32,34 facing it. The quarry and the forester that paid for them close to free its builders and
-    // miners; the miners dig ore: the HUD and the mine's output panel show it.
-    [Fact]
-    public void IronMineFacingTheDepositDigsOre()
+    // D7 (iron): the deposit at 31,34 lies past trees by the lake. From a new town whose forester and quarry have worked for
+    // the frames given, then closed to free builders and miners: roads north to 37,34 and west to 35,34, bridges over 35-33,35,
+    // and an iron mine at 32,34 facing the deposit, then the buildings named (tab, name, x, z).
+    static void IronMineFromANewTown(int frames, params (string, string, int, int)[] more)
     {
         StartTests.Play(Town.Concat(Road(35, 27)).Concat(Build("Industry", "forester", 34, 27)).Concat(Road(39, 28, 40, 28)).Concat(new[] { "frames 800" })
-            .Concat(Build("Industry", "quarry", 41, 29)).Concat(new[] { "frames 1500" }).ToArray());
+            .Concat(Build("Industry", "quarry", 41, 29)).Concat(new[] { "frames " + frames }).ToArray());
         StartTests.Close("mouse 41.2 29.2", "Quarry");
         StartTests.Close("mouse 34.2 27.2", "Forester");
         string[] bridges = Road(35, 35, 34, 35, 33, 35).Select(l => l.Replace("OnBuild road", "OnBuild bridge")).ToArray();
-        foreach (string l in Road(37, 30, 37, 31, 37, 32, 37, 33, 37, 34, 36, 34, 35, 34).Concat(bridges).Concat(Build("Industry", "ironmine", 32, 34))) Program.Act(l);
+        foreach (string l in Road(37, 30, 37, 31, 37, 32, 37, 33, 37, 34, 36, 34, 35, 34).Concat(bridges).Concat(Build("Industry", "ironmine", 32, 34))
+            .Concat(more.SelectMany(b => Build(b.Item1, b.Item2, b.Item3, b.Item4)))) Program.Act(l);
+    }
+
+    // D7 (iron): the mine's miners dig ore: the HUD and the mine's output panel show it.
+    [Fact]
+    public void IronMineFacingTheDepositDigsOre()
+    {
+        IronMineFromANewTown(1500);
         for (int i = 0; i < 40 && Player.inst.Resources.Get(FreeResourceType.IronOre) == 0; i++) Program.Act("frames 100");
         string shown = StartTests.ClickOn("mouse 32.2 34.2", "titleText: Iron Mine");
         Assert.Matches(@"ironTextUI: [1-9]", shown);
         Assert.Contains("OutputUI/title: Iron Output:", shown);
         Assert.Contains("PersonDesc: Workers: | 2/2", shown);
+    }
+
+    // D10: with more wood saved, a charcoal maker and a blacksmith are built beside the iron mine; the keep's haulers then
+    // close to man the mine. The blacksmith forges the ore and the charcoal into tools and armament by turns until the
+    // charcoal runs out (the forester is closed): its panel then asks for charcoal.
+    [Fact]
+    public void BlacksmithForgesToolsAndArmamentByTurns()
+    {
+        IronMineFromANewTown(3500, ("Industry", "charcoalmaker", 41, 27), ("Industry", "blacksmith", 38, 31));
+        Blacksmith smith = Player.inst.Buildings.Single(b => b.UniqueName == "blacksmith").GetComponent<Blacksmith>();
+        for (int i = 0; i < 40 && !(smith.GetComponent<Building>().IsBuilt() && Player.inst.Buildings.Single(b => b.UniqueName == "ironmine").IsBuilt()); i++) Program.Act("frames 100");
+        StartTests.Close("mouse 38 29", "Keep");
+        int tools = 0, armament = 0;
+        for (int i = 0; i < 100 && !(tools > 0 && armament > 0 && ((IOutputInfo)smith).GetError() != null); i++)
+        {
+            Program.Act("frames 100");
+            tools = System.Math.Max(tools, Player.inst.Resources.Get(FreeResourceType.Tools)); // tools go on to the mine
+            armament = Player.inst.Resources.Get(FreeResourceType.Armament);
+        }
+        string shown = StartTests.ClickOn("mouse 38.2 31.2", "titleText: Blacksmith");
+        Assert.True(tools > 0 && armament > 0);
+        Assert.Contains("armamentTextUI: " + armament, shown);
+        Assert.Contains("OutputUI/errorUI/errorText: 需要木炭，当前不可用", shown);
     }
 
     // D5: an orchard on the fertile land, paid with the forester's wood: it bears apples only after its 2 years, at the end
