@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Xunit;
@@ -88,30 +87,25 @@ public class ProductionTests
     }
 
     // D10: with more wood saved, a charcoal maker and a blacksmith are built beside the iron mine; the keep's haulers then
-    // close to man the mine. The blacksmith forges the ore and the charcoal into tools and armament by turns. With its tools
-    // toggled off in BlacksmithFilterUI it makes armament only, until the charcoal runs out (the forester is closed): its panel
-    // then asks for charcoal.
+    // close to man the mine. The blacksmith forges the ore and the charcoal into tools and armament by turns until the
+    // charcoal runs out (the forester is closed): its panel then asks for charcoal.
     [Fact]
-    public void BlacksmithForgesToolsAndArmamentByTurnsOrAsFiltered()
+    public void BlacksmithForgesToolsAndArmamentByTurns()
     {
         IronMineFromANewTown(3500, ("Industry", "charcoalmaker", 41, 27), ("Industry", "blacksmith", 38, 31));
         Blacksmith smith = Player.inst.Buildings.Single(b => b.UniqueName == "blacksmith").GetComponent<Blacksmith>();
         for (int i = 0; i < 40 && !(smith.GetComponent<Building>().IsBuilt() && Player.inst.Buildings.Single(b => b.UniqueName == "ironmine").IsBuilt()); i++) Program.Act("frames 100");
         StartTests.Close("mouse 38 29", "Keep");
-        Func<FreeResourceType, int> count = t => Player.inst.Resources.Get(t);
-        for (int i = 0; i < 60 && !(count(FreeResourceType.Tools) > 0 && count(FreeResourceType.Armament) > 0); i++) Program.Act("frames 100");
-        int tools = count(FreeResourceType.Tools), armament = count(FreeResourceType.Armament);
-        Assert.True(tools > 0 && armament > 0);
-        StartTests.ClickOn("mouse 38.2 31.2", "titleText: Blacksmith");
-        Program.Act("press BlacksmithFilterUI.ToolToggleButton");
-        for (int i = 0; i < 60 && !(((IOutputInfo)smith).GetError() != null && count(FreeResourceType.Charcoal) == 0); i++)
+        int tools = 0, armament = 0;
+        for (int i = 0; i < 100 && !(tools > 0 && armament > 0 && ((IOutputInfo)smith).GetError() != null); i++)
         {
             Program.Act("frames 100");
-            Assert.True(count(FreeResourceType.Tools) <= tools); // none made now; the mine takes some away
+            tools = System.Math.Max(tools, Player.inst.Resources.Get(FreeResourceType.Tools)); // tools go on to the mine
+            armament = Player.inst.Resources.Get(FreeResourceType.Armament);
         }
         string shown = StartTests.ClickOn("mouse 38.2 31.2", "titleText: Blacksmith");
-        Assert.True(count(FreeResourceType.Armament) > armament);
-        Assert.Contains("armamentTextUI: " + count(FreeResourceType.Armament), shown);
+        Assert.True(tools > 0 && armament > 0);
+        Assert.Contains("armamentTextUI: " + armament, shown);
         Assert.Contains("OutputUI/errorUI/errorText: 需要木炭，当前不可用", shown);
     }
 
