@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 // Group D (production and storage), played from the start: a town founded at cell 36,27 (open land by the stone at 42,29,
@@ -143,6 +144,42 @@ public class ProductionTests
         int charcoal = Player.inst.Resources.Get(FreeResourceType.Charcoal);
         Assert.True(charcoal > 0);
         Assert.Contains("charcoalTextUI: " + charcoal, shown);
+    }
+
+    // D9: charcoal made as for D8, the forester is closed for a farm and a bakery by the road east of it; the charcoal maker
+    // and the keep close so that both bakers work. The bakery turns the farm's wheat and the charcoal into loaves; a house
+    // then built beside it (the farmers freed to keep it) has its homemaker collect them.
+    [Fact]
+    public void BakeryBakesBreadThatAHomeCollects()
+    {
+        string[] again = { "rightclick", "frames 2", "rightclick", "frames 2" };
+        StartTests.Play(Town.Concat(Road(35, 27)).Concat(Build("Industry", "forester", 34, 27)).Concat(Road(39, 28, 40, 28)).Concat(new[] { "frames 1000" })
+            .Concat(Build("Industry", "quarry", 41, 29)).Concat(new[] { "frames 2000" }).ToArray());
+        StartTests.Close("mouse 41.2 29.2", "Quarry");
+        foreach (string l in Build("Industry", "charcoalmaker", 41, 27).Concat(new[] { "frames 1500" })) Program.Act(l);
+        StartTests.Close("mouse 34.2 27.2", "Forester");
+        foreach (string l in Road(37, 30, 40, 29, 40, 30, 40, 31, 40, 32, 40, 33, 40, 34, 39, 34, 38, 34, 37, 34).Concat(Build("Food", "farm", 37, 31))
+            .Concat(again).Concat(Build("Food", "bakery", 41, 31)).Concat(again).Concat(new[] { "frames 600" })) Program.Act(l);
+        StartTests.Close("mouse 41.2 27.2", "Charcoal Maker");
+        StartTests.Close("mouse 38 29", "Keep");
+        Building bakery = Player.inst.Buildings.Single(b => b.UniqueName == "bakery");
+        for (int i = 0; i < 30 && !bakery.IsBuilt(); i++) Program.Act("frames 100");
+        int loaves = 0;
+        for (int i = 0; i < 30 && loaves == 0; i++) { Program.Act("frames 100"); loaves = Loaves(); }
+        Assert.True(loaves > 0);
+        StartTests.Close("mouse 38.2 32.2", "Farm");
+        foreach (string l in Build("Town", "smallhouse", 41, 33).Concat(again)) Program.Act(l);
+        int most = loaves;
+        for (int i = 0; i < 40 && loaves >= most; i++) { Program.Act("frames 100"); most = System.Math.Max(most, loaves); loaves = Loaves(); }
+        Assert.True(loaves < most, "no bread collected"); // nothing else takes bread: the keep's haulers are closed
+    }
+
+    static int Loaves()
+    {
+        string shown = StartTests.ClickOn("mouse 41.6 31.6", "titleText: Bakery");
+        Match m = Regex.Match(shown, @"explanation: (\d+) loaves of bread ready to be picked up by heads of household\. \| Food: \d+/10 \| Charcoal: \d+/5");
+        Assert.True(m.Success, shown);
+        return int.Parse(m.Groups[1].Value);
     }
 
     // D11 (well): a house by the keep; with the quarry's stone a well is placed 3 cells away: the house's happiness in its
