@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 using Assets.Code;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -21,6 +22,133 @@ public class MilitaryTests
     static int Mood(string id) { return Player.inst.happinessMods.Where(h => h.id == id).Select(h => h.amount).FirstOrDefault(); }
 
     static Building At(Cell c) { return c.OccupyingStructure.FirstOrDefault(); }
+
+    static int votedYear;
+    static int Have(FreeResourceType t) { return Player.inst.Resources.Get(t); }
+    static Building Built(string name) { return Player.inst.Buildings.FirstOrDefault(b => b.UniqueName == name && b.IsBuilt()); }
+
+    // Plays on as PlayUntil does, 100 frames at a time; at the start of each year the Twitch chat votes for what vote() names.
+    static void Voting(Func<bool> done, int max, Func<string> vote)
+    {
+        for (int i = 0; i < max && !done(); i++)
+        {
+            if (votedYear != Player.inst.CurrYear) { votedYear = Player.inst.CurrYear; Then("chat vote " + vote()); }
+            Then("key Alpha3", "frames 100");
+        }
+    }
+
+    // A war town: a new town on Easy with Twitch voting on (a username looked up on a local listener). The forester and the
+    // quarry save wood and stone, with the votes' 20 wood or stone a year; then, both closed for builders, the iron mine,
+    // charcoal maker and blacksmith of D10 and a throne room to keep gold. The blacksmith's tools are toggled off in its
+    // BlacksmithFilterUI (armament only) and the keep closes so that its haulers staff the mine. The votes now bring 20 gold
+    // a year; with 50 the mine closes for builders and a chamber of war is placed by the keep, and play goes on until it
+    // stands, with 50 gold and 5 armament in hand.
+    static void WarTown()
+    {
+        votedYear = 0;
+        StartTests.Play(ProductionTests.Town.Concat(ProductionTests.Road(35, 27)).Concat(ProductionTests.Build("Industry", "forester", 34, 27))
+            .Concat(ProductionTests.Road(39, 28, 40, 28)).Concat(new[] { "frames 800" }).Concat(ProductionTests.Build("Industry", "quarry", 41, 29)).ToArray());
+        HttpListener server;
+        StreamerUI.inst.usernameLookupSite = ServicesTests.Serve("{\"name\":\"kingdomstreamer\"}", out server) + "channels/";
+        Then("press StreamerUI.TwitchUsername kingdomstreamer");
+        ServicesTests.Wait(() => StreamerUI.inst.TwitchMode);
+        server.Stop();
+        Voting(() => Have(FreeResourceType.Tree) >= 75 && Have(FreeResourceType.Stone) >= 60, 80, () => Have(FreeResourceType.Tree) < 75 ? "木头" : "石头");
+        StartTests.Close("mouse 41.2 29.2", "Quarry");
+        StartTests.Close("mouse 34.2 27.2", "Forester");
+        string[] bridges = ProductionTests.Road(35, 35, 34, 35, 33, 35).Select(l => l.Replace("OnBuild road", "OnBuild bridge")).ToArray();
+        Then(ProductionTests.Road(37, 30, 37, 31, 37, 32, 37, 33, 37, 34, 36, 34, 35, 34).Concat(bridges).Concat(ProductionTests.Build("Industry", "ironmine", 32, 34))
+            .Concat(ProductionTests.Build("Industry", "charcoalmaker", 41, 27)).Concat(ProductionTests.Build("Industry", "blacksmith", 38, 31))
+            .Concat(TownLifeTests.Place("Castle", "throneroom", 40, 25)).ToArray());
+        Voting(() => new[] { "throneroom", "ironmine", "blacksmith", "charcoalmaker" }.All(n => Built(n) != null), 80, () => Built("throneroom") != null ? "金币" : "石头");
+        StartTests.ClickOn("mouse 38.2 31.2", "titleText: Blacksmith");
+        Then("press BlacksmithFilterUI.ToolToggleButton", "frames 2");
+        StartTests.Close("mouse 38 29", "Keep");
+        Voting(() => Have(FreeResourceType.Gold) >= 50, 80, () => "金币");
+        StartTests.Close("mouse 32.2 34.2", "Iron Mine");
+        Then(TownLifeTests.Place("Castle", "chamberofwar", 37, 25));
+        Voting(() => Built("chamberofwar") != null && Have(FreeResourceType.Gold) >= 50 && Have(FreeResourceType.Armament) >= 5, 120, () => "金币");
+    }
+
+    // Selects the chamber of war and presses its sword hero's button; returns what shows then, and the hero once he stands.
+    static UnitSystem.Army TrainHero(out string shown)
+    {
+        StartTests.ClickOn("mouse 37.6 25.6", "titleText: Chamber of War");
+        shown = string.Concat(new[] { "press ChamberOfWarUI.OnTrainSwordHero", "frames 10", "show" }.Select(Program.Act));
+        ChamberOfWar war = Built("chamberofwar").GetComponent<ChamberOfWar>();
+        PlayUntil(() => war.heros.Any(h => h != null), 100, 10);
+        return war.heros.First(h => h != null);
+    }
+
+    // Clicks the general, with the camera centred on the keep (Backspace) and come to rest; returns what shows.
+    static string ClickGeneral(UnitSystem.Army army)
+    {
+        Then("rightclick", "frames 5", "key Backspace", "frames 300");
+        Vector3 g = army.general.position;
+        return string.Concat(new[] { "mouse " + (g.x - 0.5f) + " " + (g.z - 0.5f), "frames 2", "click", "frames 5", "show" }.Select(Program.Act));
+    }
+
+    // D12, F5 (and D10's filter): the blacksmith of the war town forged armament only. The chamber of war trains a sword hero
+    // for 50 gold (and the 5 armament it asks to have); he comes out as a general of the player's. A click on him selects him
+    // (GeneralUILarge), a right click on a cell sends him there.
+    [Fact]
+    public void ChamberOfWarTrainsAHeroWhomAClickSelectsAndARightClickMoves()
+    {
+        WarTown();
+        Assert.Equal(0, Have(FreeResourceType.Tools)); // toggled off from the start
+        int gold = Have(FreeResourceType.Gold);
+        string shown;
+        UnitSystem.Army hero = TrainHero(out shown);
+        Assert.Contains("ChamberOfWarUI/status: Training hero: ", shown);
+        Assert.Contains("goldTextUI: " + (gold - 50) + "/1000", shown);
+        Assert.Equal(0, hero.teamId);
+        shown = ClickGeneral(hero);
+        Assert.Equal(hero, UnitSystem.inst.selection.Single());
+        Assert.Contains("GeneralUILarge/desc: Life: 50 | Soldiers: 0 | Following", shown);
+        Then("mouse 42 27", "frames 2", "rightclick");
+        PlayUntil(() => Mathff.DistSqrdXZ(hero.general.position, new Vector3(42.5f, 0, 27.5f)) < 0.01f, 100, 5);
+        Assert.True(Mathff.DistSqrdXZ(hero.general.position, new Vector3(42.5f, 0, 27.5f)) < 0.01f);
+    }
+
+    // F4, F5: with the hero trained, the blacksmith closes and the forester opens again; the votes' gold pays for barracks on
+    // the road west of the blacksmith. When they stand and the forester closes, BarracksUI's train takes a villager, 5 gold and
+    // 1 armament (brought by the barracks' haulers) and makes a soldier; a second training, paid, is cancelled and refunded.
+    // The hero, sent beside the barracks, gathers the soldier (GeneralUILarge).
+    [Fact]
+    public void BarracksTrainASoldierWhoJoinsTheHero()
+    {
+        WarTown();
+        string shown;
+        UnitSystem.Army hero = TrainHero(out shown);
+        StartTests.Close("mouse 38.2 31.2", "Blacksmith");
+        StartTests.ClickOn("mouse 34.2 27.2", "titleText: Forester");
+        Then("press WorkerUI.openCheckbox true", "frames 3", "rightclick", "frames 2");
+        Voting(() => Have(FreeResourceType.Gold) >= 35 && Have(FreeResourceType.Tree) >= 20, 60, () => "金币");
+        Then("key Backspace", "frames 300");
+        Then(TownLifeTests.Place("Military", "barracks", 38, 33));
+        Voting(() => Built("barracks") != null, 40, () => "金币");
+        StartTests.Close("mouse 34.2 27.2", "Forester");
+        Barracks barracks = Built("barracks").GetComponent<Barracks>();
+        StartTests.ClickOn("mouse 38.6 33.6", "titleText: Barracks");
+        int gold = Have(FreeResourceType.Gold);
+        Assert.Contains("BarracksUI/Status: ", string.Concat(new[] { "press BarracksUI.OnTrain", "frames 10", "show" }.Select(Program.Act)));
+        PlayUntil(() => !barracks.training, 100, 40);
+        Assert.Equal(gold - 5, Have(FreeResourceType.Gold));
+        gold = Have(FreeResourceType.Gold);
+        Then("press BarracksUI.OnTrain", "frames 30");
+        Assert.Equal(gold - 5, Have(FreeResourceType.Gold)); // paid
+        int armament = barracks.resourcesStored.Get(FreeResourceType.Armament);
+        Then("press BarracksUI.OnCancel");
+        Assert.Equal(armament + 1, barracks.resourcesStored.Get(FreeResourceType.Armament));
+        Then("frames 5");
+        Assert.False(barracks.training);
+        Assert.Equal(gold, Have(FreeResourceType.Gold));
+
+        ClickGeneral(hero);
+        Then("mouse 40 32", "frames 2", "rightclick", "frames 300");
+        shown = string.Concat(new[] { "press GeneralUILarge.OnClickedGatherTroops", "frames 30", "show" }.Select(Program.Act));
+        Assert.Contains("GeneralUILarge/desc: Life: 50 | Soldiers: 1 | Following", shown);
+    }
 
     // F1: one boat sails to a landing, its army walks to the keep, carries off a villager and burns, goes back aboard and sails
     // off; the raid alert shows meanwhile and the town is left in despair.

@@ -13,7 +13,7 @@ public class ServicesTests
     static string Run(params string[] lines) { return string.Concat(lines.Select(Program.Act)); }
 
     // A local HTTP server on 127.0.0.1 answering every request with body; returns its address.
-    static string Serve(string body, out HttpListener server)
+    internal static string Serve(string body, out HttpListener server)
     {
         string prefix = "http://127.0.0.1:" + new System.Random().Next(20000, 40000) + "/";
         HttpListener s = server = new HttpListener();
@@ -36,7 +36,7 @@ public class ServicesTests
         return prefix;
     }
 
-    static void Wait(Func<bool> done) { for (int i = 0; i < 100 && !done(); i++) { Thread.Sleep(50); Program.Act("frames 1"); } }
+    internal static void Wait(Func<bool> done) { for (int i = 0; i < 100 && !done(); i++) { Thread.Sleep(50); Program.Act("frames 1"); } }
 
     [Fact]
     public void I2_ChatVotesPickTheBonusAtTheNewYearAndItsWoodReachesTheKeep()
