@@ -90,9 +90,9 @@ public class MilitaryTests
 
     // D12, F5 (and D10's filter): the blacksmith of the war town forged armament only. The chamber of war trains a sword hero
     // for 50 gold (and the 5 armament it asks to have); he comes out as a general of the player's. A click on him selects him
-    // (GeneralUILarge), a right click on a cell sends him there.
+    // (GeneralUILarge), a right click on a cell sends him there, and to the vikings of a raid, whom he fights.
     [Fact]
-    public void ChamberOfWarTrainsAHeroWhomAClickSelectsAndARightClickMoves()
+    public void ChamberOfWarTrainsAHeroWhomAClickSelectsAndARightClickSendsToFight()
     {
         WarTown();
         Assert.Equal(0, Have(FreeResourceType.Tools)); // toggled off from the start
@@ -108,7 +108,18 @@ public class MilitaryTests
         Then("mouse 42 27", "frames 2", "rightclick");
         PlayUntil(() => Mathff.DistSqrdXZ(hero.general.position, new Vector3(42.5f, 0, 27.5f)) < 0.01f, 100, 5);
         Assert.True(Mathff.DistSqrdXZ(hero.general.position, new Vector3(42.5f, 0, 27.5f)) < 0.01f);
+
+        // A viking raid lands (as in F1); the hero, sent to the building the vikings make for, meets them there and fights.
+        Then("press RaiderSystem.SpawnDecider 1", "frames 2");
+        RaiderSystem.SpawnInfo raid = RaiderSystem.inst.spawns.Single();
+        PlayUntil(() => raid.state == RaiderSystem.SpawnInfo.RaidState.GoingToTarget, 100, 10);
+        int vikings = Units(raid.army);
+        Then("mouse " + (raid.armyTarget.x - 0.5f) + " " + (raid.armyTarget.z - 0.5f), "frames 2", "rightclick");
+        PlayUntil(() => Units(raid.army) < vikings, 50, 40);
+        Assert.True(Units(raid.army) < vikings);
     }
+
+    static int Units(UnitSystem.Army army) { int n = 0; for (int i = 0; i < army.groups.Count; i++) n += army.groups.data[i].units.Count; return n; }
 
     // F4, F5: with the hero trained, the blacksmith closes and the forester opens again; the votes' gold pays for barracks on
     // the road west of the blacksmith. When they stand and the forester closes, BarracksUI's train takes a villager, 5 gold and
