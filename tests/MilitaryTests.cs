@@ -37,6 +37,13 @@ public class MilitaryTests
         }
     }
 
+    // A new town on Easy (the keep at 36,27) with a forester at 34,27 and a quarry at 41,29 by its roads.
+    static void NewTownWithAForesterAndAQuarry()
+    {
+        StartTests.Play(ProductionTests.Town.Concat(ProductionTests.Road(35, 27)).Concat(ProductionTests.Build("Industry", "forester", 34, 27))
+            .Concat(ProductionTests.Road(39, 28, 40, 28)).Concat(new[] { "frames 800" }).Concat(ProductionTests.Build("Industry", "quarry", 41, 29)).ToArray());
+    }
+
     // A war town: a new town on Easy with Twitch voting on (a username looked up on a local listener). The forester and the
     // quarry save wood and stone, with the votes' 20 wood or stone a year; then, both closed for builders, the iron mine,
     // charcoal maker and blacksmith of D10 and a throne room to keep gold. The blacksmith's tools are toggled off in its
@@ -46,8 +53,7 @@ public class MilitaryTests
     static void WarTown()
     {
         votedYear = 0;
-        StartTests.Play(ProductionTests.Town.Concat(ProductionTests.Road(35, 27)).Concat(ProductionTests.Build("Industry", "forester", 34, 27))
-            .Concat(ProductionTests.Road(39, 28, 40, 28)).Concat(new[] { "frames 800" }).Concat(ProductionTests.Build("Industry", "quarry", 41, 29)).ToArray());
+        NewTownWithAForesterAndAQuarry();
         HttpListener server;
         StreamerUI.inst.usernameLookupSite = ServicesTests.Serve("{\"name\":\"kingdomstreamer\"}", out server) + "channels/";
         Then("press StreamerUI.TwitchUsername kingdomstreamer");
@@ -248,5 +254,30 @@ public class MilitaryTests
         Assert.True(shot); // an arrow was seen flying at a dragon
         Assert.IsType<Dragon>(defense.attackTarget); // the tower's own aim
         Assert.Equal(0f, (dragon.MaxHP() - dragon.HP()) % 1f); // arrows of 1 damage each
+    }
+
+    // F6 (driven off): in a new town the forester and the quarry save wood and stone; then they and the keep close for builders,
+    // and five archer towers go up on castle blocks by the keep (39-41 x 26, 39-40 x 27), each manned. A dragon comes to burn;
+    // the towers' arrows wound it until it retreats under a fifth of its HP (shot down only if arrows still in flight finish
+    // it), and the town, having driven it off (Player.DragonAlmostKill), is less afraid than after an escape.
+    [Fact]
+    public void ArcherTowersDriveADragonOffHurt()
+    {
+        NewTownWithAForesterAndAQuarry();
+        PlayUntil(() => Have(FreeResourceType.Stone) >= 62 && Have(FreeResourceType.Tree) >= 30, 100, 80);
+        StartTests.Close("mouse 41.2 29.2", "Quarry");
+        StartTests.Close("mouse 34.2 27.2", "Forester");
+        StartTests.Close("mouse 38 29", "Keep");
+        int[][] spots = { new[] { 39, 26 }, new[] { 40, 26 }, new[] { 41, 26 }, new[] { 39, 27 }, new[] { 40, 27 } };
+        foreach (string kind in new[] { "castleblock", "archer" })
+            foreach (int[] c in spots) Then(TownLifeTests.Place("Castle", kind, c[0], c[1]));
+        Building[] towers = Player.inst.Buildings.Where(b => b.UniqueName == "archer").ToArray();
+        Assert.Equal(5, towers.Length);
+        PlayUntil(() => towers.All(t => t.IsBuilt() && t.GetWorkerPercent() > 0), 100, 60);
+        Then("press DragonSpawn.DragonVisit 1");
+        Dragon dragon = DragonSpawn.inst.currentDragons.Single().dragon;
+        PlayUntil(() => DragonSpawn.inst.currentDragons.Count == 0, 50, 60);
+        Assert.True(dragon.HP() < dragon.MaxHP() / 5);
+        Assert.Equal(dragon.HP() > 0 ? 10 : 20, Mood("afraidofdragons")); // DragonAlmostKill (or DragonKill); an escape is -25
     }
 }
