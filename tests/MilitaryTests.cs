@@ -112,8 +112,9 @@ public class MilitaryTests
         Assert.Equal(hero, UnitSystem.inst.selection.Single());
         Assert.Contains("GeneralUILarge/desc: Life: 50 | Soldiers: 0 | Following", shown);
         Then("mouse 42 27", "frames 2", "rightclick");
-        PlayUntil(() => Mathff.DistSqrdXZ(hero.general.position, new Vector3(42.5f, 0, 27.5f)) < 0.01f, 100, 5);
-        Assert.True(Mathff.DistSqrdXZ(hero.general.position, new Vector3(42.5f, 0, 27.5f)) < 0.01f);
+        Func<bool> there = () => Mathff.DistSqrdXZ(hero.general.position, new Vector3(42.5f, 0, 27.5f)) < 0.01f; // the cell's centre
+        PlayUntil(there, 100, 5);
+        Assert.True(there());
 
         // A viking raid lands (as in F1); the hero, sent to the building the vikings make for, meets them there and fights.
         Then("press RaiderSystem.SpawnDecider 1", "frames 2");

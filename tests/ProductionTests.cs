@@ -152,14 +152,13 @@ public class ProductionTests
     [Fact]
     public void BakeryBakesBreadThatAHomeCollects()
     {
-        string[] again = { "rightclick", "frames 2", "rightclick", "frames 2" };
         StartTests.Play(Town.Concat(Road(35, 27)).Concat(Build("Industry", "forester", 34, 27)).Concat(Road(39, 28, 40, 28)).Concat(new[] { "frames 1000" })
             .Concat(Build("Industry", "quarry", 41, 29)).Concat(new[] { "frames 2000" }).ToArray());
         StartTests.Close("mouse 41.2 29.2", "Quarry");
         foreach (string l in Build("Industry", "charcoalmaker", 41, 27).Concat(new[] { "frames 1500" })) Program.Act(l);
         StartTests.Close("mouse 34.2 27.2", "Forester");
-        foreach (string l in Road(37, 30, 40, 29, 40, 30, 40, 31, 40, 32, 40, 33, 40, 34, 39, 34, 38, 34, 37, 34).Concat(Build("Food", "farm", 37, 31))
-            .Concat(again).Concat(Build("Food", "bakery", 41, 31)).Concat(again).Concat(new[] { "frames 600" })) Program.Act(l);
+        foreach (string l in Road(37, 30, 40, 29, 40, 30, 40, 31, 40, 32, 40, 33, 40, 34, 39, 34, 38, 34, 37, 34).Concat(TownLifeTests.Place("Food", "farm", 37, 31))
+            .Concat(TownLifeTests.Place("Food", "bakery", 41, 31)).Concat(new[] { "frames 600" })) Program.Act(l);
         StartTests.Close("mouse 41.2 27.2", "Charcoal Maker");
         StartTests.Close("mouse 38 29", "Keep");
         Building bakery = Player.inst.Buildings.Single(b => b.UniqueName == "bakery");
@@ -168,7 +167,7 @@ public class ProductionTests
         for (int i = 0; i < 30 && loaves == 0; i++) { Program.Act("frames 100"); loaves = Loaves(); }
         Assert.True(loaves > 0);
         StartTests.Close("mouse 38.2 32.2", "Farm");
-        foreach (string l in Build("Town", "smallhouse", 41, 33).Concat(again)) Program.Act(l);
+        foreach (string l in TownLifeTests.Place("Town", "smallhouse", 41, 33)) Program.Act(l);
         int most = loaves;
         for (int i = 0; i < 40 && loaves >= most; i++) { Program.Act("frames 100"); most = System.Math.Max(most, loaves); loaves = Loaves(); }
         Assert.True(loaves < most, "no bread collected"); // nothing else takes bread: the keep's haulers are closed
