@@ -37,13 +37,6 @@ public class MilitaryTests
         }
     }
 
-    // A new town on Easy (the keep at 36,27) with a forester at 34,27 and a quarry at 41,29 by its roads.
-    static void NewTownWithAForesterAndAQuarry()
-    {
-        StartTests.Play(ProductionTests.Town.Concat(ProductionTests.Road(35, 27)).Concat(ProductionTests.Build("Industry", "forester", 34, 27))
-            .Concat(ProductionTests.Road(39, 28, 40, 28)).Concat(new[] { "frames 800" }).Concat(ProductionTests.Build("Industry", "quarry", 41, 29)).ToArray());
-    }
-
     // A war town: a new town on Easy with Twitch voting on (a username looked up on a local listener). The forester and the
     // quarry save wood and stone, with the votes' 20 wood or stone a year; then, both closed for builders, the iron mine,
     // charcoal maker and blacksmith of D10 and a throne room to keep gold. The blacksmith's tools are toggled off in its
@@ -53,7 +46,7 @@ public class MilitaryTests
     static void WarTown()
     {
         votedYear = 0;
-        NewTownWithAForesterAndAQuarry();
+        ProductionTests.NewTownWithAForesterAndAQuarry();
         HttpListener server;
         StreamerUI.inst.usernameLookupSite = ServicesTests.Serve("{\"name\":\"kingdomstreamer\"}", out server) + "channels/";
         Then("press StreamerUI.TwitchUsername kingdomstreamer");
@@ -264,7 +257,7 @@ public class MilitaryTests
     [Fact]
     public void ArcherTowersDriveADragonOffHurt()
     {
-        NewTownWithAForesterAndAQuarry();
+        ProductionTests.NewTownWithAForesterAndAQuarry();
         PlayUntil(() => Have(FreeResourceType.Stone) >= 62 && Have(FreeResourceType.Tree) >= 30, 100, 80);
         StartTests.Close("mouse 41.2 29.2", "Quarry");
         StartTests.Close("mouse 34.2 27.2", "Forester");

@@ -61,13 +61,20 @@ public class ProductionTests
         Assert.Contains("OutputUI/title: Stone Output:", shown);
     }
 
+    // A new town on Easy (the keep at 36,27) with a forester at 34,27 and a quarry at 41,29 by its roads.
+    internal static void NewTownWithAForesterAndAQuarry()
+    {
+        StartTests.Play(Town.Concat(Road(35, 27)).Concat(Build("Industry", "forester", 34, 27)).Concat(Road(39, 28, 40, 28)).Concat(new[] { "frames 800" })
+            .Concat(Build("Industry", "quarry", 41, 29)).ToArray());
+    }
+
     // D7 (iron): the deposit at 31,34 lies past trees by the lake. From a new town whose forester and quarry have worked for
     // the frames given, then closed to free builders and miners: roads north to 37,34 and west to 35,34, bridges over 35-33,35,
     // and an iron mine at 32,34 facing the deposit, then the buildings named (tab, name, x, z).
     static void IronMineFromANewTown(int frames, params (string, string, int, int)[] more)
     {
-        StartTests.Play(Town.Concat(Road(35, 27)).Concat(Build("Industry", "forester", 34, 27)).Concat(Road(39, 28, 40, 28)).Concat(new[] { "frames 800" })
-            .Concat(Build("Industry", "quarry", 41, 29)).Concat(new[] { "frames " + frames }).ToArray());
+        NewTownWithAForesterAndAQuarry();
+        Program.Act("frames " + frames);
         StartTests.Close("mouse 41.2 29.2", "Quarry");
         StartTests.Close("mouse 34.2 27.2", "Forester");
         string[] bridges = Road(35, 35, 34, 35, 33, 35).Select(l => l.Replace("OnBuild road", "OnBuild bridge")).ToArray();
