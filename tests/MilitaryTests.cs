@@ -250,28 +250,62 @@ public class MilitaryTests
         Assert.Equal(0f, (dragon.MaxHP() - dragon.HP()) % 1f); // arrows of 1 damage each
     }
 
-    // F6 (driven off): in a new town the forester and the quarry save wood and stone; then they and the keep close for builders,
-    // and five archer towers go up on castle blocks by the keep (39-41 x 26, 39-40 x 27), each manned. A dragon comes to burn;
-    // the towers' arrows wound it until it retreats under a fifth of its HP (shot down only if arrows still in flight finish
-    // it), and the town, having driven it off (Player.DragonAlmostKill), is less afraid than after an escape.
-    [Fact]
-    public void ArcherTowersDriveADragonOffHurt()
+    // A new town whose forester and quarry save the stone and wood for five archer towers on castle blocks by the keep (39-41 x 26,
+    // 39-40 x 27) and for the bare castle blocks given; then they and the keep close for builders, and all go up, each tower manned.
+    static Building[] ArcherTowers(params int[][] blocks)
     {
         ProductionTests.NewTownWithAForesterAndAQuarry();
-        PlayUntil(() => Have(FreeResourceType.Stone) >= 62 && Have(FreeResourceType.Tree) >= 30, 100, 80);
+        PlayUntil(() => Have(FreeResourceType.Stone) >= 62 + 2 * blocks.Length && Have(FreeResourceType.Tree) >= 30, 100, 80);
         StartTests.Close("mouse 41.2 29.2", "Quarry");
         StartTests.Close("mouse 34.2 27.2", "Forester");
         StartTests.Close("mouse 38 29", "Keep");
+        foreach (int[] c in blocks) Then(TownLifeTests.Place("Castle", "castleblock", c[0], c[1]));
         int[][] spots = { new[] { 39, 26 }, new[] { 40, 26 }, new[] { 41, 26 }, new[] { 39, 27 }, new[] { 40, 27 } };
         foreach (string kind in new[] { "castleblock", "archer" })
             foreach (int[] c in spots) Then(TownLifeTests.Place("Castle", kind, c[0], c[1]));
         Building[] towers = Player.inst.Buildings.Where(b => b.UniqueName == "archer").ToArray();
         Assert.Equal(5, towers.Length);
         PlayUntil(() => towers.All(t => t.IsBuilt() && t.GetWorkerPercent() > 0), 100, 60);
+        return towers;
+    }
+
+    // F6 (driven off): five manned archer towers by the keep. A dragon comes to burn; the towers' arrows wound it until it
+    // retreats under a fifth of its HP (shot down only if arrows still in flight finish it), and the town, having driven it
+    // off (Player.DragonAlmostKill), is less afraid than after an escape.
+    [Fact]
+    public void ArcherTowersDriveADragonOffHurt()
+    {
+        ArcherTowers();
         Then("press DragonSpawn.DragonVisit 1");
         Dragon dragon = DragonSpawn.inst.currentDragons.Single().dragon;
         PlayUntil(() => DragonSpawn.inst.currentDragons.Count == 0, 50, 60);
         Assert.True(dragon.HP() < dragon.MaxHP() / 5);
         Assert.Equal(dragon.HP() > 0 ? 10 : 20, Mood("afraidofdragons")); // DragonAlmostKill (or DragonKill); an escape is -25
+    }
+
+    // F2, I1: five manned archer towers by the keep, and two bare castle blocks south of them (37-38 x 25). The ogre of a raid
+    // landing south of the town (seed 1) makes for castle blocks and towers first: it smashes the two bare blocks under the
+    // towers' arrows, turns back and falls. The first ogre kill is an achievement: IntegrationManager hands it to GOG Galaxy
+    // (its stand-in), which records it and answers the game's achievement listener.
+    [Fact]
+    public void ArcherTowersKillAnOgreForAnAchievement()
+    {
+        ArcherTowers(new[] { 37, 25 }, new[] { 38, 25 });
+        Then("seed 1");
+        RaiderSystem.inst.SpawnDecider(0, 1);
+        var log = new System.IO.StringWriter();
+        System.IO.TextWriter stderr = Console.Error;
+        Console.SetError(log); // Debug.Log's
+        SiegeMonster ogre = null;
+        try { PlayUntil(() => (ogre = ogre ?? Object.FindObjectOfType<SiegeMonster>()) != null && ogre.life <= 0, 50, 60); }
+        finally { Console.SetError(stderr); }
+        Assert.True(ogre.life <= 0);
+        Assert.Equal(2, Player.inst.Buildings.Count(b => b.UniqueName == "rubble" && b.transform.position.z == 25));
+        Assert.True(IntegrationManager.inst.UseAchievements());
+        bool unlocked = false;
+        uint time = 0;
+        Galaxy.Api.GalaxyInstance.Stats().GetAchievement("first_ogrekill", ref unlocked, ref time);
+        Assert.True(unlocked);
+        Assert.Contains("OnAchievementUnlocked: first_ogrekill", log.ToString());
     }
 }
