@@ -399,4 +399,48 @@ public class BuildingTests
     {
         return road.GetComponentInChildren<MeshFilter>().sharedMesh.name;
     }
+
+    // B8: Keep.TryLevelUp, called when a chamber of war is placed, counts a chamber of war, a throne room and a great hall once
+    // each and raises the keep a level a call; one chamber may stand at a time (BuildingCostUpdater). A new town on Peaceful
+    // (no dragon burns the rooms) with Twitch voting on: the votes bring stone and wood for a throne room, built by the
+    // villagers of the closed forester and quarry, then gold, with both at work again. The first chamber raises the keep to
+    // "Castle"; a great hall raises nothing by itself; the chamber, demolished while it waits for builders and placed again,
+    // raises the keep to "Great Castle", and once more to "Citadel", the last level: the three rooms count.
+    [Fact]
+    public void B8_EachChamberOfWarPlacedRaisesTheKeepALevelUpToTheCastleRoomsThatStand()
+    {
+        System.Func<FreeResourceType, int> have = MilitaryTests.Have;
+        ProductionTests.NewTownWithAForesterAndAQuarry(peaceful: true);
+        MilitaryTests.TwitchOn();
+        MilitaryTests.Voting(() => have(FreeResourceType.Tree) >= 20 && have(FreeResourceType.Stone) >= 40, 80, () => have(FreeResourceType.Stone) < 40 ? "石头" : "木头");
+        StartTests.Close("mouse 41.2 29.2", "Quarry");
+        StartTests.Close("mouse 34.2 27.2", "Forester");
+        Then(TownLifeTests.Place("Castle", "throneroom", 40, 25));
+        MilitaryTests.Voting(() => MilitaryTests.Built("throneroom") != null, 80, () => "金币");
+        foreach (var (mouse, title) in new[] { ("mouse 41.2 29.2", "Quarry"), ("mouse 34.2 27.2", "Forester") })
+        {
+            StartTests.ClickOn(mouse, "titleText: " + title);
+            Then(new[] { "press WorkerUI.openCheckbox true", "frames 3", "rightclick", "frames 2" });
+        }
+        Upgradeable keep = Player.inst.keep.GetComponent<Upgradeable>();
+        var levels = new System.Collections.Generic.List<int>();
+        foreach (string room in new[] { "chamberofwar", "greathall", "chamberofwar", "chamberofwar" })
+        {
+            int gold = room == "greathall" ? 100 : 50;
+            MilitaryTests.Voting(() => have(FreeResourceType.Gold) >= gold && have(FreeResourceType.Stone) >= 50 && have(FreeResourceType.Tree) >= 30, 400,
+                () => have(FreeResourceType.Gold) < gold ? "金币" : "石头");
+            Then(new[] { "key Backspace", "frames 300" });
+            if (Player.inst.Buildings.Any(b => b.UniqueName == room))
+            {
+                Assert.Contains("ConstructUI/buildingTitle: Chamber of War", StartTests.ClickOn("mouse 37.6 25.6", "buildingTitle: Chamber of War"));
+                Then(new[] { "press ConstructUI.Trash", "frames 3", "rightclick", "frames 2" });
+            }
+            Then(TownLifeTests.Place("Castle", room, 37, room == "greathall" ? 23 : 25));
+            levels.Add(keep.level);
+        }
+        Assert.Equal(new[] { 1, 1, 2, 3 }, levels);
+        Assert.True(keep.upgrades[3].model.activeSelf);
+        Assert.Equal("Citadel", keep.upgrades[3].description);
+        Assert.True(keep.IsFullyUpgraded());
+    }
 }

@@ -24,11 +24,11 @@ public class MilitaryTests
     static Building At(Cell c) { return c.OccupyingStructure.FirstOrDefault(); }
 
     static int votedYear;
-    static int Have(FreeResourceType t) { return Player.inst.Resources.Get(t); }
-    static Building Built(string name) { return Player.inst.Buildings.FirstOrDefault(b => b.UniqueName == name && b.IsBuilt()); }
+    internal static int Have(FreeResourceType t) { return Player.inst.Resources.Get(t); }
+    internal static Building Built(string name) { return Player.inst.Buildings.FirstOrDefault(b => b.UniqueName == name && b.IsBuilt()); }
 
     // Plays on as PlayUntil does, 100 frames at a time; at the start of each year the Twitch chat votes for what vote() names.
-    static void Voting(Func<bool> done, int max, Func<string> vote)
+    internal static void Voting(Func<bool> done, int max, Func<string> vote)
     {
         for (int i = 0; i < max && !done(); i++)
         {
@@ -37,21 +37,26 @@ public class MilitaryTests
         }
     }
 
-    // A war town: a new town on Easy with Twitch voting on (a username looked up on a local listener). The forester and the
-    // quarry save wood and stone, with the votes' 20 wood or stone a year; then, both closed for builders, the iron mine,
-    // charcoal maker and blacksmith of D10 and a throne room to keep gold. The blacksmith's tools are toggled off in its
-    // BlacksmithFilterUI (armament only) and the keep closes so that its haulers staff the mine. The votes now bring 20 gold
-    // a year; with 50 the mine closes for builders and a chamber of war is placed by the keep, and play goes on until it
-    // stands, with 50 gold and 5 armament in hand.
-    static void WarTown()
+    // Turns Twitch voting on: the streamer's username is looked up on a local listener.
+    internal static void TwitchOn()
     {
         votedYear = 0;
-        ProductionTests.NewTownWithAForesterAndAQuarry();
         HttpListener server;
         StreamerUI.inst.usernameLookupSite = ServicesTests.Serve("{\"name\":\"kingdomstreamer\"}", out server) + "channels/";
         Then("press StreamerUI.TwitchUsername kingdomstreamer");
         ServicesTests.Wait(() => StreamerUI.inst.TwitchMode);
         server.Stop();
+    }
+
+    // A war town: a new town on Easy with Twitch voting on. The forester and the quarry save wood and stone, with the votes'
+    // 20 wood or stone a year; then, both closed for builders, the iron mine, charcoal maker and blacksmith of D10 and a throne
+    // room to keep gold. The blacksmith's tools are toggled off in its BlacksmithFilterUI (armament only) and the keep closes
+    // so that its haulers staff the mine. The votes now bring 20 gold a year; with 50 the mine closes for builders and a
+    // chamber of war is placed by the keep, and play goes on until it stands, with 50 gold and 5 armament in hand.
+    static void WarTown()
+    {
+        ProductionTests.NewTownWithAForesterAndAQuarry();
+        TwitchOn();
         Voting(() => Have(FreeResourceType.Tree) >= 75 && Have(FreeResourceType.Stone) >= 60, 80, () => Have(FreeResourceType.Tree) < 75 ? "木头" : "石头");
         StartTests.Close("mouse 41.2 29.2", "Quarry");
         StartTests.Close("mouse 34.2 27.2", "Forester");

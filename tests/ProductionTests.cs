@@ -61,10 +61,10 @@ public class ProductionTests
         Assert.Contains("OutputUI/title: Stone Output:", shown);
     }
 
-    // A new town on Easy (the keep at 36,27) with a forester at 34,27 and a quarry at 41,29 by its roads.
-    internal static void NewTownWithAForesterAndAQuarry()
+    // A new town on Easy, or Peaceful (no raids, no dragons), with the keep at 36,27, a forester at 34,27 and a quarry at 41,29 by its roads.
+    internal static void NewTownWithAForesterAndAQuarry(bool peaceful = false)
     {
-        StartTests.Play(Town.Concat(Road(35, 27)).Concat(Build("Industry", "forester", 34, 27)).Concat(Road(39, 28, 40, 28)).Concat(new[] { "frames 800" })
+        StartTests.Play(Town.Select(l => peaceful ? l.Replace("OnClickedEasyMode", "OnClickedPeacefulMode") : l).Concat(Road(35, 27)).Concat(Build("Industry", "forester", 34, 27)).Concat(Road(39, 28, 40, 28)).Concat(new[] { "frames 800" })
             .Concat(Build("Industry", "quarry", 41, 29)).ToArray());
     }
 
@@ -233,23 +233,6 @@ public class ProductionTests
         StartTests.FromSave("key Alpha3");
         StartTests.FreeBuildersInTheSave();
         return Build("Castle", "chamberofwar", 41, 31).Concat(new[] { "rightclick", "frames 2", "rightclick", "frames 5", "show" }).ToArray();
-    }
-
-    // B8: the keep of the save is at its first level (the throne room, placed before, did not raise it). Placing the chamber
-    // of war raises it one level (Keep.TryLevelUp counts the chamber and the throne room; Upgradeable.TryUpgrade goes one step):
-    // the "Castle" model shows, and the next upgrade KeepUI would name is "Great Castle" (a great hall needs 100 gold: not here).
-    [Fact]
-    public void B8_PlacingAChamberOfWarRaisesTheKeepALevel()
-    {
-        string[] build = ChamberOfWarFromSave();
-        Upgradeable keep = Player.inst.keep.GetComponent<Upgradeable>();
-        Assert.Equal(0, keep.level);
-        string shown = string.Concat(build.Select(Program.Act));
-        Assert.Contains("goldTextUI: 10/1000", shown);
-        Assert.False(Player.inst.Buildings.Single(b => b.UniqueName == "chamberofwar").IsBuilt());
-        Assert.Equal(1, Player.inst.keep.level);
-        Assert.True(keep.upgrades[1].model.activeSelf);
-        Assert.Equal("Great Castle", keep.upgrades[keep.level + 1].description);
     }
 
     // D12: the freed villagers build the chamber of war; selected, its ChamberOfWarUI offers a sword hero for 50 gold and
