@@ -84,12 +84,18 @@ public class MilitaryTests
         return war.heros.First(h => h != null);
     }
 
-    // Clicks the general, with the camera centred on the keep (Backspace) and come to rest; returns what shows.
+    // Clicks the general, with the camera centred on the keep (Backspace) and come to rest, until he is selected (a villager
+    // passing under the pointer takes the click); returns what shows.
     static string ClickGeneral(UnitSystem.Army army)
     {
         Then("rightclick", "frames 5", "key Backspace", "frames 300");
-        Vector3 g = army.general.position;
-        return string.Concat(new[] { "mouse " + (g.x - 0.5f) + " " + (g.z - 0.5f), "frames 2", "click", "frames 5", "show" }.Select(Program.Act));
+        string shown = "";
+        for (int i = 0; i < 5 && !UnitSystem.inst.selection.Contains(army); i++)
+        {
+            Vector3 g = army.general.position;
+            shown = string.Concat(new[] { "rightclick", "frames 2", "mouse " + (g.x - 0.5f) + " " + (g.z - 0.5f), "frames 2", "click", "frames 5", "show" }.Select(Program.Act));
+        }
+        return shown;
     }
 
     // D12, F5 (and D10's filter): the blacksmith of the war town forged armament only. The chamber of war trains a sword hero
