@@ -415,8 +415,9 @@ public class BuildingTests
         MilitaryTests.Voting(() => have(FreeResourceType.Tree) >= 20 && have(FreeResourceType.Stone) >= 40, 80, () => have(FreeResourceType.Stone) < 40 ? "石头" : "木头");
         StartTests.Close("mouse 41.2 29.2", "Quarry");
         StartTests.Close("mouse 34.2 27.2", "Forester");
-        Then(TownLifeTests.Place("Castle", "throneroom", 40, 25));
+        Then(new[] { "key Backspace", "frames 300" }, TownLifeTests.Place("Castle", "throneroom", 40, 25)); // with the camera at rest on the keep
         MilitaryTests.Voting(() => MilitaryTests.Built("throneroom") != null, 80, () => "金币");
+        Assert.NotNull(MilitaryTests.Built("throneroom"));
         foreach (var (mouse, title) in new[] { ("mouse 41.2 29.2", "Quarry"), ("mouse 34.2 27.2", "Forester") })
         {
             StartTests.ClickOn(mouse, "titleText: " + title);
@@ -437,7 +438,7 @@ public class BuildingTests
             }
             Then(TownLifeTests.Place("Castle", room, 37, room == "greathall" ? 23 : 25));
             levels.Add(keep.level);
-        }
+            }
         Assert.Equal(new[] { 1, 1, 2, 3 }, levels);
         Assert.True(keep.upgrades[3].model.activeSelf);
         Assert.Equal("Citadel", keep.upgrades[3].description);
