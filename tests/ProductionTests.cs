@@ -61,10 +61,12 @@ public class ProductionTests
         Assert.Contains("OutputUI/title: Stone Output:", shown);
     }
 
-    // A new town on Easy, or Peaceful (no raids, no dragons), with the keep at 36,27, a forester at 34,27 and a quarry at 41,29 by its roads.
+    // A new town on Easy, or Peaceful (no raids, no dragons), with the keep at 36,27, a forester at 34,27 and a quarry at
+    // 41,29 by its roads.
     internal static void NewTownWithAForesterAndAQuarry(bool peaceful = false)
     {
-        StartTests.Play(Town.Select(l => peaceful ? l.Replace("OnClickedEasyMode", "OnClickedPeacefulMode") : l).Concat(Road(35, 27)).Concat(Build("Industry", "forester", 34, 27)).Concat(Road(39, 28, 40, 28)).Concat(new[] { "frames 800" })
+        StartTests.Play(Town.Select(l => peaceful ? l.Replace("OnClickedEasyMode", "OnClickedPeacefulMode") : l).Concat(Road(35, 27))
+            .Concat(Build("Industry", "forester", 34, 27)).Concat(Road(39, 28, 40, 28)).Concat(new[] { "frames 800" })
             .Concat(Build("Industry", "quarry", 41, 29)).ToArray());
     }
 
