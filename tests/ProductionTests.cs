@@ -227,23 +227,18 @@ public class ProductionTests
         Assert.Contains("foodTextUI: " + food + "/50", shown);
     }
 
-    // From the town save (year 34, throne room built, 50 wood, 60 stone, 60 gold, every villager at work): the player closes
-    // both farms, the quarry at 41,29 and the forester (WorkerUI's open checkbox) so that three villagers are free to build,
-    // and places a chamber of war (20 wood, 40 stone, 50 gold) on the free land 41-42 x 31-32 by the road and the quarry.
-    static string[] ChamberOfWarFromSave()
-    {
-        StartTests.FromSave("key Alpha3");
-        StartTests.FreeBuildersInTheSave();
-        return Build("Castle", "chamberofwar", 41, 31).Concat(new[] { "rightclick", "frames 2", "rightclick", "frames 5", "show" }).ToArray();
-    }
-
-    // D12: the freed villagers build the chamber of war; selected, its ChamberOfWarUI offers a sword hero for 50 gold and
-    // 5 armament and an archer hero for 50 gold and 5 tools. The save has neither armament nor tools (and 10 gold left), so
-    // both train buttons are refused: nothing is paid, no hero trains, no army appears.
+    // D12: from the town save (year 34, throne room built, 50 wood, 60 stone, 60 gold, every villager at work), the player
+    // closes both farms, the quarry at 41,29 and the forester so that three villagers are free to build, and places a chamber
+    // of war (20 wood, 40 stone, 50 gold) on the free land 41-42 x 31-32 by the road and the quarry. The freed villagers build
+    // it; selected, its ChamberOfWarUI offers a sword hero for 50 gold and 5 armament and an archer hero for 50 gold and 5
+    // tools. The save has neither armament nor tools (and 10 gold left), so both train buttons are refused: nothing is paid,
+    // no hero trains, no army appears.
     [Fact]
     public void D12_ChamberOfWarOffersHeroesTheSaveCannotPay()
     {
-        foreach (string line in ChamberOfWarFromSave()) Program.Act(line);
+        StartTests.FromSave("key Alpha3");
+        StartTests.FreeBuildersInTheSave();
+        foreach (string line in Build("Castle", "chamberofwar", 41, 31).Concat(new[] { "rightclick", "frames 2", "rightclick", "frames 5" })) Program.Act(line);
         Building chamber = Player.inst.Buildings.Single(b => b.UniqueName == "chamberofwar");
         for (int i = 0; i < 40 && !chamber.IsBuilt(); i++) Program.Act("frames 100");
         Assert.True(chamber.IsBuilt());
