@@ -45,6 +45,9 @@ public static class Scene
             weather.SFX_thunder = new[] { Clip("Thunder") };
             weather.fogToDistCurve = Line(0, 0, 1, 1);
             weather.SummerTime = 60; // the rain window (after the first 20 s, before the last 20 s) needs a summer over 40 s
+            // A meal a year: a farm's Yield is its wheat per year (Field.BaseYearly), and a homemaker carries a few a trip.
+            // At the code's 5 s a villager would eat 17 a year, more than a farm grows, and the housed would starve by a full keep.
+            player.SecondsPerEat = weather.SummerTime + weather.WinterTimeEasy;
             foreach (Type t in new[] { typeof(TreeSystem), typeof(BirdSystem), typeof(JobSystem), G("Assets.TimeManager"),
                 typeof(FreeResourceManager), typeof(Assets.Code.FireManager), typeof(RaiderSystem), typeof(Assets.Code.DragonSpawn),
                 typeof(ProjectileSystem), typeof(WavePlacer), typeof(Assets.ResourceTextStackManager), typeof(EffectsMan),

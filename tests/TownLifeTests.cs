@@ -72,13 +72,15 @@ public class TownLifeTests
         Assert.Equal(Player.inst.Workers.Count, Player.inst.Residentials.Cast<Home>().Sum(h => h.Residents.Count));
         string shown = Act("frames 300", "show");
         Assert.Contains("found a satisfactory home and decided to stay to serve you", shown);
-        Assert.Contains("died of starvation", shown); // with more than five villagers, the unfed ones in homes may starve (Player.EatFood)
+        // A meal a year: with more than five villagers, those in homes that miss two may starve (Player.EatFood).
+        for (int i = 0; i < 80 && !shown.Contains("died of starvation"); i++) shown = Act("frames 100", "show");
+        Assert.Contains("died of starvation", shown);
     }
 
     [Fact]
     public void C3_TheHomemakerFetchesTheFarmsWheatFromTheKeepAndTheResidentsEatIt()
     {
-        Play(Town, Roads(), Place("Town", "smallhouse", 26, 25), Place("Food", "farm", 26, 21), new[] { "frames 1000" });
+        Play(Town, Roads(), Place("Town", "smallhouse", 26, 25), Place("Food", "farm", 26, 21), new[] { "frames 2000" });
         Home home = Player.inst.Residentials.Cast<Home>().Single();
         Assert.Equal(5, home.Residents.Count);
         Assert.True(Player.inst.currConsumption.foodPeople > 3); // more than the 3 wheat a new house starts with
