@@ -88,6 +88,21 @@ public class NatureTests
         Assert.True(Assets.Code.FireManager.inst.fireContainer.GetComponentsInChildren<Fire>().Count(f => f.Cell != wood) > 0); // spread
     }
 
+    // In heavy rain lightning strikes at random, and in a town of more than 20 a strike on a tree or a building, with a building
+    // near, starts a fire. The town of tests/data/city has 45 villagers; each summer the 2 key (then 3) orders heavy rain.
+    [Fact]
+    public void LightningInHeavyRainSetsATownOfMoreThanTwentyOnFire()
+    {
+        StartTests.FromSave("city", new[] { "key Alpha3", "seed 2" });
+        FieldInfo madeFire = typeof(Weather).GetField("lightningMadeFire", BindingFlags.NonPublic | BindingFlags.Instance);
+        for (int i = 0; i < 1500 && !(bool)madeFire.GetValue(Weather.inst); i++)
+            Then(Weather.inst.season == Weather.Season.Summer && Weather.CurrentWeather != Weather.WeatherType.HeavyRain && i % 20 == 0 ? "key Alpha2" : "key Alpha3", "frames 20");
+        Assert.True((bool)madeFire.GetValue(Weather.inst));
+        Assert.Equal(Weather.WeatherType.HeavyRain, Weather.CurrentWeather);
+        Assert.True(Player.inst.TotalWorkers() > 20);
+        Assert.NotEmpty(Assets.Code.FireManager.inst.fireContainer.GetComponentsInChildren<Fire>());
+    }
+
     [Fact]
     public void MusicGoesFromTheMenuThroughTheIntroToLayersByTheTown()
     {

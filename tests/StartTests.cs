@@ -30,11 +30,14 @@ public class StartTests
 
     // Loads the town of tests/data/town (saved in play by tests/data/town.txt: year 34, the keep at 36,27, a throne room at 32,24,
     // the top tax, 5 villagers all at work, 50 wood, 60 stone, 60 gold) through the main menu, from a fresh data folder; plays the lines.
-    public static string FromSave(params string[] lines)
+    public static string FromSave(params string[] lines) { return FromSave("town", lines); }
+
+    // The same from the save named (tests/data/city: see city.txt).
+    public static string FromSave(string save, string[] lines)
     {
-        string slot = Path.Combine(SaveTests.NewDataFolder(), "Saves", "town");
+        string slot = Path.Combine(SaveTests.NewDataFolder(), "Saves", save);
         Directory.CreateDirectory(slot);
-        foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "data", "town")))
+        foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "data", save)))
             File.Copy(file, Path.Combine(slot, Path.GetFileName(file)));
         return Play(new[] { "seed 2", "frames 5", "press MainMenuMode.OnClickedLoad", "frames 2", "press SaveLoadOption.clickable", "frames 30" }.Concat(lines).ToArray());
     }
