@@ -438,7 +438,7 @@ public class BuildingTests
             }
             Then(TownLifeTests.Place("Castle", room, 37, room == "greathall" ? 23 : 25));
             levels.Add(keep.level);
-            }
+        }
         Assert.Equal(new[] { 1, 1, 2, 3 }, levels);
         Assert.True(keep.upgrades[3].model.activeSelf);
         Assert.Equal("Citadel", keep.upgrades[3].description);
