@@ -140,4 +140,37 @@ public class TownLifeTests
         Assert.Equal(9, Player.inst.keep.woodStack.Count());
         Assert.Contains("woodTextUI: 9", shown);
     }
+
+    // tests/data/crowd: the town of city.txt played on to the winter of year 42 (crowd.txt): 131 villagers, a hospital with
+    // two healers; the eldest has a quarter of a year to live (Villager.life runs down with game time).
+    static Villager[] Villagers() { return Player.inst.Workers.data.Take(Player.inst.Workers.Count).ToArray(); }
+
+    [Fact]
+    public void C7_TheEldestDieOfOldAge()
+    {
+        StartTests.FromSave("crowd", new[] { "key Alpha3" });
+        string[] elders = Villagers().Where(v => v.life < Weather.inst.TimeInYear()).Select(v => v.name).ToArray();
+        string shown = "";
+        for (int i = 0; i < 15 && !shown.Contains(" has died of old age."); i++) shown = Act("frames 100", "show");
+        Assert.Contains(elders, name => shown.Contains("LogEntry(Clone)/text: " + name + " has died of old age."));
+    }
+
+    // In a town of 40 or more, every 120 s a roll may kill a villager by mishap; at 75 or more it may bring the plague. With seed 4
+    // the first roll (2000 frames in) is a death and the second a plague; the hospital's healers walk to the sick and cure them
+    // before the plague kills them (40 s).
+    [Fact]
+    public void C7_MishapsAndThePlagueStrikeABigTownAndTheHospitalsHealersCureTheSick()
+    {
+        StartTests.FromSave("crowd", new[] { "key Alpha3", "seed 4" });
+        string[] mishaps = { "一位平民不幸死亡，死因不明。", "陛下，我们其中一位平民不幸溺死了。", "陛下，我们其中一位平民不幸死于木材砍伐事故中。", "Sire, one of our peasants died in a stone mining accident" };
+        string shown = "";
+        for (int i = 0; i < 300 && !mishaps.Any(shown.Contains); i++) shown = Act("frames 100", "show");
+        Assert.Contains(mishaps, m => shown.Contains("LogEntry(Clone)/text: " + m));
+        for (int i = 0; i < 300 && !Villagers().Any(v => v.sick); i++) Act("frames 100");
+        Villager[] sick = Villagers().Where(v => v.sick).ToArray();
+        Assert.True(Player.inst.TotalWorkers() >= 75);
+        Assert.Contains("可怕的瘟疫席卷了王国领地！", Act("show"));
+        Act("frames 500"); // 30 s
+        Assert.Contains(sick, v => Villagers().Contains(v) && !v.sick && v.sickTime > 0f); // cured: still here, sick for a while, well now
+    }
 }
