@@ -32,7 +32,7 @@ public class StartTests
     // the top tax, 5 villagers all at work, 50 wood, 60 stone, 60 gold) through the main menu, from a fresh data folder; plays the lines.
     public static string FromSave(params string[] lines) { return FromSave("town", lines); }
 
-    // The same from the save named (tests/data/city: see city.txt).
+    // The same from the save named (tests/data/city: see city.txt; tests/data/crowd: see crowd.txt).
     public static string FromSave(string save, string[] lines)
     {
         string slot = Path.Combine(SaveTests.NewDataFolder(), "Saves", save);
