@@ -1,6 +1,6 @@
 // The start (Unity's host part): builds the scene, runs the frame loop and takes the player's actions from standard
-// input, one a line, printing what they produce. See README: frames N, key K, mouse X Z, click, rightclick,
-// press Object.Member[.Member] [arg], chat TEXT, show; and seed N (seeds UnityEngine.Random: a repeatable run).
+// input, one a line, printing what they produce. See README: frames N, key K, hold K, release K, wheel N, mouse X Z, click,
+// rightclick, press Object[N].Member[.Member] [arg], chat TEXT, show; and seed N (seeds UnityEngine.Random: a repeatable run).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -38,6 +38,8 @@ public static class Program
         {
             case "frames": Frames(int.Parse(rest)); return "";
             case "key": Press((KeyCode)Enum.Parse(typeof(KeyCode), rest), Input.SetKey); return "";
+            case "hold": case "release": Input.SetKey((KeyCode)Enum.Parse(typeof(KeyCode), rest), w[0] == "hold"); return ""; // Mouse0-2: the buttons
+            case "wheel": Input.SetAxis("Mouse ScrollWheel", F(rest)); return ""; // for the next frame
             case "click": Press(0, Input.SetMouseButton); return "";
             case "rightclick": Press(1, Input.SetMouseButton); return "";
             case "mouse":
@@ -71,8 +73,9 @@ public static class Program
 
     static float F(string s) { return float.Parse(s, CultureInfo.InvariantCulture); }
 
-    /// <summary>press Object.Member[.Member...] [arg]: Object is a component's class name (or an object's name) in the scene;
-    /// the last member is a method (called with arg converted to its parameter), or a Button (clicked), Toggle (flipped,
+    /// <summary>press Object[N].Member[.Member...] [arg]: Object is a component's class name (or an object's name) in the scene,
+    /// [N] the Nth of that class from 0 (in the order show lists them);
+    /// the last member is a method (called with arg converted to its parameter), or a Button (or its object: clicked), Toggle (flipped,
     /// or set to arg) or Slider (set to arg), as a UI control wired to it would do; a pointer handler gets the pointer's event.</summary>
     public static string Invoke(string spec)
     {
@@ -84,6 +87,7 @@ public static class Program
         for (int i = 1; i < path.Length - 1; i++) target = target.GetType().GetField(path[i]).GetValue(target);
         FieldInfo f = target.GetType().GetField(name);
         object v = f != null ? f.GetValue(target) : null;
+        if (v is GameObject) v = ((GameObject)v).transform; // a button's object
         if (v is Component && !(v is Selectable)) v = ((Component)v).GetComponentInChildren<Selectable>(); // a widget's own control
         if (v is Button) { ((Button)v).onClick.Invoke(); return ""; }
         if (v is Toggle) { Toggle t = (Toggle)v; t.isOn = arg == null ? !t.isOn : bool.Parse(arg); return ""; }
@@ -111,11 +115,14 @@ public static class Program
         return System.Convert.ChangeType(arg, t, CultureInfo.InvariantCulture);
     }
 
-    // The first active scene component whose class is named name, else the component of the object so named that has the member.
+    // The first (or name[N]: the Nth) active scene component whose class is named name, else the component of the object so
+    // named that has the member.
     static object Find(string name, string member)
     {
+        string[] nth = name.TrimEnd(']').Split('[');
+        int n = nth.Length > 1 ? int.Parse(nth[1]) : 0;
         foreach (MonoBehaviour b in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
-            if (b.GetType().Name == name) return b;
+            if (b.GetType().Name == nth[0] && n-- == 0) return b;
         foreach (MonoBehaviour b in Named(name).GetComponents<MonoBehaviour>())
             if (b.GetType().GetMember(member, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Length > 0) return b;
         throw new ArgumentException("no " + member + " on " + name);

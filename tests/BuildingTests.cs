@@ -235,18 +235,15 @@ public class BuildingTests
     }
 
     // B5: the button held down beside the keep while the mouse is dragged two cells on lays a straight line of three roads, pending
-    // until the button is let go, then placed. The start's click lets go at once, so the test holds the stand-in's button.
+    // until the button is let go (the start's hold and release), then placed.
     [Fact]
     public void DraggingTheMouseLaysALineOfRoads()
     {
         Found();
         Cell[] line = Exits().Select(e => Enumerable.Range(0, 3).Select(i => C(e.start.x + i * e.dx, e.start.z + i * e.dz)).ToArray()).First(l => l.All(Free));
-        Then(Pick("Town", "road"), Point(line[0]));
-        Input.SetMouseButton(0, true);
-        Then(new[] { "frames 2" }, Point(line[2]));
+        Then(Pick("Town", "road"), Point(line[0]), new[] { "hold Mouse0", "frames 2" }, Point(line[2]));
         Assert.True(GameUI.inst.RoadSelectMode.RoadAt(line[1].x, line[1].z) && At("road", line[1]) == null); // the cell passed over
-        Input.SetMouseButton(0, false);
-        Then(new[] { "frames 2", "rightclick", "frames 2" });
+        Then(new[] { "release Mouse0", "frames 2", "rightclick", "frames 2" });
         Assert.All(line, c => Assert.Equal("straight", Shape(At("road", c))));
     }
 

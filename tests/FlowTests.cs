@@ -134,6 +134,10 @@ public class FlowTests
         StartTests.Play(StartTests.NewTownOnEasy);
         Cam cam = Cam.inst;
         float theta = cam.desiredTheta, dist = cam.desiredDist;
+        Act("mouse 31 28", "hold Mouse0", "frames 1", "mouse 30 28", "frames 1", "mouse 29 28", "frames 1"); // a left-drag, past its threshold
+        Vector3 pos = cam.DesiredTrackingPos;
+        Act("mouse 27 28", "frames 1", "release Mouse0", "frames 1");
+        Assert.Equal(pos.x + 2f, cam.DesiredTrackingPos.x, 3); // the ground under the pointer went with it
         Act("key E");
         Assert.Equal(theta + 2.5f, cam.desiredTheta, 3);
         Act("key Q", "key V");
@@ -141,13 +145,16 @@ public class FlowTests
         Assert.True(cam.desiredDist < dist);
         Act("key F");
         Assert.Equal(dist, cam.desiredDist, 3);
-        Vector3 pos = cam.DesiredTrackingPos;
+        pos = cam.DesiredTrackingPos;
         Act("key W");
         Vector3 fwd = cam.DesiredTrackingPos - pos;
         Act("key D");
         Vector3 right = cam.DesiredTrackingPos - pos - fwd;
         Assert.Equal(25f / 30f, fwd.magnitude, 3);
         Assert.Equal(0f, Vector3.Dot(fwd, right), 3);
+        pos = cam.DesiredTrackingPos;
+        Act("hold LeftShift", "key D", "release LeftShift");
+        Assert.Equal(2 * right.magnitude, (cam.DesiredTrackingPos - pos).magnitude, 3); // Shift: twice as far
         Act("mouse 20 24", "rightclick");
         Assert.NotEqual(theta, cam.desiredTheta);
         Assert.DoesNotContain("GameUI/", Act("key U", "show"));
@@ -155,5 +162,7 @@ public class FlowTests
         Act("key Backspace");
         Assert.Equal(Player.inst.keep.transform.position, cam.DesiredTrackingPos);
         Assert.Equal(20f, cam.desiredDist);
+        Act("wheel -1", "frames 1");
+        Assert.True(cam.desiredDist < 20f); // the wheel brings it nearer
     }
 }
