@@ -74,9 +74,9 @@ public static class Program
     static float F(string s) { return float.Parse(s, CultureInfo.InvariantCulture); }
 
     /// <summary>press Object[N].Member[.Member...] [arg]: Object is a component's class name (or an object's name) in the scene,
-    /// [N] the Nth of that class from 0 (in the order show lists them);
+    /// [N] the Nth of that class from 0 (in the order show lists them); a member of an object is its child so named (a panel's control);
     /// the last member is a method (called with arg converted to its parameter), or a Button (or its object: clicked), Toggle (flipped,
-    /// or set to arg) or Slider (set to arg), as a UI control wired to it would do; a pointer handler gets the pointer's event.</summary>
+    /// or set to arg), Slider or dropdown (set to arg), as a UI control wired to it would do; a pointer handler gets the pointer's event.</summary>
     public static string Invoke(string spec)
     {
         string[] w = spec.Split(new[] { ' ' }, 2);
@@ -86,12 +86,13 @@ public static class Program
         object target = Find(path[0], path[1]);
         for (int i = 1; i < path.Length - 1; i++) target = target.GetType().GetField(path[i]).GetValue(target);
         FieldInfo f = target.GetType().GetField(name);
-        object v = f != null ? f.GetValue(target) : null;
+        object v = f != null ? f.GetValue(target) : target is GameObject ? ((GameObject)target).transform.Find(name) : null; // a panel's control by name
         if (v is GameObject) v = ((GameObject)v).transform; // a button's object
         if (v is Component && !(v is Selectable)) v = ((Component)v).GetComponentInChildren<Selectable>(); // a widget's own control
         if (v is Button) { ((Button)v).onClick.Invoke(); return ""; }
         if (v is Toggle) { Toggle t = (Toggle)v; t.isOn = arg == null ? !t.isOn : bool.Parse(arg); return ""; }
         if (v is Slider) { ((Slider)v).value = F(arg); return ""; }
+        if (v is TMP_Dropdown) { ((TMP_Dropdown)v).value = int.Parse(arg); return ""; }
         foreach (MethodInfo m in target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
         {
             ParameterInfo[] ps = m.GetParameters();

@@ -108,7 +108,9 @@ public static class Scene
             gameUI.ShareUI.SetActive(false);
             GameObject tip = UI("Tooltip", ui.transform, typeof(Tooltip));
             Get<Tooltip>(tip).rt = (RectTransform)tip.transform;
-            UI("BuildInfoUI", ui.transform, typeof(BuildInfoUI));
+            BuildInfoUI info = Get<BuildInfoUI>(UI("BuildInfoUI", ui.transform, typeof(BuildInfoUI)));
+            info.buildRuleParent = UI("buildRuleParent", info.transform).transform; // the rule's box holds its text: hidden together
+            info.ruleTextUI = Get<TextMeshProUGUI>(UI("ruleTextUI", info.buildRuleParent, typeof(TextMeshProUGUI)));
             AdvisorUI advisor = Get<AdvisorUI>(UI("AdvisorUI", ui.transform, typeof(AdvisorUI)));
             advisor.messagePreview = Many(advisor.gameObject, "messagePreview", 3);
             advisor.dialogArrows = Many(advisor.gameObject, "dialogArrows", 3);
@@ -125,7 +127,9 @@ public static class Scene
             Slide(UI("ResourceUI", hud.transform, typeof(ResourceUI), typeof(SlideAnim)));
             SpeedControlUI speed = Get<SpeedControlUI>(UI("SpeedControlUI", hud.transform, typeof(SpeedControlUI)));
             UI("ToolInfo", hud.transform, typeof(ToolInfo));
-            UI("FoodInfo", hud.transform, typeof(FoodInfo));
+            FoodInfo food = Get<FoodInfo>(UI("FoodInfo", hud.transform, typeof(FoodInfo)));
+            food.goldInfo = UI("goldInfo", food.transform); // the report's box holds its text
+            food.Text = Get<TextMeshProUGUI>(UI("Text", food.goldInfo.transform, typeof(TextMeshProUGUI)));
             UI("LevelUpUI", hud.transform, typeof(LevelUpUI)).SetActive(false); // shown on a level-up only (it holds back clicks)
             KingdomLog log = Get<KingdomLog>(Slide(UI("KingdomLog", ui.transform, typeof(KingdomLog), typeof(SlideAnim)))); // slides itself in and out
             log.titleTextPtSize = 30;
@@ -149,10 +153,15 @@ public static class Scene
                 typeof(ConstructUI), typeof(TileInfoUI), typeof(PersonUI), typeof(BlacksmithFilterUI), typeof(BarracksUI), typeof(ChamberOfWarUI), typeof(GeneralUILarge) })
                 UI(t.Name, hud.transform, t);
             WorkerUI worker = Get<WorkerUI>(made.Find(m => m.name == "WorkerUI"));
+            foreach (Type t in new[] { typeof(OutputUI), typeof(ResourceFilterUI), typeof(DestructionCrewUI), typeof(BlacksmithFilterUI), typeof(BarracksUI), typeof(ChamberOfWarUI) })
+                made.Find(m => m.name == t.Name).transform.SetParent(worker.transform, false); // they place nothing themselves: inside the worker panel, hidden with it
             worker.workerUI = UI("workerUI", worker.transform);
             foreach (string n in new[] { "Desc", "ResidentDesc", "PersonDesc" }) UI(n, worker.workerUI.transform, typeof(TextMeshProUGUI));
             UI("垃圾", worker.workerUI.transform, typeof(Button));
             worker.customButton = UI("customButton", worker.transform, typeof(Button));
+            worker.customButtonTitle = Get<TextMeshProUGUI>(UI("customButtonTitle", worker.customButton.transform, typeof(TextMeshProUGUI)));
+            worker.customButtonText = Get<TextMeshProUGUI>(UI("customButtonText", worker.customButton.transform, typeof(TextMeshProUGUI)));
+            worker.customButtonImage = Get<Image>(UI("customButtonImage", worker.customButton.transform, typeof(Image)));
             worker.findWorkersButton = UI("findWorkersButton", worker.transform, typeof(Button));
             worker.findResidentsButton = UI("findResidentsButton", worker.transform, typeof(Button));
             OutputUI output = Get<OutputUI>(made.Find(m => m.name == "OutputUI"));
@@ -167,15 +176,36 @@ public static class Scene
             menu.mainMenuUI = UI("MainMenuUI", UI("MenuCanvas", null, typeof(Canvas)).transform); // its own canvas: U hides GameUI only
             Transform m0 = menu.mainMenuUI.transform;
             menu.topLevelUI = Menu(m0, "TopLevelUI", "Kingdom", "New Game", "Load Game", "Settings", "Credits", "Quit");
-            Get<BlogViewer>(UI("BlogViewer", menu.topLevelUI.transform, typeof(BlogViewer), typeof(TextMeshProUGUI))).slideAnim
-                = Get<SlideAnim>(Slide(UI("News", menu.topLevelUI.transform, typeof(SlideAnim), typeof(ScrollRect))));
+            GameObject news = Slide(UI("News", menu.topLevelUI.transform, typeof(SlideAnim), typeof(ScrollRect)));
+            Get<BlogViewer>(UI("BlogViewer", news.transform, typeof(BlogViewer), typeof(TextMeshProUGUI))).slideAnim = Get<SlideAnim>(news); // the news text slides with its panel
             menu.chooseDifficultyUI = Menu(m0, "ChooseDifficultyUI", "Choose a difficulty", "Peaceful", "Easy", "Hard", "Back");
             menu.newMapUI = Menu(m0, "NewMapUI", "New map", "Regenerate", "Start", "Back");
             menu.nameBannerUI = Menu(m0, "NameBannerUI", "Name your kingdom and choose a banner", "Accept", "Back");
             menu.nameBannerUI.AddComponent<TownNameUI>();
             menu.pauseMenuUI = Menu(m0, "PauseMenuUI", "Paused", "Return to Game", "Save Game", "Load Game", "Settings", "Main Menu", "Exit");
             menu.settingsUI = Menu(m0, "SettingsUI", "Settings", "Close");
-            menu.settingsUI.AddComponent<ResolutionManager>();
+            ResolutionManager resolution = menu.settingsUI.AddComponent<ResolutionManager>(); // its dropdown and fullscreen toggle: its own fields
+            // A control for each setting, wired to its property as the scene's UI events are; the Settings buttons open the panel
+            // showing the settings and store the resolution, Close stores the settings.
+            PropertyInfo[] settings = typeof(Assets.Settings).GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly);
+            foreach (PropertyInfo p in settings)
+            {
+                PropertyInfo setting = p;
+                GameObject control = UI(p.Name, menu.settingsUI.transform, p.PropertyType == typeof(bool) ? typeof(Toggle) : typeof(Slider));
+                Get<Text>(UI("label", control.transform, typeof(Text))).text = p.Name;
+                if (p.PropertyType == typeof(bool)) Get<Toggle>(control).onValueChanged.AddListener(on => setting.SetValue(Assets.Settings.inst, on));
+                else Get<Slider>(control).onValueChanged.AddListener(v => setting.SetValue(Assets.Settings.inst, v));
+            }
+            foreach (GameObject panel in new[] { menu.topLevelUI, menu.pauseMenuUI })
+                panel.transform.Find("Settings").GetComponent<Button>().onClick.AddListener(() =>
+                {
+                    menu.OnClickedShowSettings();
+                    resolution.StoreResolutionInfo();
+                    foreach (PropertyInfo p in settings)
+                        if (p.PropertyType == typeof(bool)) menu.settingsUI.transform.Find(p.Name).GetComponent<Toggle>().isOn = (bool)p.GetValue(Assets.Settings.inst);
+                        else menu.settingsUI.transform.Find(p.Name).GetComponent<Slider>().value = (float)p.GetValue(Assets.Settings.inst);
+                });
+            menu.settingsUI.transform.Find("Close").GetComponent<Button>().onClick.AddListener(() => { menu.OnClickedClose(); Assets.Settings.inst.SaveSettings(); });
             menu.creditsUI = Menu(m0, "CreditsUI", "Credits");
             menu.failureUI = Menu(m0, "FailureUI", "The peasants have overthrown you.", "Main Menu");
             menu.saveLoadUI = Get<SaveLoadUI>(UI("SaveLoadUI", m0, typeof(SaveLoadUI)));

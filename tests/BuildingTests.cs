@@ -168,8 +168,8 @@ public class BuildingTests
         Cell plot = Plot();
         string shown = Then(Pick("Town", "smallhouse"), Point(Far()), new[] { "show" });
         Assert.Equal(9, Player.inst.Resources.Get(FreeResourceType.Tree)); // held, paid for
-        Then(new[] { "rightclick", "frames 2" });
-        Assert.Contains("BuildInfoUI/ruleTextUI: 那里离我们的道路太原了，陛下。", shown); // out of the roads' reach
+        Assert.DoesNotContain("ruleTextUI", Then(new[] { "rightclick", "frames 2", "show" })); // the rule goes with its box
+        Assert.Contains("buildRuleParent/ruleTextUI: 那里离我们的道路太原了，陛下。", shown); // out of the roads' reach
         Assert.Equal(12, Player.inst.Resources.Get(FreeResourceType.Tree)); // cancelled: the wood back
         Then(Pick("Town", "smallhouse"), new[] { "mouse " + plot.x + " " + plot.z, "frames 3", "key R", "frames 2" }, At(plot));
         Assert.Equal(90f, At("smallhouse", plot).transform.GetChild(0).rotation.eulerAngles.y, 1);
@@ -216,7 +216,7 @@ public class BuildingTests
         path.RemoveAt(path.Count - 1);
         string shown = Then(Pick("Town", "road"), Point(Far()), new[] { "show" }, path.SelectMany(At).ToArray(), new[] { "rightclick", "frames 2" },
             Pick("Town", "bridge"), At(water), new[] { "rightclick" });
-        Assert.Contains("BuildInfoUI/ruleTextUI: 第一条路必须毗邻要塞。", shown);
+        Assert.Contains("buildRuleParent/ruleTextUI: 第一条路必须毗邻要塞。", shown);
         Assert.NotNull(At("bridge", water));
         path.Add(water);
         for (int i = 1; i < path.Count - 1; i++) // each road's shape: straight on, or a bend where the line turns
@@ -265,7 +265,7 @@ public class BuildingTests
         Found();
         Cell water = RoadToWater().Last();
         string shown = Then(Pick("Town", "pier"), Point(Exits().First().start), new[] { "show" }, At(water), new[] { "rightclick", "frames 2" });
-        Assert.Contains("BuildInfoUI/ruleTextUI: 码头只能建造在水里，陛下。", shown); // on land: refused
+        Assert.Contains("buildRuleParent/ruleTextUI: 码头只能建造在水里，陛下。", shown); // on land: refused
         Assert.NotNull(At("pier", water));
         Assert.True(water.RoadCoverage > 0); // land by it is the town's to build on
         Assert.Equal(7, Player.inst.Resources.Get(FreeResourceType.Tree));
@@ -387,7 +387,7 @@ public class BuildingTests
         shown = StartTests.ClickOn("mouse 41.2 31.2", "titleText: Moat");
         Assert.Contains("WorkerUI/titleText: Moat", shown); // built: its panel, no longer the construction one
         shown = Then(Pick("Town", "pier"), new[] { "mouse 40.5 33.5", "frames 5", "show" }, Put(41, 31), new[] { "rightclick", "frames 2" });
-        Assert.Contains("BuildInfoUI/ruleTextUI: 码头只能建造在水里，陛下。", shown); // on land: refused
+        Assert.Contains("buildRuleParent/ruleTextUI: 码头只能建造在水里，陛下。", shown); // on land: refused
         Assert.NotNull(At("pier", cell)); // on the moat's water: taken
         Assert.Equal(new[] { "moat", "pier" }, cell.SubStructure.Select(b => b.UniqueName));
     }

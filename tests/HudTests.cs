@@ -21,6 +21,7 @@ public class HudTests
         string keep = NewTown("key Alpha3", "frames 600", "key Alpha1", "show"); // the founding click left the keep selected: built now
         Assert.Contains("WorkerUI/titleText: Keep", keep);
         Assert.Contains("OutputUI/title: Prestige:", keep);
+        Assert.DoesNotContain("OutputUI/", Run("rightclick", "frames 3", "show")); // the output panel goes with the selection
         string tile = Run("mouse 36 30", "click", "frames 3", "show");
         Assert.Contains("TileInfoUI/title: Grassland", tile);
         Assert.DoesNotContain("WorkerUI/", tile);

@@ -89,19 +89,21 @@ public class SaveTests
     }
 
     [Fact]
-    public void G4_TheSettingsFileTurnsOffCloudsBirdsAndSsaoAndTheResolutionChoicesChangeTheScreen()
+    public void G4_TheSettingsPanelTurnsOffSsaoAndBirdsForTheNextRunAndTheResolutionChoicesChangeTheScreen()
     {
         string dir = NewDataFolder();
-        Directory.CreateDirectory(dir);
-        File.WriteAllText(dir + "/settings", "{\"masterVolume\":1,\"masterSfx\":1,\"showClouds\":false,\"SSAO\":false,\"PostEffects\":true,"
-            + "\"Shadows\":true,\"Birds\":false,\"Waves\":true,\"EdgeScroll\":true,\"AdvisorNotifications\":true}");
-        StartTests.Play("frames 5", "press MainMenuMode.OnClickedShowSettings", "frames 2", "press ResolutionManager.ResolutionSelected 0",
-            "press ResolutionManager.FullscreenToggle true", "press ResolutionManager.FullscreenToggle false", "frames 2");
+        StartTests.Play("frames 5", "press MainMenuMode.topLevelUI.Settings", "frames 2", "press MainMenuMode.settingsUI.SSAO false",
+            "press MainMenuMode.settingsUI.Birds false", "press ResolutionManager.ResolutionDropdown 1", "press ResolutionManager.FullscreenToggle false",
+            "press MainMenuMode.settingsUI.Close", "frames 2");
+        Assert.Equal(new[] { 1600, 900 }, new[] { Screen.width, Screen.height });
+        Assert.False(Screen.fullScreen);
+        StartTests.Play("frames 5"); // the next run reads the settings file that Close wrote
         Assert.False(Camera.main.GetComponent<SSAOPro>().enabled);
         Assert.True(Camera.main.GetComponent<UnityStandardAssets.ImageEffects.Bloom>().enabled);
         Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<Bird>(), b => b.gameObject.activeInHierarchy);
-        Assert.Equal(new[] { 1280, 720 }, new[] { Screen.width, Screen.height });
-        Assert.False(Screen.fullScreen);
+        File.WriteAllText(dir + "/settings", "not JSON");
+        StartTests.Play("frames 5");
+        Assert.True(Camera.main.GetComponent<SSAOPro>().enabled); // the defaults
         Screen.SetResolution(1920, 1080, true);
         Environment.SetEnvironmentVariable("GAME_DATA_PATH", null); // the later scenes' settings are the defaults again
     }

@@ -86,6 +86,6 @@ public class ServicesTests
         Wait(() => !again.enabled);
         string shown = Run("frames 1", "show");
         Assert.DoesNotContain("Patch 1.2", shown);
-        Assert.Contains("TopLevelUI/BlogViewer: ", shown);
+        Assert.Contains("News/BlogViewer: ", shown);
     }
 }
