@@ -88,4 +88,16 @@ public class ServicesTests
         Assert.DoesNotContain("Patch 1.2", shown);
         Assert.Contains("TopLevelUI/BlogViewer: ", shown);
     }
+
+    // I4: a credits link opens its address through the shell, in the browser stand-in (stubs/Browser/xdg-open) put on PATH.
+    [Fact]
+    public void I4_ACreditsLinkOpensItsAddressInTheBrowser()
+    {
+        string opened = SaveTests.NewDataFolder() + "-browser.txt";
+        Environment.SetEnvironmentVariable("BROWSER_LOG", opened);
+        Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/Browser")) + ":" + Environment.GetEnvironmentVariable("PATH"));
+        StartTests.Play("frames 5", "press MainMenuMode.OnClickedPeter");
+        Wait(() => File.Exists(opened) && File.ReadAllText(opened).EndsWith("\n"));
+        Assert.Equal("http://twitter.com/team_member_one\n", File.ReadAllText(opened));
+    }
 }

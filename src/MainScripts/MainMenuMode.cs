@@ -325,22 +325,22 @@ public class MainMenuMode : GameMode {
     }
 
     public void OnClickedPeter() {
-		System.Diagnostics.Process.Start("http://twitter.com/team_member_one");
+		System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("http://twitter.com/team_member_one") { UseShellExecute = true });
 		SfxSystem.PlayUiSelect();
 	}
 		
 	public void OnClickedMichael() {
-		System.Diagnostics.Process.Start("https://twitter.com/team_member_two");
+		System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://twitter.com/team_member_two") { UseShellExecute = true });
 		SfxSystem.PlayUiSelect();
 	}
 	
 	public void OnClickedSteve() {
-		System.Diagnostics.Process.Start("https://twitter.com/team_member_three");
+		System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://twitter.com/team_member_three") { UseShellExecute = true });
 		SfxSystem.PlayUiSelect();
 	}
 
 	public void OnClickedJason() {
-		System.Diagnostics.Process.Start("https://twitter.com/team_member_four");
+		System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://twitter.com/team_member_four") { UseShellExecute = true });
 		SfxSystem.PlayUiSelect();
     }
 

@@ -111,6 +111,6 @@ public class GameState : MonoBehaviour
 
     public void OnClickedOpenWebpage(string url)
     {
-        System.Diagnostics.Process.Start(url);
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
     }
 }
