@@ -37,7 +37,9 @@ namespace UnityEngine
         public AudioClip clip;
         public AudioMixerGroup outputAudioMixerGroup;
         public AudioRolloffMode rolloffMode;
-        public float volume = 1f, pitch = 1f, panStereo, spatialBlend, reverbZoneMix = 1f, dopplerLevel = 1f, spread, minDistance = 1f, maxDistance = 500f;
+        float vol = 1f;
+        public float volume { get { return vol; } set { vol = Mathf.Clamp01(value); } } // kept to 0..1, as the engine does
+        public float pitch = 1f, panStereo, spatialBlend, reverbZoneMix = 1f, dopplerLevel = 1f, spread, minDistance = 1f, maxDistance = 500f;
         public int priority = 128;
         public bool loop, mute, bypassEffects, bypassListenerEffects, bypassReverbZones, playOnAwake = true;
 
