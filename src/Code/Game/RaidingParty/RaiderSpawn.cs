@@ -463,5 +463,6 @@ public class RaiderSpawn : MonoBehaviour, ICamTrackable {
 			Destroy(ogre.gameObject);
 		Destroy(activeShip);
 		activeShip = null;
+		army = null; // RaiderSystem.ReleaseSpawn releases it next
 	}
 }
