@@ -52,7 +52,9 @@ public class MilitaryTests
     // 20 wood or stone a year; then, both closed for builders, the iron mine, charcoal maker and blacksmith of D10 and a throne
     // room to keep gold. The blacksmith's tools are toggled off in its BlacksmithFilterUI (armament only) and the keep closes
     // so that its haulers staff the mine. The votes now bring 20 gold a year; with 50 the mine closes for builders and a
-    // chamber of war is placed by the keep, and play goes on until it stands, with 50 gold and 5 armament in hand.
+    // chamber of war is placed by the keep, with a small stockpile by the road that its ResourceFilterUI keeps to armament: it
+    // holds the hero's (the blacksmith's own store hands none out). Play goes on until the chamber stands and the stockpile holds
+    // 5 armament; the stockpile then closes, and play goes on until there are 50 gold and 2 armament more at the blacksmith.
     static void WarTown()
     {
         ProductionTests.NewTownWithAForesterAndAQuarry();
@@ -70,9 +72,16 @@ public class MilitaryTests
         StartTests.Close("mouse 38 29", "Keep");
         Voting(() => Have(FreeResourceType.Gold) >= 50, 80, () => "金币");
         StartTests.Close("mouse 32.2 34.2", "Iron Mine");
-        Then(TownLifeTests.Place("Castle", "chamberofwar", 37, 25));
-        Voting(() => Built("chamberofwar") != null && Have(FreeResourceType.Gold) >= 50 && Have(FreeResourceType.Armament) >= 5, 120, () => "金币");
+        Then(TownLifeTests.Place("Castle", "chamberofwar", 37, 25).Concat(TownLifeTests.Place("Industry", "smallstockpile", 36, 33)).ToArray());
+        Voting(() => Built("smallstockpile") != null, 40, () => "金币");
+        StartTests.ClickOn("mouse 36.2 33.2", "titleText: Small Stockpile");
+        Then("press ResourceFilterUI.WoodToggleButton", "press ResourceFilterUI.StoneToggleButton", "press ResourceFilterUI.CharcoalToggleButton", "press ResourceFilterUI.IronToggleButton", "frames 2");
+        Voting(() => Built("chamberofwar") != null && Stocked() >= 5, 120, () => "金币");
+        StartTests.Close("mouse 36.2 33.2", "Small Stockpile");
+        Voting(() => Have(FreeResourceType.Gold) >= 50 && Have(FreeResourceType.Armament) >= Stocked() + 2, 120, () => "金币");
     }
+
+    static int Stocked() { return ((Assets.Interface.IResourceStorage)Built("smallstockpile").GetComponent<Stockpile>()).StoredPublicResources().Get(FreeResourceType.Armament); }
 
     // Selects the chamber of war and presses its sword hero's button; returns what shows then, and the hero once he stands.
     static UnitSystem.Army TrainHero(out string shown)
@@ -99,18 +108,21 @@ public class MilitaryTests
     }
 
     // D12, F5 (and D10's filter): the blacksmith of the war town forged armament only. The chamber of war trains a sword hero
-    // for 50 gold (and the 5 armament it asks to have); he comes out as a general of the player's. A click on him selects him
+    // for 50 gold from the treasury and 5 armament from the stockpile (the game paused: nothing forged or hauled meanwhile);
+    // the HUD's totals lose both. He comes out as a general of the player's. A click on him selects him
     // (GeneralUILarge), a right click on a cell sends him there, and to the vikings of a raid, whom he fights.
     [Fact]
     public void ChamberOfWarTrainsAHeroWhomAClickSelectsAndARightClickSendsToFight()
     {
         WarTown();
         Assert.Equal(0, Have(FreeResourceType.Tools)); // toggled off from the start
-        int gold = Have(FreeResourceType.Gold);
+        Then("key Space", "frames 2");
+        int gold = Have(FreeResourceType.Gold), armament = Have(FreeResourceType.Armament);
         string shown;
         UnitSystem.Army hero = TrainHero(out shown);
         Assert.Contains("ChamberOfWarUI/status: Training hero: ", shown);
         Assert.Contains("goldTextUI: " + (gold - 50) + "/1000", shown);
+        Assert.Contains("armamentTextUI: " + (armament - 5), shown);
         Assert.Equal(0, hero.teamId);
         shown = ClickGeneral(hero);
         Assert.Equal(hero, UnitSystem.inst.selection.Single());
@@ -147,7 +159,7 @@ public class MilitaryTests
         Then("press WorkerUI.openCheckbox true", "frames 3", "rightclick", "frames 2");
         Voting(() => Have(FreeResourceType.Gold) >= 35 && Have(FreeResourceType.Tree) >= 20, 60, () => "金币");
         Then("key Backspace", "frames 300");
-        Then(TownLifeTests.Place("Military", "barracks", 38, 33));
+        Then(TownLifeTests.Place("Castle", "barracks", 38, 33));
         Voting(() => Built("barracks") != null, 40, () => "金币");
         StartTests.Close("mouse 34.2 27.2", "Forester");
         Barracks barracks = Built("barracks").GetComponent<Barracks>();

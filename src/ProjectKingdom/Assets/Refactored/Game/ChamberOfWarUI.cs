@@ -1,4 +1,5 @@
 using Assets.Code;
+using Assets.Interface;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -37,8 +38,13 @@ public class ChamberOfWarUI : MonoBehaviour
     void Train(ResourceAmount cost)
     {
         int idx = System.Array.IndexOf(selected.heros, null);
-        if (!selected.training && idx >= 0 && idx < selected.spawnPoints.Length && Player.inst.Resources.TrySubtract(cost))
+        ResourceAmount rest = cost - ResourceAmount.Make(FreeResourceType.Gold, cost.Gold); // armament or tools, from a store that holds them
+        IResourceStorage store = Player.inst.ResourceStorage.Find(s => s.HasResources(rest));
+        if (!selected.training && idx >= 0 && idx < selected.spawnPoints.Length && store != null && Player.inst.Resources.TrySubtract(cost))
+        {
+            store.Remove(rest);
             selected.TrainHero(idx);
+        }
     }
 
     void Update()
