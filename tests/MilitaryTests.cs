@@ -273,15 +273,20 @@ public class MilitaryTests
         Assert.Equal(0f, (dragon.MaxHP() - dragon.HP()) % 1f); // arrows of 1 damage each
     }
 
-    // A new town whose forester and quarry save the stone and wood for five archer towers on castle blocks by the keep (39-41 x 26,
-    // 39-40 x 27) and for the bare castle blocks given; then they and the keep close for builders, and all go up, each tower manned.
+    // A new town whose forester and quarry, with the Twitch votes' wood and stone, save for a throne room at 32,24, five archer
+    // towers on castle blocks by the keep (39-41 x 26, 39-40 x 27) and the bare castle blocks given; then they and the keep close
+    // for builders and the throne room goes up, and the votes' gold saves 60 for the archers' wages (with no gold they leave).
+    // Then the blocks and towers all go up, each tower manned.
     static Building[] ArcherTowers(params int[][] blocks)
     {
         ProductionTests.NewTownWithAForesterAndAQuarry();
-        PlayUntil(() => Have(FreeResourceType.Stone) >= 62 + 2 * blocks.Length && Have(FreeResourceType.Tree) >= 30, 100, 80);
+        TwitchOn();
+        Voting(() => Have(FreeResourceType.Stone) >= 102 + 2 * blocks.Length && Have(FreeResourceType.Tree) >= 50, 80, () => Have(FreeResourceType.Tree) < 50 ? "木头" : "石头");
         StartTests.Close("mouse 41.2 29.2", "Quarry");
         StartTests.Close("mouse 34.2 27.2", "Forester");
         StartTests.Close("mouse 38 29", "Keep");
+        Then(TownLifeTests.Place("Castle", "throneroom", 32, 24));
+        Voting(() => Built("throneroom") != null && Have(FreeResourceType.Gold) >= 60, 80, () => Built("throneroom") != null ? "金币" : "石头");
         foreach (int[] c in blocks) Then(TownLifeTests.Place("Castle", "castleblock", c[0], c[1]));
         int[][] spots = { new[] { 39, 26 }, new[] { 40, 26 }, new[] { 41, 26 }, new[] { 39, 27 }, new[] { 40, 27 } };
         foreach (string kind in new[] { "castleblock", "archer" })
@@ -300,7 +305,7 @@ public class MilitaryTests
     {
         ArcherTowers();
         Then("press DragonSpawn.DragonVisit 1");
-        Dragon dragon = DragonSpawn.inst.currentDragons.Single().dragon;
+        Dragon dragon = DragonSpawn.inst.currentDragons.Last().dragon; // a fly-over of year 10 on may be about too
         PlayUntil(() => DragonSpawn.inst.currentDragons.Count == 0, 50, 60);
         Assert.True(dragon.HP() < dragon.MaxHP() / 5);
         Assert.Equal(dragon.HP() > 0 ? 10 : 20, Mood("afraidofdragons")); // DragonAlmostKill (or DragonKill); an escape is -25

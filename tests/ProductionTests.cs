@@ -314,6 +314,23 @@ public class ProductionTests
         Assert.Contains("OutputUI/explanation: Gaining knowledge over time, knowledge is happiness: | " + library.knowledge + "/20 knowledge stored. | Wages: 12 gold per year.", shown);
     }
 
+    // D11, C5 (wages): the library of the town save, staffed; with the tax set to none (Player.CycleTaxRate from the top) and a
+    // chamber of war placed for 50 gold, its wages take the last gold: with none, its librarians leave it (Job.paid) for good.
+    [Fact]
+    public void D11_ALibraryWithNoGoldLosesItsLibrarians()
+    {
+        HopeBuildingFromSave("library", 40);
+        Building library = Player.inst.Buildings.Single(b => b.UniqueName == "library");
+        for (int i = 0; i < 20 && library.jobs.Count(j => j.employee != null) < 2; i++) Program.Act("frames 100");
+        Assert.Contains("PersonDesc: Workers: | 2/2", StartTests.ClickOn("mouse 40.5 26.5", "titleText: Library"));
+        foreach (string line in new[] { "rightclick", "press Player.CycleTaxRate" }.Concat(Build("Castle", "chamberofwar", 41, 31)).Concat(new[] { "rightclick", "frames 2", "rightclick" })) Program.Act(line);
+        for (int i = 0; i < 30 && Player.inst.Resources.Get(FreeResourceType.Gold) > 0; i++) Program.Act("frames 100");
+        Program.Act("frames 300");
+        string shown = StartTests.ClickOn("mouse 40.5 26.5", "titleText: Library");
+        Assert.Contains("OutputUI/errorUI/errorText: No gold with which to pay librarians.", shown);
+        Assert.Contains("PersonDesc: Workers: | 0/2", shown);
+    }
+
     // D3: from the town save (the end of a summer; the town starves) the player frees three builders (both farms, the
     // quarry at 41,29 and the forester closed) and places a market (20 wood 5 stone) on 40-41 x 26-27, by the road 39,26-27
     // and the houses. Once built, two of the freed villagers staff it, and the player reopens the farm at 36,23 (WorkerUI's

@@ -20,6 +20,12 @@ public class WagePayer : Tickable
 		Building b = GetComponent<Building>();
 		if (!b.IsBuilt() || b.GetWorkerPercent() <= 0)
 			return;
+		for (int i = 0; i < b.jobs.Count; i++)
+		{
+			b.jobs[i].paid = true; // Job.Update hires no one while there is no gold
+			if (b.jobs[i].employee && Player.inst.Resources.Get(FreeResourceType.Gold) <= 0)
+				b.jobs[i].employee.QuitJob(true); // no gold, no work
+		}
 		sincePayday += dt;
 		if (sincePayday < Weather.inst.TimeInYear() / paydaysPerYear)
 			return;
