@@ -164,10 +164,12 @@ public class MilitaryTests
         StartTests.Close("mouse 34.2 27.2", "Forester");
         Barracks barracks = Built("barracks").GetComponent<Barracks>();
         StartTests.ClickOn("mouse 38.6 33.6", "titleText: Barracks");
-        int gold = Have(FreeResourceType.Gold);
-        Assert.Contains("BarracksUI/Status: ", string.Concat(new[] { "press BarracksUI.OnTrain", "frames 10", "show" }.Select(Program.Act)));
+        int gold, paid = 0; // what a frame takes when the armament is in and the training starts (a new year's voted gold may come meanwhile)
+        Then("press BarracksUI.OnTrain");
+        for (int i = 0; i < 4000 && paid != 5; i++) { gold = Have(FreeResourceType.Gold); Then("frames 1"); paid = gold - Have(FreeResourceType.Gold); }
+        Assert.Equal(5, paid);
+        Assert.Contains("BarracksUI/Status: ", Program.Act("show"));
         PlayUntil(() => !barracks.training, 100, 40);
-        Assert.Equal(gold - 5, Have(FreeResourceType.Gold));
         gold = Have(FreeResourceType.Gold);
         Then("press BarracksUI.OnTrain", "frames 30");
         Assert.Equal(gold - 5, Have(FreeResourceType.Gold)); // paid
