@@ -181,7 +181,8 @@ public class MilitaryTests
         Assert.Equal(gold, Have(FreeResourceType.Gold));
 
         ClickGeneral(hero);
-        Then("mouse 40 32", "frames 2", "rightclick", "frames 300");
+        Then("mouse 40 32", "frames 2", "rightclick");
+        PlayUntil(() => Mathff.DistXZ(hero.general.position, Built("barracks").Center()) < General.gatherRadius, 30, 30); // he walks there
         shown = string.Concat(new[] { "press GeneralUILarge.OnClickedGatherTroops", "frames 30", "show" }.Select(Program.Act));
         Assert.Contains("GeneralUILarge/desc: Life: 50 | Soldiers: 1 | Following", shown);
     }
