@@ -187,24 +187,19 @@ public static class Scene
             ResolutionManager resolution = menu.settingsUI.AddComponent<ResolutionManager>(); // its dropdown and fullscreen toggle: its own fields
             // A control for each setting, wired to its property as the scene's UI events are; the Settings buttons open the panel
             // showing the settings and store the resolution, Close stores the settings.
-            PropertyInfo[] settings = typeof(Assets.Settings).GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly);
-            foreach (PropertyInfo p in settings)
+            Action showSettings = resolution.StoreResolutionInfo;
+            foreach (PropertyInfo p in typeof(Assets.Settings).GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly))
             {
                 PropertyInfo setting = p;
                 GameObject control = UI(p.Name, menu.settingsUI.transform, p.PropertyType == typeof(bool) ? typeof(Toggle) : typeof(Slider));
                 Get<Text>(UI("label", control.transform, typeof(Text))).text = p.Name;
-                if (p.PropertyType == typeof(bool)) Get<Toggle>(control).onValueChanged.AddListener(on => setting.SetValue(Assets.Settings.inst, on));
-                else Get<Slider>(control).onValueChanged.AddListener(v => setting.SetValue(Assets.Settings.inst, v));
+                Toggle toggle = Get<Toggle>(control);
+                Slider slider = Get<Slider>(control);
+                if (toggle) { toggle.onValueChanged.AddListener(on => setting.SetValue(Assets.Settings.inst, on)); showSettings += () => toggle.isOn = (bool)setting.GetValue(Assets.Settings.inst); }
+                else { slider.onValueChanged.AddListener(v => setting.SetValue(Assets.Settings.inst, v)); showSettings += () => slider.value = (float)setting.GetValue(Assets.Settings.inst); }
             }
             foreach (GameObject panel in new[] { menu.topLevelUI, menu.pauseMenuUI })
-                panel.transform.Find("Settings").GetComponent<Button>().onClick.AddListener(() =>
-                {
-                    menu.OnClickedShowSettings();
-                    resolution.StoreResolutionInfo();
-                    foreach (PropertyInfo p in settings)
-                        if (p.PropertyType == typeof(bool)) menu.settingsUI.transform.Find(p.Name).GetComponent<Toggle>().isOn = (bool)p.GetValue(Assets.Settings.inst);
-                        else menu.settingsUI.transform.Find(p.Name).GetComponent<Slider>().value = (float)p.GetValue(Assets.Settings.inst);
-                });
+                panel.transform.Find("Settings").GetComponent<Button>().onClick.AddListener(() => { menu.OnClickedShowSettings(); showSettings(); });
             menu.settingsUI.transform.Find("Close").GetComponent<Button>().onClick.AddListener(() => { menu.OnClickedClose(); Assets.Settings.inst.SaveSettings(); });
             menu.creditsUI = Menu(m0, "CreditsUI", "Credits");
             menu.failureUI = Menu(m0, "FailureUI", "The peasants have overthrown you.", "Main Menu");
