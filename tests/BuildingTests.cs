@@ -353,6 +353,23 @@ public class BuildingTests
         Assert.Equal(160, Player.inst.Resources.Get(FreeResourceType.Stone)); // the 100 stone on the cell, counted
     }
 
+    // From the town save: rock on the map's east edge (made land here: the maps made keep water there), a quarry and an iron
+    // mine pointed at the cell beside it, within the town's reach, are placed.
+    [Fact]
+    public void AQuarryAndAnIronMineArePlacedBesideRockOnTheMapsEdge()
+    {
+        StartTests.FromSave();
+        int e = World.inst.GridWidth - 1;
+        foreach (var (name, rock, z) in new[] { ("quarry", ResourceType.Stone, 27), ("ironmine", ResourceType.IronDeposit, 24) })
+        {
+            C(e, z).Type = rock;
+            C(e - 1, z).Type = ResourceType.None;
+            C(e - 1, z).RoadCoverage = 1;
+            Then(Pick("Industry", name), Put(e - 1, z), new[] { "rightclick", "frames 2" });
+            Assert.NotNull(At(name, C(e - 1, z)));
+        }
+    }
+
     // B6, from the town save: a moat (2 gold) at 41,31, its button opened by a chamber of war placed at 42,31 (50 gold). The moat
     // needs no goods carried (its panel: "Finishing up..."), only builders standing on its cell (Building.BuildersRequiredOnLocation);
     // the freed builders dig it while the chamber waits for its wood and stone. Built, the cell is water, the ground at -1, and

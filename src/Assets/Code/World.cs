@@ -1383,7 +1383,7 @@ public class World : MonoBehaviour
                     for (int i = 0; i < 4; i++)
                     {
                         var directionCell = World.inst.GetCellData(adjacent.Center + cardinalOffsets[i]);
-                        if (directionCell.OccupyingStructure.Count > 0)
+                        if (directionCell != null && directionCell.OccupyingStructure.Count > 0)
                         {
                             if (directionCell.OccupyingStructure[0].UniqueName == "quarry")
                                 count++;
@@ -1417,7 +1417,7 @@ public class World : MonoBehaviour
                     for (int i = 0; i < 4; i++)
                     {
                         var directionCell = World.inst.GetCellData(adjacent.Center + cardinalOffsets[i]);
-                        if (directionCell.OccupyingStructure.Count > 0)
+                        if (directionCell != null && directionCell.OccupyingStructure.Count > 0)
                         {
                             if (directionCell.OccupyingStructure[0].UniqueName == "ironmine")
                                 count++;
