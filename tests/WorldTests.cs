@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
@@ -64,6 +65,21 @@ public class WorldTests
         Pathfinder.inst.FindPath(new Vector3(0.5f, 0, 0.5f), new Vector3(4.5f, 0, 0.5f), ref path, World.GetBlocksFootPath, World.GetFootPathCost, false);
         Assert.NotEmpty(path);
         Assert.DoesNotContain(path, p => World.inst.GetCellData(p).Type == ResourceType.Water);
+    }
+
+    // A new map (seed 1): its water is shaded by the nearest shore (Water.ShoreVector) wherever land lies within four cells
+    // straight off it, on whichever side.
+    [Fact]
+    public void ANewMapShadesItsWaterByTheShoreOnEverySide()
+    {
+        StartTests.Play(StartTests.NewTownOnEasy.Take(9).ToArray());
+        int w = World.inst.GridWidth, h = World.inst.GridHeight;
+        Texture2D shore = (Texture2D)Assets.Code.Water.inst.GetComponent<MeshRenderer>().material.mainTexture;
+        for (int x = -w; x < w * 2; x++)
+            for (int z = -h; z < h * 2; z++)
+                if (TerrainGen.inst.IsWaterTile(x, z) && Enumerable.Range(1, 4).Any(d => !TerrainGen.inst.IsWaterTile(x + d, z) || !TerrainGen.inst.IsWaterTile(x - d, z)
+                    || !TerrainGen.inst.IsWaterTile(x, z + d) || !TerrainGen.inst.IsWaterTile(x, z - d)))
+                    Assert.True(shore.GetPixel(x + w, z + h).b > 0, x + "," + z);
     }
 
     static Building MakeBuilding(string uniqueName, bool subStructure, int stackHeight)

@@ -38,8 +38,8 @@ namespace Assets.Code {
 				float minZ = tilePos.z - dist;
 				float maxZ = tilePos.z + dist;
 
-				for (float tx = minX; tx < maxX; tx++) {
-					for (float tz = minZ; tz < maxZ; tz++) {
+				for (float tx = minX; tx <= maxX; tx++) {
+					for (float tz = minZ; tz <= maxZ; tz++) {
 						if (!TerrainGen.inst.IsWaterTile((int)tx, (int)tz)) {
 							var thisDist = Mathf.Sqrt((tx - x) * (tx - x) + (tz - z) * (tz - z));
 							if (thisDist < minDist) {
