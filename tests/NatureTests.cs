@@ -27,6 +27,8 @@ public class NatureTests
         Then("frames 220");
         Assert.Equal(1f, TerrainGen.inst.snowFade); // the land lies under snow
         Assert.Equal(trees, TreeSystem.inst.GetTreeCount());
+        float backlog = (float)typeof(TreeGrowth).GetField("cellsPerTick", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TreeGrowth.inst);
+        Assert.True(backlog <= 50, "cells to tick at once: " + backlog); // no more than a frame's share waits for the spring
         string shown = Then("frames 200", "show"); // the next summer
         Assert.Equal(2, Player.inst.CurrYear);
         Assert.Contains("KingdomLog/Content/LogEntry(Clone)/text: - Year 2 -", shown);

@@ -112,6 +112,10 @@ public class TreeGrowth : MonoBehaviour {
                 }
             }
         }
+        else
+        {
+            cellsPerTick = 0;
+        }
     }
 
     public void GenerateTrees()
