@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Xunit;
 
 // Group C: town life (jobs, homes, food, happiness, resources), played from the start as a player would.
@@ -75,6 +76,23 @@ public class TownLifeTests
         // A meal a year: with more than five villagers, those in homes that miss two may starve (Player.EatFood).
         for (int i = 0; i < 80 && !shown.Contains("died of starvation"); i++) shown = Act("frames 100", "show");
         Assert.Contains("died of starvation", shown);
+    }
+
+    // The town of tests/data/city (45 villagers) made as glum as can be (happiness 0, held there): when the visitors come,
+    // none settle, and three or four villagers leave the kingdom.
+    [Fact]
+    public void C2_WithNoHappinessLeftVillagersLeaveInsteadOfSettling()
+    {
+        StartTests.FromSave("city", new string[0]);
+        Player p = Player.inst;
+        p.AddHappinessMod("misery", 1000, -200, "misery");
+        p.TownHappiness = 0;
+        int before = p.TotalWorkers();
+        ((Timer)typeof(Player).GetField("personArrivalTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(p)).ForceExpire();
+        string shown = Act("frames 2", "show");
+        Assert.Equal(0, p.TownHappiness);
+        Assert.Contains(" left the kingdom.", shown);
+        Assert.InRange(before - p.TotalWorkers(), 3, 4);
     }
 
     [Fact]

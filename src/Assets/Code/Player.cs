@@ -1195,7 +1195,7 @@ public class Player : MonoBehaviour
 
 			string msg = string.Empty;
 			KingdomLog.LogStatus status = KingdomLog.LogStatus.Neutral;
-			if (TownHappiness > 0 && TownHappiness < 35)
+			if (TownHappiness >= 0 && TownHappiness < 35)
 			{
 				int numLeaving = UnityEngine.Random.Range(3, 5);
 				int numLeft = UnhappyPeopleLeave(numLeaving);
