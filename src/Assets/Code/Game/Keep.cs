@@ -314,7 +314,7 @@ public class Keep : MonoBehaviour, IOutputInfo, IResourceStorage, IResourceProvi
                 else
                     SetAdvisorMessage("hopecrowd");
             }
-            else if (player.TownHappiness > 0 && player.TownHappiness < 35)
+            else if (player.TownHappiness >= 0 && player.TownHappiness < 35)
                 SetAdvisorMessage("happy1");
             else if (player.TownHappiness >= 35 && player.TownHappiness < 50)
                 SetAdvisorMessage("happy2");
