@@ -29,9 +29,7 @@ public class PooledObject : Tickable {
         } else {
             inst = MonoBehaviour.Instantiate<PooledObject>(this);
             inst.transform.position = position;
-            if (rotation != Quaternion.identity) {
-                inst.transform.rotation = rotation;
-            }
+            inst.transform.rotation = rotation;
             inst.prefab = this;
         }
 
