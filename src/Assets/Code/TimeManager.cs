@@ -60,7 +60,7 @@ namespace Assets {
 				if (handle.Active) {
 					handle.Stop();
 				}
-				if (!skipNextSfx) {
+				if (!skipNextSfx && !silent) {
 					if (lastSpeedInUse > speedInUse) {
 						handle = SfxSystem.inst.PlayFromBank("ui_Time_Speed_Normal", Camera.main.transform.position);
 					} else {
