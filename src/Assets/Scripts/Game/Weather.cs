@@ -347,6 +347,8 @@ public class Weather : MonoBehaviour
                     else
                         summerWeather = WeatherType.None;
                 }
+                else
+                    summerWeather = WeatherType.None;
 
                 if (UnityEngine.Random.value <= 0.1f && Player.inst.keep)
                 {
