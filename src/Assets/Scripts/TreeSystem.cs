@@ -172,9 +172,9 @@ public class TreeSystem : MonoBehaviour
             animTreeData[animIdx].cell = cell;
             animTreeData[animIdx].inUse = true;
             var seq = DOTween.Sequence();
-            seq.Join(DOTween.To((x) => { animTreeData[animIdx].scale.x = x; UpdateAnimMatrixFor(animIdx); }, 0, sc, 4f));
-            seq.Join(DOTween.To((x) => { animTreeData[animIdx].scale.y = x; UpdateAnimMatrixFor(animIdx); }, 0, sc, 4f));
-            seq.Join(DOTween.To((x) => { animTreeData[animIdx].scale.z = x; UpdateAnimMatrixFor(animIdx); }, 0, sc, 4f));
+            seq.Join(DOTween.To((x) => { animTreeData[animIdx].scale.x = x; UpdateAnimMatrixFor(animIdx); }, 0, scale.x, 4f));
+            seq.Join(DOTween.To((x) => { animTreeData[animIdx].scale.y = x; UpdateAnimMatrixFor(animIdx); }, 0, scale.y, 4f));
+            seq.Join(DOTween.To((x) => { animTreeData[animIdx].scale.z = x; UpdateAnimMatrixFor(animIdx); }, 0, scale.z, 4f));
             seq.AppendCallback(() =>
             {
                 SetTree(cell, animTreeData[animIdx].pos, animTreeData[animIdx].scale, animTreeData[animIdx].rotation);
@@ -267,6 +267,7 @@ public class TreeSystem : MonoBehaviour
             {
                 ResetAnimData(animIdx);
             });
+            animTreeData[animIdx].anim = seq;
         }
     }
 
