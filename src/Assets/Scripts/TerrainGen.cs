@@ -954,7 +954,7 @@ public class TerrainGen : MonoBehaviour
         {
             ex.args.Add("totalX", xSize);
             ex.args.Add("totalZ", zSize);
-            throw ex;
+            throw;
         }
     }
 
