@@ -74,6 +74,7 @@ public class CloudSystem : MonoBehaviour
         }
         SetupCombineMeshes();
 
+        LastTime = DateTime.Now;
         UpdateThread = new Thread(TickClouds);
         UpdateThread.IsBackground = true;
         UpdateThread.Start();
@@ -84,7 +85,7 @@ public class CloudSystem : MonoBehaviour
             if (Settings.inst.ShowClouds){
                 frameCheck += 1;
 
-                float dt = (float)(DateTime.Now - LastTime).Milliseconds / 1000;
+                float dt = (float)(DateTime.Now - LastTime).TotalMilliseconds / 1000;
                 LastTime = DateTime.Now;
 
                 float lerpTime = dt * 0.35f;
@@ -140,7 +141,7 @@ public class CloudSystem : MonoBehaviour
                         for (int i = -1; i < 2; i++){
                             for (int j = -1; j < 2; j++){
                                 int nI = index(i + x, j + z);
-                                if (nI > 0 && nI < models.Length){
+                                if (i + x >= 0 && i + x < width && j + z >= 0 && j + z < depth){
                                     if (data[nI].x > smallestVal){
                                         smallestIndex = nI;
                                         smallestVal = data[nI].x;
