@@ -346,7 +346,7 @@ public class Player : MonoBehaviour
 					string uniqueName = arr[j].uniqueName;
 					Building building = ProcessBuilding(arr[j]);
 					if (building != null)
-						structures2Load.Add(new BuildingLoadHelper(building, arr[j], j - 1000)); //make sure substructures load after main structures
+						structures2Load.Add(new BuildingLoadHelper(building, arr[j], j + 1000)); //make sure substructures load after main structures
 				}
 			}
 
@@ -947,13 +947,13 @@ public class Player : MonoBehaviour
 			float rand = UnityEngine.Random.value;
 
 			// Select a random building
-			int buildingIndex = UnityEngine.Mathf.RoundToInt(UnityEngine.Random.Range(0, Buildings.Count - 1));
+			int buildingIndex = UnityEngine.Mathf.RoundToInt(UnityEngine.Random.Range(0, Buildings.Count));
 
 			// Check that the building can be set alight
 			for (int i = 0; (Buildings[buildingIndex].UniqueName == "road" || !World.IsBurnable(Buildings[buildingIndex].uniqueNameHash)) && i < 30; ++i)
 			{
 				// If not, select another one and check it for a chance of being are lit
-				buildingIndex = UnityEngine.Mathf.RoundToInt(UnityEngine.Random.Range(0, Buildings.Count - 1));
+				buildingIndex = UnityEngine.Mathf.RoundToInt(UnityEngine.Random.Range(0, Buildings.Count));
 			}
 
 			if (Buildings[buildingIndex].UniqueName != "road" && World.IsBurnable(Buildings[buildingIndex].uniqueNameHash))
@@ -1297,7 +1297,7 @@ public class Player : MonoBehaviour
 					Villager p = GetRandomPerson();
 					if (p)
 					{
-						int rnd = UnityEngine.Random.Range(0, 4);
+						int rnd = UnityEngine.Random.Range(0, 5);
 						if (rnd == 0)
 							KingdomLog.TryLog("death", "一位平民不幸死亡，死因不明。", KingdomLog.LogStatus.Neutral);
 						else if (rnd == 1)
