@@ -338,5 +338,16 @@ public class MilitaryTests
         Galaxy.Api.GalaxyInstance.Stats().GetAchievement("first_ogrekill", ref unlocked, ref time);
         Assert.True(unlocked);
         Assert.Contains("OnAchievementUnlocked: first_ogrekill", log.ToString());
+
+        // A dragon killed soon after the start, before the stats have come from the service: its achievement is set once they
+        // come. The tower of Babel's, asked for while locked and again once unlocked, is shown unlocked the second time.
+        StartTests.Play(); // a new run: the stats have not come yet
+        Galaxy.Api.GalaxyInstance.Stats().ClearAchievement("first_dragonkill");
+        Galaxy.Api.GalaxyInstance.Stats().ClearAchievement("towerofbabel");
+        Then("frames 5", "press Achievements.AchieveFirstDragonKill", "frames 130", "press GalaxyManager.GetAchievement towerofbabel",
+            "press Achievements.AchieveTowerOfBabel", "frames 2", "press GalaxyManager.GetAchievement towerofbabel");
+        Galaxy.Api.GalaxyInstance.Stats().GetAchievement("first_dragonkill", ref unlocked, ref time);
+        Assert.True(unlocked);
+        Assert.True(Object.FindObjectOfType<Assets.GalaxyManager>().achList["towerofbabel"]);
     }
 }

@@ -14,6 +14,7 @@ namespace Assets {
         public Dictionary<string, bool>  achList        = new Dictionary<string, bool>();
         private Dictionary<string, float> statFloatList = new Dictionary<string, float>();
         private Dictionary<string, int>   statIntList   = new Dictionary<string, int>();
+        private List<string>              pendingAchievements = new List<string>(); // set before the stats came: set once they do
 
         private static Dictionary<string, uint>           leaderboardsEntriesCounts = new Dictionary<string, uint>();
         private static Dictionary<string, List<object[]>> leaderboardsEntries = new Dictionary<string, List<object[]>>();
@@ -194,6 +195,10 @@ namespace Assets {
             const int retryCount = 10;
             for (int i = 0; i < retryCount; ++i) {
                 if (achRetrieveListener.retrieved) {
+                    foreach (string achKey in pendingAchievements) {
+                        SetAchievement(achKey);
+                    }
+                    pendingAchievements.Clear();
                     break;
                 }
 
@@ -243,6 +248,7 @@ namespace Assets {
 
         public void SetAchievement(string achKey) {
             if (!achRetrieveListener.retrieved) {
+                pendingAchievements.Add(achKey);
                 StartCoroutine(RequestUserStatsAndAchievements());
                 return;
             }
@@ -262,9 +268,7 @@ namespace Assets {
             string achDesc = GalaxyInstance.Stats().GetAchievementDescription(achKey);
             Debug.Log("Achievement with name '" + achDesc + "' unlocked state: " + unlocked);
 
-            if (achList.ContainsKey(achKey) == false) {
-                achList.Add(achKey, unlocked);
-            }
+            achList[achKey] = unlocked;
         }
 
         public void ClearAchievement(string achKey) {
