@@ -116,5 +116,8 @@ public class NatureTests
         Assert.False(music.mainMenuMusic.isPlaying);
         Assert.Equal(new[] { "Track1", "Track2", "Track3", "Track4" }, music.Layer.Select(l => l.clip.name));
         Assert.Equal(new[] { 1f, 1f, 0f, 0f }, music.Layer.Select(l => l.volume)); // the keep in view: the base and middle layers, no winter layer
+        Then("key Escape", "frames 40"); // the pause menu: the menu music alone
+        Assert.True(music.mainMenuMusic.isPlaying);
+        Assert.Equal(new[] { 0f, 0f, 0f, 0f }, music.Layer.Select(l => l.volume));
     }
 }

@@ -110,7 +110,7 @@ public class MusicSystem : MonoBehaviour {
             mainMenuMusic.volume += dt;
             mainMenuMusic.loop = true;
             for (int i = 0; i < Layer.Length; i++) {
-                Layer[i].volume -= dt * FadeInSpeed * 2;
+                tracks[trackIdx].currVolumes[i] -= dt * FadeInSpeed * 2;
             }
             
            
