@@ -60,13 +60,14 @@ public static class Program
         for (int i = 0; i < n && !Quitting(); i++) Engine.Frame();
     }
 
-    /// <summary>Whether the game has quit: a quit request that no OnApplicationQuit handler cancelled.</summary>
+    /// <summary>Whether the game has quit: a quit request that no OnApplicationQuit handler cancelled (the handlers run once a request).</summary>
     public static bool Quitting()
     {
-        if (Application.quitRequested)
+        if (Application.quitRequested && !quit)
             foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<GameObject>()) go.SendMessage("OnApplicationQuit", SendMessageOptions.DontRequireReceiver);
-        return Application.quitRequested;
+        return quit = Application.quitRequested;
     }
+    static bool quit; // the handlers have let the request stand
 
     // Pressed for one frame, released the next.
     static void Press<T>(T what, Action<T, bool> set) { set(what, true); Frames(1); set(what, false); Frames(1); }
