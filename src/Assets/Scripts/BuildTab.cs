@@ -92,6 +92,7 @@ public class BuildTab : MonoBehaviour
 		model.transform.localScale = scaleMod*1.25f; 
 
 		int num = LayerMask.NameToLayer("UI");
+		model.gameObject.layer = num;
 		foreach(Transform child in Util.ComponentsInNodeAndAllDescendants<Transform>(model.gameObject))
 		{
 			child.gameObject.layer = num;

@@ -120,6 +120,7 @@ public class Util
 
     public static void SetLayers(GameObject obj, int layer)
     {
+        obj.layer = layer;
         foreach (Transform t in Util.ComponentsInNodeAndAllDescendants<Transform>(obj.gameObject))
         {
             t.gameObject.layer = layer;
