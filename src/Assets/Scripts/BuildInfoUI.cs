@@ -52,6 +52,7 @@ public class BuildInfoUI : MonoBehaviour
             ruleTextUI.text = string.Empty;
             if( centerCell == null ) {
                 ruleTextUI.text = "那里是界外了，陛下。";
+                buildRuleParent.gameObject.SetActive(true);
                 return;
             } else {
 

@@ -52,9 +52,9 @@ public class BuildTab : MonoBehaviour
     public void CenterButtons()
 	{
         // Center
-        float buttonWidth = ButtonPanel.GetChild(0).GetComponent<RectTransform>().sizeDelta.x * ButtonPanel.childCount;
+        float buttonWidth = (ButtonPanel.GetChild(0).GetComponent<RectTransform>().sizeDelta.x + buttonPaddingX) * ButtonPanel.childCount - buttonPaddingX;
 		float width = 1200;
-        float extra = (width - buttonWidth)/2;
+        float extra = (width - buttonWidth)/2 - 5; // the row starts 5 in (currX)
         for (int i = 0; i < ButtonPanel.transform.childCount; i++)
         {
             var child = ButtonPanel.GetChild(i).GetComponent<RectTransform>();

@@ -37,7 +37,7 @@ namespace Assets {
 			Vector3 scaleVec = new Vector3(scale, scale, scale);
 
 			for (int i = 0; i < count; i++) {
-				Mathff.SetTS(ref points[i], pointVec[i], scaleVec);
+				Mathff.SetTS(ref points[i], pointVec[i] + new Vector3(0, markerOffset, 0), scaleVec);
 			}
 
 			if (SystemInfo.supportsInstancing) {

@@ -44,7 +44,7 @@ public class FoodInfo : MonoBehaviour {
             builder.Append( "- " );
             builder.Append( Mathf.RoundToInt( Player.inst.lastConsumption.foodRot ) );
             builder.Append( " lost to exposure\n" );
-            int dfood = (int)lastYearProductionFood - Mathf.RoundToInt( Player.inst.lastConsumption.foodPeople + Player.inst.lastConsumption.foodTaverns );
+            int dfood = (int)lastYearProductionFood - Mathf.RoundToInt( Player.inst.lastConsumption.foodPeople + Player.inst.lastConsumption.foodTaverns + Player.inst.lastConsumption.foodRot );
             builder.Append( "---------------------\n" );
             builder.Append( (dfood > 0 ? "+ " : string.Empty) );
             builder.Append( dfood );

@@ -51,6 +51,9 @@ public class KeepUI : MonoBehaviour {
             return;
 
         Upgradeable u = GameUI.inst.GetCellSelected().BottomStructure.GetComponent<Upgradeable>();
+        if(u == null)
+            return;
+
         if(u.TryUpgrade()){
         } else {
             textColorRestoreDelay = .5f;

@@ -490,7 +490,7 @@ public class GameUI : MonoBehaviour
                 var cBase = cell.BottomStructure.GetCell();
                 if (cell != cBase) // keep going!
                 {
-                    SelectCell(cBase);
+                    SelectCell(cBase, silent, forceChange);
                     return;
                 }
             }
