@@ -518,7 +518,7 @@ public class Cam : MonoBehaviour {
             var cam = inst.GetComponent<UnityEngine.Camera>();
             var fov = Mathf.Deg2Rad * cam.fieldOfView;
 
-            var desiredDist = maxDist / Mathf.Atan(fov);
+            var desiredDist = maxDist / Mathf.Tan(fov * 0.5f);
 
             inst.desiredDist = Mathf.Max(10, desiredDist);
             inst.DesiredTrackingPos = originXZ.xz();
