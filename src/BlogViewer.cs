@@ -20,6 +20,8 @@ public class BlogViewer : MonoBehaviour
             SfxSystem.inst.PlayFromBank("ui_Window_Close", Camera.main.transform.position);
            
             slideAnim.Play(SlideAnim.PlayMode.SlideIn);
+            if (www != null)
+                www.Dispose();
             www = new WWW(blogSite);
             enabled = true;
 

@@ -16,6 +16,8 @@ public class SendSave : MonoBehaviour
     {
         saveName.text = LoadSave.LoadWorldSummaryData(LoadSave.LastLoadDirectory).CityName;
         status.text = string.Empty;
+        if (www != null)
+            www.Dispose();
         www = null;
     }
 
@@ -36,6 +38,7 @@ public class SendSave : MonoBehaviour
         if (www != null && www.isDone)
         {
             status.text = string.IsNullOrEmpty(www.error) ? "Sent. Thank you!" : www.error;
+            www.Dispose();
             www = null;
         }
     }

@@ -155,7 +155,7 @@ public class StreamerUI : MonoBehaviour
         if(usernameLookup != null && usernameLookup.isDone)
 		{
 			string response = System.Text.Encoding.UTF8.GetString(usernameLookup.bytes);
-			if(!response.Contains("error"))
+			if(string.IsNullOrEmpty(usernameLookup.error) && !response.Contains("error"))
 			{
 				ShowCheck(true);
 				GetComponent<TwitchIRC>().SwitchUsername(pendingUsername);

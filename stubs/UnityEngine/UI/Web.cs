@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 namespace UnityEngine
 {
     // Also a coroutine yield: waits until the request is done.
-    public class WWW : CustomYieldInstruction
+    public class WWW : CustomYieldInstruction, IDisposable
     {
         static readonly HttpClient client = new HttpClient();
         readonly Task task;
@@ -38,6 +38,7 @@ namespace UnityEngine
         public string text { get { return Encoding.UTF8.GetString(bytes); } }
         public string error { get { return isDone ? err : null; } }
         public override bool keepWaiting { get { return !isDone; } }
+        public void Dispose() { } // the engine's frees the request's native side; here the response is freed once read
     }
 }
 
