@@ -47,6 +47,6 @@ public static class DebugEx {
         if (!Application.isEditor) return;
         DrawCircle(Loc, Radius, color, Vector3.up, Vector3.forward, segments, duration);
         DrawCircle(Loc, Radius, color, Vector3.forward, Vector3.right, segments, duration);
-        DrawCircle(Loc, Radius, color, Vector3.up, Vector3.right, segments, duration);
+        DrawCircle(Loc, Radius, color, Vector3.right, Vector3.up, segments, duration);
     }
 }

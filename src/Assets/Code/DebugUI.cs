@@ -251,7 +251,9 @@ public class DebugUI : MonoBehaviour
         }
         else
         {
-            gifDelay = int.Parse(timeLapseMilliseconds.text);
+            int delay;
+            if (int.TryParse(timeLapseMilliseconds.text, out delay))
+                gifDelay = delay;
         }
     }
 

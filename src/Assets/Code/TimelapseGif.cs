@@ -24,7 +24,11 @@ public class TimelapseGif : MonoBehaviour
     {
         string path = Application.persistentDataPath + "/timelapse-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".gif";
         Interlocked.Increment(ref framesRemaining);
-        last = last.ContinueWith(t => { WriteFrame(frame, path); Interlocked.Decrement(ref framesRemaining); });
+        last = last.ContinueWith(t => {
+            try { WriteFrame(frame, path); }
+            catch (Exception e) { Debug.LogError(e); }
+            Interlocked.Decrement(ref framesRemaining);
+        });
     }
 
     public void CloseGif()

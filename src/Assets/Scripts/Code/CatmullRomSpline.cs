@@ -35,7 +35,7 @@ public class CatmullRomSpline<T> where T : class {
 
 	public CatmullRomSpline(bool looping)
 	{
-		this.isLooping = false;
+		this.isLooping = looping;
 		this.internalSplineTraveler = new SplineTraveler<T>(this);
 	}
 	public void ClearControlPoints() {
