@@ -58,7 +58,8 @@ public class SaveTests
     public void G2_ASaveMadeInOneRunLoadsInTheNextFromTheMainMenuAndPlayGoesOn()
     {
         NewDataFolder();
-        StartTests.Play(StartTests.NewTownOnEasy.Concat(SaveNew).Concat(new[] { "frames 20" }).ToArray());
+        string[] raid = { "key Escape", "press RaiderSystem.SpawnDecider 1", "frames 2" }; // a raid begun in the pause menu: its boat is out at once
+        StartTests.Play(StartTests.NewTownOnEasy.Concat(raid).Concat(SaveNew.Skip(1)).Concat(new[] { "frames 20" }).ToArray());
         Vector3 keep = Player.inst.keep.transform.position;
         int wood = Player.inst.Resources.Get(FreeResourceType.Tree), workers = Player.inst.Workers.Count;
 
@@ -69,6 +70,7 @@ public class SaveTests
         Assert.Contains("woodTextUI: " + wood, shown);
         Assert.Same(GameState.inst.playingMode, GameState.inst.CurrMode);
         Assert.Contains(Player.inst.Workers.data.Take(workers), v => v.job != null); // the builders are back at work
+        Assert.NotNull(RaiderSystem.inst.spawns.Single().boat); // the raid's boat sails on
 
         Run("frames 20", "key Escape", "press MainMenuMode.OnClickedLoad", "frames 2", "press SaveLoadOption.clickable"); // from the pause menu: asks first
         Assert.Same(GameState.inst.mainMenuMode, GameState.inst.CurrMode);

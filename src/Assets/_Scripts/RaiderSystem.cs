@@ -99,7 +99,7 @@ public class RaiderSystem : MonoBehaviour, ICamTrackable
                 info.armyTarget = spawnSaves[i].armyTarget;
                 if (spawnSaves[i].landing != null)
                 {
-                    if (info.spawnDelay < 0)
+                    if (info.state != RaiderSystem.SpawnInfo.RaidState.WaitingToSpawnBoat)
                     {
                         info.boat = UnityEngine.Object.Instantiate(d.spawnPrefab);
                         info.boat.SetupBoat(d.largeBoatPrefab);
