@@ -147,7 +147,8 @@ public class MilitaryTests
     // F4, F5: with the hero trained, the blacksmith closes and the forester opens again; the votes' gold pays for barracks on
     // the road west of the blacksmith. When they stand and the forester closes, BarracksUI's train takes a villager, 5 gold and
     // 1 armament (brought by the barracks' haulers) and makes a soldier; a second training, paid, is cancelled and refunded.
-    // The hero, sent beside the barracks, gathers the soldier (GeneralUILarge).
+    // The hero, sent beside the barracks, gathers the soldier (GeneralUILarge). With the barracks closed, a training paid and
+    // cancelled leaves no trainee's job behind.
     [Fact]
     public void BarracksTrainASoldierWhoJoinsTheHero()
     {
@@ -185,6 +186,13 @@ public class MilitaryTests
         PlayUntil(() => Mathff.DistXZ(hero.general.position, Built("barracks").Center()) < General.gatherRadius, 30, 30); // he walks there
         shown = string.Concat(new[] { "press GeneralUILarge.OnClickedGatherTroops", "frames 30", "show" }.Select(Program.Act));
         Assert.Contains("GeneralUILarge/desc: Life: 50 | Soldiers: 1 | Following", shown);
+
+        StartTests.ClickOn("mouse 38.6 33.6", "titleText: Barracks"); // closed, so that no villager takes the trainee's job
+        Then("press WorkerUI.openCheckbox false", "frames 3", "press BarracksUI.OnTrain");
+        for (int i = 0, g = 0; i < 400 && g - Have(FreeResourceType.Gold) != 5; i++) { g = Have(FreeResourceType.Gold); Then("frames 1"); }
+        Assert.Equal("Looking for new trainee", barracks.GetStatus()); // paid, its trainee's job posted
+        Then("press BarracksUI.OnCancel", "frames 5");
+        Assert.Empty(JobSystem.inst.jobs.OfType<Assets.Code.Jobs.ConscriptedJob>()); // the paid training's job is withdrawn with it
     }
 
     // F1: one boat sails to a landing, its army walks to the keep, carries off a villager and burns, goes back aboard and sails

@@ -177,8 +177,8 @@ public class Barracks : Tickable, IEmployer, IOutputInfo, IResourceStorage {
             }
 
             pendingTrainings = 0;
-            if (!waitingForTrainingResources && CurrentTrainee.employee != null) {
-                CurrentTrainee.employee.QuitJob(true);
+            if (!waitingForTrainingResources) {
+                JobSystem.inst.RemoveJob(CurrentTrainee);
             }
             ResetTrainingVariables();
         }
