@@ -1545,7 +1545,7 @@ public class UnitSystem : MonoBehaviour {
             Army army = selection[i];
             if (army.groups != null && army.groups.Count > 0) {
                 var path = army.groups.data[0].path;
-                for (int k = 0; k < path.Count; k++) {
+                for (int k = 0; k < path.Count && curMarker < pathMarkers.Length; k++) {
                     var pos = World.inst.GetCellData(path[k]).Center;
                     Mathff.SetTS(ref pathMarkers[curMarker++], pos, pathMarkerScale);
                 }
