@@ -54,9 +54,9 @@ public class RaiderSystem : MonoBehaviour, ICamTrackable
 
         public override RaiderSystemSaveData Pack(RaiderSystem d)
         {
-            SpawnSave s = new SpawnSave();
             for (int i = 0; i < d.spawns.Count; i++)
             {                
+                SpawnSave s = new SpawnSave();
                 s.landing = d.spawns[i].landing;
                 s.hasOgre = d.spawns[i].ogre;
                 s.startCellX = d.spawns[i].startCell.x;
