@@ -323,14 +323,14 @@ public class MilitaryTests
     }
 
     // F2, I1: five manned archer towers by the keep, and two bare castle blocks south of them (37-38 x 25). The ogre of a raid
-    // landing south of the town (seed 1) makes for castle blocks and towers first: it smashes the two bare blocks under the
-    // towers' arrows, turns back and falls. The first ogre kill is an achievement: IntegrationManager hands it to GOG Galaxy
-    // (its stand-in), which records it and answers the game's achievement listener.
+    // landing south of the town (seed 195: from the rim cell 46,0) makes for castle blocks and towers first: it smashes the two
+    // bare blocks under the towers' arrows, turns back and falls. The first ogre kill is an achievement: IntegrationManager hands
+    // it to GOG Galaxy (its stand-in), which records it and answers the game's achievement listener.
     [Fact]
     public void ArcherTowersKillAnOgreForAnAchievement()
     {
         ArcherTowers(new[] { 37, 25 }, new[] { 38, 25 });
-        Then("seed 1");
+        Then("seed 195");
         RaiderSystem.inst.SpawnDecider(0, 1);
         var log = new System.IO.StringWriter();
         System.IO.TextWriter stderr = Console.Error;

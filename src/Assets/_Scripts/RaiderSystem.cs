@@ -329,7 +329,7 @@ public class RaiderSystem : MonoBehaviour, ICamTrackable
 
         if (Input.GetKeyDown(KeyCode.L))
         {
-            var c = World.inst.rimCells[UnityEngine.Random.Range(0, World.inst.rimCells.Length - 1)];
+            var c = World.inst.rimCells[UnityEngine.Random.Range(0, World.inst.rimCells.Length)];
             DebugEx.DrawCircle(c.Center, 0.4f, Color.yellow, new Vector3(0, 1, 0), new Vector3(1, 0, 0), 8, 3);
 
             var landings = GetLandings(c);
@@ -654,7 +654,7 @@ public class RaiderSystem : MonoBehaviour, ICamTrackable
         if (yearsBetweenAttcak >= nextSpawnYear || overrideArmies >= 0 || overrideOgre >= 0)
         {
             var artillerySpawnDelay = 0f;
-            var startCell = World.inst.rimCells[UnityEngine.Random.Range(0, World.inst.rimCells.Length - 1)];
+            var startCell = World.inst.rimCells[UnityEngine.Random.Range(0, World.inst.rimCells.Length)];
             spawns.Clear();
             var landings = GetLandings(startCell);
 
