@@ -78,7 +78,7 @@ public class UnitSystem : MonoBehaviour {
                 a.generalLife = arm.generalLife;
                 a.generalAngle = arm.generalAngle;
                 a.generalName = arm.generalName;
-                if (a.generalName == string.Empty) {
+                if (string.IsNullOrEmpty(a.generalName)) {
                     a.generalName = Assets.NameList.GetHeroName();
                 }
 
@@ -569,7 +569,7 @@ public class UnitSystem : MonoBehaviour {
         for (int i = 0, n = unit.group.units.Count; i < n; i++) {
             if (unit.group.units.data[i] == unit) {
                 unit.targetPos = groupTilePos + tilePosOffsets[i % (unitsPerTileDim * unitsPerTileDim)]
-                    + new Vector3(Random.Range(-0.1f, 0.1f), 0, Random.Range(0.1f, 0.1f));
+                    + new Vector3(Random.Range(-0.1f, 0.1f), 0, Random.Range(-0.1f, 0.1f));
                 Vector3 dir = unit.targetPos - unit.pos;
                 float angle = -Mathf.Atan2(dir.z, dir.x);
                 Mathff.SetRotationY(ref unit.rot, angle);
@@ -587,7 +587,7 @@ public class UnitSystem : MonoBehaviour {
         for (int i = 0, n = group.units.Count; i < n; i++) {
             Unit unit = group.units.data[i];
             unit.targetPos = groupTilePos + tilePosOffsets[i % (unitsPerTileDim * unitsPerTileDim)]
-                + new Vector3(Random.Range(-0.1f, 0.1f), 0, Random.Range(0.1f, 0.1f));
+                + new Vector3(Random.Range(-0.1f, 0.1f), 0, Random.Range(-0.1f, 0.1f));
             Vector3 dir = unit.targetPos - unit.pos;
             float angle = -Mathf.Atan2(dir.z, dir.x);
             Mathff.SetRotationY(ref unit.rot, angle);
@@ -769,14 +769,14 @@ public class UnitSystem : MonoBehaviour {
         var pos = ray.GetPoint(hitDist);
         if (Application.isEditor) {
             if (Input.GetKey(KeyCode.G)) {
-                MakeArmy(pos, 0);
+                Army mine = MakeArmy(pos, 0);
                 for (int a = 0; a < 50; a++) {
-                    AddUnit(armies[0], 0);
+                    AddUnit(mine, 0);
                 }
             
-                MakeArmy(pos + new Vector3(3, 0, 0), 1);
+                Army theirs = MakeArmy(pos + new Vector3(3, 0, 0), 1);
                 for (int a = 0; a < 16; a++) {
-                    var unit = AddUnit(armies[1], 1);
+                    var unit = AddUnit(theirs, 1);
                     unit.type = Unit.Type.Torcher;
                 }
             }
@@ -804,10 +804,10 @@ public class UnitSystem : MonoBehaviour {
             if (WillSelect(armies[i], ray)) {
                 if (selectMode == SelectMode.Add) {
                     if (!selection.Contains(armies[i])) {
-                        changedSel = true;
                         playSelectSfx = true;
                         selection.Add(armies[i]);
                     }
+                    changedSel = true;
                 }
                 else if (selectMode == SelectMode.Toggle) {
                     if (selection.Contains(armies[i])) {
@@ -822,9 +822,9 @@ public class UnitSystem : MonoBehaviour {
                     if (!selection.Contains(armies[i])) {
                         selection.Clear();
                         selection.Add(armies[i]);
-                        changedSel = true;
                         playSelectSfx = true;
                     }
+                    changedSel = true;
                 }
             }
         }
@@ -1217,7 +1217,6 @@ public class UnitSystem : MonoBehaviour {
                     closestDist = sqrDist;
                     unit.attackTarget = other;
                 }
-                break;
             }
             if (unit.attackTarget == null && targetGroup.units.Count <= 0 && targetGroup.army.generalStatus != Army.GeneralStatus.Dying && TargetGeneralInRange(targetGroup.army, unit.group)) {
                 SetStatus(unit, Unit.Status.AttackingGeneral);
