@@ -58,7 +58,12 @@ public class DragonController : MonoBehaviour {
             d.roarTimer = roarTimer;
             d.deathTimer = new Timer(0);
 
-            d.ChangeToState(state);
+            if (state == DragonState.Dead) { // killed before the save, which reported the kill: it waits and sinks again
+                d.state = state;
+                d.deathTimer.Duration = deathPreSinkWait;
+            } else {
+                d.ChangeToState(state);
+            }
             return d;
         }
     }
@@ -372,7 +377,7 @@ public class DragonController : MonoBehaviour {
             break;
         case DeadActionState.Sinking:
             this.transform.position += Vector3.down * Time.unscaledDeltaTime / deathPreSinkWait;
-            if (deathTimer.Update(Time.deltaTime)) {
+            if (deathTimer.Update(Time.unscaledDeltaTime)) {
                 complete = true;
             }
             break;
