@@ -92,6 +92,8 @@ public class SiegeMonster : MonoBehaviour, IProjectileHitable
 
     public void TakeDamage(float D)
     {
+        if (IsDead())
+            return;
         damageFlashTime = 0.03f + D * 0.01f;
 
         life -= D;

@@ -40,7 +40,7 @@ public class Projectile : PooledObject {
                 if (target != null && !target.Equals(null)) {
                     var diff = target.GetPosition() - transform.position;
                     var sqrmag = diff.sqrMagnitude;
-                    if (sqrmag < hitRadius) {
+                    if (sqrmag < hitRadius * hitRadius) {
                         target.TakeProjectileDamage(attackDamage, vel);
                         Release();
                     }

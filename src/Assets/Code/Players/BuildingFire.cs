@@ -286,6 +286,7 @@ public class Fire : PooledObject, IEmployer
 
 	public override void Shutdown()
 	{
+		emissionSequence.Kill();
 		fireParticles.Stop(false);
 		if(cell.OccupyingStructure.Count > 0)
 		{

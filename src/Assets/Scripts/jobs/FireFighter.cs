@@ -128,7 +128,7 @@ public class FireFighter : Job {
                             Debug.LogWarning("The raycast to building can only fail if building's bounding box is less than 0.1f tall");
 
                         Vector3 buildingMin = b.GetCell().Position + new Vector3(0.1f,0f,0.1f);
-                        Vector3 buildingMax = buildingMin + b.GetBounds() - new Vector3(0.1f,0f,0.1f);
+                        Vector3 buildingMax = b.GetCell().Position + b.GetBounds() - new Vector3(0.1f,0f,0.1f);
                         
                         fireStandPosition = ray.GetPoint(dist).xz();
                         if(World.GetBlocksFootPath(World.inst.GetCellData(fireStandPosition)))
