@@ -54,9 +54,9 @@ public class RaiderSystem : MonoBehaviour, ICamTrackable
 
         public override RaiderSystemSaveData Pack(RaiderSystem d)
         {
-            SpawnSave s = new SpawnSave();
             for (int i = 0; i < d.spawns.Count; i++)
             {                
+                SpawnSave s = new SpawnSave();
                 s.landing = d.spawns[i].landing;
                 s.hasOgre = d.spawns[i].ogre;
                 s.startCellX = d.spawns[i].startCell.x;
@@ -99,7 +99,7 @@ public class RaiderSystem : MonoBehaviour, ICamTrackable
                 info.armyTarget = spawnSaves[i].armyTarget;
                 if (spawnSaves[i].landing != null)
                 {
-                    if (info.spawnDelay < 0)
+                    if (info.state != RaiderSystem.SpawnInfo.RaidState.WaitingToSpawnBoat)
                     {
                         info.boat = UnityEngine.Object.Instantiate(d.spawnPrefab);
                         info.boat.SetupBoat(d.largeBoatPrefab);
@@ -329,7 +329,7 @@ public class RaiderSystem : MonoBehaviour, ICamTrackable
 
         if (Input.GetKeyDown(KeyCode.L))
         {
-            var c = World.inst.rimCells[UnityEngine.Random.Range(0, World.inst.rimCells.Length - 1)];
+            var c = World.inst.rimCells[UnityEngine.Random.Range(0, World.inst.rimCells.Length)];
             DebugEx.DrawCircle(c.Center, 0.4f, Color.yellow, new Vector3(0, 1, 0), new Vector3(1, 0, 0), 8, 3);
 
             var landings = GetLandings(c);
@@ -654,7 +654,7 @@ public class RaiderSystem : MonoBehaviour, ICamTrackable
         if (yearsBetweenAttcak >= nextSpawnYear || overrideArmies >= 0 || overrideOgre >= 0)
         {
             var artillerySpawnDelay = 0f;
-            var startCell = World.inst.rimCells[UnityEngine.Random.Range(0, World.inst.rimCells.Length - 1)];
+            var startCell = World.inst.rimCells[UnityEngine.Random.Range(0, World.inst.rimCells.Length)];
             spawns.Clear();
             var landings = GetLandings(startCell);
 
