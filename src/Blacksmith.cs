@@ -53,6 +53,13 @@ public class Blacksmith : ProducerBasePlural, IOutputInfo, IResourceStorage
 
             return obj;
         }
+
+        [OnDeserializing]
+        void SetDefaults(StreamingContext sc)
+        {
+            makeTools = true;
+            makeWeapons = true;
+        }
     }
 
     public Transform pickupLocation;

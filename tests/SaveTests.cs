@@ -3,6 +3,9 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading.Tasks;
 using Assets.Code.UI;
 using UnityEngine;
@@ -75,6 +78,49 @@ public class SaveTests
         Run("press SaveLoadUI.loadConfirmation.yesButton", "frames 5");
         Assert.Same(GameState.inst.playingMode, GameState.inst.CurrMode);
         Assert.Equal(keep, Player.inst.keep.transform.position);
+    }
+
+    // Writes the blacksmith's data in the save at path as a save from before version 2 of that data did: without its optional fields.
+    class BlacksmithVersion1 : ISerializationSurrogate
+    {
+        public void GetObjectData(object obj, SerializationInfo info, StreamingContext context)
+        {
+            foreach (FieldInfo f in obj.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                if (!f.IsDefined(typeof(OptionalFieldAttribute))) info.AddValue(f.Name, f.GetValue(obj));
+        }
+        public object SetObjectData(object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector) { throw new NotSupportedException(); }
+    }
+
+    static void AsBeforeVersion2(string path)
+    {
+        object save;
+        using (Stream s = File.OpenRead(path)) save = new BinaryFormatter().Deserialize(s);
+        SurrogateSelector old = new SurrogateSelector();
+        old.AddSurrogate(typeof(Blacksmith.BlacksmithSaveData), new StreamingContext(StreamingContextStates.All), new BlacksmithVersion1());
+        using (Stream s = File.Create(path)) new BinaryFormatter { SurrogateSelector = old }.Serialize(s, save);
+    }
+
+    // From the town save: a blacksmith placed at 41,31, the game saved, the save made as a save from before version 2 of the
+    // blacksmith's data, then loaded from the pause menu in the same run (while haulers carry goods). The load goes through, the
+    // blacksmith makes both tools and armament, and the villagers, taken again from the game's pool, have their own skills only.
+    [Fact]
+    public void G2_AnOlderSaveLoadsFromThePauseMenuWithTheBlacksmithMakingBothAndEachVillagersOwnSkills()
+    {
+        StartTests.FromSave();
+        string saves = Path.Combine(Environment.GetEnvironmentVariable("GAME_DATA_PATH"), "Saves");
+        Run(ProductionTests.Build("Industry", "blacksmith", 41, 31).Concat(new[] { "rightclick", "frames 2" }).ToArray());
+        Assert.NotNull(Player.inst.Buildings.SingleOrDefault(b => b.UniqueName == "blacksmith"));
+        Run(SaveNew);
+        var skills = Player.inst.Workers.data.Take(Player.inst.Workers.Count).ToDictionary(v => v.guid, v => v.skills.data.Take(v.skills.Count).Select(k => k.name).ToArray());
+        string slot = Directory.GetDirectories(saves).Single(d => Path.GetFileName(d) != "town");
+        foreach (string other in Directory.GetDirectories(saves).Where(d => d != slot)) Directory.Delete(other, true);
+        AsBeforeVersion2(slot + "/world");
+
+        Run("key Escape", "press MainMenuMode.OnClickedLoad", "frames 2", "press SaveLoadOption.clickable", "press SaveLoadUI.loadConfirmation.yesButton", "frames 30");
+        Blacksmith smith = Player.inst.Buildings.Single(b => b.UniqueName == "blacksmith").GetComponent<Blacksmith>();
+        Assert.True(smith.MakeTools && smith.MakeWeapons);
+        Assert.Equal(skills.Count, Player.inst.Workers.Count);
+        Assert.All(Player.inst.Workers.data.Take(Player.inst.Workers.Count), v => Assert.Equal(skills[v.guid], v.skills.data.Take(v.skills.Count).Select(k => k.name)));
     }
 
     [Fact]

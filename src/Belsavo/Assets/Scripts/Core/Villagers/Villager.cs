@@ -219,11 +219,13 @@ public class Villager : PooledObject, IResourceCarrier
         happyThought = 0f;
         paralyzed = false;
         travelPath.Clear();
+        skills.Clear();
     }
 
     public override void Shutdown()
     {
         thought.gameObject.SetActive(false);
+        DestroyResources();
         base.Shutdown();
     }
 
