@@ -65,6 +65,10 @@ public class TownLifeTests
         Assert.Equal(0, Player.inst.Homeless.Count);
         Assert.Equal(10, Player.inst.TotalResidentialSlots());
         Assert.Equal(5, Player.inst.Workers.Count);
+        Act("frames 100"); // housed, their thought of a house turns to a satisfied one for a while, then goes
+        Villager[] content = Player.inst.Workers.data.Take(5).Where(v => v.missedMeal == 0 && !v.sick).ToArray();
+        Assert.NotEmpty(content);
+        Assert.All(content, v => Assert.False(v.thought.gameObject.activeSelf));
 
         // Visitors come every game minute; in a town this glum (food -25) they stay only by chance (70%), so give it several.
         for (int i = 0; i < 80 && Player.inst.Workers.Count == 5; i++) Act("frames 100");

@@ -431,7 +431,7 @@ public class Villager : PooledObject, IResourceCarrier
             thought.SetImage(ThoughtBubble.ThoughtImage.House);
             thought.SetVisible(true, false);
         }
-        else if(thought.gameObject.activeSelf && thought.GetImage() != ThoughtBubble.ThoughtImage.Nothing)
+        else if(thought.gameObject.activeSelf && thought.GetImage() != ThoughtBubble.ThoughtImage.Nothing && thought.GetImage() != ThoughtBubble.ThoughtImage.Satisfied)
         {
             thought.SetImage(ThoughtBubble.ThoughtImage.Satisfied);
             happyThought = 3f;
