@@ -463,7 +463,7 @@ public class Villager : PooledObject, IResourceCarrier
             {
                 if (skills.data[i].nameHash == hash)
                 {
-                    skills.data[i].value += (fixedTime * learnRate);
+                    skills.data[i].value += (dt * learnRate);
                     if (skills.data[i].value > 1f)
                     {
                         skills.data[i].value = 1f;
