@@ -104,5 +104,11 @@ public class ResourceTests
         Assert.Equal(Stone(2), pile.AvailableAmount());
         Assert.Equal(8, pile.Add(9));
         Assert.Equal(pile.MaxCapacity(), pile.Count());
+
+        FreeResource loose = pile.ProvideResource(FreeResourceType.Stone); // claimed, then put away with the claim on it
+        Assert.Equal(1, loose.MakeClaim(FreeResourceType.Stone, 1, a));
+        loose.Release();
+        Assert.Same(loose, pile.ProvideResource(FreeResourceType.Stone)); // given out again from the pool: free to claim
+        Assert.Equal(1, loose.MakeClaim(FreeResourceType.Stone, 1, b));
     }
 }

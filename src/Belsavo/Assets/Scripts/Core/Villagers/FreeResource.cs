@@ -93,7 +93,7 @@ namespace Assets
         {
             FreeResource ret = Alloc(pos) as FreeResource;
             ret.GetComponentInChildren<MeshRenderer>().material = material;
-            this.boundsHeight = base.GetComponentInChildren<MeshRenderer>().bounds.size.y;
+            ret.boundsHeight = ret.GetComponentInChildren<MeshRenderer>().bounds.size.y;
             return ret;
         }
 
@@ -111,6 +111,7 @@ namespace Assets
             freeResources.Add(this);
             Util.SetLayers(this.gameObject, 0);
             holder = null;
+            claim = null;
         }
 
         public override void Shutdown()
