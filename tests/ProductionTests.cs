@@ -48,6 +48,12 @@ public class ProductionTests
         Program.Act("frames 600");
         Assert.False(Player.inst.keep.GetComponent<Building>().IsOpen());
         Assert.True(stockpile.StoredPublicResources().Get(FreeResourceType.Tree) > 0);
+
+        // A hauler's job for a building with no store of its own (the road by the forester): its search finds nothing to fetch.
+        var job = new Assets.Code.Jobs.FreeResourceGathererJob(Player.inst.Buildings.First(b => b.UniqueName == "road"), false);
+        FreeResourceType found = FreeResourceType.None;
+        int count = 0;
+        Assert.Null(job.SearchForResource(FreeResourceType.None, ref found, ref count));
     }
 
     // D7: a quarry set against the rock (it faces the stone at 42,29) cuts stone: the HUD and its output panel show it.

@@ -120,6 +120,8 @@ namespace Assets.Code.Jobs
 		public Assets.Code.Interface.IResourceProvider SearchForResource(FreeResourceType constraint, ref FreeResourceType typeFound, ref int count)
 		{
 			Assets.Interface.IResourceStorage sa = GetEmployerStorage();
+			if(sa == null)
+				return null;
 			ResourceAmount spaceAvailable = sa.SpaceAvailable();
 
 			scratchProviders.Clear();
@@ -329,6 +331,7 @@ namespace Assets.Code.Jobs
 						status = Status.Searching;
 						
 						employee.MoveTo(employer.GetPositionForPerson(employee));						
+						break;
 					}
 	
 					if(pathUpdate.Trigger() || forceUpdatePath)
@@ -337,8 +340,11 @@ namespace Assets.Code.Jobs
 						if(dropoffTarget == null)
 						{
 							dropoffTarget = GetEmployerStorage();
-							dropoffPosition = dropoffTarget.DropOffLocation(seekingType);
-							employee.MoveTo(dropoffPosition);
+							if(dropoffTarget != null)
+							{
+								dropoffPosition = dropoffTarget.DropOffLocation(seekingType);
+								employee.MoveTo(dropoffPosition);
+							}
 						}
 						else
 						{
