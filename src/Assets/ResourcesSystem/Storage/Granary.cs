@@ -208,7 +208,8 @@ public class Granary : Tickable, IOutputInfo, IResourceStorage, IResourceProvide
 	public void Deposit(ref ResourceAmount resources)
 	{
 		Building b = GetComponent<Building>();
-		int remainder = wheatStack.Add(resources.Get(FreeResourceType.Wheat));
+		int added = wheatStack.Add(resources.Get(FreeResourceType.Wheat));
+		resources.Add(FreeResourceType.Wheat, -added);
 	}
 
 	public ResourceAmount SpaceAvailable()
