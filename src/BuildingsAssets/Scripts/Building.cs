@@ -412,7 +412,7 @@ public class Building : Tickable, IEmployer {
                 }
             }
         }
-        resourceProgress /= divideby;
+        resourceProgress = divideby > 0 ? resourceProgress / divideby : 1;
     }
 
     public bool HasEnoughToBuild() {
@@ -680,11 +680,11 @@ public class Building : Tickable, IEmployer {
 		
 		UpdateMaterialSelection();
 
+        if (firstHit == Vector4.zero) {
+            firstHit = damagePos;
+        }
+        firstHit.w += .25f;
         for (int i = 0; i < fullMaterial.Count; i++) {
-            if (firstHit == Vector4.zero) {
-                firstHit = damagePos;
-            }
-            firstHit.w += .25f;
             fullMaterial[i].DOVector(firstHit, "_BreakPoint", 0.2f);
 
             Sequence snatchTwist = DOTween.Sequence();
