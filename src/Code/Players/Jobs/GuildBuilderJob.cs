@@ -9,6 +9,7 @@ namespace Assets.Code.Jobs
 
 		public GuildBuilderJob(IEmployer e) : base(e)
 		{
+			subJob = new BuilderJob(this);
 		}
 		
 		public Vector3 GetPositionForPerson(Villager p)
@@ -28,6 +29,7 @@ namespace Assets.Code.Jobs
 
 		public void OnAssigned(Villager p)
 		{
+			subJob.employee = p;
 			subJob.OnEmployeeAssigned();
 		}
 
@@ -44,7 +46,7 @@ namespace Assets.Code.Jobs
 
 		public override void OnEmployeeQuit()
 		{
-			base.OnJobRemoved();
+			base.OnEmployeeQuit();
 			employee.defaultCarryCapacity = originalCapacity;
 		}
 		
