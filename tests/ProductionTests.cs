@@ -196,14 +196,18 @@ public class ProductionTests
         return int.Parse(m.Groups[1].Value);
     }
 
-    // D11 (well): a house by the keep; with the quarry's stone a well is placed 3 cells away: the house's happiness in its
-    // OutputUI rises by the well's 8.
+    // D11 (well): a house by the keep; with the quarry's stone a well is placed 3 cells away, and the quarry closed to free
+    // builders for it: once it is built, the house's happiness in its OutputUI rises by the well's 8.
     [Fact]
     public void WellNearAHomeMakesItHappier()
     {
         string[] select = { "rightclick", "mouse 38.6 28.6", "click", "frames 3", "show" };
         Play(Road(39, 28, 40, 28).Concat(Build("Industry", "quarry", 41, 29)).Concat(Build("Town", "smallhouse", 39, 29)), 1200);
-        string shown = string.Concat(select.Concat(Build("Town", "well", 41, 27)).Concat(new[] { "frames 60" }).Concat(select).Select(Program.Act));
+        string shown = string.Concat(Build("Town", "well", 41, 27).Select(Program.Act));
+        StartTests.Close("mouse 41.2 29.2", "Quarry");
+        Building well = Player.inst.Buildings.Single(b => b.UniqueName == "well");
+        for (int i = 0; i < 200 && !well.IsBuilt(); i++) shown = string.Concat(select.Concat(new[] { "frames 10" }).Select(Program.Act)); // the last panel before
+        shown += string.Concat(new[] { "frames 60" }.Concat(select).Select(Program.Act));
         Assert.Contains("titleText: House", shown);
         Assert.Equal(Happiness(shown) + 8, Happiness(shown.Substring(shown.LastIndexOf("titleText")))); // the first panel, then the last
     }

@@ -754,6 +754,8 @@ public class Home : Tickable, IResidence, IOutputInfo, IWorkerUIDisplay, IEmploy
             {
                 Building tavern = Player.inst.Buildings[i];
 
+                if (!tavern.IsOpen() || !tavern.IsBuilt()) continue;
+
                 if (tavern.uniqueNameHash == wellHash)
                 {
                     Well well = tavern.GetComponent<Well>();
@@ -763,8 +765,6 @@ public class Home : Tickable, IResidence, IOutputInfo, IWorkerUIDisplay, IEmploy
                         inWellRadius = true;
                     }
                 }
-
-                if (!tavern.IsOpen() || !tavern.IsBuilt()) continue;
 
                 if (tavern.uniqueNameHash == tavernHash)
                 {
