@@ -93,6 +93,7 @@ public class Stockpile : MonoBehaviour, IResourceStorage, IResourceProvider, IRe
             filter.Add(FreeResourceType.Charcoal, 1);
             filter.Add(FreeResourceType.IronOre, 1);
             filter.Add(FreeResourceType.Tools, 1);
+            filter.Add(FreeResourceType.Armament, 1);
         }
     }
 

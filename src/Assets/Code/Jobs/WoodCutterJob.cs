@@ -67,6 +67,9 @@ namespace Assets.Code.Jobs {
                             StartChoppingAt(c);
                         }
                     } else {
+                        if (cellToChop != null && forester.ValidToReplant(cellToChop)) {
+                            forester.ReplantAt(cellToChop);
+                        }
                         cellToChop = null;
                     }
                     break;

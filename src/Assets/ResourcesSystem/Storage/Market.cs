@@ -285,6 +285,7 @@ public class Market : Tickable, IOutputInfo, IWorkerUIDisplay, IEmployer, IResou
 	public void Remove(ResourceAmount amount)
 	{
 		resourcesStored.TrySubtract(amount);
+		stacks.UpdateAmounts(resourcesStored);
 	}
 
 	public Vector3 Position(FreeResourceType forType)

@@ -178,7 +178,7 @@ public class FreeResourceManager : MonoBehaviour
 		Assets.Interface.IResourceStorage building = null;
 		float bDist = float.MaxValue;
 
-		for(int k = 0; k < 2; k++)
+		for(int k = 0; k < 2 && building == null; k++)
 		{
 			for(int i = 0, n = Player.inst.ResourceStorage.Count; i < n; ++i)
 			{
