@@ -159,13 +159,13 @@ public class TownLifeTests
         Assert.Contains(elders, name => shown.Contains("LogEntry(Clone)/text: " + name + " has died of old age."));
     }
 
-    // In a town of 40 or more, every 120 s a roll may kill a villager by mishap; at 75 or more it may bring the plague. With seed 4
-    // the first roll (2000 frames in) is a death and the second a plague; the hospital's healers walk to the sick and cure them
-    // before the plague kills them (40 s).
+    // In a town of 40 or more, every 120 s a roll may kill a villager by mishap; at 75 or more it may bring the plague. With seed 6
+    // a roll some 6000 frames in is a death and one some 2000 frames later a plague; the hospital's healers walk to the sick and
+    // cure them before the plague kills them (40 s).
     [Fact]
     public void C7_MishapsAndThePlagueStrikeABigTownAndTheHospitalsHealersCureTheSick()
     {
-        StartTests.FromSave("crowd", new[] { "key Alpha3", "seed 4" });
+        StartTests.FromSave("crowd", new[] { "key Alpha3", "seed 6" });
         string[] mishaps = { "一位平民不幸死亡，死因不明。", "陛下，我们其中一位平民不幸溺死了。", "陛下，我们其中一位平民不幸死于木材砍伐事故中。", "Sire, one of our peasants died in a stone mining accident" };
         string shown = "";
         for (int i = 0; i < 300 && !mishaps.Any(shown.Contains); i++) shown = Act("frames 100", "show");
