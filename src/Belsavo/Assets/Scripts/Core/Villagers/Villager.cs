@@ -219,11 +219,13 @@ public class Villager : PooledObject, IResourceCarrier
         happyThought = 0f;
         paralyzed = false;
         travelPath.Clear();
+        skills.Clear();
     }
 
     public override void Shutdown()
     {
         thought.gameObject.SetActive(false);
+        DestroyResources();
         base.Shutdown();
     }
 
@@ -429,7 +431,7 @@ public class Villager : PooledObject, IResourceCarrier
             thought.SetImage(ThoughtBubble.ThoughtImage.House);
             thought.SetVisible(true, false);
         }
-        else if(thought.gameObject.activeSelf && thought.GetImage() != ThoughtBubble.ThoughtImage.Nothing)
+        else if(thought.gameObject.activeSelf && thought.GetImage() != ThoughtBubble.ThoughtImage.Nothing && thought.GetImage() != ThoughtBubble.ThoughtImage.Satisfied)
         {
             thought.SetImage(ThoughtBubble.ThoughtImage.Satisfied);
             happyThought = 3f;
@@ -461,7 +463,7 @@ public class Villager : PooledObject, IResourceCarrier
             {
                 if (skills.data[i].nameHash == hash)
                 {
-                    skills.data[i].value += (fixedTime * learnRate);
+                    skills.data[i].value += (dt * learnRate);
                     if (skills.data[i].value > 1f)
                     {
                         skills.data[i].value = 1f;
