@@ -285,14 +285,14 @@ public class MilitaryTests
     }
 
     // A new town whose forester and quarry, with the Twitch votes' wood and stone, save for a throne room at 32,24, five archer
-    // towers on castle blocks by the keep (39-41 x 26, 39-40 x 27) and the bare castle blocks given; then they and the keep close
-    // for builders and the throne room goes up, and the votes' gold saves 60 for the archers' wages (with no gold they leave).
-    // Then the blocks and towers all go up, each tower manned.
-    static Building[] ArcherTowers(params int[][] blocks)
+    // towers on castle blocks (layers of them) by the keep (39-41 x 26, 39-40 x 27) and the bare castle blocks given; then they
+    // and the keep close for builders and the throne room goes up, and the votes' gold saves 60 for the archers' wages (with no
+    // gold they leave). Then the blocks and towers all go up, each tower manned.
+    static Building[] ArcherTowers(int layers, params int[][] blocks)
     {
         ProductionTests.NewTownWithAForesterAndAQuarry();
         TwitchOn();
-        Voting(() => Have(FreeResourceType.Stone) >= 102 + 2 * blocks.Length && Have(FreeResourceType.Tree) >= 50, 80, () => Have(FreeResourceType.Tree) < 50 ? "木头" : "石头");
+        Voting(() => Have(FreeResourceType.Stone) >= 92 + 10 * layers + 2 * blocks.Length && Have(FreeResourceType.Tree) >= 50, 80, () => Have(FreeResourceType.Tree) < 50 ? "木头" : "石头");
         StartTests.Close("mouse 41.2 29.2", "Quarry");
         StartTests.Close("mouse 34.2 27.2", "Forester");
         StartTests.Close("mouse 38 29", "Keep");
@@ -300,7 +300,7 @@ public class MilitaryTests
         Voting(() => Built("throneroom") != null && Have(FreeResourceType.Gold) >= 60, 80, () => Built("throneroom") != null ? "金币" : "石头");
         foreach (int[] c in blocks) Then(TownLifeTests.Place("Castle", "castleblock", c[0], c[1]));
         int[][] spots = { new[] { 39, 26 }, new[] { 40, 26 }, new[] { 41, 26 }, new[] { 39, 27 }, new[] { 40, 27 } };
-        foreach (string kind in new[] { "castleblock", "archer" })
+        foreach (string kind in Enumerable.Repeat("castleblock", layers).Append("archer"))
             foreach (int[] c in spots) Then(TownLifeTests.Place("Castle", kind, c[0], c[1]));
         Building[] towers = Player.inst.Buildings.Where(b => b.UniqueName == "archer").ToArray();
         Assert.Equal(5, towers.Length);
@@ -314,7 +314,7 @@ public class MilitaryTests
     [Fact]
     public void ArcherTowersDriveADragonOffHurt()
     {
-        ArcherTowers();
+        ArcherTowers(1);
         Then("press DragonSpawn.DragonVisit 1");
         Dragon dragon = DragonSpawn.inst.currentDragons.Last().dragon; // a fly-over of year 10 on may be about too
         PlayUntil(() => DragonSpawn.inst.currentDragons.Count == 0, 50, 60);
@@ -322,14 +322,15 @@ public class MilitaryTests
         Assert.Equal(dragon.HP() > 0 ? 10 : 20, Mood("afraidofdragons")); // DragonAlmostKill (or DragonKill); an escape is -25
     }
 
-    // F2, I1: five manned archer towers by the keep, and two bare castle blocks south of them (37-38 x 25). The ogre of a raid
-    // landing south of the town (seed 195: from the rim cell 46,0) makes for castle blocks and towers first: it smashes the two
-    // bare blocks under the towers' arrows, turns back and falls. The first ogre kill is an achievement: IntegrationManager hands
-    // it to GOG Galaxy (its stand-in), which records it and answers the game's achievement listener.
+    // F2, I1: five manned archer towers by the keep, each on two castle blocks (its arrows reach 4 and 1 more for each piece in
+    // its cell: 7), and two bare castle blocks south of them (37-38 x 25). The ogre of a raid landing south of the town (seed
+    // 195: from the rim cell 46,0) makes for castle blocks and towers first: it smashes the two bare blocks under the towers'
+    // arrows, turns back and falls. The first ogre kill is an achievement: IntegrationManager hands it to GOG Galaxy (its
+    // stand-in), which records it and answers the game's achievement listener.
     [Fact]
     public void ArcherTowersKillAnOgreForAnAchievement()
     {
-        ArcherTowers(new[] { 37, 25 }, new[] { 38, 25 });
+        ArcherTowers(2, new[] { 37, 25 }, new[] { 38, 25 });
         Then("seed 195");
         RaiderSystem.inst.SpawnDecider(0, 1);
         var log = new System.IO.StringWriter();

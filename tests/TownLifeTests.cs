@@ -177,21 +177,27 @@ public class TownLifeTests
         Assert.Contains(elders, name => shown.Contains("LogEntry(Clone)/text: " + name + " has died of old age."));
     }
 
-    // In a town of 40 or more, every 120 s a roll may kill a villager by mishap; at 75 or more it may bring the plague. With seed 6
-    // a roll some 6000 frames in is a death and one some 2000 frames later a plague; the hospital's healers walk to the sick and
-    // cure them before the plague kills them (40 s).
+    // In a town of 40 or more, every 120 s a roll may kill a villager by mishap; at 75 or more it may bring the plague. The test
+    // runs each roll at once (its timer expired) from a seed: 10 draws a death, 1 a plague; the hospital's healers walk to the
+    // sick and cure them before the plague kills them (40 s).
     [Fact]
     public void C7_MishapsAndThePlagueStrikeABigTownAndTheHospitalsHealersCureTheSick()
     {
-        StartTests.FromSave("crowd", new[] { "key Alpha3", "seed 6" });
+        StartTests.FromSave("crowd", new[] { "key Alpha3" });
+        Timer rolls = (Timer)typeof(Player).GetField("randomEventTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Player.inst);
         string[] mishaps = { "一位平民不幸死亡，死因不明。", "陛下，我们其中一位平民不幸溺死了。", "陛下，我们其中一位平民不幸死于木材砍伐事故中。", "Sire, one of our peasants died in a stone mining accident" };
-        string shown = "";
-        for (int i = 0; i < 300 && !mishaps.Any(shown.Contains); i++) shown = Act("frames 100", "show");
+        int before = Player.inst.TotalWorkers();
+        rolls.ForceExpire();
+        Act("seed 10", "press Player.UpdateRandomEvents");
+        Assert.Equal(before - 1, Player.inst.TotalWorkers());
+        string shown = Act("frames 1", "show");
         Assert.Contains(mishaps, m => shown.Contains("LogEntry(Clone)/text: " + m));
-        for (int i = 0; i < 300 && !Villagers().Any(v => v.sick); i++) Act("frames 100");
+        rolls.ForceExpire();
+        Act("seed 1", "press Player.UpdateRandomEvents");
         Villager[] sick = Villagers().Where(v => v.sick).ToArray();
         Assert.True(Player.inst.TotalWorkers() >= 75);
-        Assert.Contains("可怕的瘟疫席卷了王国领地！", Act("show"));
+        Assert.NotEmpty(sick);
+        Assert.Contains("可怕的瘟疫席卷了王国领地！", Act("frames 1", "show"));
         Act("frames 500"); // 30 s
         Assert.Contains(sick, v => Villagers().Contains(v) && !v.sick && v.sickTime > 0f); // cured: still here, sick for a while, well now
     }
