@@ -300,8 +300,8 @@ public class MilitaryTests
         Voting(() => Built("throneroom") != null && Have(FreeResourceType.Gold) >= 60, 80, () => Built("throneroom") != null ? "金币" : "石头");
         foreach (int[] c in blocks) Then(TownLifeTests.Place("Castle", "castleblock", c[0], c[1]));
         int[][] spots = { new[] { 39, 26 }, new[] { 40, 26 }, new[] { 41, 26 }, new[] { 39, 27 }, new[] { 40, 27 } };
-        foreach (string kind in Enumerable.Repeat("castleblock", layers).Append("archer"))
-            foreach (int[] c in spots) Then(TownLifeTests.Place("Castle", kind, c[0], c[1]));
+        foreach (int[] c in spots.Reverse()) // the back row first: a higher stack in front would catch the pointer's ray
+            foreach (string kind in Enumerable.Repeat("castleblock", layers).Append("archer")) Then(TownLifeTests.Place("Castle", kind, c[0], c[1]));
         Building[] towers = Player.inst.Buildings.Where(b => b.UniqueName == "archer").ToArray();
         Assert.Equal(5, towers.Length);
         PlayUntil(() => towers.All(t => t.IsBuilt() && t.GetWorkerPercent() > 0), 100, 60);
