@@ -67,7 +67,7 @@ public class TownLifeTests
         Assert.Equal(10, Player.inst.TotalResidentialSlots());
         Assert.Equal(5, Player.inst.Workers.Count);
         Act("frames 100"); // housed, their thought of a house turns to a satisfied one for a while, then goes
-        Villager[] content = Player.inst.Workers.data.Take(5).Where(v => v.missedMeal == 0 && !v.sick).ToArray();
+        Villager[] content = Villagers().Where(v => v.missedMeal == 0 && !v.sick).ToArray();
         Assert.NotEmpty(content);
         Assert.All(content, v => Assert.False(v.thought.gameObject.activeSelf));
 
