@@ -92,11 +92,7 @@ public class BuildTab : MonoBehaviour
 		model.transform.localScale = scaleMod*1.25f; 
 
 		int num = LayerMask.NameToLayer("UI");
-		model.gameObject.layer = num;
-		foreach(Transform child in Util.ComponentsInNodeAndAllDescendants<Transform>(model.gameObject))
-		{
-			child.gameObject.layer = num;
-		}
+		Util.SetLayers(model.gameObject, num);
 
 		model.SetParent(newButton.transform.Find("modelDisplay"), false);
 
