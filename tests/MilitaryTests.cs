@@ -337,7 +337,7 @@ public class MilitaryTests
         System.IO.TextWriter stderr = Console.Error;
         Console.SetError(log); // Debug.Log's
         SiegeMonster ogre = null;
-        try { PlayUntil(() => (ogre = ogre ?? Object.FindObjectOfType<SiegeMonster>()) != null && ogre.life <= 0, 50, 60); }
+        try { PlayUntil(() => (ogre = ogre ?? Object.FindObjectOfType<SiegeMonster>()) != null && ogre.life <= 0, 50, 60); Then("frames 2"); } // the listener is answered on a later fixed step
         finally { Console.SetError(stderr); }
         Assert.True(ogre.life <= 0);
         Assert.Equal(2, Player.inst.Buildings.Count(b => b.UniqueName == "rubble" && b.transform.position.z == 25));
