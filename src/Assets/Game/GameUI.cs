@@ -518,22 +518,22 @@ public class GameUI : MonoBehaviour
 
                 bool shouldClearOverlay = false;
 
-                Building bottomStruct = cell.TopStructure;
-                if (bottomStruct == null) bottomStruct = cell.TopSubStructure;
+                Building topStruct = cell.TopStructure;
+                if (topStruct == null) topStruct = cell.TopSubStructure;
 
 
                 if (lastBuilding)
                     lastBuilding.SendMessage("OnSelectionChanged", SendMessageOptions.DontRequireReceiver);
 
-                if (bottomStruct)
+                if (topStruct)
                 {
-                    bottomStruct.SendMessage("OnSelectionChanged", SendMessageOptions.DontRequireReceiver);
+                    topStruct.SendMessage("OnSelectionChanged", SendMessageOptions.DontRequireReceiver);
 
-                    if (CursorObj == null && (bottomStruct.SelectionSounds.Length > 0))
+                    if (CursorObj == null && (topStruct.SelectionSounds.Length > 0))
                     {
-                        int num = UnityEngine.Random.Range(0, bottomStruct.SelectionSounds.Length);
-                        string sound = bottomStruct.SelectionSounds[num];
-                        SfxSystem.inst.PlayFromBank(sound, bottomStruct.Center());
+                        int soundIndex = UnityEngine.Random.Range(0, topStruct.SelectionSounds.Length);
+                        string sound = topStruct.SelectionSounds[soundIndex];
+                        SfxSystem.inst.PlayFromBank(sound, topStruct.Center());
                     }
 
                     if (cell.TopStructure)
@@ -550,7 +550,7 @@ public class GameUI : MonoBehaviour
                     }
                 }
 
-                lastBuilding = bottomStruct;
+                lastBuilding = topStruct;
 
                 if (CursorObj == null && !shouldClearOverlay)
                 {
@@ -724,19 +724,19 @@ public class GameUI : MonoBehaviour
             int j;
             World.inst.ToGridCoord(newPos, out i, out j);
             Cell[] neighbors = World.inst.GetNeighborCells(newPos);
-            Cell connectedhTo = null;
+            Cell connectedTo = null;
             for (int x = 0; x < neighbors.Length; x++)
             {
                 if (neighbors[x] != null && neighbors[x].StructureCompareCategory("path"))
                 {
-                    connectedhTo = neighbors[x];
+                    connectedTo = neighbors[x];
                     break;
                 }
             }
 
-            if (connectedhTo != null)
+            if (connectedTo != null)
             {
-                Vector3 diff = connectedhTo.Position - newPos;
+                Vector3 diff = connectedTo.Position - newPos;
                 if (diff.xz().magnitude < 1.3f)
                 {
                     var rot = Quaternion.LookRotation(diff.xz());
@@ -820,7 +820,7 @@ public class GameUI : MonoBehaviour
             BuildInfoFloating.inst.HideInstant();
             BuildUI.inst.SetVisible(false);
             // Instantiate Building and cursorObj
-            Building newBuilding = Instantiate(B) as Building;
+            Building newBuilding = Instantiate(B);
             newBuilding.Init();
             newBuilding.transform.parent = Player.inst.buildingContainer.transform;
             newBuilding.transform.position = GridPointerIntersection();
