@@ -22,11 +22,11 @@ public class BlacksmithFilterUI : MonoBehaviour
             return;
         }
 
-        Building idb = c.TopMostStructure;
+        Building building = c.TopMostStructure;
 
-        if (idb != null)
+        if (building != null)
         {
-            Blacksmith smith = idb.GetComponent<Blacksmith>();
+            Blacksmith smith = building.GetComponent<Blacksmith>();
 
             if (smith != null)
             {
@@ -44,11 +44,11 @@ public class BlacksmithFilterUI : MonoBehaviour
             return;
         }
 
-        Building idb = c.TopMostStructure;
+        Building building = c.TopMostStructure;
 
-        if (idb != null)
+        if (building != null)
         {
-            Blacksmith smith = idb.GetComponent<Blacksmith>();
+            Blacksmith smith = building.GetComponent<Blacksmith>();
 
             if (smith != null)
             {
@@ -67,9 +67,9 @@ public class BlacksmithFilterUI : MonoBehaviour
 
         if (cellStructure != null)
         {
-            Blacksmith tree = cellStructure.GetComponent<Blacksmith>();
+            Blacksmith smith = cellStructure.GetComponent<Blacksmith>();
 
-            if (tree != null)
+            if (smith != null)
             {
                 return true;
             }
