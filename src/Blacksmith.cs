@@ -201,19 +201,19 @@ public class Blacksmith : ProducerBasePlural, IOutputInfo, IResourceStorage
     void OnAddJobs(Building b)
     {
         //adding 2 jobs at start of game. One for iron and one for charcoal.
-        FreeResourceGathererJob ConsumeResJob = new FreeResourceGathererJob(b, true);
-        ConsumeResJob.initialConstraintType = FreeResourceType.IronOre;
-        ConsumeResJob.filter = JobFilter;
+        FreeResourceGathererJob ironJob = new FreeResourceGathererJob(b, true);
+        ironJob.initialConstraintType = FreeResourceType.IronOre;
+        ironJob.filter = JobFilter;
 
-        JobSystem.inst.AddNewJob(ConsumeResJob);
-        b.jobs.Add(ConsumeResJob);
+        JobSystem.inst.AddNewJob(ironJob);
+        b.jobs.Add(ironJob);
 
-        FreeResourceGathererJob ConsumeResJob2 = new FreeResourceGathererJob(b, true);
-        ConsumeResJob2.initialConstraintType = FreeResourceType.Charcoal;
-        ConsumeResJob2.filter = JobFilter;
+        FreeResourceGathererJob charcoalJob = new FreeResourceGathererJob(b, true);
+        charcoalJob.initialConstraintType = FreeResourceType.Charcoal;
+        charcoalJob.filter = JobFilter;
 
-        JobSystem.inst.AddNewJob(ConsumeResJob2);
-        b.jobs.Add(ConsumeResJob2);
+        JobSystem.inst.AddNewJob(charcoalJob);
+        b.jobs.Add(charcoalJob);
 
 
 
