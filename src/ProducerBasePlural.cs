@@ -84,9 +84,9 @@ public abstract class ProducerBasePlural : Tickable, IResourceProvider
 
     public void CheckProductionPipeline() //public for easing the BuildInfo wood amount choosey stuff
     {
-        bool capacity = Resources.Amount >= Capacity;
+        bool full = Resources.Amount >= Capacity;
 
-        if (capacity)
+        if (full)
         {
             // One-time resource full message.
             // This is done here with halted, because we want to wait until the work done by the staff is complete,
