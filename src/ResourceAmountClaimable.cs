@@ -46,16 +46,16 @@ namespace Assets.Code
                 resourceClaims[(int)type] = claims;
             }
 
-            int num = Mathf.Min(Amount.Get(type) - Claimed.Get(type), count);
+            int granted = Mathf.Min(Amount.Get(type) - Claimed.Get(type), count);
 
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < granted; i++)
             {
                 claims.Add(claimer);
             }
 
-            Claimed.Add(type, num);
+            Claimed.Add(type, granted);
 
-            return num;
+            return granted;
         }
 
         public void ReleaseClaim(FreeResourceType type, Villager claimer)
