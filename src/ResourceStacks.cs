@@ -20,17 +20,17 @@ public class ResourceStacks : MonoBehaviour
 
             FreeResourceType type = Stacks[i].Type;
 
-            int num = amount.Get(type);
+            int count = amount.Get(type);
 
-            if (num <= 0)
+            if (count <= 0)
             {
                 Stacks[i].Stack.Set(0);
             }
             else
             {
-                Stacks[i].Stack.Set(num);
+                Stacks[i].Stack.Set(count);
 
-                amount.Set(type, num - Stacks[i].Stack.Count());
+                amount.Set(type, count - Stacks[i].Stack.Count());
             }
 
         }
