@@ -27,11 +27,11 @@ public class SelectMode
         if (GameUI.inst.CursorObj && !GameUI.inst.PointerOverUI())
         {
             Ray r = PointingSystem.inst.GetRay();
-            var t = Physics.RaycastAll(r);
-            for (var i = 0; i < t.Length; i++)
+            var hits = Physics.RaycastAll(r);
+            for (var i = 0; i < hits.Length; i++)
             {
                 //if we hit the cursor obj then start with offset
-                if (t[i].collider.gameObject.tag == "Bounds")
+                if (hits[i].collider.gameObject.tag == "Bounds")
                 {                  
                     if (!downOnCursorObj)
                     {
@@ -66,8 +66,8 @@ public class SelectMode
         Ray r = PointingSystem.inst.GetRay();
 
         //gridpos is bounds center first building you hit if it's stackable. (setting this false assuming if you get in this block you are really trying to go down)      
-        var test = Physics.RaycastAll(r, 100).Where(t => t.collider.GetComponent<Building>() != null && t.collider.GetComponent<Building>().Stackable).OrderBy(d => d.distance);
-        RaycastHit hit = test.FirstOrDefault();
+        var stackableHits = Physics.RaycastAll(r, 100).Where(t => t.collider.GetComponent<Building>() != null && t.collider.GetComponent<Building>().Stackable).OrderBy(d => d.distance);
+        RaycastHit hit = stackableHits.FirstOrDefault();
         if (hit.collider != null)
         {
 
