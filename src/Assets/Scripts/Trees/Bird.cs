@@ -285,8 +285,8 @@ public class Bird : MonoBehaviour
                 {
                     CalcFlyingForces(dt, birds, sys, Bounds, ref Accel);
 
-                    float Alt = Time.time - FlyingTime;
-                    if (Alt > Duration && Weather.inst.season != Weather.Season.Winter)
+                    float elapsed = Time.time - FlyingTime;
+                    if (elapsed > Duration && Weather.inst.season != Weather.Season.Winter)
                     {
                         Land();
                     }
@@ -306,9 +306,9 @@ public class Bird : MonoBehaviour
                         Fly();
                     }
 
-                    float Alt = Time.time - LandingTime;
+                    float elapsed = Time.time - LandingTime;
 
-                    if (Alt > Duration)
+                    if (elapsed > Duration)
                     {
                         Fly();
                     }
