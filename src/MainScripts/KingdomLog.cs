@@ -129,8 +129,8 @@ public class KingdomLog : MonoBehaviour {
 		inst.VerticalScrollBar.value = 1;
 		inst.VerticalScrollBar.value = 0;
 
-		var newText = inst.Content.transform.GetChild(0);
-	    var entry = newText.GetComponent<KingdomLogEntry>();
+		var entryTransform = inst.Content.transform.GetChild(0);
+	    var entry = entryTransform.GetComponent<KingdomLogEntry>();
 	    entry.Reset();
 
 		var text = entry.GetComponentInChildren<TMPro.TextMeshProUGUI>();
@@ -148,8 +148,8 @@ public class KingdomLog : MonoBehaviour {
 			seq.Append(image.DOColor(inst.BaseColor2, 1.0f).SetUpdate(true));
 		}
 
-		newText.transform.SetParent(null);
-		newText.transform.SetParent(inst.Content.transform);
+		entryTransform.transform.SetParent(null);
+		entryTransform.transform.SetParent(inst.Content.transform);
 
 		if(target is Vector3)
 		{
