@@ -67,7 +67,7 @@ namespace Assets.Code
         }
 
         public void BuildingExplode(Building b) {
-			OneOffEffect effect = EffectsMan.inst.BuildingCollapseExplode.CreateAndPlay(b.Center());
+			EffectsMan.inst.BuildingCollapseExplode.CreateAndPlay(b.Center());
 			SfxSystem.inst.PlayFromBank("buildingcollapse", b.Center());
 
 			b.transform.position = b.transform.position.xz() + new Vector3(0,-20,0);
