@@ -1,6 +1,6 @@
 using UnityEngine;
 
-public static class Kmtcs
+public static class Kinematics
 {
     public static Quaternion IntegrateRotation(Quaternion Rot, ref Vector3 AngVel, Vector3 Torque, float dt)
     {

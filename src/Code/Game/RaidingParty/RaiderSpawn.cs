@@ -164,7 +164,7 @@ public class RaiderSpawn : MonoBehaviour, ICamTrackable {
 			rotAcc.x = 0; rotAcc.z = 0;
 			rotAcc += -rotVel * rotDrag;
 
-			shipXform.rotation = Kmtcs.IntegrateRotation(shipXform.rotation, ref rotVel, rotAcc, deltaTime);
+			shipXform.rotation = Kinematics.IntegrateRotation(shipXform.rotation, ref rotVel, rotAcc, deltaTime);
 
 			float distPoint = Mathff.DistSqrdXZ(targetPos, pos);
 			if(distPoint < 0.75f * 0.75f) {

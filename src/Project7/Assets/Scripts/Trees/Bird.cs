@@ -316,7 +316,7 @@ public class Bird : MonoBehaviour
                 break;
         }
 
-        NextLoc = Kmtcs.IntegratePosClamped(
+        NextLoc = Kinematics.IntegratePosClamped(
             NextLoc, ref velocity, Accel, dt, sys.maxSpeed);
 
         Vector3 RotAccel = new Vector3();
@@ -337,7 +337,7 @@ public class Bird : MonoBehaviour
 
         RotAccel += -rotVel * (dt * sys.rotDrag);
 
-        NextRot = Kmtcs.IntegrateRotation(NextRot, ref rotVel, RotAccel, dt);
+        NextRot = Kinematics.IntegrateRotation(NextRot, ref rotVel, RotAccel, dt);
     }
 
     public void UpdateBird(float dt, Bird[] birds, BirdSystem sys, Transform Bounds)
