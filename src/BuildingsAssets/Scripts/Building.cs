@@ -267,15 +267,14 @@ public class Building : Tickable, IEmployer {
         return Mathf.Abs(size.x - size.z) < .001f;
     }
 
-	//used
     public delegate void EvaluateCell(int x, int z, Cell cell);
     public void ForEachTileInBounds(EvaluateCell Func) {
 		Vector3 pos = World.inst.SnapToGrid2DR(transform.position);
 		Transform offset = transform.GetChild(0);
-		int kx = Mathf.RoundToInt(size.x);
-		int kz = Mathf.RoundToInt(size.z);
-		for(int x = 0; x < kx; ++x) {
-		for(int z = 0; z < kz; ++z) {
+		int sizeX = Mathf.RoundToInt(size.x);
+		int sizeZ = Mathf.RoundToInt(size.z);
+		for(int x = 0; x < sizeX; ++x) {
+		for(int z = 0; z < sizeZ; ++z) {
 			Vector3 cPos = new Vector3(x, 0, z);
 			if (!IsSquare()) cPos = offset.transform.rotation * cPos;
 			int cx = Mathf.RoundToInt(pos.x+cPos.x);
@@ -302,18 +301,18 @@ public class Building : Tickable, IEmployer {
 		int x,z;
 		World.inst.ToGridCoord(transform.position,out x,out z);
 		
-        int maxXBounds = x+Mathf.RoundToInt(bounds.x);
-        int maxZBounds = z+Mathf.RoundToInt(bounds.z);
+        int cornerX = x+Mathf.RoundToInt(bounds.x);
+        int cornerZ = z+Mathf.RoundToInt(bounds.z);
 
-        int minXBounds = (x > maxXBounds) ? maxXBounds : x;
-        int minZBounds = (z > maxZBounds) ? maxZBounds : z;
-        int maxXBoundsAlt = (x < maxXBounds) ? maxXBounds : x;
-        int maxZBoundsAlt = (z < maxZBounds) ? maxZBounds : z;
+        int minXBounds = (x > cornerX) ? cornerX : x;
+        int minZBounds = (z > cornerZ) ? cornerZ : z;
+        int maxXBounds = (x < cornerX) ? cornerX : x;
+        int maxZBounds = (z < cornerZ) ? cornerZ : z;
 
         minX = Mathf.Max(minXBounds,0);
         minZ = Mathf.Max(minZBounds,0);
-        maxX = Mathf.Min(maxXBoundsAlt,World.inst.GridWidth-1);
-        maxZ = Mathf.Min(maxZBoundsAlt,World.inst.GridHeight- 1);
+        maxX = Mathf.Min(maxXBounds,World.inst.GridWidth-1);
+        maxZ = Mathf.Min(maxZBounds,World.inst.GridHeight- 1);
     }
 
     internal void RefreshCachedValues() {
@@ -397,7 +396,7 @@ public class Building : Tickable, IEmployer {
 
     public void AddBuildResource(ResourceAmount amount) {
         CollectedForBuild.Add(amount);
-        ResourceAmount remaining = Cost;
+        ResourceAmount cost = Cost;
 
         ResourceAmount delivered = CollectedForBuild;
         int divideby = 0;
@@ -405,9 +404,9 @@ public class Building : Tickable, IEmployer {
         resourceProgress = 0;
         for (int i = 0; i < 8; i++) {
             FreeResourceType t = (FreeResourceType)i;
-            if (remaining.Get(t) > 0) {
+            if (cost.Get(t) > 0) {
                 if (t != FreeResourceType.Gold) {
-                    resourceProgress += delivered.Get(t) / (float)remaining.Get(t);
+                    resourceProgress += delivered.Get(t) / (float)cost.Get(t);
                     divideby++;
                 }
             }
@@ -419,7 +418,6 @@ public class Building : Tickable, IEmployer {
         return CollectedForBuild >= Cost;
     }
 
-	//Updated
     public void PromiseResources(FreeResourceType type, int num, Villager villager) {
             ResourceAmount thisPromise = ResourceAmount.Make(type, num);
             PromisedBuildResources.Add(new PromisedBuildResource { promiser = villager, amount = thisPromise });
@@ -490,21 +488,21 @@ public class Building : Tickable, IEmployer {
                 }
             }
 
-            float workerPercent;
+            float workerCount;
             if (BuildersRequiredOnLocation) {
-                workerPercent = 0;
+                workerCount = 0;
                 foreach (Job j in jobs) {
 					if (j.employee != null && Vector3.Distance(j.employee.pos, GetPositionForPerson(j.employee)) < 0.25f)
-                        workerPercent++;
+                        workerCount++;
                 }
             } else {
-                workerPercent = Mathf.Max(WorkersAllocated, 1);
+                workerCount = Mathf.Max(WorkersAllocated, 1);
             }
 
-            float deltaTime = dt / BuildTimeAtMax * (workerPercent / BuildAllowedWorkers);
+            float progressStep = dt / BuildTimeAtMax * (workerCount / BuildAllowedWorkers);
 
             if (!constructionPaused) {
-                constructionProgress = Mathf.MoveTowards(constructionProgress, resourceProgress, deltaTime);
+                constructionProgress = Mathf.MoveTowards(constructionProgress, resourceProgress, progressStep);
             }
             if (doBuildAnimation) {
                 for (int i = 0; i < renderersWithBuildingShader.Count; i++) {
@@ -687,10 +685,10 @@ public class Building : Tickable, IEmployer {
         for (int i = 0; i < fullMaterial.Count; i++) {
             fullMaterial[i].DOVector(firstHit, "_BreakPoint", 0.2f);
 
-            Sequence snatchTwist = DOTween.Sequence();
+            Sequence damageFlash = DOTween.Sequence();
             for (int flash = 0; flash < 3; flash++) {
-                snatchTwist.Append(fullMaterial[i].DOFloat(1, "_DamageFlash", 0.05f));
-                snatchTwist.Append(fullMaterial[i].DOFloat(0, "_DamageFlash", 0.05f));
+                damageFlash.Append(fullMaterial[i].DOFloat(1, "_DamageFlash", 0.05f));
+                damageFlash.Append(fullMaterial[i].DOFloat(0, "_DamageFlash", 0.05f));
             }
 
             var offset = transform.GetChild(0);
