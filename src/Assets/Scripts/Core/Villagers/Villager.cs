@@ -30,9 +30,9 @@ public class Villager : PooledObject, IResourceCarrier
         [System.Runtime.Serialization.OnDeserializing]
         private void SetDefaults(System.Runtime.Serialization.StreamingContext sc)
         {
-            float weatherDayDuration = Weather.inst.TimeInYear();
-            life = weatherDayDuration * UnityEngine.Random.Range(2, 60);
-            timeAlive = weatherDayDuration * UnityEngine.Random.Range(15, 30);
+            float yearDuration = Weather.inst.TimeInYear();
+            life = yearDuration * UnityEngine.Random.Range(2, 60);
+            timeAlive = yearDuration * UnityEngine.Random.Range(15, 30);
         }
 
         public float hunger;
@@ -186,9 +186,9 @@ public class Villager : PooledObject, IResourceCarrier
 
     public override void Init()
     {
-        float weatherDuration = Weather.inst.TimeInYear();
-        timeAlive = weatherDuration * UnityEngine.Random.Range(15, 30);
-        life = weatherDuration * UnityEngine.Random.Range(40, 70);
+        float yearDuration = Weather.inst.TimeInYear();
+        timeAlive = yearDuration * UnityEngine.Random.Range(15, 30);
+        life = yearDuration * UnityEngine.Random.Range(40, 70);
 
         animRootXform = transform.GetChild(0);
         xform = transform;
@@ -315,8 +315,7 @@ public class Villager : PooledObject, IResourceCarrier
 
             if (newCell == null)
             {
-                Cell keepCell = World.inst.GetCellData(Player.inst.keep.transform.position);
-                newCell = keepCell;
+                newCell = World.inst.GetCellData(Player.inst.keep.transform.position);
             }
 
             if(null != newCell)
@@ -357,29 +356,29 @@ public class Villager : PooledObject, IResourceCarrier
             else //Chance that dialogue will be determined by the building you recently built.
             {
 
-                string ttext = string.Empty;
+                string thoughtText = string.Empty;
 
                 if (DragonSpawn.inst.currentDragons.Count > 0)
                 {
-                    ttext = Player.inst.dragonThoughts[UnityEngine.Random.Range(0, Player.inst.dragonThoughts.Length)];
+                    thoughtText = Player.inst.dragonThoughts[UnityEngine.Random.Range(0, Player.inst.dragonThoughts.Length)];
                 }
 
-                if (ttext == string.Empty && UnityEngine.Time.time - World.inst.timeLastPlaced < 30f)
+                if (thoughtText == string.Empty && UnityEngine.Time.time - World.inst.timeLastPlaced < 30f)
                 {
 
                     int randValue = UnityEngine.Random.Range(0, 100);
                     if (randValue > 50)
                     {
-                        ttext = Player.inst.Buildings[Player.inst.Buildings.Count - 1].thoughtOnBuilt;
+                        thoughtText = Player.inst.Buildings[Player.inst.Buildings.Count - 1].thoughtOnBuilt;
                     }
                 }
 
-                if (ttext == string.Empty)
+                if (thoughtText == string.Empty)
                 {
-                    ttext = Player.inst.villagerThoughts[UnityEngine.Random.Range(0, Player.inst.villagerThoughts.Length)];
+                    thoughtText = Player.inst.villagerThoughts[UnityEngine.Random.Range(0, Player.inst.villagerThoughts.Length)];
                 }
 
-                SetTextThought(ttext, UnityEngine.Random.Range(15, 30));
+                SetTextThought(thoughtText, UnityEngine.Random.Range(15, 30));
             }
         }
 
@@ -454,7 +453,7 @@ public class Villager : PooledObject, IResourceCarrier
             return;
         }
         
-        bool noMatch = false;
+        bool found = false;
         string currLabel = job.employer.GetUsedSkill();
         if(currLabel.Length > 0)
         {
@@ -469,12 +468,12 @@ public class Villager : PooledObject, IResourceCarrier
                         skills.data[i].value = 1f;
                     }
 
-                    noMatch = true;
+                    found = true;
                     break;
                 }
             }
 
-            if (!noMatch)
+            if (!found)
             {
                 Skill newSkill = new Skill();
                 newSkill.name = currLabel;
@@ -795,8 +794,7 @@ public class Villager : PooledObject, IResourceCarrier
                 this.stoppedDirection = (newPos - effectivePos).xz().normalized;
             }
 
-            Vector3 dir = new Vector3(travelPath[0].x - this.pos.x, 0f, travelPath[0].z - this.pos.z);
-            this.desiredDirection = dir;
+            this.desiredDirection = new Vector3(travelPath[0].x - this.pos.x, 0f, travelPath[0].z - this.pos.z);
         }
         else
         {
