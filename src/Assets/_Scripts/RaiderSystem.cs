@@ -262,7 +262,7 @@ public class RaiderSystem : MonoBehaviour, ICamTrackable
         Vector3 foot = raid.landing.CrewLanding;
         var queue = new ArrayExt<Cell>(1000);
         queue.Add(World.inst.GetCellData(foot));
-        var neighborNearby = new[]
+        var neighborOffsets = new[]
         {
             new Vector3(1,0,0),
             new Vector3(-1,0,0),
@@ -275,8 +275,8 @@ public class RaiderSystem : MonoBehaviour, ICamTrackable
             queue.RemoveAt(queue.Count - 1);
             for (int i = 0; i < 4; i++)
             {
-                var nx = (int)(cell.x + neighborNearby[i].x);
-                var ny = (int)(cell.z + neighborNearby[i].z);
+                var nx = (int)(cell.x + neighborOffsets[i].x);
+                var ny = (int)(cell.z + neighborOffsets[i].z);
                 var idx = ny * World.inst.GridWidth + nx;
 
                 var neighbor = World.inst.GetCellData(nx, ny);
@@ -492,8 +492,8 @@ public class RaiderSystem : MonoBehaviour, ICamTrackable
     {
         if (!IsRaidInProgress() && StreamerUI.inst.activeBonus != TwitchBonuses.SafeYear && Player.inst.difficulty != Player.Difficulty.Peaceful)
         {
-            var msg = SpawnDecider();
-            if (msg <= 1)
+            var yearsUntilRaid = SpawnDecider();
+            if (yearsUntilRaid <= 1)
             {
                 Player.inst.keep.AdviseVikings();
             }
@@ -557,12 +557,12 @@ public class RaiderSystem : MonoBehaviour, ICamTrackable
                 if (World.BlocksFootPathForVikings(neighbor))
                     continue;
 
-                int e = i - 1;
-                if (e < 0)
-                    e = 4 + e;
-                int c = (i + 1) % 4;
-                var east = neighbors[e];
-                var west = neighbors[c];
+                int eastIdx = i - 1;
+                if (eastIdx < 0)
+                    eastIdx = 4 + eastIdx;
+                int westIdx = (i + 1) % 4;
+                var east = neighbors[eastIdx];
+                var west = neighbors[westIdx];
 
                 bool giveUp = true;
                 var cornerEast = east;
@@ -573,8 +573,8 @@ public class RaiderSystem : MonoBehaviour, ICamTrackable
                     {
                         if (west != null && west.Type == ResourceType.Water)
                         {
-                            east = World.inst.GetNeighborCells(east)[e];
-                            west = World.inst.GetNeighborCells(west)[c];
+                            east = World.inst.GetNeighborCells(east)[eastIdx];
+                            west = World.inst.GetNeighborCells(west)[westIdx];
                         }
                         else
                         {
@@ -614,7 +614,7 @@ public class RaiderSystem : MonoBehaviour, ICamTrackable
 
         int armies = 0;
         int squadSize = 5;
-        int yearsBetweenAttcak = Player.inst.CurrYear - lastSpawnYear;
+        int yearsSinceLastRaid = Player.inst.CurrYear - lastSpawnYear;
         int nextSpawnYear = 99999;
         int peopleCount = Player.inst.TotalWorkers();
         if (peopleCount > 45 && peopleCount <= 60 && Player.inst.Resources.Get(FreeResourceType.Stone) > 5)
@@ -651,7 +651,7 @@ public class RaiderSystem : MonoBehaviour, ICamTrackable
         if (overrideArmies >= 0)
             armies = overrideArmies;
 
-        if (yearsBetweenAttcak >= nextSpawnYear || overrideArmies >= 0 || overrideOgre >= 0)
+        if (yearsSinceLastRaid >= nextSpawnYear || overrideArmies >= 0 || overrideOgre >= 0)
         {
             var artillerySpawnDelay = 0f;
             var startCell = World.inst.rimCells[UnityEngine.Random.Range(0, World.inst.rimCells.Length)];
@@ -705,7 +705,7 @@ public class RaiderSystem : MonoBehaviour, ICamTrackable
 
             lastSpawnYear = Player.inst.CurrYear;
         }
-        return nextSpawnYear - yearsBetweenAttcak;
+        return nextSpawnYear - yearsSinceLastRaid;
     }
 
     RaiderBoatLanding RemoveNearestLanding(List<RaiderBoatLanding> landings, Vector3 pos, List<RaiderBoatLanding> landingsInUse)

@@ -72,8 +72,7 @@ public class RaiderSpawn : MonoBehaviour, ICamTrackable {
 	private Vector3 GetTargetPos() {
 		float d = Vector3.Distance(path[pathIndex], activeShip.transform.position);
 		float t = Mathf.Clamp01(1 - d);
-		var res = pathIndex < (path.Count - 1) ? Vector3.Lerp(path[pathIndex], path[pathIndex + 1], t) : path[pathIndex];
-		return res;
+		return pathIndex < (path.Count - 1) ? Vector3.Lerp(path[pathIndex], path[pathIndex + 1], t) : path[pathIndex];
 	}
 
 	private bool MoveUpdate(float timeStep, Vector3 targetPos) {
@@ -106,8 +105,8 @@ public class RaiderSpawn : MonoBehaviour, ICamTrackable {
 				away /= d;
 
 				// If the target is asleep to other, they repel just a little
-				float due = other.state == RaidState.Sailing ? 1.0f : 0.5f;
-				float repelDist = 2.0f * due; // Fine repulsion range for awake boats
+				float repelScale = other.state == RaidState.Sailing ? 1.0f : 0.5f;
+				float repelDist = 2.0f * repelScale; // Fine repulsion range for awake boats
 				if(d > repelDist && d > desiredClearance) {
 					continue;
 				}
@@ -220,9 +219,9 @@ public class RaiderSpawn : MonoBehaviour, ICamTrackable {
 
 		switch (state) {
 			case RaidState.Sailing:
-				bool prepath = Mathff.DistSqrdXZ(shipXform.position, targetPos) < 0.75f * 0.75f;
+				bool nearTarget = Mathff.DistSqrdXZ(shipXform.position, targetPos) < 0.75f * 0.75f;
 				// Update the movement path periodically
-				if(!prepath && pathTimer.Update(deltaTime)) {
+				if(!nearTarget && pathTimer.Update(deltaTime)) {
 					UpdateBoatPath();
 				}
 				if(pathIndex < path.Count) {
@@ -337,7 +336,7 @@ public class RaiderSpawn : MonoBehaviour, ICamTrackable {
 	private delegate bool CellTest(Cell cell);
 	public void AddOgre()
 	{
-		ogre = (Instantiate(ogrePrefab) as SiegeMonster).GetComponent<SiegeMonster>();
+		ogre = Instantiate(ogrePrefab).GetComponent<SiegeMonster>();
 		ogre.transform.SetParent(ogreSlot, false);
 		ogre.transform.localPosition = Vector3.zero;
 	}
@@ -388,18 +387,18 @@ public class RaiderSpawn : MonoBehaviour, ICamTrackable {
 	}
 
 	private void UpdateBoatPath(bool debugdraw = false) {
-		var targetC = World.inst.GetCellDataClamped(targetPos);
+		var targetCell = World.inst.GetCellDataClamped(targetPos);
 
 		var currPos = shipXform.position;
 		var currentCell = World.inst.GetCellDataClamped(currPos);
-		World.inst.FindBoatPath(currentCell, targetC, ref path);
+		World.inst.FindBoatPath(currentCell, targetCell, ref path);
 		pathIndex = 0;
 		if (path.Count == 0) {
 			moveState = MoveState.Failed;
 			return;
 		}
 
-		if(currentCell == targetC && Mathff.DistSqrdXZ(targetPos, targetC.Center) > 1.5f * 1.5f) {
+		if(currentCell == targetCell && Mathff.DistSqrdXZ(targetPos, targetCell.Center) > 1.5f * 1.5f) {
 			path.Clear();
 			path.Add(targetPos);
 		}
