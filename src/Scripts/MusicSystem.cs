@@ -87,9 +87,9 @@ public class MusicSystem : MonoBehaviour {
 
 
 
-        var b = Mathf.InverseLerp(-5, 0f, Mathf.Log(Assets.Settings.inst.MasterMusicVolume));
-        b = Mathf.Lerp(-80, 0, b);
-        menuMixer.SetFloat("Volume", b);
+        var menuVolume = Mathf.InverseLerp(-5, 0f, Mathf.Log(Assets.Settings.inst.MasterMusicVolume));
+        menuVolume = Mathf.Lerp(-80, 0, menuVolume);
+        menuMixer.SetFloat("Volume", menuVolume);
 
         
 
@@ -146,9 +146,9 @@ public class MusicSystem : MonoBehaviour {
 
 
                 var keepHash = "keep".GetHashCode();
-                var gardenHash = "path".GetHashCode();
+                var pathHash = "path".GetHashCode();
 
-                float treeAmount = 0;
+                float builtArea = 0;
 
                 var minX = (int)Mathff.Clamp(p.x - r, 0, World.inst.GridWidth);
                 var minZ = (int)Mathff.Clamp(p.z - r, 0, World.inst.GridHeight);
@@ -164,21 +164,21 @@ public class MusicSystem : MonoBehaviour {
                             float d = Mathff.DistSqrd(pos, p);
                             if (d < r * r) {
                                 
-                                if (building.categoryHash == gardenHash) {
-                                    treeAmount += 0.5f;
+                                if (building.categoryHash == pathHash) {
+                                    builtArea += 0.5f;
                                 }
                                 else if (building.uniqueNameHash == keepHash) {
-                                    treeAmount += building.size.x * building.size.z * (building.GetComponent<Upgradeable>().level + 1);
+                                    builtArea += building.size.x * building.size.z * (building.GetComponent<Upgradeable>().level + 1);
                                 }
                                 else {
 
-                                    treeAmount += building.size.x * building.size.z;
+                                    builtArea += building.size.x * building.size.z;
                                 }
                             }
                         }
                     }
                 }
-                float density = treeAmount / (Mathf.PI * r * r);
+                float density = builtArea / (Mathf.PI * r * r);
 
                 if (transitionCooldown < 0) {
 
@@ -214,16 +214,16 @@ public class MusicSystem : MonoBehaviour {
 
 
 
-                var ghi = 3;
-                var currVolume2 = tracks[trackIdx].currVolumes[ghi];
+                var seasonLayer = 3;
+                var seasonVolume = tracks[trackIdx].currVolumes[seasonLayer];
 
-                if ((int)Weather.inst.season == 0) {
-                    currVolume2 -= dt * FadeOutSpeed * 0.5f;
+                if (Weather.inst.season == Weather.Season.Summer) {
+                    seasonVolume -= dt * FadeOutSpeed * 0.5f;
                 }
                 else {
-                    currVolume2 += dt * FadeInSpeed * 0.5f;
+                    seasonVolume += dt * FadeInSpeed * 0.5f;
                 }
-                tracks[trackIdx].currVolumes[ghi] = Mathf.Clamp01(currVolume2);
+                tracks[trackIdx].currVolumes[seasonLayer] = Mathf.Clamp01(seasonVolume);
             }
 
             if (!Layer[0].isPlaying) {
