@@ -166,19 +166,19 @@ public class Cam : MonoBehaviour {
 
 	void UpdateTouchZoomRotate() {
 		if (Input.touchCount == 2) {
-			var f1 = Vector3.Distance(Input.GetTouch(0).position, Input.GetTouch(1).position);
+			var fingerDist = Vector3.Distance(Input.GetTouch(0).position, Input.GetTouch(1).position);
 			var d = Input.GetTouch(0).position - Input.GetTouch(1).position;
 			d.Normalize();
-			var a = (Mathf.Atan2(d.x, d.y) + Mathf.PI) * Mathf.Rad2Deg; 
+			var angle = (Mathf.Atan2(d.x, d.y) + Mathf.PI) * Mathf.Rad2Deg; 
 
 			if (zooming) {
-				desiredDist = startZoomDist - (f1 - startFingerDist) / TouchZoomSpeed;
-				DesiredTheta = Theta = startTheta - a;
+				desiredDist = startZoomDist - (fingerDist - startFingerDist) / TouchZoomSpeed;
+				DesiredTheta = Theta = startTheta - angle;
 			}
 			else {
-				startFingerDist = f1;
+				startFingerDist = fingerDist;
 				startZoomDist = Dist;
-				startTheta = Theta + a;
+				startTheta = Theta + angle;
 				zooming = true;
 				dragging = false;
 			}
@@ -387,8 +387,7 @@ public class Cam : MonoBehaviour {
 		Vector3 dir = TrackingPos - p;
 		dir.Normalize();
 
-		Quaternion rot = Quaternion.LookRotation(dir);
-		transform.rotation = rot;
+		transform.rotation = Quaternion.LookRotation(dir);
 
 	}
 
@@ -477,14 +476,14 @@ public class Cam : MonoBehaviour {
 
 
 	public void BringIntoView(Vector3 origin, ArrayExt<Vector3> points) {
-		float num = 1;
+		float pointCount = 1;
 		var originXZ = origin;
 		for (int i = 0; i < points.Count; i++) {
             originXZ += points.data[i].xz();
-            num++;
+            pointCount++;
 		}
-        if (num > 0) {
-            originXZ /= num;
+        if (pointCount > 0) {
+            originXZ /= pointCount;
 
 
             var trackingNormal = inst.GetDirection();
@@ -499,8 +498,8 @@ public class Cam : MonoBehaviour {
                 Ray ray = new Ray(source, (points.data[i] - source).normalized);
                 float hitDist;
                 p2.Raycast(ray, out hitDist);
-                var hitDir = ray.GetPoint(hitDist);
-                var d = (hitDir - originXZ).magnitude + 2;
+                var hitPoint = ray.GetPoint(hitDist);
+                var d = (hitPoint - originXZ).magnitude + 2;
                 if (d > maxDist) {
                     maxDist = d;
                 }
@@ -509,8 +508,8 @@ public class Cam : MonoBehaviour {
             Ray r = new Ray(source, (origin - source).normalized);
             float dist;
             p2.Raycast(r, out dist);
-            var dir3 = r.GetPoint(dist);
-            var d2 = (dir3 - originXZ).magnitude + 2;
+            var originHit = r.GetPoint(dist);
+            var d2 = (originHit - originXZ).magnitude + 2;
             if (d2 > maxDist) {
                 maxDist = d2;
             }
