@@ -69,8 +69,7 @@ public class CharcoalMaker : Tickable, IResourceProvider, IOutputInfo, IResource
 
 	public FreeResource ProvideResource(FreeResourceType type)
 	{
-		FreeResource f = charcoalStack.ProvideResource(type);
-		return f;
+		return charcoalStack.ProvideResource(type);
 	}
 
 

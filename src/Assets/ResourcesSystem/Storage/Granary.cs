@@ -44,8 +44,7 @@ public class Granary : Tickable, IOutputInfo, IResourceStorage, IResourceProvide
 
 	FreeResource IResourceProvider.ProvideResource(FreeResourceType type)
 	{
-		FreeResource f = wheatStack.ProvideResource(type);
-		return f;
+		return wheatStack.ProvideResource(type);
 	}
 
 
@@ -207,7 +206,6 @@ public class Granary : Tickable, IOutputInfo, IResourceStorage, IResourceProvide
 
 	public void Deposit(ref ResourceAmount resources)
 	{
-		Building b = GetComponent<Building>();
 		int added = wheatStack.Add(resources.Get(FreeResourceType.Wheat));
 		resources.Add(FreeResourceType.Wheat, -added);
 	}
