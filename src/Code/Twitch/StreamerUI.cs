@@ -187,8 +187,8 @@ public class StreamerUI : MonoBehaviour
 	{
 		if(msg.message.Length > 0 && voteStringMatcher.IsMatch(msg.message))
 		{
-			string[] workingString = msg.message.Split(' ');
-			string proposedWinner = workingString[1].Substring(0, Math.Min(20, workingString[1].Length));
+			string[] words = msg.message.Split(' ');
+			string proposedWinner = words[1].Substring(0, Math.Min(20, words[1].Length));
 			if(!votes.ContainsKey(proposedWinner))
                 votes[proposedWinner] = 0;
 			votes[proposedWinner]++;
