@@ -116,10 +116,10 @@ public class WorkerUI : UIWindowBase
 
 	private void CustomButtonClicked()
 	{
-		IWorkerUIDisplay component = building.GetComponent<IWorkerUIDisplay>();
-		if (component != null)
+		IWorkerUIDisplay display = building.GetComponent<IWorkerUIDisplay>();
+		if (display != null)
 		{
-			component.CustomButtonClicked();
+			display.CustomButtonClicked();
 		}
 		SfxSystem.PlayUiSelect();
 	}
@@ -143,12 +143,12 @@ public class WorkerUI : UIWindowBase
 	{
 		SfxSystem.PlayUiSelect();
 		showType = ShowType.Residents;
-		IResidence component = building.GetComponent<IResidence>();
-		if (component == null)
+		IResidence residence = building.GetComponent<IResidence>();
+		if (residence == null)
 		{
 			return;
 		}
-		List<Villager> residents = component.GetResidents();
+		List<Villager> residents = residence.GetResidents();
 		positionsScratch.ClearFast();
 		for (int i = 0; i < residents.Count; i++)
 		{
@@ -252,32 +252,31 @@ public class WorkerUI : UIWindowBase
 				}
 			}
 			MarkerDrawer.inst.Draw();
-			float value = (Cam.inst.dist - 3f) / 30f;
-			value = Mathf.Clamp01(value);
-			float num = Mathf.Lerp(0.5f, 1.5f + building.size.y * 1.5f, value);
-			Vector3 position = building.transform.position + new Vector3(building.size.x * 0.5f, num, building.size.z * 0.5f);
-			Vector2 anchoredPosition = Mathff.WorldPosToScreen(position, GameUI.inst.rectT);
-			rectTransformCache.anchoredPosition = anchoredPosition;
-			bool flag = true;
-			bool flag2 = true;
-			bool flag3 = false;
-			bool flag4 = true;
-			bool flag5 = false;
+			float zoom = (Cam.inst.dist - 3f) / 30f;
+			zoom = Mathf.Clamp01(zoom);
+			float height = Mathf.Lerp(0.5f, 1.5f + building.size.y * 1.5f, zoom);
+			Vector3 position = building.transform.position + new Vector3(building.size.x * 0.5f, height, building.size.z * 0.5f);
+			rectTransformCache.anchoredPosition = Mathff.WorldPosToScreen(position, GameUI.inst.rectT);
+			bool showDemolish = true;
+			bool showOpenClose = true;
+			bool showCustomButton = false;
+			bool showFindWorkers = true;
+			bool showFindResidents = false;
 			if (workerUIDisplayCache != null)
 			{
-				flag = workerUIDisplayCache.ShowDemolish();
-				flag2 = workerUIDisplayCache.ShowOpenClose();
+				showDemolish = workerUIDisplayCache.ShowDemolish();
+				showOpenClose = workerUIDisplayCache.ShowOpenClose();
 				customButtonTitle.text = workerUIDisplayCache.CustomButtonTitle();
 				customButtonText.text = workerUIDisplayCache.CustomButtonText();
 				customButtonImage.sprite = workerUIDisplayCache.CustomButtonImage();
 				customButtonImage.gameObject.SetActive(customButtonImage.sprite != null);
-				flag3 = workerUIDisplayCache.ShowCustomButton();
+				showCustomButton = workerUIDisplayCache.ShowCustomButton();
 			}
 			personDesc.text = "工人:";
 			residentDesc.text = string.Empty;
 			if (isKeep || isRubble || isPath || isWell)
 			{
-				flag4 = false;
+				showFindWorkers = false;
 				personDesc.text = string.Empty;
 			}
 			else if (isHome)
@@ -285,11 +284,11 @@ public class WorkerUI : UIWindowBase
 				personDesc.text = "Heads of Household:\n" + building.WorkersAllocated;
 				residentDesc.text = "居民：";
 				SetResidentCounts(homeCache.Residents.Count, homeCache.MaxResidents);
-				flag5 = true;
+				showFindResidents = true;
 			}
 			else if (isCastleBlock)
 			{
-				flag4 = false;
+				showFindWorkers = false;
 				personDesc.text = "Life: " + building.Life + "/" + building.ModifiedMaxLife;
 			}
 			else
@@ -304,25 +303,25 @@ public class WorkerUI : UIWindowBase
 				}
 				if (isGranary)
 				{
-					flag2 = false;
+					showOpenClose = false;
 				}
 			}
-			openCheckbox.gameObject.SetActive(flag2);
-			if (customButton.activeSelf != flag3)
+			openCheckbox.gameObject.SetActive(showOpenClose);
+			if (customButton.activeSelf != showCustomButton)
 			{
-				customButton.SetActive(flag3);
+				customButton.SetActive(showCustomButton);
 			}
-			if (GetTrashButton().gameObject.activeSelf != flag)
+			if (GetTrashButton().gameObject.activeSelf != showDemolish)
 			{
-				GetTrashButton().gameObject.SetActive(flag);
+				GetTrashButton().gameObject.SetActive(showDemolish);
 			}
-			if (findWorkersButton.activeSelf != flag4)
+			if (findWorkersButton.activeSelf != showFindWorkers)
 			{
-				findWorkersButton.SetActive(flag4);
+				findWorkersButton.SetActive(showFindWorkers);
 			}
-			if (findResidentsButton.activeSelf != flag5)
+			if (findResidentsButton.activeSelf != showFindResidents)
 			{
-				findResidentsButton.SetActive(flag5);
+				findResidentsButton.SetActive(showFindResidents);
 			}
 		}
 	}
