@@ -23,8 +23,8 @@ public class BirdSystem : MonoBehaviour
         birds = new Bird[numBirds];
         for (int i = 0; i < numBirds; ++i)
         {
-            GameObject cloudObj = Instantiate(BirdPrefab);
-            birds[i] = cloudObj.GetComponent<Bird>();
+            GameObject birdObj = Instantiate(BirdPrefab);
+            birds[i] = birdObj.GetComponent<Bird>();
         }
         BirdPrefab.SetActive(false);
         Reset();

@@ -91,8 +91,8 @@ public class BuildTab : MonoBehaviour
         var model = Instantiate(tmp);
 		model.transform.localScale = scaleMod*1.25f; 
 
-		int num = LayerMask.NameToLayer("UI");
-		Util.SetLayers(model.gameObject, num);
+		int uiLayer = LayerMask.NameToLayer("UI");
+		Util.SetLayers(model.gameObject, uiLayer);
 
 		model.SetParent(newButton.transform.Find("modelDisplay"), false);
 

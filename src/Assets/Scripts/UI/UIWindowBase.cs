@@ -51,14 +51,13 @@ public class UIWindowBase : MonoBehaviour
 
 	private void Update()
 	{
-		float unscaledDeltaTime = Time.unscaledDeltaTime;
-		UpdateInternal(unscaledDeltaTime);
+		UpdateInternal(Time.unscaledDeltaTime);
 		time += Time.unscaledDeltaTime * 6f;
 		if (time > 1f)
 		{
 			time = 1f;
 		}
-		float num = GameUI.inst.scaleInCurve.Evaluate(time);
-		rectT.localScale = new Vector3(num, num, num);
+		float scale = GameUI.inst.scaleInCurve.Evaluate(time);
+		rectT.localScale = new Vector3(scale, scale, scale);
 	}
 }
