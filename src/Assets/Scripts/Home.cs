@@ -634,8 +634,8 @@ public class Home : Tickable, IResidence, IOutputInfo, IWorkerUIDisplay, IEmploy
 
         if (happinessOverlay)
         {
-            float Val = Player.inst.showBounce.Evaluate(happinessBounce) + 1.0f;
-            transform.localScale = new Vector3(Val, Val, Val);
+            float scale = Player.inst.showBounce.Evaluate(happinessBounce) + 1.0f;
+            transform.localScale = new Vector3(scale, scale, scale);
             happinessBounce += dt * 8;
             if (happinessBounce > 1)
             {
@@ -752,13 +752,13 @@ public class Home : Tickable, IResidence, IOutputInfo, IWorkerUIDisplay, IEmploy
             int count = Player.inst.Buildings.Count;
             for (int i = 0; i < count; i++)
             {
-                Building tavern = Player.inst.Buildings[i];
+                Building building = Player.inst.Buildings[i];
 
-                if (!tavern.IsOpen() || !tavern.IsBuilt()) continue;
+                if (!building.IsOpen() || !building.IsBuilt()) continue;
 
-                if (tavern.uniqueNameHash == wellHash)
+                if (building.uniqueNameHash == wellHash)
                 {
-                    Well well = tavern.GetComponent<Well>();
+                    Well well = building.GetComponent<Well>();
                     float radius = Vector3.Distance(transform.position, well.transform.position);
                     if (radius <= well.maxProtectionRadius)
                     {
@@ -766,31 +766,31 @@ public class Home : Tickable, IResidence, IOutputInfo, IWorkerUIDisplay, IEmploy
                     }
                 }
 
-                if (tavern.uniqueNameHash == tavernHash)
+                if (building.uniqueNameHash == tavernHash)
                 {
-                    Tavern t = tavern.GetComponent<Tavern>();
+                    Tavern t = building.GetComponent<Tavern>();
                     if (t.InRadius(this.b))
                     {
                         tavernHappiness = Mathf.Max(tavernHappiness, t.GetHappiness());
                     }
                 }
-                else if (tavern.uniqueNameHash == churchHash)
+                else if (building.uniqueNameHash == churchHash)
                 {
-                    Church c = tavern.GetComponent<Church>();
+                    Church c = building.GetComponent<Church>();
                     if (c.InRadius(this.b))
                     {
                         churchHappiness = Mathf.Max(churchHappiness, c.GetHappiness());
                     }
                 }
-                else if (tavern.uniqueNameHash == townSquareHash)
+                else if (building.uniqueNameHash == townSquareHash)
                 {
-                    nearTownSquare |= tavern.GetComponent<TownSquare>().InRadius(this.b);
-                } else if (tavern.uniqueNameHash == libraryHash)
+                    nearTownSquare |= building.GetComponent<TownSquare>().InRadius(this.b);
+                } else if (building.uniqueNameHash == libraryHash)
                 {
-                    Library library = tavern.GetComponent<Library>();
+                    Library library = building.GetComponent<Library>();
                     if (library.InRadius(this.b))
                     {
-                        libraryHappiness = Mathf.Max(libraryHappiness, tavern.GetComponent<Library>().knowledge);
+                        libraryHappiness = Mathf.Max(libraryHappiness, building.GetComponent<Library>().knowledge);
                     }
                 }
             }
@@ -902,18 +902,18 @@ public class Home : Tickable, IResidence, IOutputInfo, IWorkerUIDisplay, IEmploy
                 Villager resiHead = Residents[i2];
                 if (resiHead.job != null)
                 {
-                    bool needsJob = false;
+                    bool hasJobHere = false;
                     for (int j = 0; j < jobs.Count; j++)
                     {
                         if (jobs[j].employee == resiHead)
                         {
-                            needsJob = true;
+                            hasJobHere = true;
                             break;
                         }
                     }
 
                     //Already have a job here!
-                    if (needsJob)
+                    if (hasJobHere)
                     {
                         i2++;
                         continue;
