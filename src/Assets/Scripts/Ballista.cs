@@ -188,14 +188,14 @@ public class Ballista : WagePayer, IOutputInfo {
     }
 
     private void UpdateString(Transform Xform, Transform arm) {
-        Vector3 LifeOnTipOfBolt = Bolt.GetChild(0).transform.position;
+        Vector3 posOfBoltTip = Bolt.GetChild(0).transform.position;
         Vector3 posOfStringPoint = (arm.GetChild(0).GetChild(0).position);
 
-        Xform.position = (LifeOnTipOfBolt + posOfStringPoint) * 0.5f;
-        Xform.rotation = Quaternion.LookRotation(posOfStringPoint - LifeOnTipOfBolt) * rotOffset;
+        Xform.position = (posOfBoltTip + posOfStringPoint) * 0.5f;
+        Xform.rotation = Quaternion.LookRotation(posOfStringPoint - posOfBoltTip) * rotOffset;
 
         Vector3 scale = Xform.localScale;
-        scale.x = (LifeOnTipOfBolt - posOfStringPoint).magnitude * (2f / 3);
+        scale.x = (posOfBoltTip - posOfStringPoint).magnitude * (2f / 3);
         Xform.localScale = scale;
     }
 }

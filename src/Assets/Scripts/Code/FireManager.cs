@@ -17,7 +17,7 @@ namespace Assets.Code
 
         public Fire ClosestFireWithinRadius(Vector3 pos, float radius = Mathf.Infinity, bool includeFullFires = false)
         {
-            float closestSqr = radius;
+            float closestDist = radius;
             Fire bestFire = null;
             foreach (Fire fire in fireContainer.GetComponentsInChildren<Fire>())
             {
@@ -26,9 +26,9 @@ namespace Assets.Code
                     continue;
                 }
                 float dist = Vector3.Distance(pos, fire.transform.position);
-                if (dist < closestSqr)
+                if (dist < closestDist)
                 {
-                    closestSqr = dist;
+                    closestDist = dist;
                     bestFire = fire;
                 }
             }
