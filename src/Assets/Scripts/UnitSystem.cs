@@ -376,7 +376,7 @@ public class UnitSystem : MonoBehaviour {
         if (newArmy.teamId == 1) {
             newArmy.speed = 0.75f;
         }
-        newArmy.general = (Transform)GameObject.Instantiate(unitCategories[newArmy.teamId].generalPrefab);
+        newArmy.general = GameObject.Instantiate(unitCategories[newArmy.teamId].generalPrefab);
         if (newArmy.teamId == 0) {
             foreach (var cloth in Util.ComponentsInNodeAndAllDescendants<Cloth>(newArmy.general.gameObject)) {
                 cloth.GetComponent<SkinnedMeshRenderer>().material = Player.inst.GetBannerMaterial();
