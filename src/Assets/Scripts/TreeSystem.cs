@@ -86,7 +86,7 @@ public class TreeSystem : MonoBehaviour
             treeData = new TreeData[matrixListSz * 1023];
 
             int Idx = 0;
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < matrixListSz; i++)
             {
                 for (int j = 0; j < 1023; j++)
                 {
@@ -155,7 +155,7 @@ public class TreeSystem : MonoBehaviour
         AnimIdxCount(cell, out animIdx, out animatingTrees);
         int amnt = cell.TreeAmount + animatingTrees;
 
-        if (amnt >= 4)
+        if (amnt >= TreeGrowth.MaxTreesPerTile)
             return;
 
         float sh = Random.Range(0, 10) > 3 ? Random.Range(-0.2f, -0.1f) : 0.1f;
@@ -164,11 +164,11 @@ public class TreeSystem : MonoBehaviour
         float sc = 0.75f + Random.value / 2f * 0.5f;
         scale *= sc;
 
-        Quaternion quad = Quaternion.AngleAxis(Random.value * 35 + Random.Range(0, 3) * 45, up);
+        Quaternion rotation = Quaternion.AngleAxis(Random.value * 35 + Random.Range(0, 3) * 45, up);
         if (animIdx != -1)
         {
             animTreeData[animIdx].pos = GetPosForNewTree(cell);
-            animTreeData[animIdx].rotation = quad;
+            animTreeData[animIdx].rotation = rotation;
             animTreeData[animIdx].cell = cell;
             animTreeData[animIdx].inUse = true;
             var seq = DOTween.Sequence();
@@ -183,7 +183,7 @@ public class TreeSystem : MonoBehaviour
             animTreeData[animIdx].anim = seq;
         }
         else
-            SetTree(cell, GetPosForNewTree(cell), scale, quad);
+            SetTree(cell, GetPosForNewTree(cell), scale, rotation);
 
     }
 
@@ -205,14 +205,14 @@ public class TreeSystem : MonoBehaviour
         float sc = 0.75f + Random.value / 2f * 0.5f;
         scale *= sc;
 
-        Quaternion quad = Quaternion.AngleAxis(Random.value * 35 + Random.Range(0, 3) * 45, up);
+        Quaternion rotation = Quaternion.AngleAxis(Random.value * 35 + Random.Range(0, 3) * 45, up);
 
-        SetTree(cell, GetPosForNewTree(cell), scale, quad);
+        SetTree(cell, GetPosForNewTree(cell), scale, rotation);
     }
 
     void SetTree(Cell cell, Vector3 pos, Vector3 scale, Quaternion rot)
     {
-        if (cell.Busy || cell.TreeAmount >= 4)
+        if (cell.Busy || cell.TreeAmount >= TreeGrowth.MaxTreesPerTile)
             return;
         int newTreeId = inUseCount;
         if (newTreeId == treeData.Length)
@@ -347,7 +347,7 @@ public class TreeSystem : MonoBehaviour
 
             if (Input.GetKey(KeyCode.LeftBracket))
             {
-                if (cell.TreeAmount < 4)
+                if (cell.TreeAmount < TreeGrowth.MaxTreesPerTile)
                     GrowTree(cell);
             }
 

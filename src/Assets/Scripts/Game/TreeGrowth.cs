@@ -43,7 +43,7 @@ public class TreeGrowth : MonoBehaviour {
             float probability = 0;
             if ( c.TreeAmount > 0 && c.TreeAmount < MaxTreesPerTile )
             {
-                probability += FillTileChance.Lerp( c.TreeAmount / 4f );
+                probability += FillTileChance.Lerp( c.TreeAmount / (float)MaxTreesPerTile );
             }
             else if ( c.TreeAmount == 0 )
             {
