@@ -81,14 +81,14 @@ public class BuildTab : MonoBehaviour
 
 
         // create building model inside of button
-		Transform tmp;
+		Transform modelSource;
         if( prefab.DisplayModel ) {
-            tmp = prefab.DisplayModel.transform;
+            modelSource = prefab.DisplayModel.transform;
         } else {
-            tmp = prefab.transform.Find("Offset").GetChild(0);
+            modelSource = prefab.transform.Find("Offset").GetChild(0);
         }
 
-        var model = Instantiate(tmp);
+        var model = Instantiate(modelSource);
 		model.transform.localScale = scaleMod*1.25f; 
 
 		int uiLayer = LayerMask.NameToLayer("UI");

@@ -759,8 +759,8 @@ public class Home : Tickable, IResidence, IOutputInfo, IWorkerUIDisplay, IEmploy
                 if (building.uniqueNameHash == wellHash)
                 {
                     Well well = building.GetComponent<Well>();
-                    float radius = Vector3.Distance(transform.position, well.transform.position);
-                    if (radius <= well.maxProtectionRadius)
+                    float distance = Vector3.Distance(transform.position, well.transform.position);
+                    if (distance <= well.maxProtectionRadius)
                     {
                         inWellRadius = true;
                     }

@@ -611,7 +611,7 @@ public class UnitSystem : MonoBehaviour {
         int blockedCount = 0;
         int xIters = 0;
         for (int i = 0; i < army.groups.Count; i++) {
-            int count2 = 100;
+            int triesLeft = 100;
             do {
                 cellData = World.inst.GetCellDataClamped(cellData.Center + right * xPosOffset * xScale);
                 if (blockedCount <= 0) {
@@ -632,8 +632,8 @@ public class UnitSystem : MonoBehaviour {
                     blockedCount = 0;
                     xIters = 0;
                 }
-                count2--;
-                if (count2 <= 0)
+                triesLeft--;
+                if (triesLeft <= 0)
                     break;
                 if (World.BlocksFootPathForVikings(cellData)) {
                     blockedCount++;
