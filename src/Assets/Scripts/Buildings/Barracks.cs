@@ -445,12 +445,12 @@ public class Barracks : Tickable, IEmployer, IOutputInfo, IResourceStorage {
     }
 
     #region Static Functions
-    static void RegisterBarracks(Barracks well) {
-        barracks.Add(well);
+    static void RegisterBarracks(Barracks instance) {
+        barracks.Add(instance);
     }
 
-    static void DeregisterBarracks(Barracks well) {
-        barracks.Remove(well);
+    static void DeregisterBarracks(Barracks instance) {
+        barracks.Remove(instance);
     }
     #endregion
 
