@@ -35,8 +35,7 @@ public class Field : Tickable, IOutputInfo, IResourceProvider
 
 	public FreeResource ProvideResource(FreeResourceType type)
 	{
-		FreeResource result = this.HayStack.ProvideResource(type);
-		return result;
+		return this.HayStack.ProvideResource(type);
 	}
 
 	private void Awake()
@@ -82,19 +81,19 @@ public class Field : Tickable, IOutputInfo, IResourceProvider
 	public override void Tick(float dt)
 	{
 		base.Tick(dt);
-		Building component = base.GetComponent<Building>();
-		if (!component.IsBuilt())
+		Building building = base.GetComponent<Building>();
+		if (!building.IsBuilt())
 		{
 			return;
 		}
 		if (Weather.inst.season == Weather.Season.Winter)
 		{
 			this.flooded = false;
-			if (component.GetYieldProgress() > 0.05f)
+			if (building.GetYieldProgress() > 0.05f)
 			{
-				component.DoYield();
+				building.DoYield();
 			}
-			component.PauseYield = true;
+			building.PauseYield = true;
 			for (int i = 0; i < this.columns; i++)
 			{
 				this.times[i] = 0f;
@@ -104,7 +103,7 @@ public class Field : Tickable, IOutputInfo, IResourceProvider
 		{
 			if (this.flooded)
 			{
-				component.PauseYield = true;
+				building.PauseYield = true;
 				for (int j = 0; j < this.columns; j++)
 				{
 					this.times[j] -= dt;
@@ -113,7 +112,7 @@ public class Field : Tickable, IOutputInfo, IResourceProvider
 						this.times[j] = 0f;
 					}
 				}
-				component.ResetYield();
+				building.ResetYield();
 				this.floodTime += dt * 0.5f;
 				if (this.floodTime > 1f)
 				{
@@ -127,13 +126,11 @@ public class Field : Tickable, IOutputInfo, IResourceProvider
 				{
 					this.floodTime = 0f;
 				}
-				component.PauseYield = false;
-				float d = dt / component.GetTotalYieldInterval() * Mathf.Clamp01(0.6f + this.bonus * 0.2f) * component.GetWorkerPercent();
+				building.PauseYield = false;
+				float growth = dt / building.GetTotalYieldInterval() * Mathf.Clamp01(0.6f + this.bonus * 0.2f) * building.GetWorkerPercent();
 				for (int k = 0; k < this.columns; k++)
 				{
-					float[] array = this.times;
-					int num = k;
-					array[num] += d;
+					this.times[k] += growth;
 				}
 			}
 			if (this.seasonLastUpdate == Weather.Season.Winter)
@@ -141,10 +138,10 @@ public class Field : Tickable, IOutputInfo, IResourceProvider
 				if (this.HayStack.AvailableAmount().Get(FreeResourceType.Wheat) > 0)
 				{
 					Player.inst.keep.SetAdvisorMessage("croprot");
-					int num2 = this.HayStack.AvailableAmount().Get(FreeResourceType.Wheat);
-					num2 += ((component.jobs[0].employee != null) ? component.jobs[0].employee.CarryingCount() : 0);
-					Player.inst.currConsumption.foodRot += num2;
-					ResourceTextStackManager.inst.ShowResourceAmount(this, component.Center(), FreeResourceType.Wheat, -num2, -1f);
+					int rotten = this.HayStack.AvailableAmount().Get(FreeResourceType.Wheat);
+					rotten += ((building.jobs[0].employee != null) ? building.jobs[0].employee.CarryingCount() : 0);
+					Player.inst.currConsumption.foodRot += rotten;
+					ResourceTextStackManager.inst.ShowResourceAmount(this, building.Center(), FreeResourceType.Wheat, -rotten, -1f);
 				}
 				this.HayStack.Clear();
 			}
@@ -152,20 +149,20 @@ public class Field : Tickable, IOutputInfo, IResourceProvider
 		Vector3 localPosition = this.flood.localPosition;
 		localPosition.y = Mathf.Lerp(-0.1f, 0.005f, this.floodTime);
 		this.flood.localPosition = localPosition;
-		float num3 = 0.04f;
-		float num4 = component.size.x * 0.5f;
-		float num5 = (component.size.z - (0.3f + num3)) / (float)(this.rows - 1);
+		float margin = 0.04f;
+		float columnSpacing = building.size.x * 0.5f;
+		float rowSpacing = (building.size.z - (0.3f + margin)) / (this.rows - 1);
 		for (int l = 0; l < this.columns; l++)
 		{
 			for (int m = 0; m < this.rows; m++)
 			{
-				int num6 = l * this.rows + m;
-				float num7 = 0.33f;
-				float num8 = -0.2f + Mathf.Clamp(this.times[l] * num7 + (float)num6 * 0.01f, 0f, num7);
-				this.crop[num6].localPosition = new Vector3(this.xStartOffset + (float)l * num4, num8, this.zStartOffset + (float)m * num5);
-				Vector3 localScale = this.crop[num6].localScale;
+				int cropIndex = l * this.rows + m;
+				float maxHeight = 0.33f;
+				float height = -0.2f + Mathf.Clamp(this.times[l] * maxHeight + cropIndex * 0.01f, 0f, maxHeight);
+				this.crop[cropIndex].localPosition = new Vector3(this.xStartOffset + l * columnSpacing, height, this.zStartOffset + m * rowSpacing);
+				Vector3 localScale = this.crop[cropIndex].localScale;
 				localScale.z = Mathf.SmoothStep(0f, 1f, this.times[l]) * 0.1f;
-				this.crop[num6].localScale = localScale;
+				this.crop[cropIndex].localScale = localScale;
 			}
 		}
 		this.seasonLastUpdate = Weather.inst.season;
@@ -193,15 +190,15 @@ public class Field : Tickable, IOutputInfo, IResourceProvider
 
 	private void RefreshBonuses()
 	{
-		Building component = base.GetComponent<Building>();
+		Building building = base.GetComponent<Building>();
 		this.windmillRadius = 0;
-		ArrayExt<Building> buildingList = Player.inst.GetBuildingList("windmill");
-		if (buildingList != null)
+		ArrayExt<Building> windmills = Player.inst.GetBuildingList("windmill");
+		if (windmills != null)
 		{
-			for (int i = 0; i < buildingList.Count; i++)
+			for (int i = 0; i < windmills.Count; i++)
 			{
-				Building building = buildingList.data[i];
-				if (building.UniqueName == "windmill" && building.IsBuilt() && building.IsOpen() && building.GetComponent<Windmill>().InZone(component.GetCell()))
+				Building windmill = windmills.data[i];
+				if (windmill.UniqueName == "windmill" && windmill.IsBuilt() && windmill.IsOpen() && windmill.GetComponent<Windmill>().InZone(building.GetCell()))
 				{
 					this.windmillRadius++;
 				}
@@ -243,15 +240,15 @@ public class Field : Tickable, IOutputInfo, IResourceProvider
 
 	public string GetNum()
 	{
-		Building component = base.GetComponent<Building>();
-		float num = component.GetWorkerPercent() * (this.BaseYearly() + (float)(this.windmillRadius * 3));
-		return (num + this.bonus * (float)this.fertilityBonus + this.skillBonus).ToString() + "/" + (this.BaseYearly() + this.bonus * (float)this.fertilityBonus + this.skillBonus + (float)(this.windmillRadius * 3)).ToString();
+		Building building = base.GetComponent<Building>();
+		float staffedYield = building.GetWorkerPercent() * (this.BaseYearly() + this.windmillRadius * 3);
+		return (staffedYield + this.bonus * this.fertilityBonus + this.skillBonus).ToString() + "/" + (this.BaseYearly() + this.bonus * this.fertilityBonus + this.skillBonus + this.windmillRadius * 3).ToString();
 	}
 
 	public string GetExplanation(OutputTileUI tileOutput)
 	{
-		int num = (int)this.BaseYearly();
-		string text = "基础产出：" + num.ToString() + "\n";
+		int baseYield = (int)this.BaseYearly();
+		string text = "基础产出：" + baseYield.ToString() + "\n";
 		if (this.bonus < 0f)
 		{
 			text += "废土";
@@ -270,11 +267,11 @@ public class Field : Tickable, IOutputInfo, IResourceProvider
 		}
 		if (this.bonus >= 0f)
 		{
-			text = text + " +" + ((int)((float)this.fertilityBonus * this.bonus)).ToString();
+			text = text + " +" + ((int)(this.fertilityBonus * this.bonus)).ToString();
 		}
 		else
 		{
-			text = text + " " + ((int)((float)this.fertilityBonus * this.bonus)).ToString();
+			text = text + " " + ((int)(this.fertilityBonus * this.bonus)).ToString();
 		}
 		if (this.skillBonus > 0f)
 		{
@@ -322,18 +319,17 @@ public class Field : Tickable, IOutputInfo, IResourceProvider
 
 	private void DeferredYield()
 	{
-		ResourceAmount resourceAmount = this.deferredYield;
-		float num = (float)resourceAmount.Get(FreeResourceType.Wheat);
-		if (num > 0f)
+		float wheat = this.deferredYield.Get(FreeResourceType.Wheat);
+		if (wheat > 0f)
 		{
-			this.skillBonus = (float)(base.GetComponent<Building>().DoSkillBonus() ? 2 : 0);
+			this.skillBonus = base.GetComponent<Building>().DoSkillBonus() ? 2 : 0;
 			this.UpdateYieldBonus();
-			num += ((float)this.fertilityBonus * this.bonus + this.skillBonus + (float)(this.windmillRadius * 3)) * (float)((StreamerUI.inst.activeBonus != TwitchBonuses.Crops) ? 1 : 2);
-			Player.inst.currProduction.foodFarm += num;
-			this.HayStack.Add((int)num);
-			Building component = base.GetComponent<Building>();
-			ResourceTextStackManager.inst.ShowResourceAmount(this, component.Center(), FreeResourceType.Wheat, (int)num, -1f);
-			foreach (Job job in component.jobs)
+			wheat += (this.fertilityBonus * this.bonus + this.skillBonus + this.windmillRadius * 3) * ((StreamerUI.inst.activeBonus != TwitchBonuses.Crops) ? 1 : 2);
+			Player.inst.currProduction.foodFarm += wheat;
+			this.HayStack.Add((int)wheat);
+			Building building = base.GetComponent<Building>();
+			ResourceTextStackManager.inst.ShowResourceAmount(this, building.Center(), FreeResourceType.Wheat, (int)wheat, -1f);
+			foreach (Job job in building.jobs)
 			{
 				if (job != null)
 				{
