@@ -34,8 +34,7 @@ public class Orchard : Tickable, IOutputInfo, Assets.Code.Interface.IResourcePro
 
 	public FreeResource ProvideResource(FreeResourceType type)
 	{
-		FreeResource result = this.AppleStack.ProvideResource(type);
-		return result;
+		return this.AppleStack.ProvideResource(type);
 	}
 
 
@@ -46,7 +45,7 @@ public class Orchard : Tickable, IOutputInfo, Assets.Code.Interface.IResourcePro
 
 	private float BaseYearly()
 	{
-		return this.b.Yield.Get(FreeResourceType.Wheat);
+		return this.building.Yield.Get(FreeResourceType.Wheat);
 	}
 
 	string IOutputInfo.GetUnit()
@@ -61,16 +60,16 @@ public class Orchard : Tickable, IOutputInfo, Assets.Code.Interface.IResourcePro
 
 	public string GetNum()
 	{
-		float num = this.b.GetWorkerPercent() * this.BaseYearly();
-		return ((int)(num + this.bonus * (float)this.fertilityBonus + (float)this.skillBonus)).ToString() + "/" + ((int)(this.BaseYearly() + this.bonus * (float)this.fertilityBonus + (float)this.skillBonus)).ToString();
+		float staffedYield = this.building.GetWorkerPercent() * this.BaseYearly();
+		return ((int)(staffedYield + this.bonus * this.fertilityBonus + this.skillBonus)).ToString() + "/" + ((int)(this.BaseYearly() + this.bonus * this.fertilityBonus + this.skillBonus)).ToString();
 	}
 
 	public string GetExplanation(OutputTileUI tileOutput)
 	{
-		int num = (int)this.BaseYearly();
-		string text = "基础产出：" + num.ToString() + "\n";
+		int baseYield = (int)this.BaseYearly();
+		string text = "基础产出：" + baseYield.ToString() + "\n";
 		text += "Fertility Bonus: +";
-		text += ((int)(this.bonus * (float)this.fertilityBonus)).ToString();
+		text += ((int)(this.bonus * this.fertilityBonus)).ToString();
 		if (this.skillBonus > 0)
 		{
 			text += "\nMaster workers: +3 ";
@@ -86,14 +85,13 @@ public class Orchard : Tickable, IOutputInfo, Assets.Code.Interface.IResourcePro
 
 	private void Start()
 	{
-		int num = 0;
-		foreach (object obj in this.treeContainer)
+		int treeIndex = 0;
+		foreach (Transform tree in this.treeContainer)
 		{
-			Transform transform = (Transform)obj;
-			this.fruits[num].ResetSharedMaterials();
-			Transform child = transform.GetChild(1);
-			child.GetChild(0).GetComponent<MeshRenderer>().material = this.sharedOrchardWoodMat;
-			num++;
+			this.fruits[treeIndex].ResetSharedMaterials();
+			Transform post = tree.GetChild(1);
+			post.GetChild(0).GetComponent<MeshRenderer>().material = this.sharedOrchardWoodMat;
+			treeIndex++;
 		}
 	}
 
@@ -110,21 +108,20 @@ public class Orchard : Tickable, IOutputInfo, Assets.Code.Interface.IResourcePro
 
 	private void OnInit()
 	{
-		this.b = base.GetComponent<Building>();
-		float num = 0f;
-		foreach (object obj in this.treeContainer)
+		this.building = base.GetComponent<Building>();
+		float angle = 0f;
+		foreach (Transform tree in this.treeContainer)
 		{
-			Transform transform = (Transform)obj;
-			GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.treePrefab, Vector3.zero, Quaternion.identity, transform);
-			GameObject gameObject2 = UnityEngine.Object.Instantiate<GameObject>(this.postPrefab, Vector3.zero, Quaternion.identity, transform);
-			gameObject.transform.localPosition = Vector2.zero;
-			gameObject2.transform.localPosition = Vector2.zero;
-			gameObject.transform.localScale = Vector3.zero;
-			transform.GetChild(0).rotation = Quaternion.Euler(0f, num, 0f);
-			OrchardFruit component = transform.GetChild(0).GetComponent<OrchardFruit>();
-			this.fruits.Add(component);
-			component.SetFruitScale(Vector3.zero);
-			num += 90f;
+			GameObject treeModel = UnityEngine.Object.Instantiate<GameObject>(this.treePrefab, Vector3.zero, Quaternion.identity, tree);
+			GameObject post = UnityEngine.Object.Instantiate<GameObject>(this.postPrefab, Vector3.zero, Quaternion.identity, tree);
+			treeModel.transform.localPosition = Vector2.zero;
+			post.transform.localPosition = Vector2.zero;
+			treeModel.transform.localScale = Vector3.zero;
+			tree.GetChild(0).rotation = Quaternion.Euler(0f, angle, 0f);
+			OrchardFruit fruit = tree.GetChild(0).GetComponent<OrchardFruit>();
+			this.fruits.Add(fruit);
+			fruit.SetFruitScale(Vector3.zero);
+			angle += 90f;
 		}
 		this.lifeTime = 0f;
 		this.AppleStack.Clear();
@@ -153,18 +150,18 @@ public class Orchard : Tickable, IOutputInfo, Assets.Code.Interface.IResourcePro
 
 	private float MatureTime()
 	{
-		float num = (float)this.YearsToMature * Weather.inst.TimeInYear();
-		if (num <= 0f)
+		float matureTime = this.YearsToMature * Weather.inst.TimeInYear();
+		if (matureTime <= 0f)
 		{
-			num = 0.01f;
+			matureTime = 0.01f;
 		}
-		return num;
+		return matureTime;
 	}
 
 	private void UpdateTreeScale()
 	{
-		float num = Mathf.Clamp01(this.lifeTime / this.MatureTime());
-		Vector3 localScale = new Vector3(num, num, num);
+		float growth = Mathf.Clamp01(this.lifeTime / this.MatureTime());
+		Vector3 localScale = new Vector3(growth, growth, growth);
 		for (int i = 0; i < this.treeContainer.childCount; i++)
 		{
 			this.treeContainer.GetChild(i).GetChild(0).localScale = localScale;
@@ -180,8 +177,8 @@ public class Orchard : Tickable, IOutputInfo, Assets.Code.Interface.IResourcePro
 	public override void Tick(float dt)
 	{
 		base.Tick(dt);
-		this.b.YieldInterval = Weather.inst.GetSummerTime();
-		if (!this.b.IsBuilt())
+		this.building.YieldInterval = Weather.inst.GetSummerTime();
+		if (!this.building.IsBuilt())
 		{
 			return;
 		}
@@ -189,26 +186,26 @@ public class Orchard : Tickable, IOutputInfo, Assets.Code.Interface.IResourcePro
 		{
 			this.UpdateTreeScale();
 		}
-		if (this.b.IsOpen())
+		if (this.building.IsOpen())
 		{
 			this.lifeTime += Time.deltaTime;
 		}
 		if (Weather.inst.season == Weather.Season.Winter || !this.IsOrchardMature())
 		{
-			if (this.b.GetYieldProgress() > 0.05f)
+			if (this.building.GetYieldProgress() > 0.05f)
 			{
-				this.b.DoYield();
+				this.building.DoYield();
 			}
-			this.b.PauseYield = true;
+			this.building.PauseYield = true;
 		}
 		else
 		{
-			this.b.PauseYield = false;
-			float num = this.b.GetYieldProgress() * this.b.GetWorkerPercent();
-			Vector3 b = new Vector3(num, num, num);
+			this.building.PauseYield = false;
+			float ripeness = this.building.GetYieldProgress() * this.building.GetWorkerPercent();
+			Vector3 fruitScale = new Vector3(ripeness, ripeness, ripeness);
 			for (int i = 0; i < this.fruits.Count; i++)
 			{
-				this.fruits[i].SetFruitScale(b);
+				this.fruits[i].SetFruitScale(fruitScale);
 			}
 			if (this.seasonLastUpdate == Weather.Season.Winter)
 			{
@@ -216,13 +213,13 @@ public class Orchard : Tickable, IOutputInfo, Assets.Code.Interface.IResourcePro
 				{
 					Player.inst.keep.SetAdvisorMessage("croprot");
 				}
-				int num2 = this.AppleStack.AvailableAmount().Get(FreeResourceType.Wheat);
-				for (int j = 0; j < this.b.jobs.Count; j++)
+				int rotten = this.AppleStack.AvailableAmount().Get(FreeResourceType.Wheat);
+				for (int j = 0; j < this.building.jobs.Count; j++)
 				{
-					num2 += ((this.b.jobs[j].employee != null) ? this.b.jobs[j].employee.CarryingCount() : 0);
+					rotten += ((this.building.jobs[j].employee != null) ? this.building.jobs[j].employee.CarryingCount() : 0);
 				}
-				Player.inst.currConsumption.foodRot += num2;
-				ResourceTextStackManager.inst.ShowResourceAmount(this, this.b.Center(), FreeResourceType.Wheat, -num2, -1f);
+				Player.inst.currConsumption.foodRot += rotten;
+				ResourceTextStackManager.inst.ShowResourceAmount(this, this.building.Center(), FreeResourceType.Wheat, -rotten, -1f);
 				this.AppleStack.Clear();
 			}
 		}
@@ -231,29 +228,28 @@ public class Orchard : Tickable, IOutputInfo, Assets.Code.Interface.IResourcePro
 
 	private void OnYieldResources(ResourceAmount Yield)
 	{
-		float num = (float)Yield.Get(FreeResourceType.Wheat);
-		if (num > 0f)
+		float apples = Yield.Get(FreeResourceType.Wheat);
+		if (apples > 0f)
 		{
-			this.skillBonus = (float)(base.GetComponent<Building>().DoSkillBonus() ? 3 : 0);
+			this.skillBonus = base.GetComponent<Building>().DoSkillBonus() ? 3 : 0;
 			this.UpdateYieldBonus();
-			num += ((float)this.fertilityBonus * this.bonus + this.skillBonus) * (float)((StreamerUI.inst.activeBonus != TwitchBonuses.Crops) ? 1 : 2);
-			Player.inst.currProduction.foodOrchard += num;
-			this.AppleStack.Add((int)num);
-			Building component = base.GetComponent<Building>();
-			ResourceTextStackManager.inst.ShowResourceAmount(this, component.Center(), FreeResourceType.Wheat, (int)num, -1f);
-			Vector3 zero = Vector3.zero;
+			apples += (this.fertilityBonus * this.bonus + this.skillBonus) * ((StreamerUI.inst.activeBonus != TwitchBonuses.Crops) ? 1 : 2);
+			Player.inst.currProduction.foodOrchard += apples;
+			this.AppleStack.Add((int)apples);
+			Building building = base.GetComponent<Building>();
+			ResourceTextStackManager.inst.ShowResourceAmount(this, building.Center(), FreeResourceType.Wheat, (int)apples, -1f);
 			if (this.lifeTime > this.MatureTime())
 			{
 				for (int i = 0; i < this.fruits.Count; i++)
 				{
-					this.fruits[i].SetFruitScale(zero);
+					this.fruits[i].SetFruitScale(Vector3.zero);
 				}
 			}
-			for (int j = 0; j < component.jobs.Count; j++)
+			for (int j = 0; j < building.jobs.Count; j++)
 			{
-				if (component.jobs[j] != null)
+				if (building.jobs[j] != null)
 				{
-					((component.jobs[j] as HarvesterJob)).Harvest();
+					(building.jobs[j] as HarvesterJob).Harvest();
 				}
 			}
 		}
@@ -272,7 +268,7 @@ public class Orchard : Tickable, IOutputInfo, Assets.Code.Interface.IResourcePro
 
 	private List<OrchardFruit> fruits = new List<OrchardFruit>();
 
-	private Building b;
+	private Building building;
 
 	private float lifeTime;
 
