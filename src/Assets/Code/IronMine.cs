@@ -30,9 +30,9 @@ public class IronMine : ProducerBase, IOutputInfo, IResourceStorage
 
 	float BaseYearly()
 	{
-		Building ourBuilding = GetComponent<Building>() as Building;
-		float cycleResult = (float)ourBuilding.CyclesPerYear();
-		float yieldPerCycle = (float)ourBuilding.Yield.Get(FreeResourceType.IronOre);
+		Building ourBuilding = GetComponent<Building>();
+		float cycleResult = ourBuilding.CyclesPerYear();
+		float yieldPerCycle = ourBuilding.Yield.Get(FreeResourceType.IronOre);
 		return (yieldPerCycle * cycleResult);
 	}
 
@@ -107,11 +107,11 @@ public class IronMine : ProducerBase, IOutputInfo, IResourceStorage
 
 	void OnAddJobs(Building b)
 	{
-		FreeResourceGathererJob current = new FreeResourceGathererJob(b, true);
-		current.initialConstraintType = FreeResourceType.Tools;
-		current.filter = JobFilter;
-		JobSystem.inst.AddNewJob(current);
-		b.jobs.Add(current);
+		FreeResourceGathererJob toolJob = new FreeResourceGathererJob(b, true);
+		toolJob.initialConstraintType = FreeResourceType.Tools;
+		toolJob.filter = JobFilter;
+		JobSystem.inst.AddNewJob(toolJob);
+		b.jobs.Add(toolJob);
 	}
 
 	void OnFinishedLoad ()
@@ -253,10 +253,10 @@ public class IronMine : ProducerBase, IOutputInfo, IResourceStorage
 
 			if(b.jobs.Count > 1 && b.jobs[1].employee != null && !b.jobs[1].employee.IsTraveling())
 			{
-				var emplo = b.jobs[1].employee;
-				emplo.pos = Vector3.Lerp(walkStart.position,walkEnd.position, t);
-				emplo.transform.rotation = Quaternion.LookRotation(dir);
-				ironBasket.transform.position = emplo.pos + emplo.transform.forward * 0.1f + new Vector3(0,0.2f,0);
+				var carrier = b.jobs[1].employee;
+				carrier.pos = Vector3.Lerp(walkStart.position,walkEnd.position, t);
+				carrier.transform.rotation = Quaternion.LookRotation(dir);
+				ironBasket.transform.position = carrier.pos + carrier.transform.forward * 0.1f + new Vector3(0,0.2f,0);
 			}
 		}
 	}

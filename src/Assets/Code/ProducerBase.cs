@@ -34,8 +34,7 @@ public class ProducerBase : Tickable, IResourceProvider {
 		resourceStack.ReleaseClaim(forType, claimer);
 	}
 	public FreeResource ProvideResource(FreeResourceType type) {
-		var res = resourceStack.ProvideResource(type);
-		return res;
+		return resourceStack.ProvideResource(type);
 	}
 
 	void OnBuilt() {
@@ -73,7 +72,7 @@ public class ProducerBase : Tickable, IResourceProvider {
         for (int i = 0; i < 8; i++) {
             var type = (FreeResourceType)i;
             int count = Yield.Get(type);
-            if (count > 0 && count > 0 && resourceStack.Count() < resourceStack.MaxCapacity()) {
+            if (count > 0 && resourceStack.Count() < resourceStack.MaxCapacity()) {
                 count = Math.Min(count, resourceStack.MaxCapacity() - resourceStack.Count());
                 ResourceTextStackManager.inst.ShowResourceAmount(this, b.Center(), type, count);
                 resourceStack.Add(count);
@@ -83,8 +82,8 @@ public class ProducerBase : Tickable, IResourceProvider {
 
     void OnDemolished() {
         if (resourceStack.Count() > 0) {
-            GameObject res = FreeResourceManager.inst.GetAutoStackFor(resourceStack.StackType, resourceStack.Count());
-            res.transform.position = resourceStack.transform.position;
+            GameObject autoStack = FreeResourceManager.inst.GetAutoStackFor(resourceStack.StackType, resourceStack.Count());
+            autoStack.transform.position = resourceStack.transform.position;
         }
     }
 }

@@ -9,8 +9,8 @@ public class Quarry : ProducerBase, IOutputInfo, IResourceStorage
 {
 	private float BaseYearly()
 	{
-		Building component = base.GetComponent<Building>();
-		return component.Yield.Get(FreeResourceType.Stone) * (float)component.CyclesPerYear();
+		Building building = base.GetComponent<Building>();
+		return building.Yield.Get(FreeResourceType.Stone) * building.CyclesPerYear();
 	}
 
 
@@ -26,16 +26,16 @@ public class Quarry : ProducerBase, IOutputInfo, IResourceStorage
 
 	public string GetNum()
 	{
-		Building component = base.GetComponent<Building>();
-		return (component.GetWorkerPercent() * this.BaseYearly()).ToString() + "/" + this.BaseYearly().ToString();
+		Building building = base.GetComponent<Building>();
+		return (building.GetWorkerPercent() * this.BaseYearly()).ToString() + "/" + this.BaseYearly().ToString();
 	}
 
 	public string GetExplanation(OutputTileUI tileOutput)
 	{
-		int num = (int)this.BaseYearly();
-		string text = "基础产出：" + num.ToString() + "\n";
-		Building component = base.GetComponent<Building>();
-		if (component.DoSkillBonus())
+		int baseYield = (int)this.BaseYearly();
+		string text = "基础产出：" + baseYield.ToString() + "\n";
+		Building building = base.GetComponent<Building>();
+		if (building.DoSkillBonus())
 		{
 			text += "Master workers cut 20% faster.\n";
 		}
@@ -126,19 +126,19 @@ public class Quarry : ProducerBase, IOutputInfo, IResourceStorage
 	private void SetupAnim()
 	{
 		this.Stone.enabled = true;
-		Animation component = base.GetComponent<Animation>();
-		component.Play("MineStone");
-		component[("MineStone")].speed = 0f;
-		component.wrapMode = WrapMode.Once;
+		Animation animation = base.GetComponent<Animation>();
+		animation.Play("MineStone");
+		animation["MineStone"].speed = 0f;
+		animation.wrapMode = WrapMode.Once;
 	}
 
 	private void OnAddJobs(Building b)
 	{
-		FreeResourceGathererJob freeResourceGathererJob = new FreeResourceGathererJob(b, true);
-		freeResourceGathererJob.initialConstraintType = FreeResourceType.Tools;
-		freeResourceGathererJob.filter = new FreeResourceManager.providerFilter(this.JobFilter);
-		JobSystem.inst.AddNewJob(freeResourceGathererJob);
-		b.jobs.Add(freeResourceGathererJob);
+		FreeResourceGathererJob toolJob = new FreeResourceGathererJob(b, true);
+		toolJob.initialConstraintType = FreeResourceType.Tools;
+		toolJob.filter = new FreeResourceManager.providerFilter(this.JobFilter);
+		JobSystem.inst.AddNewJob(toolJob);
+		b.jobs.Add(toolJob);
 	}
 
 	private void OnFinishedLoad()
@@ -169,28 +169,28 @@ public class Quarry : ProducerBase, IOutputInfo, IResourceStorage
 	public override void Tick(float dt)
 	{
 		base.Tick(dt);
-		Animation component = base.GetComponent<Animation>();
+		Animation animation = base.GetComponent<Animation>();
 		if (this.b.IsBuilt() && !this.FacingRock())
 		{
 			this.noResource = true;
 		}
-		float num = 1f;
+		float intervalMod = 1f;
 		if (this.b.DoSkillBonus())
 		{
-			num -= 0.2f;
+			intervalMod -= 0.2f;
 		}
 		if (this.toolUsage > 0)
 		{
-			num *= 0.5f;
+			intervalMod *= 0.5f;
 		}
-		this.b.YieldIntervalMod = num;
+		this.b.YieldIntervalMod = intervalMod;
 		if (this.b.GetWorkerPercent() > 0f && !this.noResource)
 		{
-			component["MineStone"].time = this.b.GetYieldProgress();
+			animation["MineStone"].time = this.b.GetYieldProgress();
 		}
 		else
 		{
-			component["MineStone"].time = 0f;
+			animation["MineStone"].time = 0f;
 		}
 		for (int i = 0; i < this.b.jobs.Count; i++)
 		{
@@ -203,8 +203,8 @@ public class Quarry : ProducerBase, IOutputInfo, IResourceStorage
 
 	public bool FacingRock()
 	{
-		Cell cellData = World.inst.GetCellData(base.transform.position + base.transform.GetChild(0).right);
-		return cellData != null && cellData.Type == ResourceType.Stone;
+		Cell facingCell = World.inst.GetCellData(base.transform.position + base.transform.GetChild(0).right);
+		return facingCell != null && facingCell.Type == ResourceType.Stone;
 	}
 
 	public static int toolUsesBeforeBreaking = 20;
