@@ -163,7 +163,7 @@ public class Forester : Tickable, IOutputInfo, IResourceProvider, IOverlayUser, 
 
 	void OnInit()
 	{
-		b = GetComponent<Building>() as Building;
+		b = GetComponent<Building>();
 		woodStack.Clear();
 	}
 	
@@ -203,9 +203,9 @@ public class Forester : Tickable, IOutputInfo, IResourceProvider, IOverlayUser, 
 
 	void OnAddJobs(Building b)
 	{
-		WoodCutterJob jobby = new WoodCutterJob(b);
-		JobSystem.inst.AddNewJob(jobby);
-		b.jobs.Add(jobby);
+		WoodCutterJob cutterJob = new WoodCutterJob(b);
+		JobSystem.inst.AddNewJob(cutterJob);
+		b.jobs.Add(cutterJob);
 
 
 		FreeResourceGathererJob gatherJob = new FreeResourceGathererJob(b, true);
@@ -237,17 +237,17 @@ public class Forester : Tickable, IOutputInfo, IResourceProvider, IOverlayUser, 
 		TreeSystem.inst.GrowTree(cell);
 
 
-		int r = UnityEngine.Random.Range(0,100);
-		if(r > 75)
+		int roll = UnityEngine.Random.Range(0,100);
+		if(roll > 75)
 		{
 			//plant two trees with the forest
 			int x = UnityEngine.Random.Range(0,100) > 50 ? -1 : 1 ;
 			int z = UnityEngine.Random.Range(0,100) > 50 ? -1 : 1 ;
 			
-			Cell c = World.inst.GetCellDataClamped(new Vector3(cell.x + x, 0, cell.z + z));
-			if(TreeGrowth.IsValidForTreePlanting(c))
+			Cell neighbour = World.inst.GetCellDataClamped(new Vector3(cell.x + x, 0, cell.z + z));
+			if(TreeGrowth.IsValidForTreePlanting(neighbour))
 			{
-				TreeSystem.inst.GrowTree(c);
+				TreeSystem.inst.GrowTree(neighbour);
 			}
 		}
 	}
@@ -309,8 +309,7 @@ public class Forester : Tickable, IOutputInfo, IResourceProvider, IOverlayUser, 
 
 	public Assets.FreeResource ProvideResource (FreeResourceType type)
 	{
-		Assets.FreeResource res = woodStack.ProvideResource(type);
-		return res;
+		return woodStack.ProvideResource(type);
 	}
 
 	[Serializable]

@@ -76,10 +76,10 @@ namespace Assets.Code
 
 		public int MakeClaim(FreeResourceType forType, int count, Villager claimer)
 		{
-			int num = Mathf.Min(count, Count() - claims.Count);
-			for (int i = 0; i < num; i++)
+			int claimed = Mathf.Min(count, Count() - claims.Count);
+			for (int i = 0; i < claimed; i++)
 				claims.Add(claimer);
-			return num;
+			return claimed;
 		}
 
 		public void ReleaseClaim(FreeResourceType forType, Villager claimer)

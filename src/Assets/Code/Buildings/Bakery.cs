@@ -91,14 +91,14 @@ public class Baker : Tickable, IResourceStorage, IOutputInfo, IResourceProvider
 
     int IResourceProvider.MakeClaim(FreeResourceType forType, int count, Villager claimer)
     {
-        int ret = Mathf.Min(breadCount - resourceClaims.Count, count);
+        int claimed = Mathf.Min(breadCount - resourceClaims.Count, count);
 
-        for (int i = 0; i < ret; i++)
+        for (int i = 0; i < claimed; i++)
         {
             resourceClaims.Add(claimer);
         }
 
-        return ret;
+        return claimed;
     }
 
     void IResourceProvider.ReleaseClaim(FreeResourceType forType, Villager claimer)
@@ -115,11 +115,11 @@ public class Baker : Tickable, IResourceStorage, IOutputInfo, IResourceProvider
 
     FreeResource IResourceProvider.ProvideResource(FreeResourceType type)
     {
-        Vector3 Position = ((IResourceProvider)this).Position(type);
+        Vector3 position = ((IResourceProvider)this).Position(type);
 
         ((IResourceStorage)this).Remove(ResourceAmount.Make(FreeResourceType.Wheat, 1));
 
-        return breadPrefab.Create(Position);
+        return breadPrefab.Create(position);
     }
 
     //RESOURCE STORAGE
@@ -179,10 +179,10 @@ public class Baker : Tickable, IResourceStorage, IOutputInfo, IResourceProvider
 
     void IResourceStorage.Remove(ResourceAmount amount)
     {
-        int breadCount = amount.Get(FreeResourceType.Wheat);
+        int loavesToRemove = amount.Get(FreeResourceType.Wheat);
 
         //we want to remove the last bread with the actual chosenbread being the best one/closest to the removee
-        for (int j = 0; j < breadCount; j++)
+        for (int j = 0; j < loavesToRemove; j++)
         {
             if (this.breadCount > 0)
             {
@@ -255,24 +255,24 @@ public class Baker : Tickable, IResourceStorage, IOutputInfo, IResourceProvider
 
     void OnAddJobs(Building b)
     {
-        FreeResourceGathererJob job = new FreeResourceGathererJob(b, true);
-        job.initialConstraintType = FreeResourceType.Wheat;
+        FreeResourceGathererJob wheatJob = new FreeResourceGathererJob(b, true);
+        wheatJob.initialConstraintType = FreeResourceType.Wheat;
 
-        job.filter = resourceFilter;
+        wheatJob.filter = resourceFilter;
 
-        JobSystem.inst.AddNewJob(job);
+        JobSystem.inst.AddNewJob(wheatJob);
 
-        b.jobs.Add(job);
+        b.jobs.Add(wheatJob);
 
 
-        FreeResourceGathererJob job2 = new FreeResourceGathererJob(b, true);
-        job2.initialConstraintType = FreeResourceType.Charcoal;
+        FreeResourceGathererJob charcoalJob = new FreeResourceGathererJob(b, true);
+        charcoalJob.initialConstraintType = FreeResourceType.Charcoal;
 
-        job2.filter = resourceFilter;
+        charcoalJob.filter = resourceFilter;
 
-        JobSystem.inst.AddNewJob(job2);
+        JobSystem.inst.AddNewJob(charcoalJob);
 
-        b.jobs.Add(job2);
+        b.jobs.Add(charcoalJob);
 
     }
 
