@@ -98,30 +98,29 @@ public class DebugUI : MonoBehaviour
         if (Input.GetKeyDown(KeyCode.Alpha7))
         {
             var ray = Camera.main.ScreenPointToRay(Input.mousePosition);
-            var gpt = new Plane(new Vector3(0, 1, 0), new Vector3(0, 0, 0));
+            var ground = new Plane(new Vector3(0, 1, 0), new Vector3(0, 0, 0));
             float distance = 0;
-            gpt.Raycast(ray, out distance);
+            ground.Raycast(ray, out distance);
             var point = ray.GetPoint(distance);
 
-            var effect = EffectsMan.inst.BuildingCollapseExplode.CreateAndPlay(point);
+            EffectsMan.inst.BuildingCollapseExplode.CreateAndPlay(point);
         }
         if (Input.GetKeyDown(KeyCode.Alpha8))
         {
             var ray = Camera.main.ScreenPointToRay(Input.mousePosition);
-            var gpt = new Plane(new Vector3(0, 1, 0), new Vector3(0, 0, 0));
+            var ground = new Plane(new Vector3(0, 1, 0), new Vector3(0, 0, 0));
             float distance = 0;
-            gpt.Raycast(ray, out distance);
+            ground.Raycast(ray, out distance);
             var point = ray.GetPoint(distance);
-            var pos = point;
 
-            FreeResourceManager.inst.GetAutoStackFor(FreeResourceType.Tree, 12).transform.position = pos;
+            FreeResourceManager.inst.GetAutoStackFor(FreeResourceType.Tree, 12).transform.position = point;
         }
         if(Input.GetKeyDown(KeyCode.Alpha0))
         {
             var ray = Camera.main.ScreenPointToRay(Input.mousePosition);
-            var gpt = new Plane(new Vector3(0, 1, 0), new Vector3(0, 0, 0));
+            var ground = new Plane(new Vector3(0, 1, 0), new Vector3(0, 0, 0));
             float distance = 0;
-            gpt.Raycast(ray, out distance);
+            ground.Raycast(ray, out distance);
             var point = ray.GetPoint(distance);
 
             int amount = 2500;
@@ -137,9 +136,9 @@ public class DebugUI : MonoBehaviour
         if (Input.GetKey(KeyCode.Minus))
         {
             var ray = Camera.main.ScreenPointToRay(Input.mousePosition);
-            var gpt = new Plane(new Vector3(0, 1, 0), new Vector3(0, 0, 0));
+            var ground = new Plane(new Vector3(0, 1, 0), new Vector3(0, 0, 0));
             float distance = 0;
-            gpt.Raycast(ray, out distance);
+            ground.Raycast(ray, out distance);
             var point = ray.GetPoint(distance);
 
             var p = World.inst.personModel.Create(Vector3.zero);
@@ -151,22 +150,21 @@ public class DebugUI : MonoBehaviour
         if (Input.GetKeyDown(KeyCode.Alpha9))
         {
             var ray = Camera.main.ScreenPointToRay(Input.mousePosition);
-            var gpt = new Plane(new Vector3(0, 1, 0), new Vector3(0, 0, 0));
+            var ground = new Plane(new Vector3(0, 1, 0), new Vector3(0, 0, 0));
             float distance = 0;
-            gpt.Raycast(ray, out distance);
+            ground.Raycast(ray, out distance);
             var point = ray.GetPoint(distance);
-            var pos = point;
 
-            FreeResourceManager.inst.GetAutoStackFor(FreeResourceType.Stone, 27).transform.position = pos;
+            FreeResourceManager.inst.GetAutoStackFor(FreeResourceType.Stone, 27).transform.position = point;
             Player.inst.Resources.Add(ResourceAmount.Make(FreeResourceType.Stone, 27));
         }
 
         if(Input.GetKeyDown(KeyCode.O))
         {
             Ray ray = PointingSystem.inst.GetRay();
-            Plane gpt = new Plane(new Vector3(0, 1, 0), new Vector3(0, 0, 0));
+            Plane ground = new Plane(new Vector3(0, 1, 0), new Vector3(0, 0, 0));
             float distance = 0;
-            gpt.Raycast(ray, out distance);
+            ground.Raycast(ray, out distance);
             Vector3 point = ray.GetPoint(distance);
 
             GameObject go = GameObject.Instantiate(ogre);

@@ -1089,13 +1089,13 @@ public class Player : MonoBehaviour
 		}
 	}
 
-	int UnhappyPeopleLeave(int num)
+	int UnhappyPeopleLeave(int count)
 	{
 		int numLeft = 0;
 		if (TotalWorkers() <= 10)
 			return 0;
 
-		for (int i = 0; i < num; i++)
+		for (int i = 0; i < count; i++)
 		{
 			Villager p = GetRandomPerson();
 			if (p)
@@ -1322,9 +1322,9 @@ public class Player : MonoBehaviour
 					if (TotalWorkers() < 75)
 						return;
 
-					int num = (int)UnityEngine.Random.Range(5, (TotalWorkers() * 0.33f));
+					int numToInfect = (int)UnityEngine.Random.Range(5, (TotalWorkers() * 0.33f));
 					int numInfected = 0;
-					for (int i = 0; i < num; ++i)
+					for (int i = 0; i < numToInfect; ++i)
 					{
 						Villager p = GetRandomPerson();
 						if (p != null)

@@ -42,9 +42,9 @@ public class Upgradeable : MonoBehaviour
     public void SetUpgrade(int _level)
     {
         level = _level;
-        for (int num = 0; num < this.upgrades.Length; num++)
+        for (int i = 0; i < this.upgrades.Length; i++)
         {
-            upgrades[num].model.SetActive(false);
+            upgrades[i].model.SetActive(false);
         }
         base.SendMessage("UpgradeTo", level, SendMessageOptions.DontRequireReceiver);
         upgrades[level].model.SetActive(true);
@@ -59,7 +59,7 @@ public class Upgradeable : MonoBehaviour
     {
         for (int i = 0; i < this.upgrades.Length; i++)
         {
-            this.upgrades[i].model.SetActive((i == 0) ? true : false);
+            this.upgrades[i].model.SetActive(i == 0);
         }
     }
 }

@@ -557,9 +557,9 @@ public class World : MonoBehaviour
         var oldPos = Camera.main.transform.position;
         var oldRot = Camera.main.transform.rotation;
         RenderSettings.fog = false;
-        var lj = GridHeight < GridWidth ? GridWidth : GridHeight;
-        var cm = lj / 2f;
-        Camera.main.transform.position = new Vector3(-cm / 2, cm, -cm / 2);
+        var longestSide = GridHeight < GridWidth ? GridWidth : GridHeight;
+        var halfSide = longestSide / 2f;
+        Camera.main.transform.position = new Vector3(-halfSide / 2, halfSide, -halfSide / 2);
         Camera.main.transform.LookAt(new Vector3(GridWidth * 0.33f, 0, GridHeight * 0.33f));
         Camera.main.GetComponent<GlobalFog>().enabled = false;
         Texture2D result = CaptureCameraShot(width, height);
