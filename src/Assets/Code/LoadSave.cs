@@ -58,16 +58,16 @@ public class LoadSave
 	{
 		Directory.CreateDirectory(GetSaveDir());
 
-		Guid path = Guid.NewGuid();
+		Guid saveId = Guid.NewGuid();
 
-		string savePath = pathOverride != string.Empty ? pathOverride : GetSaveDir() + "/" + path;
+		string savePath = pathOverride != string.Empty ? pathOverride : GetSaveDir() + "/" + saveId;
 		Directory.CreateDirectory(savePath);
 
         try
         {
-            Thread t = new Thread(OutToFile);
-            LoadSaveContainer sc = new LoadSaveContainer().Pack(null);
-            t.Start(new OutData() { LoadSaveContainer = sc, Path = savePath + "/world" });
+            Thread saveThread = new Thread(OutToFile);
+            LoadSaveContainer container = new LoadSaveContainer().Pack(null);
+            saveThread.Start(new OutData() { LoadSaveContainer = container, Path = savePath + "/world" });
         }
         catch (Exception e)
         {
@@ -83,9 +83,9 @@ public class LoadSave
         {
             World.inst.TakeScreenshot(savePath + "/cover", onCompleteCallback);
         }
-        catch (Exception e1)
+        catch (Exception e)
         {
-            Debug.LogError(e1.Message);
+            Debug.LogError(e.Message);
         }
 	}
 
@@ -97,19 +97,19 @@ public class LoadSave
 
     static void OutToFile(object data)
     {
-        OutData op = (OutData)data;
+        OutData outData = (OutData)data;
 
         BinaryFormatter bf = new BinaryFormatter();
         Stream ws = null;
 
         try
         {
-            ws = new FileStream(op.Path, FileMode.Create, FileAccess.Write);
-            bf.Serialize(ws, op.LoadSaveContainer);
+            ws = new FileStream(outData.Path, FileMode.Create, FileAccess.Write);
+            bf.Serialize(ws, outData.LoadSaveContainer);
         }
-        catch (Exception WException)
+        catch (Exception e)
         {
-            AppendToLocalErrorLog("Problem during save" + Environment.NewLine + WException.Message + Environment.NewLine + WException.StackTrace);
+            AppendToLocalErrorLog("Problem during save" + Environment.NewLine + e.Message + Environment.NewLine + e.StackTrace);
         }
         finally
         {
@@ -124,7 +124,7 @@ public class LoadSave
 	public static void SaveWorldSummaryData(string path)
 	{
 		//create objects
-		WorldSummaryData wsd = new WorldSummaryData()
+		WorldSummaryData summary = new WorldSummaryData()
 		{
 			CityName = TownNameUI.inst.townName,
 			Date = DateTime.UtcNow,
@@ -139,7 +139,7 @@ public class LoadSave
 		try
 		{
 			ws = new FileStream(path + "/summary", FileMode.Create, FileAccess.Write);
-			bf.Serialize(ws,wsd);
+			bf.Serialize(ws,summary);
 		}
 		catch (Exception e)
 		{
@@ -205,9 +205,9 @@ public class LoadSave
 				{
 					Debug.Log(dir);
 
-					string apath = dir.Substring(dir.LastIndexOf("/", StringComparison.Ordinal));
+					string folderName = dir.Substring(dir.LastIndexOf("/", StringComparison.Ordinal));
 					
-					if (apath == guid)
+					if (folderName == guid)
 					{
 						LoadAtPath(dir, "world");
 						return;

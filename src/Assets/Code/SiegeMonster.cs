@@ -5,7 +5,7 @@ using UnityEngine;
 public class SiegeMonster : MonoBehaviour, IProjectileHitable
 {
     private ogreanimcontroller animController;
-    private Cell[] scratchNeigbhors = new Cell[4];
+    private Cell[] scratchNeighbors = new Cell[4];
     private List<Vector3> scratchPath = new List<Vector3>();
     float IProjectileHitable.GetRadius()
     {
@@ -61,12 +61,12 @@ public class SiegeMonster : MonoBehaviour, IProjectileHitable
     {
         animController = GetComponent<ogreanimcontroller>();
 
-        var viks = Player.inst.TotalWorkers();
-        if (viks < 100)
+        var population = Player.inst.TotalWorkers();
+        if (population < 100)
         {
             desiredKill = 2;
         }
-        else if (viks >= 100 && viks <= 300)
+        else if (population >= 100 && population <= 300)
         {
             desiredKill = Random.Range(3, 5);
         }
@@ -90,13 +90,13 @@ public class SiegeMonster : MonoBehaviour, IProjectileHitable
         return status == Status.Dying || status == Status.Dead;
     }
 
-    public void TakeDamage(float D)
+    public void TakeDamage(float damage)
     {
         if (IsDead())
             return;
-        damageFlashTime = 0.03f + D * 0.01f;
+        damageFlashTime = 0.03f + damage * 0.01f;
 
-        life -= D;
+        life -= damage;
         if (life <= 0)
         {
             Assets.Achievements.inst.AchieveFirstOgreKill();
@@ -130,7 +130,7 @@ public class SiegeMonster : MonoBehaviour, IProjectileHitable
     {
         Vector3 mypos = transform.position;
         float closest = float.MaxValue;
-        GameObject cm = null;
+        GameObject closestTarget = null;
         for (int i = 0; i < Player.inst.Buildings.Count; i++)
         {
             var otherBld = Player.inst.Buildings[i];
@@ -162,8 +162,8 @@ public class SiegeMonster : MonoBehaviour, IProjectileHitable
             {
                 if (monsters[j].target)
                 {
-                    float ndst = Vector3.Distance(monsters[j].target.transform.localPosition, otherBld.transform.localPosition);
-                    float boost = Mathf.Max(3 - ndst, 0f);
+                    float distToOtherTarget = Vector3.Distance(monsters[j].target.transform.localPosition, otherBld.transform.localPosition);
+                    float boost = Mathf.Max(3 - distToOtherTarget, 0f);
                     dist += boost * 5f;
                 }
             }
@@ -171,10 +171,10 @@ public class SiegeMonster : MonoBehaviour, IProjectileHitable
             if (dist < closest)
             {
                 closest = dist;
-                cm = otherBld.gameObject;
+                closestTarget = otherBld.gameObject;
             }
         }
-        return cm;
+        return closestTarget;
     }
 
     void FindTargetIfNeeded()
@@ -187,38 +187,38 @@ public class SiegeMonster : MonoBehaviour, IProjectileHitable
         Vector3 mypos = transform.position;
         for (int i = Player.inst.Buildings.Count; ignoreList.Count < 5 && i > 0; --i)
         {
-            var fct = FindClosestTarget(ignoreList);
-            if (fct)
+            var candidate = FindClosestTarget(ignoreList);
+            if (candidate)
             {
                 Cell bestAdjCell = null;
                 float bestAdjDist = float.MaxValue;
-                World.inst.GetNeighborCells(fct.GetComponent<Building>().GetCell(), ref scratchNeigbhors);
+                World.inst.GetNeighborCells(candidate.GetComponent<Building>().GetCell(), ref scratchNeighbors);
                 for (int nb = 0; nb < 4; ++nb)
                 {
                     //missing or blocked
-                    if (scratchNeigbhors[nb] == null || World.BlocksFootPathForVikings(scratchNeigbhors[nb])) continue;
+                    if (scratchNeighbors[nb] == null || World.BlocksFootPathForVikings(scratchNeighbors[nb])) continue;
 
                     //no path
-                    World.inst.FindOgrePathVikings(mypos, scratchNeigbhors[nb].Center, ref scratchPath);
+                    World.inst.FindOgrePathVikings(mypos, scratchNeighbors[nb].Center, ref scratchPath);
                     if (scratchPath.Count <= 0) continue;
 
-                    float dist = (scratchNeigbhors[nb].Center - mypos).sqrMagnitude;
+                    float dist = (scratchNeighbors[nb].Center - mypos).sqrMagnitude;
                     if (dist < bestAdjDist)
                     {
                         bestAdjDist = dist;
-                        bestAdjCell = scratchNeigbhors[nb];
+                        bestAdjCell = scratchNeighbors[nb];
                     }
                 }
                 if (bestAdjCell != null)
                 {
-                    target = fct;
+                    target = candidate;
                     targetCell = bestAdjCell;
                     RaiderSystem.inst.MarkTarget(target);
                     break;
                 }
                 else
                 {
-                    ignoreList.Add(fct.GetComponent<Building>());
+                    ignoreList.Add(candidate.GetComponent<Building>());
                 }
             }
         }
@@ -269,14 +269,14 @@ public class SiegeMonster : MonoBehaviour, IProjectileHitable
 
             if (path.Count > 0)
             {
-                Vector3 movetowards = path[pathIndex];
+                Vector3 waypoint = path[pathIndex];
                 float distanceToTravel = Speed * dt * speedMul;
                 animController.fwdVel = Speed * speedMul;
-                Vector3 vectoToTarget = (movetowards - mypos);
-                float dist = vectoToTarget.magnitude;
+                Vector3 toWaypoint = (waypoint - mypos);
+                float dist = toWaypoint.magnitude;
                 if (dist <= distanceToTravel || dist == 0)
                 {
-                    mypos = movetowards;
+                    mypos = waypoint;
                     pathIndex++;
                     if (pathIndex < path.Count)
                     {
@@ -285,7 +285,7 @@ public class SiegeMonster : MonoBehaviour, IProjectileHitable
                 }
                 else
                 {
-                    mypos += (vectoToTarget / dist) * distanceToTravel;
+                    mypos += (toWaypoint / dist) * distanceToTravel;
                 }
                 Vector3 dir = (mypos - transform.position).xz().normalized;
                 transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(dir), 120f * Time.deltaTime);
@@ -376,9 +376,9 @@ public class SiegeMonster : MonoBehaviour, IProjectileHitable
         }
 
         var footTr = transform.GetChild(0).transform;
-        var val = footTr.localPosition;
-        val.y = Mathf.Lerp(val.y, targetFootVal, dt * 10);
-        footTr.localPosition = val;
+        var footPos = footTr.localPosition;
+        footPos.y = Mathf.Lerp(footPos.y, targetFootVal, dt * 10);
+        footTr.localPosition = footPos;
 
         
         //monster flash damage
@@ -398,12 +398,12 @@ public class SiegeMonster : MonoBehaviour, IProjectileHitable
         //test if we are on a new cell
         if (status != Status.StartWait && status != Status.EndWait)
         {
-            Cell cellcur = World.inst.GetCellData(transform.position);
-            if (cellcur != lastCell && cellcur != null)
+            Cell currentCell = World.inst.GetCellData(transform.position);
+            if (currentCell != lastCell && currentCell != null)
             {
-                TreeSystem.inst.FellAllTrees(cellcur);
+                TreeSystem.inst.FellAllTrees(currentCell);
             }
-            lastCell = cellcur;
+            lastCell = currentCell;
         }
         lastVel = (transform.position - lastPos) / dt;
         lastPos = transform.position;
@@ -449,9 +449,9 @@ public class SiegeMonster : MonoBehaviour, IProjectileHitable
             attackDir.y = handPos.y;
             target.GetComponent<Building>().TakeDamage(1, attackDir, "An ogre");
 
-            var wh = EffectsMan.inst.WallHitEffect.Create(handPos);
-            wh.transform.rotation = Quaternion.LookRotation(-transform.forward);
-            wh.Play();
+            var hitEffect = EffectsMan.inst.WallHitEffect.Create(handPos);
+            hitEffect.transform.rotation = Quaternion.LookRotation(-transform.forward);
+            hitEffect.Play();
         }
 
         if (target == null || target.GetComponent<Building>().IsDestroyed())
@@ -481,13 +481,13 @@ public class SiegeMonster : MonoBehaviour, IProjectileHitable
 
     }
 
-    internal static bool AnyAliveNearby(float Radius, Vector3 pos)
+    internal static bool AnyAliveNearby(float radius, Vector3 pos)
     {
         for (int i = 0; i < monsters.Count; ++i)
         {
             float dist = (monsters[i].transform.position - pos).sqrMagnitude;
             if(monsters[i].status == Status.Attacking || monsters[i].status == Status.Seeking)
-            if (dist < Radius * Radius)
+            if (dist < radius * radius)
                 return true;
         }
         return false;

@@ -69,9 +69,9 @@ public class Windmill:Tickable, IOverlayUser {
         for (int i = 0; i < scratchNeighbors.Length; i++) {
             if (scratchNeighbors[i] == null)
                 continue;
-            int xx = (int) scratchNeighbors[i].Center.x;
-            int yy = (int) scratchNeighbors[i].Center.z;
-            TerrainGen.inst.SetOverlayPixelColor(xx, yy, overlayColor);
+            int x = (int) scratchNeighbors[i].Center.x;
+            int z = (int) scratchNeighbors[i].Center.z;
+            TerrainGen.inst.SetOverlayPixelColor(x, z, overlayColor);
         }
 
         TerrainGen.inst.UpdateOverlayTextures();

@@ -81,10 +81,10 @@ public class ProjectileDefense : MonoBehaviour
             }
         }
 
-        SiegeMonster sm = SiegeMonster.ClosestMonster(pos);
-        if (sm != null && TestRange(sm.transform.position, pos, range))
+        SiegeMonster monster = SiegeMonster.ClosestMonster(pos);
+        if (monster != null && TestRange(monster.transform.position, pos, range))
         {
-            ret = sm;
+            ret = monster;
         }
 
         return ret;
