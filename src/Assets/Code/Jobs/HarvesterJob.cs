@@ -63,27 +63,27 @@ namespace Assets.Code.Jobs {
                         resourceProvider = null;
                         float closestDist = float.MaxValue;
                         Vector3 dropEmployeePos = employer.GetPositionForPerson(employee);
-                        ArrayExt<Assets.Code.Interface.IResourceProvider> listOf = FreeResourceManager.inst.GetResourceListFor(freeResourceType);
-                        for (int i = 0, cnt = listOf.Count; i < cnt; i++) {
-                            var opt = listOf.data[i];
-                            if (opt.GetType() == typeof(Market)) {
+                        ArrayExt<Assets.Code.Interface.IResourceProvider> providers = FreeResourceManager.inst.GetResourceListFor(freeResourceType);
+                        for (int i = 0, cnt = providers.Count; i < cnt; i++) {
+                            var provider = providers.data[i];
+                            if (provider.GetType() == typeof(Market)) {
                                 continue;
                             }
-                            if (!opt.Available(freeResourceType)) {
+                            if (!provider.Available(freeResourceType)) {
                                 continue;
                             }
-                            if (opt is Keep || opt is Granary || opt is Baker) {
+                            if (provider is Keep || provider is Granary || provider is Baker) {
                                 continue;
                             }
-                            float distance = opt.Position(freeResourceType).DistSqrdXZ(dropEmployeePos);
+                            float distance = provider.Position(freeResourceType).DistSqrdXZ(dropEmployeePos);
                             if (distance < 25f) {
                                 if (distance < closestDist) {
                                     closestDist = distance;
-                                    resourceProvider = opt;
+                                    resourceProvider = provider;
                                 }
                             }
                         }
-                        if ((object)resourceProvider != null) {
+                        if (resourceProvider != null) {
                             claimed = resourceProvider.MakeClaim(freeResourceType, employee.GetCarryCapacity(freeResourceType), employee);
                             if (claimed > 0) {
                                 employee.MoveTo(resourceProvider.Position(freeResourceType));
@@ -103,8 +103,8 @@ namespace Assets.Code.Jobs {
                         }
                         if (employee.pos.DistSqrdXZ(resourceProvider.Position(freeResourceType)) < 0.1f * 0.1f) {
                             for (int i = 0; i < claimed; i++) {
-                                var g = resourceProvider.ProvideResource(freeResourceType);
-                                employee.PickupResource(g, i == 0);
+                                var resource = resourceProvider.ProvideResource(freeResourceType);
+                                employee.PickupResource(resource, i == 0);
                             }
                             resourceProvider.ReleaseClaim(freeResourceType, employee);
                             status = Status.WaitForStorageToOpen;
@@ -184,9 +184,9 @@ namespace Assets.Code.Jobs {
             public override HarvesterJobSaveData Pack(HarvesterJob j) {
                 type = j.freeResourceType;
                 if (j.status == Status.BringToStorage) {
-                    MonoBehaviour mb = (MonoBehaviour)j.targetDropoff;
-                    if (mb != null && mb.GetComponent<Building>() != null) {
-                        dropOff = mb.GetComponent<Building>().guid;
+                    MonoBehaviour dropoffBehaviour = (MonoBehaviour)j.targetDropoff;
+                    if (dropoffBehaviour != null && dropoffBehaviour.GetComponent<Building>() != null) {
+                        dropOff = dropoffBehaviour.GetComponent<Building>().guid;
                     }
                 }
                 return base.Pack(j);
