@@ -166,9 +166,9 @@ public class Stockpile : MonoBehaviour, IResourceStorage, IResourceProvider, IRe
 			{
                 if(stackPrefabs[i])
 				{
-				    Stack f = Instantiate(stackPrefabs[i], Vector3.zero, Quaternion.identity, stackNode) as Stack;
-				    f.transform.localPosition = Vector3.zero;
-				    stack.stack.Add(f);
+				    Stack pile = Instantiate(stackPrefabs[i], Vector3.zero, Quaternion.identity, stackNode);
+				    pile.transform.localPosition = Vector3.zero;
+				    stack.stack.Add(pile);
                 }
                 else
                 {

@@ -240,7 +240,7 @@ public class Fire : PooledObject, IEmployer
 			if (burnTime > spreadTime)
 			{
 				spreadTime = float.PositiveInfinity;
-				 float pt = Well.GetProtectionPercentageOfCell(cell);
+				 float wellProtection = Well.GetProtectionPercentageOfCell(cell);
 				// Figure out which neighbors we should start fires on.
 				World.inst.GetNeighborCells(cell, ref scratchNeighbors);
 				for (int i = 0; i < scratchNeighbors.Length; ++i)
@@ -263,7 +263,7 @@ public class Fire : PooledObject, IEmployer
 						else
 							thisChance = overrideBuildingChance >= 0 ? overrideBuildingChance : scratchNeighbors[i].TopStructure.fireChance;
 					}
-					thisChance *= (1.0f - pt);
+					thisChance *= (1.0f - wellProtection);
 					if (Weather.inst.currentWeather != Weather.WeatherType.None)
 						thisChance -= 0.25f;
 					if (Random.value < thisChance)
