@@ -268,8 +268,8 @@ public class DragonController : MonoBehaviour {
         if (targetsToBurn > 0) {
             attackAction = DragonState.BurnMoveAction;
         }
-        float r = UnityEngine.Random.Range(0f, 1f);
-        if (r - extraLeavePressure > 0.25f) {
+        float roll = UnityEngine.Random.Range(0f, 1f);
+        if (roll - extraLeavePressure > 0.25f) {
             extraLeavePressure += 0.25f;
             ChangeToState(DragonState.HarmlessMoveAction);
         } else {

@@ -8,14 +8,14 @@ namespace Assets
 	{
 		private void OnBuilt()
 		{
-			var building = GetComponent<Building>() as Building;
+			var building = GetComponent<Building>();
 			var cell = building.GetCell();
 			cell.Type = ResourceType.None;
 		}
 		
 		private void Remove()
 		{
-			var building = GetComponent<Building>() as Building;
+			var building = GetComponent<Building>();
 			var cell = building.GetCell();
 			cell.Type = ResourceType.Water;
 		}

@@ -1625,7 +1625,6 @@ public class World : MonoBehaviour
         }
 
         PendingObj.ForEachTileInBounds(delegate (int x, int z, Cell cell) {
-            Building by = cell.BottomStructure;
             if (PendingObj.UniqueName == "keep" && !undo)
             {
                 TreeSystem.inst.DeleteTreesAt(cell);
@@ -1800,13 +1799,13 @@ public class World : MonoBehaviour
     {
         if (collected.Get(FreeResourceType.Stone) > 0)
         {
-            var go = FreeResourceManager.inst.GetAutoStackFor(FreeResourceType.Stone, collected.Get(FreeResourceType.Stone));
-            go.transform.position = cell.Position;
+            var stack = FreeResourceManager.inst.GetAutoStackFor(FreeResourceType.Stone, collected.Get(FreeResourceType.Stone));
+            stack.transform.position = cell.Position;
         }
         if (collected.Get(FreeResourceType.Tree) > 0)
         {
-            var go = FreeResourceManager.inst.GetAutoStackFor(FreeResourceType.Tree, collected.Get(FreeResourceType.Tree));
-            go.transform.position = cell.Position + new Vector3(.25f, 0, 0);
+            var stack = FreeResourceManager.inst.GetAutoStackFor(FreeResourceType.Tree, collected.Get(FreeResourceType.Tree));
+            stack.transform.position = cell.Position + new Vector3(.25f, 0, 0);
         }
     }
 
