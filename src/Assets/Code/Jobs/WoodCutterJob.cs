@@ -54,17 +54,17 @@ namespace Assets.Code.Jobs {
                         cellToChop.RemoveBusy(this);
                     }
                     if (validTreeBuffer.Count > 0) {
-                        Cell c = validTreeBuffer[UnityEngine.Random.Range(0, validTreeBuffer.Count)];
-                        if (c != null) {
+                        Cell treeCell = validTreeBuffer[UnityEngine.Random.Range(0, validTreeBuffer.Count)];
+                        if (treeCell != null) {
                             if (cellToChop != null) {
-                                if (c != cellToChop && forester.ValidToReplant(cellToChop)) {
+                                if (treeCell != cellToChop && forester.ValidToReplant(cellToChop)) {
                                     forester.ReplantAt(cellToChop);
                                 } else {
                                     Debug.Log("Not replanting..");
                                 }
                             }
                             status = Status.Traveling;
-                            StartChoppingAt(c);
+                            StartChoppingAt(treeCell);
                         }
                     } else {
                         if (cellToChop != null && forester.ValidToReplant(cellToChop)) {
@@ -96,9 +96,9 @@ namespace Assets.Code.Jobs {
         protected override int DoHarvest() {
             int woodCount = base.DoHarvest();
             workingIcon.SetActive(false);
-            int amt = Mathf.Min(woodCount, forester.woodStack.MaxCapacity() - forester.woodStack.Count());
-            forester.AddToWoodPile(amt);
-            ResourceTextStackManager.inst.ShowResourceAmount(this, forester.GetComponent<Building>().Center(), FreeResourceType.Tree, amt);
+            int added = Mathf.Min(woodCount, forester.woodStack.MaxCapacity() - forester.woodStack.Count());
+            forester.AddToWoodPile(added);
+            ResourceTextStackManager.inst.ShowResourceAmount(this, forester.GetComponent<Building>().Center(), FreeResourceType.Tree, added);
             status = Status.Idle;
             return woodCount;
         }

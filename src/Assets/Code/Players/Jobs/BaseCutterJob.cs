@@ -77,11 +77,11 @@ namespace Assets.Code.Jobs
 		{
 			cellToChop = c;
 			cellToChop.AddBusy(this);
-			TreeSystem.TreeData t = TreeSystem.inst.GetTree(cellToChop.FirstTree());
+			TreeSystem.TreeData tree = TreeSystem.inst.GetTree(cellToChop.FirstTree());
 			if (employee)
 			{
 				// move towards tree, within bounds of workspace core
-				Vector3 dest = t.pos + (employee.pos - t.pos).normalized * 0.2f;
+				Vector3 dest = tree.pos + (employee.pos - tree.pos).normalized * 0.2f;
 				dest.x = Mathf.Clamp(dest.x, cellToChop.x + 0.01f, cellToChop.x + 0.95f);
 				dest.z = Mathf.Clamp(dest.z, cellToChop.z + 0.01f, cellToChop.z + 0.95f);
 				employee.MoveTo(dest);
@@ -135,9 +135,8 @@ namespace Assets.Code.Jobs
 
 		protected virtual int DoHarvest()
 		{
-			int wood = StreamerUI.inst.activeBonus == TwitchBonuses.Axe ? 2 : 1;
-			int woodAmount = 2 * wood;
-			return woodAmount;
+			int axeBonus = StreamerUI.inst.activeBonus == TwitchBonuses.Axe ? 2 : 1;
+			return 2 * axeBonus;
 		}
 	}
 }
