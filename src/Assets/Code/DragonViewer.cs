@@ -69,10 +69,10 @@ public class DragonViewer : MonoBehaviour {
             time += Time.unscaledDeltaTime / scaleInDuration;
         }
         time = Mathf.Clamp01(time);
-        float f = GameUI.inst.scaleInCurve.Evaluate(time);
-        rectT.localScale = new Vector3(f, f, f);
+        float scale = GameUI.inst.scaleInCurve.Evaluate(time);
+        rectT.localScale = new Vector3(scale, scale, scale);
 
-        if (f > 0.95f) {
+        if (scale > 0.95f) {
             moveTime += Time.unscaledDeltaTime;
             moveTime = Mathf.Clamp01(moveTime);
 
