@@ -557,9 +557,9 @@ public class World : MonoBehaviour
         var oldPos = Camera.main.transform.position;
         var oldRot = Camera.main.transform.rotation;
         RenderSettings.fog = false;
-        var lj = GridHeight < GridWidth ? GridWidth : GridHeight;
-        var cm = lj / 2f;
-        Camera.main.transform.position = new Vector3(-cm / 2, cm, -cm / 2);
+        var longestSide = GridHeight < GridWidth ? GridWidth : GridHeight;
+        var halfSide = longestSide / 2f;
+        Camera.main.transform.position = new Vector3(-halfSide / 2, halfSide, -halfSide / 2);
         Camera.main.transform.LookAt(new Vector3(GridWidth * 0.33f, 0, GridHeight * 0.33f));
         Camera.main.GetComponent<GlobalFog>().enabled = false;
         Texture2D result = CaptureCameraShot(width, height);
@@ -1625,7 +1625,6 @@ public class World : MonoBehaviour
         }
 
         PendingObj.ForEachTileInBounds(delegate (int x, int z, Cell cell) {
-            Building by = cell.BottomStructure;
             if (PendingObj.UniqueName == "keep" && !undo)
             {
                 TreeSystem.inst.DeleteTreesAt(cell);
@@ -1800,13 +1799,13 @@ public class World : MonoBehaviour
     {
         if (collected.Get(FreeResourceType.Stone) > 0)
         {
-            var go = FreeResourceManager.inst.GetAutoStackFor(FreeResourceType.Stone, collected.Get(FreeResourceType.Stone));
-            go.transform.position = cell.Position;
+            var stack = FreeResourceManager.inst.GetAutoStackFor(FreeResourceType.Stone, collected.Get(FreeResourceType.Stone));
+            stack.transform.position = cell.Position;
         }
         if (collected.Get(FreeResourceType.Tree) > 0)
         {
-            var go = FreeResourceManager.inst.GetAutoStackFor(FreeResourceType.Tree, collected.Get(FreeResourceType.Tree));
-            go.transform.position = cell.Position + new Vector3(.25f, 0, 0);
+            var stack = FreeResourceManager.inst.GetAutoStackFor(FreeResourceType.Tree, collected.Get(FreeResourceType.Tree));
+            stack.transform.position = cell.Position + new Vector3(.25f, 0, 0);
         }
     }
 
